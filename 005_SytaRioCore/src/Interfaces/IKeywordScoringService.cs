@@ -1,0 +1,24 @@
+using SytaRio.Core.Models;
+
+namespace SytaRio.Core.Interfaces;
+
+/// <summary>
+/// S03 keyword scoring stage (§6.3.5 C1): reads one normalized, deduplicated
+/// candidate batch (the shared CLIP prompt embeddings with their Module G
+/// anchor centroids, per-candidate signals, physical image controls under the
+/// v10 Safe Mode depth switch, and the §6.3.6 quality bonus) and produces
+/// one immutable score per kept candidate via the Module H
+/// math. Pure in-memory computation — embedding calls happen exactly once,
+/// upstream, in Conduit; nothing here writes, persists, or renders.
+/// </summary>
+public interface IKeywordScoringService
+{
+    /// <summary>
+    /// Produces one immutable score per kept candidate with no writes; embeddings are computed
+    /// upstream, once, and not repeated here.
+    /// </summary>
+    Task<IReadOnlyList<KeywordScore>> ScoreAsync(
+        string imagePath,
+        IReadOnlyList<KeywordCandidate> candidates,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,19 @@
+using SytaRio.Core.Models;
+
+namespace SytaRio.Core.Interfaces;
+
+/// <summary>
+/// Thin inference analyzer for free-text D10 fields (S12, §6.6.3) — returns a
+/// RAW per-candidate/per-component breakdown only. Never authors
+/// <see cref="CommercialKeywordScores"/>' owner-only fields; never decides,
+/// persists, or renders anything itself — the caller (S13) owns that.
+/// </summary>
+public interface IMetadataQualityAnalyzer
+{
+    /// <summary>
+    /// Returns a raw breakdown only; the caller decides, persists and renders.
+    /// </summary>
+    Task<MetadataFieldQualityAnalysisResult> AnalyzeAsync(
+        QualityAnalysisRequest request,
+        CancellationToken ct = default);
+}

@@ -1,0 +1,17 @@
+using SytaRio.Core.Models;
+
+namespace SytaRio.Core.Interfaces;
+
+/// <summary>
+/// Pure-function validator for an in-memory attribution (§9.8.1.2 T-VAL).
+/// Validation is a read operation: nothing is written to disk, and the
+/// editor's own Save button still gates persistence (§5.5,
+/// Q90).
+/// </summary>
+public interface IMetadataValidationService
+{
+    /// <summary>
+    /// Read-only validation; nothing is written to disk, and saving remains gated by the editor.
+    /// </summary>
+    Task<ValidationResult> ValidateAsync(MetadataValidationRequest request, CancellationToken ct = default);
+}

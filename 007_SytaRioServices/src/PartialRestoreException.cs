@@ -1,0 +1,15 @@
+using SytaRio.Core.Models;
+
+namespace SytaRio.Services;
+
+/// <summary>
+/// Carries a per-block restore result for a partial restore, a distinct
+/// success state that the caller must see.
+/// </summary>
+internal sealed class PartialRestoreException : Exception
+{
+    /// <summary>
+    /// Per-block outcome of the restore, carried by this exception to the caller.
+    /// </summary>
+    public MetadataBlockRestoreResult Result { get; }
+}
