@@ -15,14 +15,3 @@ public enum OnnxAccelerationPreference
     Gpu,
     Cpu
 }
-
-/// <summary>
-/// Cpu is this enum's default value.
-/// </summary>
-public enum OnnxExecutionProviderKind
-{
-    Cpu,
-    Cuda,
-    CoreMl,
-    DirectMl
-}

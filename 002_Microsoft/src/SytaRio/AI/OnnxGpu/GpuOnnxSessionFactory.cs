@@ -64,7 +64,7 @@ public sealed class GpuOnnxSessionFactory : IOnnxSessionFactory, IOnnxRuntimeDia
         // DirectML — DX12 GPUs on Windows
         if (OperatingSystem.IsWindows())
         {
-            chain.Add(new OnnxProviderStep(OnnxExecutionProviderKind.DirectML, options =>
+            chain.Add(new OnnxProviderStep(OnnxExecutionProviderKind.DirectMl, options =>
                 options.AppendExecutionProvider_DML(deviceRequest.DeviceIndex)));
         }
 

@@ -46,7 +46,7 @@ public sealed class CpuOnnxSessionFactory : IOnnxSessionFactory, IOnnxRuntimeDia
         return OnnxRuntimeNativeLoader.EnsureInitialized(candidateRoots, _logger);
     }
 
-    public OnnxSessionCreationResult CreateSession(string modelPath, CancellationToken ct = default)
+    public OnnxSessionCreationResult CreateSession(string modelPath, OnnxDeviceRequest deviceRequest, CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(modelPath);
         ct.ThrowIfCancellationRequested();
@@ -56,7 +56,7 @@ public sealed class CpuOnnxSessionFactory : IOnnxSessionFactory, IOnnxRuntimeDia
 
         // Forces native library initialization before any InferenceSession is built; the Lazy runs
         // it once across threads and caches the resulting directory, including null.
-        _ = _nativeDirectory.Value;
+        var nativeDir = _nativeDirectory.Value;
 
         if (OperatingSystem.IsMacOS())
         {
@@ -68,7 +68,8 @@ public sealed class CpuOnnxSessionFactory : IOnnxSessionFactory, IOnnxRuntimeDia
                 coreMlOptions.AppendExecutionProvider("CoreML");
                 var coreMlSession = new InferenceSession(modelPath, coreMlOptions);
                 _logger.LogInformation("Created ONNX session with CoreML provider. ModelPath={ModelPath}", modelPath);
-                return new OnnxSessionCreationResult(coreMlSession, "CoreML", false);
+                return new OnnxSessionCreationResult(coreMlSession, "CoreML", false, nativeDir,
+                    [new OnnxProviderAttempt(OnnxExecutionProviderKind.CoreMl, Succeeded: true, FailureReason: null)]);
             }
             catch (Exception ex)
             {
@@ -79,7 +80,8 @@ public sealed class CpuOnnxSessionFactory : IOnnxSessionFactory, IOnnxRuntimeDia
         using var cpuOptions = CreateSessionOptions();
         var cpuSession = new InferenceSession(modelPath, cpuOptions);
         _logger.LogInformation("Created ONNX session with CPU provider. ModelPath={ModelPath}", modelPath);
-        return new OnnxSessionCreationResult(cpuSession, "CPU", false);
+        return new OnnxSessionCreationResult(cpuSession, "CPU", false, nativeDir,
+            [new OnnxProviderAttempt(OnnxExecutionProviderKind.Cpu, Succeeded: true, FailureReason: null)]);
     }
 
     /// <summary>
