@@ -8,7 +8,7 @@ public sealed record OnnxDeviceRequest
   /// <summary>
   /// The acceleration policy for the built-in ONNX deep-learning services.
   /// </summary>
-  public OnnxAccelerationPreference Preference { get; init; } = OnnxAccelerationPreference.Gpu;
+  public OnnxAccelerationPreference Preference { get; init; } = OnnxAccelerationPreference.Auto;
 
   /// <summary>
   /// Zero-based GPU device index for device-explicit providers such as CUDA and DirectML.
