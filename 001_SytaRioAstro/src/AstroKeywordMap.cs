@@ -173,7 +173,7 @@ public static class AstroKeywordMap
         var others = new List<AstroHeaderEntry>();
         foreach (var card in header.Cards)
         {
-            if (card.Kind is FitsCardKind.Blank or FitsCardKind.History or FitsCardKind.Comment or FitsCardKind.Unparsed)
+            if (card.Kind is FitsCardKind.Blank or FitsCardKind.Commentary)
             {
                 continue;
             }

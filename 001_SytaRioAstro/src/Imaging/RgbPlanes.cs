@@ -55,7 +55,7 @@ public static class Debayer
     /// </summary>
     public static void HalfSizeRow(
         ReadOnlySpan<float> pair, int sourceWidth, int sourceY, CfaPattern pattern,
-        Span<float> red, Span<float> green, Span<float> blue)
+        Span<float> red = default, Span<float> green = default, Span<float> blue = default)
     {
         if (pair.Length < 2 * sourceWidth)
         {

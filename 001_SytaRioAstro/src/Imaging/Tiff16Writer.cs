@@ -1,4 +1,3 @@
-using SytaRio.Core.Imaging;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SytaRio.Astro.Imaging;
 using SytaRio.Astro.Weights;
+using SytaRio.Core.Models;
 
 namespace SytaRio.Astro.Integrate {
     public static class StackEngine {
@@ -44,10 +45,10 @@ namespace SytaRio.Astro.Integrate {
 
             // Average gives every frame weight 1; other modes clamp negative weights to 0 so no
             // frame counts against the mean.
-            for (int i = 0; i < frames.Count; i++) weights[i] = options.Method == StackMode.Average ? 1.0 : Math.Max(0, frames[i].Weight);
+            for (int i = 0; i < frames.Count; i++) weights[i] = options.Method == StackMethod.Average ? 1.0 : Math.Max(0, frames[i].Weight);
             // Local weight maps are kept only for frames whose weights vary; when none do, the per-frame
             // weights are used as they are.
-            WeightMap[]? maps = options.Method == StackMode.Average ? null : frames.Select(f => f.LocalWeights is not null && !f.LocalWeights.IsUniform ? f.LocalWeights : null).ToArray();
+            WeightMap[]? maps = options.Method == StackMethod.Average ? null : frames.Select(f => f.LocalWeights is not null && !f.LocalWeights.IsUniform ? f.LocalWeights : null).ToArray();
             // With no maps left, each worker shares the frame weight array read-only instead of
             // filling its own per pixel.
             if (maps is not null && Array.TrueForAll(maps, map => map is null)) maps = null;

@@ -1,26 +1,6 @@
 namespace SytaRio.Astro.Integrate;
 
 /// <summary>
-/// How overlapping frame samples are combined. Quality, speed and memory all differ across
-/// these, and none is free.
-/// </summary>
-public enum StackMethod
-{
-    /// <summary>
-    /// A mean can be kept as a running sum per pixel, unlike Median and SigmaClip.
-    /// </summary>
-    Mean,
-
-    WeightedMean,
-
-    /// <summary>The median depends on every sample.</summary>
-    Median,
-
-    /// <summary>Rejection cannot be decided until all samples are known.</summary>
-    SigmaClip,
-}
-
-/// <summary>
 /// This splits StackMethod by whether a pass can work one row window at a time.
 /// </summary>
 public enum StackMethodKind

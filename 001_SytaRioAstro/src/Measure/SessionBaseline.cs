@@ -57,7 +57,7 @@ public sealed record SessionBaseline
         return new(
             frames.Count,
             Median(frames.Select(f => f.FwhmMedian)),
-            Median(frames.Select(f => f.BackgroundMedian)),
+            Median(frames.Select(f => (double)f.BackgroundMedian)),
             Median(frames.Select(f => (double)f.StarCount)),
             Median(frames.Select(f => f.StarFluxMedian)),
             Median(frames.Select(f => f.GradientFraction)),

@@ -56,6 +56,6 @@ public readonly record struct VignetteModel(
         double hw = width / 2.0, hh = height / 2.0;
         // The half-diagonal is passed as the centre-to-corner distance. MeasuredTo goes along so
         // the gain carries the limit of what was measured.
-        return new RadialGain(C2, C4, C6, hw, hh, Math.Sqrt(hw * hw + hh * hh), Valid: true, MeasuredTo);
+        return new RadialGain(C2, C4, C6, hw, hh, Math.Sqrt(hw * hw + hh * hh), Measured: true, MeasuredTo);
     }
 }

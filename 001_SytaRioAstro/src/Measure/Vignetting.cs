@@ -353,34 +353,3 @@ public static class Vignetting
         return values[values.Count / 2];
     }
 }
-
-/// <summary>
-/// Why a frame did not get a vignetting model.
-/// </summary>
-public enum VignetteRefusal
-{
-    /// <summary>A model was produced, or there was nothing to refuse.</summary>
-    None = 0,
-
-    /// <summary>No usable sky cells.</summary>
-    NoSky,
-
-    /// <summary>No background plane could be fitted to the sky cells.</summary>
-    NoPlane,
-
-    /// <summary>Too few annuli held enough cells to measure.</summary>
-    TooFewBands,
-
-    /// <summary>A fit was found, but no plausible even polynomial explains it.</summary>
-    NoPlausibleCurve,
-
-    /// <summary>
-    /// The measured annuli did not fall enough towards the field edge.
-    /// </summary>
-    NotAFall,
-
-    /// <summary>
-    /// A reducing fit exists, but the correction would cross the transmission floor.
-    /// </summary>
-    TooDark,
-}

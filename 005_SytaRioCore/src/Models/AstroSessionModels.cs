@@ -8,6 +8,12 @@ public enum AstroSessionGroupingSource
     Manual,
     RuleBased,
     Sequence,
+    /// <summary>A night's sessions shown together under their merge key.</summary>
+    Monitored,
+
+    Deterministic = RuleBased,
+    Metadata = RuleBased,
+    Heuristic = Sequence,
 }
 
 /// <summary>
