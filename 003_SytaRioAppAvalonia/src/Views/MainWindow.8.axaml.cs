@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SytaRio.Astro;
-using SytaRio.Astro.Models;
 using SytaRio.App.Avalonia.Controls;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Services;

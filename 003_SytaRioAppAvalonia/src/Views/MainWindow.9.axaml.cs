@@ -23,7 +23,6 @@ using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.ViewModels;
-using SytaRio.Astro.Models;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data.Repositories;

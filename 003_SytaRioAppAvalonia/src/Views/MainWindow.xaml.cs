@@ -26,7 +26,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Threading;
 using SytaRio.Astro.DeepSky;
 using SytaRio.Astro.Imaging;
-using SytaRio.Astro.Wcs;
 using SytaRio.Core.Engine;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.Core.Imaging;
