@@ -194,12 +194,12 @@ public sealed class AstroRegistrationService : IAstroRegistrationService
                     continue;
                 }
 
-                var matches = TriangleMatcher.Match(stars, reference_stars, cancellationToken: ct);
-                var fit = TransformEstimator.Fit(stars, reference_stars, matches, cancellationToken: ct);
+                var matches = TriangleMatcher.Match(stars, reference_stars, ct: ct);
+                var fit = TransformEstimator.Fit(stars, reference_stars, matches, ct: ct);
                 // Re-estimating from the inliers is what turns "found a rotation" into the
                 // rotation of this one frame: on a mosaic a rough estimate slides down to the
                 // strongest panel and matches every frame to it.
-                fit = TransformEstimator.Refine(stars, reference_stars, fit, cancellationToken: ct);
+                fit = TransformEstimator.Refine(stars, reference_stars, fit, ct: ct);
 
                 if (!fit.Succeeded)
                 {
@@ -311,7 +311,7 @@ public sealed class AstroRegistrationService : IAstroRegistrationService
             usable.Add(r);
         }
 
-        var indices = FieldGrouper.LargestAgreeingGroup(stars, cancellationToken: ct);
+        var indices = FieldGrouper.LargestAgreeingGroup(stars, ct: ct);
         // May fall below three even though three or more failed, because unreadable frames were
         // dropped above.
         if (indices.Count < 3)
@@ -434,8 +434,8 @@ public sealed class AstroRegistrationService : IAstroRegistrationService
             // Frames with fewer than two channels fall back to their last channel, so a mono frame
             // uses channel 0.
             var channel = source.GetChannel(Math.Min(GreenChannel, source.ChannelCount - 1), ct);
-            var background = BackgroundEstimator.Estimate(channel, cancellationToken: ct);
-            return StarDetector.Detect(channel, background, source.WhiteLevel, cancellationToken: ct);
+            var background = BackgroundEstimator.Estimate(channel, ct: ct);
+            return StarDetector.Detect(channel, background, source.WhiteLevel, ct: ct);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

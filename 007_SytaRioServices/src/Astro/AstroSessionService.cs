@@ -99,7 +99,7 @@ public sealed class AstroSessionService : IAstroSessionService
         // Files are grouped first, then the user's joins are applied to the grouping. This lets a
         // join take effect on the groups this scan produced.
         IReadOnlyList<AstroFrameGroup> groups = AstroSessionMerger.Apply(
-            AstroSessionGrouper.Group(descriptors, cancellationToken: ct), merges);
+            AstroSessionGrouper.Group(descriptors, ct: ct), merges);
 
         // SQLite is the cache; the files on disk are the source of truth. So the payload is built
         // afresh from the scan and replaces the stored sessions.
@@ -293,8 +293,8 @@ public sealed class AstroSessionService : IAstroSessionService
 
             // The second plane, or the only one of a single-plane frame.
             var plane = source.GetChannel(Math.Min(1, source.ChannelCount - 1), ct);
-            var background = BackgroundEstimator.Estimate(plane, cancellationToken: ct);
-            return StarDetector.Detect(plane, background, source.WhiteLevel, cancellationToken: ct);
+            var background = BackgroundEstimator.Estimate(plane, ct: ct);
+            return StarDetector.Detect(plane, background, source.WhiteLevel, ct: ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
