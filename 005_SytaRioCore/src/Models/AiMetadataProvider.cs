@@ -1,4 +1,3 @@
-using SytaRio.Core.Services;
 
 namespace SytaRio.Core.Models;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SytaRio.Core.Services;
 
 namespace SytaRio.Core.Models;
 

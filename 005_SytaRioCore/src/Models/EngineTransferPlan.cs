@@ -1,4 +1,3 @@
-using SytaRio.Core.Models.Commands;
 
 namespace SytaRio.Core.Models;
 

@@ -40,12 +40,12 @@ public sealed class EntitlementGate : ITrialFeatureGate
             return true;
         }
 
-        if (_license.State == LicenseState.On && _license.IsEntitled(module))
+        if (_license.State == LicenseState.Active && _license.IsEntitled(module))
         {
             return true;
         }
 
-        return _license.State == LicenseState.Off && _trial.IsEntitled(module);
+        return _license.State == LicenseState.Invalid && _trial.IsEntitled(module);
     }
 
     public bool AiFeaturesEnabled => AiGeoModules.Any(IsEntitled);

@@ -1,0 +1,13 @@
+namespace SytaRio.Core.Models;
+
+public enum AiJobState
+{
+    Pending,
+    Review,
+    Error,
+    Applied,
+    Cancelled,
+    Done,
+    Processing,
+    PausedDueToBalance,
+}

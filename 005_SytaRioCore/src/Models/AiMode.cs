@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum AiMode
+{
+    Fast,
+    Quality,
+    Standard,
+    Balanced,
+    ReplaceAllMetadata,
+}

@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum AiModelRoutingPolicy
+{
+    LocalPreferredAllowCloudFallback,
+    Primary,
+    PreferStrongerReviewModel,
+}

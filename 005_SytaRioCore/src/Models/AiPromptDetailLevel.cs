@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum AiPromptDetailLevel
+{
+    Compact,
+    Detailed,
+    Standard,
+}

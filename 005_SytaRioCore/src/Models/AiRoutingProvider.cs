@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum AiRoutingProvider
+{
+    OpenAi,
+    LlamaCpp,
+    Ollama,
+    ExternalEndpointAsOllama,
+    OpenRouter,
+    ExternalOpenAiCompatible,
+}

@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum ApplicationUpdateCheckStatus
+{
+    UpdateAvailable,
+    UpToDate,
+    Disabled,
+    NotConfigured,
+    Failed,
+    Unavailable,
+}

@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum ArchiveVerificationFindingKind
+{
+    ChangedOutsideArchive,
+    MetadataOnly,
+    PixelsChanged,
+    Missing,
+    Unreadable,
+    Changed,
+}

@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum AttributionItemCommittedKind
+{
+    RatingApplied,
+    DraftStored,
+    FailureRecorded,
+    File,
+    Draft,
+    Failure,
+}

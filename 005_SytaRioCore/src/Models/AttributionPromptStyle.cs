@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum AttributionPromptStyle
+{
+    Shutterstock,
+    Minimal,
+    Editorial,
+    AdobeStock,
+    Seo,
+    Creative,
+}

@@ -1,0 +1,13 @@
+namespace SytaRio.Core.Models;
+
+public enum CatalogStoragePreference
+{
+    Automatic,
+    PreferSystemDrive,
+    PreferDataDrive,
+    Medium,
+    Computer,
+    Standard,
+    OnMedia,
+    LocalFallback,
+}

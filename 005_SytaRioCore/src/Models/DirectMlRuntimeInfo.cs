@@ -1,0 +1,6 @@
+namespace SytaRio.Core.Models;
+
+public sealed record DirectMlRuntimeInfo
+{
+    public bool LikelyAvailable { get; init; }
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum DuplicateImageDataSource
+{
+    Database,
+    FileSystem,
+    Original,
+    Preview,
+}

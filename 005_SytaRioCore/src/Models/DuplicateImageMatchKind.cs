@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum DuplicateImageMatchKind
+{
+    Exact,
+    ExactCopy,
+    SimilarPreview,
+    Similar,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum DuplicateImageSearchScope
+{
+    AllIndexedLibraries,
+    FolderDatabase,
+    FolderTree,
+    AllCatalogs,
+    CurrentFolderAndSubFolders,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum DuplicateImageSearchStage
+{
+    Reading,
+    ExactDuplicates,
+    Finished,
+    SimilarityCandidates,
+    VisualComparisons,
+}

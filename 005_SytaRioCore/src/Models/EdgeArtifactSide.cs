@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum EdgeArtifactSide
+{
+    Top,
+    Bottom,
+    Left,
+    Right,
+}

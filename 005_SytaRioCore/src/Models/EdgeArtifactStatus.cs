@@ -1,0 +1,14 @@
+namespace SytaRio.Core.Models;
+
+public enum EdgeArtifactStatus
+{
+    None,
+    NotAnalyzed,
+    Unsupported,
+    ExceedsLimit,
+    OverLimit,
+    Trimmable,
+    NoEvidence,
+    LimitExceeded,
+    TrimRecommended,
+}

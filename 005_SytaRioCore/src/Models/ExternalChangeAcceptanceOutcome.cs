@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum ExternalChangeAcceptanceOutcome
+{
+    Accepted,
+    Missing,
+    Unreadable,
+    FileMissing,
+    NoCatalogReference,
+    Failed,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum FileScanStopReason
+{
+    None,
+    NetworkResourceUnavailable,
+    StorageUnavailable,
+    CatalogLocked,
+    StorageDeviceUnavailable,
+}

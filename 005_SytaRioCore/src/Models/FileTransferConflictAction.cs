@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum FileTransferConflictAction
+{
+    Skip,
+    BatchOverwriteOriginals,
+    Cancel,
+    RenameIncoming,
+    KeepBothByRenaming,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum FileTransferHistoryAction
+{
+    Skip,
+    Cancel,
+    KeepCleanOriginalBothDates,
+    SwapPasteTimeFirst,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum FileVersionContent
+{
+    WholeFile,
+    MetadataBlock,
+    MetadataBlocks,
+    Image,
+}

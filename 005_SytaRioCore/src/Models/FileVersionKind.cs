@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum FileVersionKind
+{
+    None,
+    NonFinalBeforeCatalogUri,
+    Locator,
+    CustodyCopy,
+    BeforeAbsent,
+    VersionStore,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum FolderCardIconSize
+{
+    Medium,
+    Small,
+    Large,
+    ExtraLarge,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum FolderDeleteProgressPhase
+{
+    Preparing,
+    Delete,
+    Cataloging,
+    Completed,
+}

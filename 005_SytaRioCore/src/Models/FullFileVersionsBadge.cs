@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum FullFileVersionsBadge
+{
+    None,
+    Explicit,
+    Inherited,
+    Detected,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum GeoPackageType
+{
+    Lite,
+    Extended,
+    GeoFallback,
+    GeoBasic,
+}

@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum GeoPlaceResolutionSource
+{
+    None,
+    Iptc,
+    GpsNearestPlace,
+}

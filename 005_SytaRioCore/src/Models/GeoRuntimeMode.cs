@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum GeoRuntimeMode
+{
+    Lite,
+    Extended,
+    Unavailable,
+    FullWithFallback,
+    BasicOnly,
+}

@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum HardwareDeviceClassification
+{
+    LikelySameDevice,
+    PartialHardwareMatch,
+    DifferentDevice,
+}

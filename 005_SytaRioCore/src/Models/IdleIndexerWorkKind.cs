@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum IdleIndexerWorkKind
+{
+    None,
+    SearchIndex,
+    Discovery,
+}

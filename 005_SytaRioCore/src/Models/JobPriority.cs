@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum JobPriority
+{
+    UI_CRITICAL,
+    MetadataFull,
+    ThumbnailPriority,
+    BACKGROUND,
+    Background = BACKGROUND,
+}

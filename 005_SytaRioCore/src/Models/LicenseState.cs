@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum LicenseState
+{
+    None,
+    Active,
+    Expired,
+    Revoked,
+    Invalid,
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum LocalAiEstimatedMetadataQuality
+{
+    Standard,
+    Basic,
+    Pro,
+    Maximum,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum LocalAiEstimatedSpeedClass
+{
+    Balanced,
+    VeryFast,
+    Fast,
+    Slow,
+    Heavy,
+}

@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum LocalAiModelPackTier
+{
+    Enthusiast,
+    Pro,
+    Standard,
+    Basic,
+    UltraBasic,
+    Workstation,
+}

@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum LocalAiRuntimeFamily
+{
+    Cpu,
+    Cuda,
+    Vulkan,
+    Sycl,
+    Hip,
+    CpuOnly,
+}

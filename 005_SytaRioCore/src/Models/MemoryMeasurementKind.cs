@@ -1,0 +1,14 @@
+namespace SytaRio.Core.Models;
+
+public enum MemoryMeasurementKind
+{
+    Estimated,
+    Upper,
+    Managed,
+    Handles,
+    ApproximateMetadata,
+    BoundedEstimate,
+    NativeAllocated,
+    Reachable,
+    ApproximateObjectSize,
+}

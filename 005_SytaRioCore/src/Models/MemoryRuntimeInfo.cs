@@ -1,0 +1,7 @@
+namespace SytaRio.Core.Models;
+
+public sealed record MemoryRuntimeInfo
+{
+    public double? TotalRamGb { get; init; }
+    public double? AvailableRamGb { get; init; }
+}

@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum MetadataBlockFormat
+{
+    None,
+    Jpeg,
+    Png,
+    Xmp,
+}

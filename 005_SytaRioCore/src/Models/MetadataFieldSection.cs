@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum MetadataFieldSection
+{
+    Any,
+    File,
+    Exif,
+    Iptc,
+}

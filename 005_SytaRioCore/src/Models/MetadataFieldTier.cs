@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum MetadataFieldTier
+{
+    CatalogJson,
+    IndexedScalar,
+    IndexedText,
+    Structured,
+    Description,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum OpenRouterQuotaPauseReason
+{
+    None,
+    MinuteQuotaExceeded,
+    DailyQuotaExceeded,
+    RateLimitExceeded,
+    Exhausted,
+}

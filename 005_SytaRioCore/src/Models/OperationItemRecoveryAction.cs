@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum OperationItemRecoveryAction
+{
+    Resume,
+    OfferRollback,
+    NoActionRequired,
+    NeedsPuttingBack,
+    NeedsManualReview,
+}

@@ -1,0 +1,12 @@
+namespace SytaRio.Core.Models;
+
+public enum PortraitRetouchStage
+{
+    PreparingPreview,
+    DetectingFace,
+    Completed,
+    DetectingCandidates,
+    ScoringConfidence,
+    Finalizing,
+    SavingAnalysis,
+}

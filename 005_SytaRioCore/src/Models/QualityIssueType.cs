@@ -1,0 +1,31 @@
+namespace SytaRio.Core.Models;
+
+public enum QualityIssueType
+{
+    NearDuplicateOutput,
+    UnsupportedTerm,
+    LeakedInstruction,
+    StockMetadataCompliance,
+    WeakKeywords,
+    Duplicates,
+    GenericText,
+    LowRelevance,
+    MetaTextLeakage,
+    HallucinationRisk,
+    InsufficientKeywords,
+    OverKeyworded,
+    DuplicateKeywords,
+    GenericKeywords,
+    VisualIrrelevance,
+    OverKeywording,
+    InvalidOutput,
+    TooGeneric,
+    LowSignalToNoise,
+    ImageMismatch,
+    LowConfidenceDominant,
+    ClipMismatch,
+    KeywordDeficit,
+    LowKeywordDiversity,
+    MetadataLeakage,
+    GenericDescription,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum SafeWriteBadge
+{
+    None,
+    Enabled,
+    Inherited,
+    Explicit,
+    Protected,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum SearchFieldValueKind
+{
+    DateTime,
+    Text,
+    Number,
+    Auto,
+    Date,
+}

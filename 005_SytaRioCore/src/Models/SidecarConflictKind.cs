@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum SidecarConflictKind
+{
+    CompetingSidecars,
+    CatalogBehindDisk,
+    CatalogBehindFile,
+    DraftOnChangedFile,
+    UnsavedEditsAwaitCatalog,
+    FileOutdatesCatalog,
+}

@@ -1,0 +1,14 @@
+namespace SytaRio.Core.Models;
+
+public enum SidecarResolution
+{
+    KeepCurrent,
+    AdoptFromSidecar,
+    KeepCatalog,
+    AdoptTheFile,
+    AskTheUser,
+    KeepTheCatalog,
+    ProceedAndReport,
+    Ask,
+    FileWins,
+}

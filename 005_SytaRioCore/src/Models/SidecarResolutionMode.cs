@@ -1,0 +1,11 @@
+namespace SytaRio.Core.Models;
+
+public enum SidecarResolutionMode
+{
+    KeepCatalogEdits,
+    AlwaysAdoptFromSidecar,
+    PreferSidecar,
+    PreferCatalog,
+    SuppressPairing,
+    Ask,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum StockRuleFreshness
+{
+    NeverChecked,
+    Stale,
+    NeverVerified,
+    NotAssessable,
+    Current,
+}

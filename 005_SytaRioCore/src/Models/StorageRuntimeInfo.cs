@@ -1,0 +1,7 @@
+namespace SytaRio.Core.Models;
+
+public sealed record StorageRuntimeInfo
+{
+    public string RootPath { get; init; } = string.Empty;
+    public double? FreeSpaceGb { get; init; }
+}

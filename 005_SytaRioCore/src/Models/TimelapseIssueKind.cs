@@ -1,0 +1,7 @@
+namespace SytaRio.Core.Models;
+
+public enum TimelapseIssueKind
+{
+    DuplicateIndex,
+    SizeMismatch,
+}

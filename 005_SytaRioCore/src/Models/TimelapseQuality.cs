@@ -1,0 +1,8 @@
+namespace SytaRio.Core.Models;
+
+public enum TimelapseQuality
+{
+    High,
+    Normal,
+    Balanced,
+}

@@ -1,0 +1,10 @@
+namespace SytaRio.Core.Models;
+
+public enum UpscalePackageInstallStage
+{
+    Preparing,
+    InstallingRuntime,
+    Finalizing,
+    DownloadingAssets,
+    VerifyingAssets,
+}

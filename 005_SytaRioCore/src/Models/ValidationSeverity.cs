@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Models;
+
+public enum ValidationSeverity
+{
+    Information,
+    Info,
+    Error,
+    Warning,
+}

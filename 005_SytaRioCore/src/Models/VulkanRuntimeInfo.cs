@@ -1,0 +1,6 @@
+namespace SytaRio.Core.Models;
+
+public sealed record VulkanRuntimeInfo
+{
+    public bool Available { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace SytaRio.Core.Models;
+
+public enum WorkflowWarningSeverity
+{
+    None,
+}
