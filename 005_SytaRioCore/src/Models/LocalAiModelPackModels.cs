@@ -2,6 +2,8 @@ namespace SytaRio.Core.Models;
 
 public sealed record LocalAiPackBenchmarkResult
 {
+    public static LocalAiPackBenchmarkResult Empty { get; } = new();
+
     public DateTime BenchmarkedAtUtc { get; init; }
 
     public double ResponseTimeSeconds { get; init; }

@@ -1,4 +1,5 @@
 using System.Linq;
+using SytaRio.Core.Video;
 
 namespace SytaRio.Core.Models;
 
