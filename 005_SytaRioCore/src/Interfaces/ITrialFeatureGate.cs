@@ -1,0 +1,9 @@
+namespace SytaRio.Core.Interfaces;
+
+/// <summary>Whether the licensed modules may be used, by the installed licence or by the trial.</summary>
+public interface ITrialFeatureGate
+{
+    bool AiFeaturesEnabled { get; }
+
+    void Refresh();
+}
