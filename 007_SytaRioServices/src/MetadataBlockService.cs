@@ -339,7 +339,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
                         entry.Capture.Sha256,
                         CancellationToken.None).ConfigureAwait(false);
 
-                    entry.Recorded = outcome.Verdict is CustodyVerdict.Recorded;
+                    entry.Recorded = outcome.Verdict is CustodyVerdict.TheCopyIsKept;
                     // Custody may move the copy on confirming; the path it returns replaces the
                     // one from the hand-over, which ThereIsStillACopy and the messages rely on.
                     entry.CustodyPath = outcome.CopyPath ?? entry.CustodyPath;
@@ -411,7 +411,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
                         targetEntry.Capture.Sha256,
                         CancellationToken.None).ConfigureAwait(false);
 
-                    targetEntry.Recorded = custodyOutcome.Verdict is CustodyVerdict.Recorded;
+                    targetEntry.Recorded = custodyOutcome.Verdict is CustodyVerdict.TheCopyIsKept;
                     targetEntry.CustodyPath = custodyOutcome.CopyPath ?? targetEntry.CustodyPath;
                 }
                 else if (targetEntry is null && custody is not null)

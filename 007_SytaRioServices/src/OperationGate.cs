@@ -1486,14 +1486,14 @@ public sealed class OperationGate : IOperationGate
             {
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The receipt names a different file than custody was taken of.", ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.NotKept, (string?)null);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, (string?)null);
             }
 
             if (!File.Exists(grant.CustodyPath))
             {
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The custody copy was reserved but never written.", ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.NotKept, (string?)null);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, (string?)null);
             }
 
             // A publication that created the file replaced nothing. Any custody copy taken
@@ -1503,7 +1503,7 @@ public sealed class OperationGate : IOperationGate
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The publication found nothing at the target, yet custody of a file there was taken - the copy is not of what was replaced.",
                     ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.NotKept, grant.CustodyPath);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, grant.CustodyPath);
             }
 
             custodySha256 ??= await GuardedPublication.HashFileAsync(grant.CustodyPath, ct).ConfigureAwait(false);
@@ -1514,7 +1514,7 @@ public sealed class OperationGate : IOperationGate
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The publication succeeded, but the retained copy is not the revision that was replaced - undo would not restore what was there.",
                     ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.NotKept, grant.CustodyPath);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, grant.CustodyPath);
             }
 
             // The snapshot is marked published with its verified hash before promotion, so a
@@ -1540,10 +1540,10 @@ public sealed class OperationGate : IOperationGate
                         sourcePath, whereTheCopyIs);
                 }
 
-                return new CustodyOutcome(CustodyVerdict.NotKept, whereTheCopyIs);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, whereTheCopyIs);
             }
 
-            return new CustodyOutcome(CustodyVerdict.Kept, whereTheCopyIs);
+            return new CustodyOutcome(CustodyVerdict.TheCopyIsKept, whereTheCopyIs);
         }
 
         private async Task RecordPublishedWithoutCustodyAsync(FileCustodyGrant grant, PublicationReceipt receipt,

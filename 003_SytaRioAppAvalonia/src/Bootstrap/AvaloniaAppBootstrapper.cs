@@ -477,20 +477,20 @@ public sealed class AvaloniaAppBootstrapper : IDisposable
                 }
 
                 report(result.Status);
-                if (result.Status == EngineDesktopExitStatus.ClosingEngine)
+                if (result.Status == EngineDesktopExitStatus.Exiting)
                 {
                     break;
                 }
                 // For an ordinary close, another desktop still holds the engine, so this process
                 // exits without waiting for it and reports false.
-                if (result.Status == EngineDesktopExitStatus.KeepingEngine && !forUpdate)
+                if (result.Status is (EngineDesktopExitStatus.WindowClosed or EngineDesktopExitStatus.OtherWindowsOpen) && !forUpdate)
                 {
                     return false;
                 }
                 // An engine restart (policy change or crash) severed this client only after the engine may
                 // have accepted work. Leave that work durably queued or recoverable for the replacement
                 // engine rather than deadlocking its exit on a delegate that disconnected mid-rendering.
-                if (result.Status == EngineDesktopExitStatus.Waiting && connection.SessionWasInterrupted)
+                if (result.Status == EngineDesktopExitStatus.DesktopBusy && connection.SessionWasInterrupted)
                 {
                     Log.Warning("[ENGINE] Unconfirmed work after a disconnected desktop session; leaving its leases for process-exit recovery.");
                     return false;
