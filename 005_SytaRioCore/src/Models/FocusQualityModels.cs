@@ -14,7 +14,8 @@ public enum FocusCatalogFileHandlingMode
     MetadataOnly,
     Folder,
     Portfolio,
-    Both
+    Both,
+    TagOnly
 }
 
 public sealed class FocusCatalogAnalysisOptions

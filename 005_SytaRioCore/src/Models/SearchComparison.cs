@@ -15,4 +15,5 @@ public enum SearchComparison
     LessThanOrEqual,
     GreaterThan,
     GreaterThanOrEqual,
+    Between,
 }

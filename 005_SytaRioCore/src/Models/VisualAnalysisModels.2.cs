@@ -7,7 +7,8 @@ public enum VisualObservationSeverity
     Info,
     Positive,
     Attention,
-    Warning
+    Warning,
+    Safety
 }
 
 public enum VisualFocusSceneType
