@@ -1,0 +1,14 @@
+// Stand-in over SixLabors.ImageSharp 2.1.13 for the renamed image library (SytaRio.Services.Imaging).
+namespace SytaRio.Services.Imaging.Formats.Jpeg;
+
+/// <summary>Writes baseline JPEG.</summary>
+public sealed class JpegEncoder : IImageEncoder
+{
+    /// <summary>1-100; null is the library default (75).</summary>
+    public int? Quality { get; init; }
+
+    public bool SkipMetadata { get; init; }
+
+    SixLabors.ImageSharp.Formats.IImageEncoder IImageEncoder.ToSharp()
+        => new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { Quality = Quality };
+}
