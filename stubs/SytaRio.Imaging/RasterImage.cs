@@ -48,12 +48,16 @@ public abstract class RasterImage : IDisposable
     internal void Replace(IS.Image sharp)
     {
         if (ReferenceEquals(sharp, Sharp)) return;
-        var cicp = metadata?.CicpProfile;
+        var old = metadata;
         Sharp.Dispose();
         Sharp = sharp;
         metadata = null;
         frames = null;
-        if (cicp is not null) Metadata.CicpProfile = cicp;
+        if (old is not null)
+        {
+            Metadata.CicpProfile = old.CicpProfile;
+            Metadata.SourceFormat = old.SourceFormat;
+        }
     }
 
     /// <summary>A copy in another pixel type; metadata is copied too.</summary>
@@ -66,9 +70,12 @@ public abstract class RasterImage : IDisposable
         return result;
     }
 
+    /// <summary>Copies what only this library's metadata holds (cICP, source format).</summary>
     internal void CopyExtraMetadataTo(RasterImage target)
     {
-        if (metadata?.CicpProfile is { } cicp) target.Metadata.CicpProfile = cicp.DeepClone();
+        if (metadata is null) return;
+        target.Metadata.CicpProfile = metadata.CicpProfile?.DeepClone();
+        target.Metadata.SourceFormat = metadata.SourceFormat;
     }
 
     /// <summary>Runs one of this library's processors on the image (its pixel type must be known).</summary>
@@ -133,13 +140,22 @@ public abstract class RasterImage : IDisposable
     public static RasterImage Load(Stream stream) => Load(new ImageDecodeOptions(), stream);
 
     public static RasterImage Load(ImageDecodeOptions options, string path)
-        => Wrap(Decode(options, c => IS.Image.Load(c, path)), options.RasterConfiguration);
+    {
+        var image = IS.Image.Load(options.RasterConfiguration.Sharp, path, out var format);
+        return Wrap(Decode(options, image), options.RasterConfiguration, format);
+    }
 
     public static RasterImage Load(ImageDecodeOptions options, byte[] bytes)
-        => Wrap(Decode(options, c => IS.Image.Load(c, bytes)), options.RasterConfiguration);
+    {
+        var image = IS.Image.Load(options.RasterConfiguration.Sharp, bytes, out var format);
+        return Wrap(Decode(options, image), options.RasterConfiguration, format);
+    }
 
     public static RasterImage Load(ImageDecodeOptions options, Stream stream)
-        => Wrap(Decode(options, c => IS.Image.Load(c, stream)), options.RasterConfiguration);
+    {
+        var image = IS.Image.Load(options.RasterConfiguration.Sharp, stream, out var format);
+        return Wrap(Decode(options, image), options.RasterConfiguration, format);
+    }
 
     public static RasterImage<TPixel> Load<TPixel>(string path) where TPixel : unmanaged, IPixel<TPixel>
         => Load<TPixel>(new ImageDecodeOptions(), path);
@@ -161,14 +177,14 @@ public abstract class RasterImage : IDisposable
 
     public static async Task<RasterImage> LoadAsync(ImageDecodeOptions options, Stream stream, CancellationToken cancellationToken = default)
     {
-        var image = await IS.Image.LoadAsync(options.RasterConfiguration.Sharp, stream, cancellationToken).ConfigureAwait(false);
-        return Wrap(Decode(options, _ => image), options.RasterConfiguration);
+        var (image, format) = await IS.Image.LoadWithFormatAsync(options.RasterConfiguration.Sharp, stream, cancellationToken).ConfigureAwait(false);
+        return Wrap(Decode(options, image), options.RasterConfiguration, format);
     }
 
     public static async Task<RasterImage> LoadAsync(ImageDecodeOptions options, string path, CancellationToken cancellationToken = default)
     {
-        var image = await IS.Image.LoadAsync(options.RasterConfiguration.Sharp, path, cancellationToken).ConfigureAwait(false);
-        return Wrap(Decode(options, _ => image), options.RasterConfiguration);
+        await using var stream = File.OpenRead(path);
+        return await LoadAsync(options, stream, cancellationToken).ConfigureAwait(false);
     }
 
     public static Task<RasterImage<TPixel>> LoadAsync<TPixel>(string path, CancellationToken cancellationToken = default)
@@ -205,7 +221,7 @@ public abstract class RasterImage : IDisposable
     {
         var start = stream.CanSeek ? stream.Position : 0;
         var info = IS.Image.Identify(options.RasterConfiguration.Sharp, stream, out var format);
-        return RasterImageInfo.From(info, options, CountFrames(options, stream, start, format))
+        return RasterImageInfo.From(info, options, CountFrames(options, stream, start, format), format)
                ?? throw new IS.UnknownImageFormatException("The image format is not recognised.");
     }
 
@@ -225,7 +241,7 @@ public abstract class RasterImage : IDisposable
     {
         var start = stream.CanSeek ? stream.Position : 0;
         var (info, format) = await IS.Image.IdentifyWithFormatAsync(options.RasterConfiguration.Sharp, stream, cancellationToken).ConfigureAwait(false);
-        return RasterImageInfo.From(info, options, CountFrames(options, stream, start, format))
+        return RasterImageInfo.From(info, options, CountFrames(options, stream, start, format), format)
                ?? throw new IS.UnknownImageFormatException("The image format is not recognised.");
     }
 
@@ -268,9 +284,8 @@ public abstract class RasterImage : IDisposable
     // Helpers -------------------------------------------------------------------------------
 
     /// <summary>Applies the options ImageSharp 2.x decoders lack to a freshly decoded image.</summary>
-    private static IS.Image Decode(ImageDecodeOptions options, Func<IS.Configuration, IS.Image> load)
+    private static IS.Image Decode(ImageDecodeOptions options, IS.Image image)
     {
-        var image = load(options.RasterConfiguration.Sharp);
         try
         {
             var limit = (int)Math.Max(1, Math.Min(options.FrameLimit, int.MaxValue));
@@ -296,6 +311,13 @@ public abstract class RasterImage : IDisposable
     }
 
     /// <summary>Wraps a decoded image in the generic type of its pixels, or keeps it opaque.</summary>
+    private static RasterImage Wrap(IS.Image image, RasterConfiguration configuration, IS.Formats.IImageFormat? format)
+    {
+        var wrapped = Wrap(image, configuration);
+        wrapped.Metadata.SourceFormat = ImageFormat.From(format);
+        return wrapped;
+    }
+
     internal static RasterImage Wrap(IS.Image image, RasterConfiguration configuration) => image switch
     {
         IS.Image<IS.PixelFormats.Rgb24> => new RasterImage<Rgb24>(image, configuration),

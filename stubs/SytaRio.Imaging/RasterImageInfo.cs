@@ -8,12 +8,12 @@ namespace SytaRio.Services.Imaging;
 /// <summary>What identifying an image tells without decoding its pixels.</summary>
 public sealed class RasterImageInfo
 {
-    private RasterImageInfo(SixLabors.ImageSharp.IImageInfo sharp, int frameCount)
+    private RasterImageInfo(SixLabors.ImageSharp.IImageInfo sharp, int frameCount, IImageFormat? format)
     {
         Width = sharp.Width;
         Height = sharp.Height;
         PixelType = new PixelTypeInfo(sharp.PixelType.BitsPerPixel);
-        Metadata = new ImageMetadata(sharp.Metadata);
+        Metadata = new ImageMetadata(sharp.Metadata) { SourceFormat = format };
         FrameCount = frameCount;
     }
 
@@ -27,10 +27,16 @@ public sealed class RasterImageInfo
 
     public ImageMetadata Metadata { get; }
 
+    /// <summary>
+    /// The per-frame metadata. ImageSharp 2.x identification reports none (its decoders lift the
+    /// first frame's profiles to <see cref="Metadata"/>), so the list is empty.
+    /// </summary>
+    public IReadOnlyList<ImageFrameMetadata> FrameMetadataCollection { get; } = [];
+
     /// <summary>Frames found, up to the options' FrameLimit.</summary>
     public int FrameCount { get; }
 
-    internal static RasterImageInfo? From(SixLabors.ImageSharp.IImageInfo? sharp, ImageDecodeOptions options, int frameCount)
+    internal static RasterImageInfo? From(SixLabors.ImageSharp.IImageInfo? sharp, ImageDecodeOptions options, int frameCount, SixLabors.ImageSharp.Formats.IImageFormat? format)
     {
         if (sharp is null) return null;
         if (options.SkipMetadata)
@@ -41,6 +47,6 @@ public sealed class RasterImageInfo
             sharp.Metadata.IccProfile = null;
         }
 
-        return new RasterImageInfo(sharp, frameCount);
+        return new RasterImageInfo(sharp, frameCount, ImageFormat.From(format));
     }
 }

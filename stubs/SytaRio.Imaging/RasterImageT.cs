@@ -40,6 +40,9 @@ public sealed class RasterImage<TPixel> : RasterImage
 
     public void CopyPixelsTo(TPixel[] destination) => CopyPixelsTo(destination.AsSpan());
 
+    /// <summary>Copies every pixel, row after row, as packed bytes.</summary>
+    public void CopyPixelsTo(Span<byte> destination) => CopyPixelsTo(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, TPixel>(destination));
+
     public bool DangerousTryGetSinglePixelMemory(out Memory<TPixel> memory)
         => PixelBridge<TPixel>.Instance.TryGetSinglePixelMemory(Sharp, out memory);
 

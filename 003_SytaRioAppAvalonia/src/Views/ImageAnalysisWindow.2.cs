@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Color = Avalonia.Media.Color;
 using SytaRio.AI;
 using SytaRio.AI.Abstractions;
 using SytaRio.App.Avalonia.Services;

@@ -1,4 +1,5 @@
 using SytaRio.Services.Imaging;
+using SytaRio.Services.Imaging.PixelFormats;
 using SytaRio.Services.Imaging.Processing;
 using SytaRio.Services.Imaging.Processing.Processors.Transforms;
 

@@ -1,5 +1,6 @@
 // Stand-in over SixLabors.ImageSharp 2.1.13 for the renamed image library (SytaRio.Services.Imaging).
 using SytaRio.Services.Imaging.Processing;
+using SytaRio.Services.Imaging.Processing.Processors.Transforms;
 
 namespace SytaRio.Services.Imaging.Formats;
 

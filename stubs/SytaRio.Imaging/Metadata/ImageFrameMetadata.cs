@@ -12,6 +12,8 @@ public sealed class ImageFrameMetadata
 {
     private readonly IS.ImageFrameMetadata sharp;
 
+    internal IS.ImageFrameMetadata Sharp => sharp;
+
     internal ImageFrameMetadata(IS.ImageFrameMetadata sharp) => this.sharp = sharp;
 
     public ExifProfile? ExifProfile

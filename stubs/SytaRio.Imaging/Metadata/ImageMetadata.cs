@@ -1,4 +1,5 @@
 // Stand-in over SixLabors.ImageSharp 2.1.13 for the renamed image library (SytaRio.Services.Imaging).
+using SytaRio.Services.Imaging.Formats;
 using SytaRio.Services.Imaging.Metadata.Profiles.Cicp;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Icc;
@@ -54,6 +55,9 @@ public sealed class ImageMetadata
         get => sharp.IccProfile is null ? null : icc?.Sharp == sharp.IccProfile ? icc : icc = new IccProfile(sharp.IccProfile);
         set => (icc, sharp.IccProfile) = (value, value?.Sharp);
     }
+
+    /// <summary>The format the image was decoded or identified from.</summary>
+    public IImageFormat? SourceFormat { get; internal set; }
 
     /// <summary>Held here only: ImageSharp 2.x reads and writes no cICP.</summary>
     public CicpProfile? CicpProfile { get; set; }

@@ -7,8 +7,13 @@ public sealed class JpegEncoder : IImageEncoder
     /// <summary>1-100; null is the library default (75).</summary>
     public int? Quality { get; init; }
 
+    /// <summary>Colour components in one scan. ImageSharp 2.x writes colour JPEG interleaved only.</summary>
+    public bool Interleaved { get; init; } = true;
+
     public bool SkipMetadata { get; init; }
 
     SixLabors.ImageSharp.Formats.IImageEncoder IImageEncoder.ToSharp()
-        => new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { Quality = Quality };
+        => Interleaved
+            ? new SixLabors.ImageSharp.Formats.Jpeg.JpegEncoder { Quality = Quality }
+            : throw new NotSupportedException("ImageSharp 2.x writes interleaved JPEG only.");
 }

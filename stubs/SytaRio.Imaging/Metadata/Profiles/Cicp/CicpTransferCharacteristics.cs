@@ -4,10 +4,12 @@ namespace SytaRio.Services.Imaging.Metadata.Profiles.Cicp;
 /// <summary>Transfer characteristics code points of ITU-T H.273.</summary>
 public enum CicpTransferCharacteristics : byte
 {
-    ItuRBt709 = 1,
-    Gamma2 = 4,
-    ItuRBt601 = 6,
+    ItuRBt709_6 = 1,
+    Gamma2_2 = 4,
+    Gamma2_8 = 5,
+    ItuRBt601_7 = 6,
     Linear = 8,
-    Iec61966 = 13,
-    ItuRBt2020 = 14,
+    Iec61966_2_1 = 13,
+    ItuRBt2020_2_10bit = 14,
+    ItuRBt2020_2_12bit = 15,
 }
