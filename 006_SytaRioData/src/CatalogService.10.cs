@@ -4,7 +4,6 @@ using SytaRio.Core.Engine;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data.Connection;
-using SytaRio.Data.Mapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

@@ -2,9 +2,6 @@ using Dapper;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using Microsoft.Data.Sqlite;
-using SytaRio.Core.Metadata;
-using SytaRio.Core.Json;
-using SytaRio.Core.Analysis;
 
 namespace SytaRio.Data;
 

@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using SytaRio.Data.Repositories;
 using SytaRio.Core.Exceptions;
-using SytaRio.Core.Import;
-using SytaRio.Core.Coherence;
-using SytaRio.Core.Imaging;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data.Connection;

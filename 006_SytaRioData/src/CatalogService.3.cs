@@ -13,17 +13,8 @@ using SytaRio.Core.Engine;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using Microsoft.Extensions.Logging;
-using SytaRio.Core.Image;
-using SytaRio.Core.Models.FileSearch;
-using SytaRio.Core.Models.FileSort;
 using SytaRio.Data.Connection;
-using SytaRio.Data.Download;
 using SytaRio.Data.Migrations;
-using SytaRio.Data.Models;
-using SytaRio.Data.Queries;
-using SytaRio.Data.Scan;
-using SytaRio.Data.Search;
-using SytaRio.Data.Sorting;
 using System.Threading.Tasks;
 
 namespace SytaRio.Data;

@@ -10,8 +10,6 @@ using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Core.Ordering;
 using SytaRio.Data.Connection;
-using SytaRio.Data.FileSystem;
-using SytaRio.Data.Thumbnail;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;

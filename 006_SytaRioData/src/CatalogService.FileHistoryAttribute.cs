@@ -8,19 +8,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using SytaRio.Core.Files;
-using SytaRio.Core.Files.Modification;
-using SytaRio.Core.Hashing;
-using SytaRio.Core.Indexing;
 using SytaRio.Core.Interfaces;
-using SytaRio.Core.Media;
-using SytaRio.Core.Movement;
-using SytaRio.Core.Metadata;
 using SytaRio.Core.Models;
-using SytaRio.Core.Operations;
-using SytaRio.Core.Paths;
-using SytaRio.Core.Services;
-using SytaRio.Data.Sql;
 
 namespace SytaRio.Data;
 

@@ -4,12 +4,10 @@ using System.Text.Json;
 using Dapper;
 using SytaRio.Core.Constants;
 using SytaRio.Core.Engine;
-using SytaRio.Core.Extensions;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data.Connection;
 using SytaRio.Data.Repositories;
-using SytaRio.Data.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 

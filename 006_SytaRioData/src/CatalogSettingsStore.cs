@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
-using SytaRio.Core.Imaging;
 using SytaRio.Core.Models;
 using SytaRio.Data.Connection;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SytaRio.Core.Interfaces;
-using SytaRio.Core.Services;
 using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Data;

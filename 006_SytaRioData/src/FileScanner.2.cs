@@ -11,7 +11,6 @@ namespace SytaRio.Data;
 
 internal sealed partial class FileScanner
 {
-    private sealed record RenameCandidate(string FilePath, string RelativePath, long Size, DateTime ModifiedUtc);
 
     private sealed class ScanTelemetry : IDisposable
     {

@@ -1,4 +1,3 @@
-using SytaRio.Core.Data.Interfaces;
 using SytaRio.Core.Engine;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;

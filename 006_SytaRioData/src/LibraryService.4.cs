@@ -6,11 +6,9 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using SytaRio.Core.Configuration;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data.Connection;
-using SytaRio.Data.Database;
 using Microsoft.Data.Sqlite;
 
 namespace SytaRio.Data;

@@ -1,8 +1,6 @@
 using Dapper;
-using SytaRio.Core.Contracts;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Core.Search;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using SytaRio.Data.Connection;
@@ -184,30 +182,6 @@ public sealed partial class LibraryService : ILibraryService
             DbPath = dbPath,
             LastScan = null,
         };
-    }
-
-    /// <summary>
-    /// Reads the catalog's search index state; a catalog with no stored row is reported as version
-    /// 0 and not built, and no row is written here.
-    /// </summary>
-    private async Task<CatalogSearchStateRecord> EnsureCatalogSearchStateCoreAsync(Guid catalogId, CancellationToken ct)
-    {
-        await EnsureCatalogSearchStateTableAsync(ct);
-
-        await using var connection = await OpenSharedSettingsConnectionAsync(ct);
-        var dto = await connection.QueryFirstOrDefaultAsync<CatalogSearchStateDto>(
-            "SELECT\n    catalog_id AS CatalogId,\n    search_index_version AS SearchIndexVersion,\n    search_index_state AS SearchIndexState,\n    last_built_utc AS LastBuiltUtc\nFROM catalog_search_state\nWHERE catalog_id = @CatalogId",
-            new { CatalogId = catalogId.ToString() });
-
-        return dto != null
-            ? MapToCatalogSearchState(dto)
-            : new CatalogSearchStateRecord
-            {
-                CatalogId = catalogId,
-                SearchIndexVersion = 0,
-                SearchIndexState = CatalogSearchIndexState.NotBuilt,
-                LastBuiltUtc = null,
-            };
     }
 
     private enum SettingsScope
