@@ -16,8 +16,6 @@ internal abstract class PixelBridge<TPixel>
 {
     public static readonly PixelBridge<TPixel> Instance = Create();
 
-    public abstract Type SharpPixelType { get; }
-
     public abstract IS.Image Create(IS.Configuration configuration, int width, int height);
 
     public abstract IS.Image LoadPixelData(IS.Configuration configuration, ReadOnlySpan<TPixel> pixels, int width, int height);
@@ -55,8 +53,6 @@ internal sealed class PixelBridge<TPixel, TSharp> : PixelBridge<TPixel>
         if (Unsafe.SizeOf<TPixel>() != Unsafe.SizeOf<TSharp>())
             throw new InvalidOperationException($"{typeof(TPixel).Name} and {typeof(TSharp).Name} differ in size.");
     }
-
-    public override Type SharpPixelType => typeof(TSharp);
 
     public override IS.Image Create(IS.Configuration configuration, int width, int height)
         => new IS.Image<TSharp>(configuration, width, height);

@@ -25,7 +25,7 @@ public abstract class RasterImage : IDisposable
         Configuration = configuration;
     }
 
-    internal IS.Image Sharp { get; private set; }
+    internal IS.Image Sharp { get; }
 
     internal RasterConfiguration Configuration { get; }
 
@@ -43,22 +43,6 @@ public abstract class RasterImage : IDisposable
     public ImageMetadata Metadata => metadata ??= new ImageMetadata(Sharp.Metadata);
 
     public ImageFrameCollection Frames => frames ??= new ImageFrameCollection(Sharp);
-
-    /// <summary>Replaces the wrapped image (a processing step that made a new one).</summary>
-    internal void Replace(IS.Image sharp)
-    {
-        if (ReferenceEquals(sharp, Sharp)) return;
-        var old = metadata;
-        Sharp.Dispose();
-        Sharp = sharp;
-        metadata = null;
-        frames = null;
-        if (old is not null)
-        {
-            Metadata.CicpProfile = old.CicpProfile;
-            Metadata.SourceFormat = old.SourceFormat;
-        }
-    }
 
     /// <summary>A copy in another pixel type; metadata is copied too.</summary>
     public RasterImage<TPixel> ConvertPixels<TPixel>()
