@@ -153,14 +153,14 @@ namespace SytaRio.Services
                 now);
 
             return new DevelopmentUsagePolicyEvaluation(
-                Allowed: !expired,
-                CurrentVersionText: currentVersionText,
-                HighestLaunchedVersionText: currentState.HighestLaunchedVersion,
-                TrialVersionText: currentState.CurrentTrialVersion,
+                IsAllowed: !expired,
+                CurrentVersion: currentVersionText,
+                HighestLaunchedVersion: currentState.HighestLaunchedVersion,
+                CurrentTrialVersion: currentState.CurrentTrialVersion,
                 TrialStartedUtc: currentState.TrialStartedUtc,
                 ExpiresUtc: currentState.ExpiresUtc,
                 RemainingDays: remainingDays,
-                FingerprintHash: currentState.MachineFingerprintHash,
+                MachineFingerprintHash: currentState.MachineFingerprintHash,
                 Message: expired
                     ? $"The beta usage period for SytaRio expired on {currentState.ExpiresUtc.LocalDateTime:yyyy-MM-dd HH:mm}. Install and run a newer version to start a new 60-day period."
                     : $"Beta usage remains active until {currentState.ExpiresUtc.LocalDateTime:yyyy-MM-dd HH:mm}.");

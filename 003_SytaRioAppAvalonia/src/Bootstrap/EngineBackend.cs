@@ -72,7 +72,7 @@ internal sealed partial class EngineBackend(string userDataPath, string sharedDa
         // faulted, the fault surfaces here for each call.
         await _ready.Task.WaitAsync(ct).ConfigureAwait(false);
         if (method == "engine/ready")
-            return JsonSerializer.SerializeToElement(new { ready = true, moduleVersionId = typeof(Program).Module.ModuleVersionId });
+            return JsonSerializer.SerializeToElement(new { ready = true, applicationBuildId = typeof(Program).Module.ModuleVersionId });
         if (method == "engine/startLicensing")
         {
             // Only the first request starts licensing maintenance; later requests return at once

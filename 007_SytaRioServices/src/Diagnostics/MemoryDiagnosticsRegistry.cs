@@ -51,13 +51,13 @@ public sealed class MemoryDiagnosticsRegistry : IMemoryDiagnosticsSource
                 errors++;
             }
         }
-        // Reports the failure count in ManagedBytes, e.g. two throwing sources give a value of 2.
+        // Reports the failure count in Count, e.g. two throwing sources give a value of 2.
         if (errors > 0)
             result.Add(new MemoryComponentSnapshot(
                 "diagnostics.source_errors",
                 MemoryMeasurementKind.ApproximateMetadata,
-                ProcessBytes: null,
-                ManagedBytes: errors));
+                Bytes: null,
+                Count: errors));
         return result;
     }
 

@@ -114,8 +114,9 @@ public static class EngineServer
                         idleGeneration = idle.Value.Generation;
                         idleSince = System.Diagnostics.Stopwatch.GetTimestamp();
                     }
-                    // A claimed idle state skips the timeout and tries to shut down on this tick.
-                    if (!idle.Value.IsClaimed &&
+                    // Once a desktop window has been and gone, the idle state skips the timeout and tries to
+                    // shut down on this tick.
+                    if (!idle.Value.HadDesktopWindow &&
                         System.Diagnostics.Stopwatch.GetElapsedTime(idleSince) < idleTimeout)
                         continue;
                     // The registry can still refuse if the generation changed after it was read;
@@ -373,7 +374,7 @@ public static class EngineServer
                     {
                         Result = JsonSerializer.SerializeToElement(new
                         {
-                            result = await registry.RegisterUiAsync(session, launchToken, ct).ConfigureAwait(false)
+                            registered = await registry.RegisterUiAsync(session, launchToken, ct).ConfigureAwait(false)
                         })
                     };
                 case "invoke" when request.MethodKey == "windowStatus":
@@ -408,9 +409,9 @@ public static class EngineServer
                     && request.Arguments is { } exit:
                     var prepared = await registry.PrepareDesktopExitAsync(
                         session, exit.GetProperty("forUpdate").GetBoolean(), ct).ConfigureAwait(false);
-                    // The callback runs only when the registry reports the exit as unpausable; a
+                    // The callback runs only when the registry reports that this exit started draining; a
                     // failure is only logged, so the exit result is still returned.
-                    if (prepared.Unpausable && onLastDesktopClosing is not null)
+                    if (prepared.DrainStarted && onLastDesktopClosing is not null)
                     {
                         try { onLastDesktopClosing(); }
                         catch (Exception pauseFailure)

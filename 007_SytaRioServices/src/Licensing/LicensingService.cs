@@ -372,7 +372,7 @@ public sealed class LicensingService : ILicensingService, IDisposable
     private static DeviceDescriptor Device(string? appVersion) => new(
         Environment.MachineName,
         RuntimeInformation.OSDescription,
-        GpuPresent: false,
+        IsVm: false,
         appVersion);
 
     public void Dispose() => _api?.Dispose();
