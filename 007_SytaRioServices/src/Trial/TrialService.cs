@@ -32,10 +32,7 @@ public sealed class TrialService(
 
             var effectiveNow = record.LastSeenUtc > now + Options.ClockRollbackTolerance ? record.LastSeenUtc : now;
             var expires = record.InstallUtc + Options.Duration;
-            // A start in the future never yields more than the full duration.
             var remaining = expires - effectiveNow;
-            if (remaining > Options.Duration)
-                remaining = Options.Duration;
 
             if (effectiveNow > record.LastSeenUtc || versionOrdinal > record.VersionOrdinal)
             {
