@@ -9,18 +9,12 @@ namespace SytaRio.Services.Engine;
 /// </summary>
 internal sealed record EngineCatalogIdentity(string Key, string CanonicalFolderPath)
 {
-    /// <summary>The identity of a folder to be viewed; the folder must exist.</summary>
-    public static EngineCatalogIdentity Resolve(string folderPath)
-    {
-        var identity = ResolveWork(folderPath);
-        if (!Directory.Exists(identity.CanonicalFolderPath))
-            throw new DirectoryNotFoundException("The catalog folder does not exist.");
-        return identity;
-    }
+    /// <summary>The identity of a folder to be viewed.</summary>
+    public static EngineCatalogIdentity Resolve(string folderPath) => ResolveWork(folderPath);
 
     /// <summary>
     /// The identity of a folder that work touches. The folder need not exist yet (a transfer target)
-    /// or any longer (a deleted folder).
+    /// or any longer (a deleted folder); nothing is created.
     /// </summary>
     public static EngineCatalogIdentity ResolveWork(string folderPath)
     {
