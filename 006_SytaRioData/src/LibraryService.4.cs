@@ -202,7 +202,7 @@ WHERE rowid NOT IN (SELECT rowid FROM search_rebuild_state LIMIT 1);
     /// </summary>
     private static async Task EnsureSearchMetaColumnsAsync(SqliteConnection connection, CancellationToken ct)
     {
-        var existingColumns = await LoadSearchMetaColumnNamesAsync(connection, ct).ConfigureAwait(false);
+        var existingColumns = await ReadSearchMetaColumnsAsync(connection, ct).ConfigureAwait(false);
         var alterStatements = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["relative_path"] = "ALTER TABLE search_meta ADD COLUMN relative_path TEXT NOT NULL DEFAULT '';",

@@ -251,7 +251,7 @@ public sealed partial class LibraryService : ILibraryService
             if (Directory.Exists(backup)) throw new IOException("The move backup already exists.");
             if (Directory.Exists(staging)) DeleteMoveTree(staging);
             CopyMoveTree(source, staging, ct);
-            CheckAndRebaseHistory(staging, source, sourceVolumeRoot, destination);
+            CheckAndRebaseHistory(staging, source, sourceVolumeRoot, destination, true);
             ValidateMovedTree(source, staging, ct);
             File.WriteAllText(Path.Combine(staging, Path.GetFileName(marker)), move.CatalogId);
             ct.ThrowIfCancellationRequested();

@@ -10,8 +10,8 @@ public sealed class AstroFrameAnalysis
     public string SessionKey { get; init; } = string.Empty;
     public DateTime AnalyzedUtc { get; init; }
     public int AnalyzerVersion { get; init; }
-    public AstroFrameMeasurements Measurements { get; init; } = new();
-    public AstroFrameQuality Quality { get; init; } = new();
+    public AstroFrameMeasurements Measurements { get; set; } = new();
+    public AstroFrameQuality Quality { get; set; } = new();
 }
 
 public sealed class AstroFrameMeasurements

@@ -266,7 +266,7 @@ WHERE Id = @Id",
     /// 2023-05-01T10:00:00.0000000Z. This is why every query passes Id.ToString() and why MapToFile
     /// parses the dates back.
     /// </summary>
-    private static DynamicParameters MapToParams(FileEntry file) => new()
+    private static DynamicParameters MapToParams(FileEntry file) => new(new Dictionary<string, object?>
     {
         ["Id"] = file.Id.ToString(),
         ["CatalogId"] = file.CatalogId.ToString(),
@@ -284,7 +284,7 @@ WHERE Id = @Id",
         ["IndexedAt"] = file.IndexedAt.ToString("O"),
         ["ThumbnailPath"] = file.ThumbnailPath,
         ["ParentFolderId"] = file.ParentFolderId?.ToString()
-    };
+    });
 
     private static string GetSortColumn(FileQuerySortBy sortBy) => sortBy switch
     {
