@@ -112,6 +112,44 @@ public sealed class EngineServerTests : IDisposable
     }
 
     [Fact]
+    public async Task ANewWindowNeedsALaunchReservationWithinTheCapOfTwo()
+    {
+        var pipe = "sytario-test-" + Guid.NewGuid().ToString("N");
+        using var first = StartChild();
+        using var second = StartChild();
+        using var third = StartChild();
+        var engine = EngineServer.RunCoreAsync(
+            _data, pipe, new EngineProcessProbe(), TimeSpan.FromSeconds(60), null, null, null, null, _stop.Token,
+            verifyPeerIdentity: false);
+        try
+        {
+            await using var a = await ConnectAsync(pipe, IdentityOf(first));
+            await using var b = await ConnectAsync(pipe, IdentityOf(second));
+            await using var c = await ConnectAsync(pipe, IdentityOf(third));
+            Assert.True(await RegisterAsync(a, null));
+
+            var reserved = await a.InvokeAsync("reserveWindowLaunch", JsonSerializer.SerializeToElement(new { }), _stop.Token);
+            var token = reserved.GetProperty("launchToken").GetGuid();
+            // The held slot goes to the launched window only: the pending launch fills the cap.
+            Assert.False(await RegisterAsync(c, null));
+            Assert.True(await RegisterAsync(b, token));
+            Assert.False(await RegisterAsync(c, null));
+            var again = await a.InvokeAsync("reserveWindowLaunch", JsonSerializer.SerializeToElement(new { }), _stop.Token);
+            Assert.Equal(JsonValueKind.Null, again.GetProperty("launchToken").ValueKind);
+        }
+        finally
+        {
+            foreach (var process in new[] { first, second, third }) process.Kill();
+            _stop.Cancel();
+            await engine.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+    }
+
+    private async Task<bool> RegisterAsync(EngineClient client, Guid? launchToken) =>
+        (await client.InvokeAsync("registerUi", JsonSerializer.SerializeToElement(new { launchToken }), _stop.Token))
+            .GetProperty("registered").GetBoolean();
+
+    [Fact]
     public async Task ThePipeTellsWhoIsConnecting()
     {
         var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
