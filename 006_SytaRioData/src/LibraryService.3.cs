@@ -44,93 +44,15 @@ namespace SytaRio.Data
                     Directory.CreateDirectory(cacheCatalogHostPath);
                 }
 
-                // Serialize the registry write and the follow-up lookups on the registry database.
+                // Serialize the registry write on the registry database.
                 var registered = await SqliteWriteCoordinator.RunSerializedAsync(
                     _catalogRegistryPath,
-                    async writeCt =>
-                    {
-                        var newId = CatalogIdGenerator.Generate();
-                        await SqliteWriteCoordinator.ExecuteWithLockGuardAsync(
-                            () => SqliteWriteCoordinator.OpenCatalogRegistryConnectionAsync(_catalogRegistryPath, writeCt),
-                            connection =>
-                            {
-                                // On conflict, the existing db_path and volume_id win, and the row
-                                // keeps its catalog_id. A folder registered twice therefore keeps
-                                // its first database location and identity, and newId is used only
-                                // for a brand-new row.
-                                const string sql = @"
-INSERT INTO catalogs (catalog_id, folder_path, db_path, last_scan, last_dataset_check, last_registry_sync, last_known_mtime, volume_id)
-VALUES (@CatalogId, @FolderPath, @DbPath, NULL, NULL, NULL, NULL, @VolumeId)
-ON CONFLICT(folder_path) DO UPDATE
-SET db_path = COALESCE(catalogs.db_path, excluded.db_path),
-    volume_id = COALESCE(catalogs.volume_id, excluded.volume_id)";
-                                return connection.ExecuteAsync(sql, new
-                                {
-                                    CatalogId = newId.ToString(),
-                                    FolderPath = normalizedFolderPath,
-                                    DbPath = dbPath,
-                                    VolumeId = volumeId
-                                });
-                            },
-                            ct: writeCt,
-                            mutatesSqliteState: true).ConfigureAwait(false);
-
-                        // The lookup by folder and database path comes first. If it finds nothing,
-                        // the registry entry for this folder is resolved and then reconciled with
-                        // any portable catalog id stored next to the database.
-                        var catalog = await GetCatalogAsync(normalizedFolderPath, dbPath, ct);
-                        if (catalog is not null)
-                        {
-                            return catalog;
-                        }
-
-                        var siblingCatalogId = await RegistryWriteCoordinator.ResolveCatalogIdInRegistryAsync(
-                            _catalogRegistryPath, normalizedFolderPath, ct);
-                        if (siblingCatalogId is Guid siblingCatalogIdValue)
-                        {
-                            // The root path "/" is excluded from the portable id file in both
-                            // directions, so a catalog at the filesystem root never reads or
-                            // writes an id file beside its database.
-                            if (!SameCatalogPath(normalizedFolderPath, "/"))
-                            {
-                                var portableCatalogId = TryReadPortableCatalogId(dbPath);
-                                // When the id file beside the database disagrees with the
-                                // registry, the file wins and the registry is rewritten. The
-                                // portable id travels with the volume, so a catalog keeps the same
-                                // id across machines.
-                                if (portableCatalogId.HasValue && portableCatalogId.Value != siblingCatalogIdValue)
-                                {
-                                    await RegistryWriteCoordinator.UpdateRegistryEntryCatalogIdAsync(
-                                        _catalogRegistryPath, normalizedFolderPath, portableCatalogId.Value, ct);
-                                    siblingCatalogId = portableCatalogId.Value;
-                                }
-                            }
-
-                            catalog = await GetCatalogAsync(normalizedFolderPath, dbPath, siblingCatalogId, ct);
-                            if (catalog is not null)
-                            {
-                                if (!SameCatalogPath(normalizedFolderPath, "/"))
-                                {
-                                    // The id file is written back after a successful lookup so
-                                    // that later registrations, possibly from another machine,
-                                    // resolve to this same catalog id.
-                                    TryWritePortableCatalogId(dbPath, siblingCatalogId.Value);
-                                }
-
-                                return catalog;
-                            }
-                        }
-
-                        // Reaching this point means the upsert ran but neither lookup returned a
-                        // row. Throwing here stops callers from receiving a null catalog.
-                        throw new InvalidOperationException(
-                            $"Catalog registration did not materialize a catalog for '{normalizedFolderPath}'.");
-                    },
+                    writeCt => RegisterCatalogUnderWriteLockAsync(normalizedFolderPath, dbPath, volumeId, relativePath, writeCt),
                     ct);
 
                 // Registering the portable cache happens after the serialized registry write
                 // completes, so the registry lock is not held during this call. It needs the final
-                // CatalogId, which may differ from newId when the folder was already registered.
+                // CatalogId, which may differ from a new one when the folder was already registered.
                 if (volume is { IsPortable: true } portableVolume
                     && portableVolume.VolumeId is not null
                     && CatalogStoragePathResolver.IsVolumeCacheDatabase(dbPath))

@@ -79,7 +79,7 @@ CREATE TABLE IF NOT EXISTS removable_catalog_caches (
   };
   private ConcurrentDictionary<string,CatalogStoragePreference> _preferences=new(StringComparer.Ordinal);
   public RemovableCatalogStorageStore(string registryDatabasePath,string managedCacheRoot,
-    TimeProvider? clock=null,string? sharedSettingsDatabasePath=null,string? userSettingsDatabasePath=null){
+    TimeProvider? clock=null,string? settingsDatabasePath=null,string? legacySettingsDatabasePath=null){
     _registryDatabasePath=Path.GetFullPath(registryDatabasePath);
     _managedCacheRoot=Path.TrimEndingDirectorySeparator(Path.GetFullPath(managedCacheRoot));
     // The root must end in CatalogCache/Removable; this is the only fence that keeps the deleting
@@ -88,8 +88,8 @@ CREATE TABLE IF NOT EXISTS removable_catalog_caches (
        ||!Paths.Equals(Path.GetFileName(Path.GetDirectoryName(_managedCacheRoot)),"CatalogCache"))
       throw new ArgumentException("Expected the managed CatalogCache/Removable directory.",nameof(managedCacheRoot));
     _clock=clock??TimeProvider.System;
-    _sharedSettingsDatabasePath=sharedSettingsDatabasePath==null?null:Path.GetFullPath(sharedSettingsDatabasePath);
-    _userSettingsDatabasePath=userSettingsDatabasePath==null?null:Path.GetFullPath(userSettingsDatabasePath);
+    _sharedSettingsDatabasePath=settingsDatabasePath==null?null:Path.GetFullPath(settingsDatabasePath);
+    _userSettingsDatabasePath=legacySettingsDatabasePath==null?null:Path.GetFullPath(legacySettingsDatabasePath);
   }
   public Task InitializeAsync(CancellationToken ct=default)=>WriteAsync(async(connection,token)=>{
     IEnumerable<VolumeRow> rows=await Dapper.SqlMapper.QueryAsync<VolumeRow>(connection,new CommandDefinition("SELECT volume_id AS VolumeId,preference AS Preference FROM removable_catalog_volumes",cancellationToken:token));

@@ -228,7 +228,7 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
         ArgumentException.ThrowIfNullOrWhiteSpace(catalogFolderPath);
 
         var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(
-            CatalogStoragePathResolver.ResolveCatalogRootForPath(catalogFolderPath), createDirectory: false);
+            CatalogStoragePathResolver.ResolveCatalogRootForPath(catalogFolderPath), createIfMissing: false);
 
         return await CatalogSettingsStore.GetUndoHistoryBytesAsync(databasePath, ct).ConfigureAwait(false);
     }
@@ -243,7 +243,7 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
         var catalogRoot = CatalogStoragePathResolver.ResolveCatalogRootForPath(catalogFolderPath);
         // Unlike the reader, this path may create the catalogue directory so the setting has
         // somewhere to be stored.
-        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogRoot, createDirectory: true);
+        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogRoot, createIfMissing: true);
 
         await CatalogSettingsStore.SetUndoHistoryBytesAsync(databasePath, bytes, ct).ConfigureAwait(false);
 
@@ -281,7 +281,7 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
 
         try
         {
-            var store = new OperationJournalStore(CatalogStoragePathResolver.ResolveJournalDatabasePath(catalogRoot, createDirectory: false));
+            var store = new OperationJournalStore(CatalogStoragePathResolver.ResolveJournalDatabasePath(catalogRoot, createIfMissing: false));
             await store.ReleaseAllCustodyAsync(ClearOperationKind, ct).ConfigureAwait(false);
         }
         catch (Exception exception)
@@ -337,7 +337,7 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
 
     private static async Task ClearNestedFullFileRulesAsync(string catalogRoot, CancellationToken ct)
     {
-        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogRoot, createDirectory: false);
+        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogRoot, createIfMissing: false);
         // Only keys with this exact prefix are removed. Other catalogue settings are left in
         // place.
         var entries = await CatalogSettingsStore.GetByPrefixAsync(databasePath, "full_file_versions:", ct).ConfigureAwait(false);
@@ -352,7 +352,7 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
         try
         {
             var store = new OperationJournalStore(
-                CatalogStoragePathResolver.ResolveJournalDatabasePath(catalogRoot, createDirectory: true));
+                CatalogStoragePathResolver.ResolveJournalDatabasePath(catalogRoot, createIfMissing: true));
 
             // The clear is recorded as not undoable, because the deleted versions cannot be
             // brought back.
@@ -397,8 +397,8 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
     /// <summary>The version database together with its write-ahead companions - the integrity check reaches every byte versioning wrote there.</summary>
     private static long MeasureVersionStore(string catalogRoot)
     {
-        var versionsRoot = CatalogStoragePathResolver.ResolveVersionsDirectory(catalogRoot, createDirectory: false);
-        var database = CatalogStoragePathResolver.ResolveVersionDatabasePath(catalogRoot, createDirectory: false);
+        var versionsRoot = CatalogStoragePathResolver.ResolveVersionsDirectory(catalogRoot, createIfMissing: false);
+        var database = CatalogStoragePathResolver.ResolveVersionDatabasePath(catalogRoot, createIfMissing: false);
 
         // The blobs are in the catalog's own versions folder, and the index in its sidecar - both are measured where
         // they actually live rather than assumed to sit beside one another.
@@ -425,5 +425,5 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
     }
 
     private static string ResolveCustodyDirectory(string catalogRoot)
-        => Path.Combine(CatalogStoragePathResolver.ResolveSidecarDirectory(catalogRoot, createDirectory: false), "operations");
+        => Path.Combine(CatalogStoragePathResolver.ResolveSidecarDirectory(catalogRoot, createIfMissing: false), "operations");
 }

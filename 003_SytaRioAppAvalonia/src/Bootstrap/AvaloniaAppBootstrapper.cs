@@ -204,10 +204,8 @@ public sealed class AvaloniaAppBootstrapper : IDisposable
         services.AddSingleton(_ => new RemovableCatalogStorageStore(
             Path.Combine(paths.SharedDataPath, "catalog_registry.db"),
             CatalogStoragePathResolver.VolumeCacheRoot,
-            configDatabasePaths: [
-                Path.Combine(paths.SharedDataPath, "config.db"),
-                Path.Combine(paths.UserDataPath, "config.db")
-            ]));
+            settingsDatabasePath: Path.Combine(paths.SharedDataPath, "config.db"),
+            legacySettingsDatabasePath: Path.Combine(paths.UserDataPath, "config.db")));
         services.AddSingleton(sp => new CatalogStorageManagementService(
             sp.GetRequiredService<IMediaVolumeEnumerator>(),
             sp.GetRequiredService<IStorageVolumeResolver>(),

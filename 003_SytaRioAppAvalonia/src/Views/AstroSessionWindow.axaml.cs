@@ -197,7 +197,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
 
         {
 
-            var database = CatalogStoragePathResolver.ResolveDatabasePath(_catalogFolder, createDirectory: true);
+            var database = CatalogStoragePathResolver.ResolveDatabasePath(_catalogFolder, createIfMissing: true);
 
             var records = await _integrationRepository.GetBySessionAsync(database, sessionKey).ConfigureAwait(true);
 
@@ -360,7 +360,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
 
         {
 
-            var database = CatalogStoragePathResolver.ResolveDatabasePath(_catalogFolder, createDirectory: true);
+            var database = CatalogStoragePathResolver.ResolveDatabasePath(_catalogFolder, createIfMissing: true);
 
             // Only rows that differ from the catalogue are written. Each row is marked saved
             // straight after its own write. If a write fails, earlier rows stay saved and the rest
