@@ -5,5 +5,8 @@ public interface ITrialFeatureGate
 {
     bool AiFeaturesEnabled { get; }
 
+    /// <summary>Whether the module (see LicenseModules) may be used now.</summary>
+    bool IsEntitled(string module);
+
     void Refresh();
 }
