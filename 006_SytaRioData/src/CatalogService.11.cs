@@ -438,7 +438,7 @@ WHERE relative_path = @RelativePath",
         current.DatabasePath,
         relativePath,
         contentHash,
-        visualHash: null,
+        pixelSha256: null,
         ct).ConfigureAwait(false);
     }
     catch (OperationCanceledException)
