@@ -323,7 +323,7 @@ LIMIT 1";
             renames.Add(new RenamedFile
             {
                 FilePath = candidate.FilePath,
-                RelativePath = candidate.RelativePath,
+                NewRelativePath = candidate.RelativePath,
                 OldRelativePath = orphan.RelativePath
             });
         }
