@@ -1,7 +1,7 @@
 using SytaRio.Core.Interfaces;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Metadata.Tiff;
-using StandInFiles;
+using static SytaRio.Services.StandInFiles;
 using System.Xml.Linq;
 
 namespace SytaRio.Services;

@@ -11,13 +11,13 @@ using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
 using SkiaSharp;
-using SharpCompress.Compressors;
-using SharpCompress.Compressors.Deflate;
 
 namespace SytaRio.Services;
 
 public sealed partial class FileMetadataService : IFileMetadataService
 {
+#if SYTARIO_SUPERSEDED_DEFINITION_TABLES
+    // An older copy of EmbeddedXmpState; FileMetadataService.17.cs holds the current one.
     private sealed partial record EmbeddedXmpState(
         IReadOnlyDictionary<string, string> ExifValues,
         IReadOnlyDictionary<string, string> IptcValues,
@@ -25,6 +25,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         IReadOnlyDictionary<string, string> CustomIptcValues,
         IReadOnlyDictionary<string, string> XmpConflicts,
         string? Caveat);
+#endif
 
     /// <summary>
     /// Record equality compares Section, Key and the flag together.

@@ -24,7 +24,7 @@ namespace SytaRio.Services;
 /// <summary>
 /// Reads and writes embedded image metadata.
 /// </summary>
-public sealed class FileMetadataService : IFileMetadataService
+public sealed partial class FileMetadataService : IFileMetadataService
 {
     private const byte JpegMarkerPrefix = 0xFF;
     private const byte JpegMarkerApp1 = 0xE1;
@@ -56,6 +56,8 @@ public sealed class FileMetadataService : IFileMetadataService
     internal static Action<string>? BeforeSidecarTempWriteForTests;
     internal const int CanonVersion = 1;
 
+#if SYTARIO_SUPERSEDED_DEFINITION_TABLES
+    // An older version of the four definition tables; FileMetadataService.16.cs holds the current ones.
     /// <summary>
     /// The order here is the order of IPTC fields in documents and snapshots. Every entry is
     /// created with the editable flag set.
@@ -147,6 +149,7 @@ public sealed class FileMetadataService : IFileMetadataService
         new("XPKeywords", ExifTag.WindowsKeywords, ExifValueType.StringArray),
         new("XPSubject", ExifTag.WindowsSubject, ExifValueType.StringArray)
     ];
+#endif
 
     /// <summary>
     /// Matching is ordinal. The main EXIF list is searched before the XP list, and null is returned

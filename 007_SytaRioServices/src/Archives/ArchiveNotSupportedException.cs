@@ -2,6 +2,12 @@ namespace SytaRio.Services.Archives;
 
 public sealed class ArchiveNotSupportedException : NotSupportedException
 {
+    public ArchiveNotSupportedException(ArchiveUnsupportedReason reason, Exception? innerException)
+        : base($"The archive cannot be browsed: {reason}.", innerException)
+    {
+        Reason = reason;
+    }
+
     public ArchiveUnsupportedReason Reason { get; }
 
     /// <summary>

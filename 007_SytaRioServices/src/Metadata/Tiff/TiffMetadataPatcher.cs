@@ -218,7 +218,7 @@ public static class TiffMetadataPatcher
                 throw new ArgumentException($"Tag {write.Tag}: unknown type {write.Type}.");
             }
 
-            if (!tiff.IsBigTiff && write.Type is TiffDataType.Long8 or TiffDataType.SignedLong8 or TiffDataType.Ifd8)
+            if (!tiff.IsBigTiff && write.Type is TiffDataType.Long8 or TiffDataType.SLong8 or TiffDataType.Ifd8)
             {
                 throw new ArgumentException($"Tag {write.Tag}: a BigTIFF type cannot be written into a classic TIFF.");
             }

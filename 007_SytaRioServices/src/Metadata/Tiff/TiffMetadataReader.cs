@@ -56,9 +56,9 @@ public static class TiffMetadataReader
         structure = tiff;
         var ifd0 = tiff.Ifd0;
 
-        var xmpEntry = ifd0.Find(TiffTags.Xmp);
-        var iptcEntry = ifd0.Find(TiffTags.IptcNaa);
-        var photoshopEntry = ifd0.Find(TiffTags.Photoshop);
+        var xmpEntry = ifd0.Find(TiffTag.Xmp);
+        var iptcEntry = ifd0.Find(TiffTag.Iptc);
+        var photoshopEntry = ifd0.Find(TiffTag.Photoshop);
 
         var xmp = ReadBlock(tiff, xmpEntry);
         var iptcTag = ReadBlock(tiff, iptcEntry);
@@ -92,8 +92,8 @@ public static class TiffMetadataReader
             PhotoshopIrbComplete = photoshopComplete,
             OmittedTags = omitted,
             StoresBeyondIfd0 = tiff.ReachedDirectories.Where(directory => directory.Offset != ifd0.Offset)
-                .Any(directory => directory.Entries.Any(entry => entry.Tag is TiffTags.Xmp
-                    or TiffTags.IptcNaa or TiffTags.Photoshop))
+                .Any(directory => directory.Entries.Any(entry => entry.Tag is TiffTag.Xmp
+                    or TiffTag.Iptc or TiffTag.Photoshop))
         };
 
         return metadata;
@@ -111,13 +111,13 @@ public static class TiffMetadataReader
     /// </summary>
     private static readonly HashSet<ushort> StructuralIfd0Tags =
     [
-        TiffTags.StripOffsets, TiffTags.StripByteCounts,
+        TiffTag.StripOffsets, TiffTag.StripByteCounts,
         288, 289, // FreeOffsets, FreeByteCounts
         324, 325, // TileOffsets, TileByteCounts
-        TiffTags.SubIfd,
+        TiffTag.SubIfds,
         347, // JPEGTables
-        TiffTags.Xmp, TiffTags.IptcNaa, TiffTags.Photoshop, TiffTags.InterColorProfile,
-        TiffTags.ExifIfd, TiffTags.GpsIfd, TiffTags.Interoperability
+        TiffTag.Xmp, TiffTag.Iptc, TiffTag.Photoshop, TiffTag.IccProfile,
+        TiffTag.ExifIfd, TiffTag.GpsIfd, TiffTag.InteropIfd
     ];
 
     private sealed class Budget
@@ -153,7 +153,7 @@ public static class TiffMetadataReader
         // already-read directory from anywhere else, a sub-IFD included.
         var seen = new HashSet<long>(tiff.Directories.Select(d => d.Offset));
 
-        var exif = ReadSubDirectory(tiff, ifd0.Find(TiffTags.ExifIfd), seen);
+        var exif = ReadSubDirectory(tiff, ifd0.Find(TiffTag.ExifIfd), seen);
         if (exif is not null)
         {
             var entries = ConvertEntries(tiff, WithoutDirectoryPointers(exif.Entries, omitted), budget, omitted);
@@ -162,21 +162,21 @@ public static class TiffMetadataReader
             if (entries.Count > 0)
             {
                 directories.Add(new TiffIfdWriter.Directory("ExifIFD", entries, null));
-                linkAliases[TiffTags.ExifIfd] = "ExifIFD";
+                linkAliases[TiffTag.ExifIfd] = "ExifIFD";
                 // The pointer carries no offset; the alias recorded for this tag names the
                 // directory it stands for.
-                ifd0Entries.Add(TiffIfdWriter.Pointer(TiffTags.ExifIfd));
+                ifd0Entries.Add(TiffIfdWriter.Pointer(TiffTag.ExifIfd));
             }
         }
-        var gps = ReadSubDirectory(tiff, ifd0.Find(TiffTags.GpsIfd), seen);
+        var gps = ReadSubDirectory(tiff, ifd0.Find(TiffTag.GpsIfd), seen);
         if (gps is not null)
         {
             var entries = ConvertEntries(tiff, WithoutDirectoryPointers(gps.Entries, omitted), budget, omitted);
             if (entries.Count > 0)
             {
                 directories.Add(new TiffIfdWriter.Directory("GPSIFD", entries, null));
-                linkAliases[TiffTags.GpsIfd] = "GPSIFD";
-                ifd0Entries.Add(TiffIfdWriter.Pointer(TiffTags.GpsIfd));
+                linkAliases[TiffTag.GpsIfd] = "GPSIFD";
+                ifd0Entries.Add(TiffIfdWriter.Pointer(TiffTag.GpsIfd));
             }
         }
 
@@ -197,7 +197,7 @@ public static class TiffMetadataReader
     /// ALONGSIDE the payload's own failures, not silently lost with the structure.
     /// </summary>
     private static bool IsDirectoryPointer(TiffEntry entry) =>
-        entry.Tag is TiffTags.SubIfd or TiffTags.ExifIfd or TiffTags.GpsIfd or TiffTags.Interoperability
+        entry.Tag is TiffTag.SubIfds or TiffTag.ExifIfd or TiffTag.GpsIfd or TiffTag.InteropIfd
             || entry.Type is TiffDataType.Ifd or TiffDataType.Ifd8;
 
     private static IEnumerable<TiffEntry> WithoutDirectoryPointers(
@@ -209,8 +209,8 @@ public static class TiffMetadataReader
             // four known pointer tags are dropped without being named; any other Ifd or Ifd8 entry
             // is named.
             if (!IsDirectoryPointer(entry)) { yield return entry; continue; }
-            if (entry.Tag is TiffTags.SubIfd or TiffTags.ExifIfd or TiffTags.GpsIfd
-                or TiffTags.Interoperability) continue;
+            if (entry.Tag is TiffTag.SubIfds or TiffTag.ExifIfd or TiffTag.GpsIfd
+                or TiffTag.InteropIfd) continue;
             omitted.Add(entry.Tag);
         }
     }

@@ -1,0 +1,24 @@
+namespace SytaRio.Services.Metadata.Tiff;
+
+/// <summary>
+/// The field type of a TIFF directory entry, numbered as the file stores it (TIFF 6.0 and BigTIFF).
+/// </summary>
+public enum TiffDataType : ushort
+{
+	Byte = 1,
+	Ascii = 2,
+	Short = 3,
+	Long = 4,
+	Rational = 5,
+	SByte = 6,
+	Undefined = 7,
+	SShort = 8,
+	SLong = 9,
+	SRational = 10,
+	Float = 11,
+	Double = 12,
+	Ifd = 13,
+	Long8 = 16,
+	SLong8 = 17,
+	Ifd8 = 18,
+}
