@@ -155,7 +155,7 @@ public static class PngMetadataReader
         out PngStructure structure)
     {
         // A strict read also makes the chunk walk itself strict.
-        structure = PngStructure.Read(stream, lenient: !strict);
+        structure = PngStructure.Read(stream, tolerateTrailingBytes: !strict);
         if (strict)
             structure.ValidateStrictly(stream);
         // IHDR's fields, read before any text chunk is decoded.

@@ -488,7 +488,7 @@ public sealed class TiffStructure
 
 			foreach(TiffEntry entry in directory.Entries)
 			{
-				bool isPointer = entry.Tag is TiffTag.ExifIfd or TiffTag.GpsIfd or TiffTag.SubIfds or TiffTag.Interoperability;
+				bool isPointer = entry.Tag is TiffTag.ExifIfd or TiffTag.GpsIfd or TiffTag.SubIfds or TiffTag.InteropIfd;
 
 				// A pointer must hold 32- or 64-bit offsets.
 				if(isPointer && entry.Type is not (TiffDataType.Long or TiffDataType.Ifd or TiffDataType.Long8 or TiffDataType.Ifd8))

@@ -714,6 +714,22 @@ public sealed partial class WebpStructure
         }
     }
 
+    /// <summary>
+    /// A VP8X flag and the chunk it announces must agree: a flag with no chunk, or a chunk its
+    /// flag does not announce, is refused.
+    /// </summary>
+    private void RequireNoReserved(byte flags, byte flag, string fourCC)
+    {
+        var announced = (flags & flag) != 0;
+        var present = Find(fourCC) is not null;
+        if (announced != present)
+        {
+            throw new InvalidDataException(announced
+                ? $"WebP: VP8X announces a {fourCC.TrimEnd()} chunk the file does not carry."
+                : $"WebP: the file carries a {fourCC.TrimEnd()} chunk VP8X does not announce.");
+        }
+    }
+
     private static void RequireZeroPadding(Stream stream, WebpChunk chunk)
     {
         if ((chunk.PayloadSize & 1) == 1)
