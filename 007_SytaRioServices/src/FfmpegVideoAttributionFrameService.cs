@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Services;

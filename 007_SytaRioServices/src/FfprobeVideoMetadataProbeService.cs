@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text.Json;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Services;

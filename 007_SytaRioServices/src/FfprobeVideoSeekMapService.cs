@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Services;

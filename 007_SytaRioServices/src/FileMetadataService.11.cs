@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.Metadata;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;

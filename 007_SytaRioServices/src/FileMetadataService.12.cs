@@ -5,7 +5,7 @@ using SytaRio.Core.Models;
 using SytaRio.Services.Imaging.Metadata;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging;
-using RawImageDecoder = SytaRio.Core.Helpers.RawImageDecoder;
+using RawImageDecoder = SytaRio.Services.RawImageDecoder;
 
 namespace SytaRio.Services;
 

@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Text.Json;
 using System.Xml.Linq;
 using System.Security.Cryptography;
-using SytaRio.Core.Entities;
 using SytaRio.Core.Interfaces;
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.Formats;

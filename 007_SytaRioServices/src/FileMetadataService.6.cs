@@ -12,7 +12,6 @@ using SytaRio.Services.Imaging.Metadata.Codecs.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
 using SytaRio.Services.Metadata;
-using SytaRio.Services.Metadata.Exif;
 using SytaRio.Services.Metadata.Xmp;
 using SkiaSharp;
 

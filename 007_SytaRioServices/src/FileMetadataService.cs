@@ -4,18 +4,14 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using SytaRio.Core.Database;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data;
-using SytaRio.Services.Decoding;
 using SytaRio.Services.Imaging.Metadata;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
-using SytaRio.Services.Metadata.Fits;
 using SytaRio.Services.Metadata.Tiff;
-using SytaRio.Services.Utils;
 using Microsoft.Extensions.Logging;
 using SytaRio.Core.Engine;
 

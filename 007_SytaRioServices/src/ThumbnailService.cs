@@ -9,7 +9,6 @@ using SytaRio.Services.Astro;
 using SytaRio.Core.Engine;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Data;
 using SytaRio.Data.Connection;
 using SytaRio.Services.Imaging;

@@ -1,3 +1,5 @@
+using SytaRio.Services.VisualIntelligence;
+
 namespace SytaRio.Services.Imaging;
 
 /// <summary>
