@@ -88,9 +88,9 @@ public sealed partial class FileMetadataService : IFileMetadataService
             // structure offsets the reader records still describe the bytes the writer patches.
             using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 64 * 1024);
 
-            // Encoded chunks are copied during the read, so the writer still has them after it
-            // rewrites the tail of the stream they came from.
-            var embeddedMetadata = WebpMetadataReader.Read(stream, copyEncodedChunks: true, out var structure);
+            // The writer reads the chunks it moves before it rewrites the tail of the stream
+            // they came from.
+            var embeddedMetadata = WebpMetadataReader.Read(stream, strict: true, out var structure);
             // A packet that does not parse is refused rather than replaced: writing
             // back a rebuilt empty packet would silently discard every XMP field of
             // the file, which was declared but unreadable.

@@ -20,6 +20,86 @@ public static class WebpMetadataWriter
         }
     }
 
+    /// <summary>
+    /// Puts the EXIF and XMP chunks into the state asked for. Chunks before the first one that
+    /// changes stay where they are; everything from there on is written again, EXIF and XMP after
+    /// the image data, and the VP8X header (created when metadata needs one) announcing exactly
+    /// the metadata that remains.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">More than <see cref="MaxShiftedBytes"/> of source chunks would have to move.</exception>
+    public static WebpWriteResult Apply(Stream stream, WebpStructure structure, WebpChunkChange exif, WebpChunkChange xmp)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        ArgumentNullException.ThrowIfNull(structure);
+        var chunks = structure.Chunks;
+        var segments = new List<Segment>(chunks.Count + 3);
+        for (var index = 0; index < chunks.Count; index++)
+        {
+            var fourCC = chunks[index].FourCC;
+            if (fourCC == WebpStructure.Exif && exif.Action != WebpChunkChange.Kind.Keep) continue;
+            if (fourCC == WebpStructure.Xmp && xmp.Action != WebpChunkChange.Kind.Keep) continue;
+            segments.Add(new Segment(fourCC, index, Array.Empty<byte>()));
+        }
+
+        var insertAt = AfterImageData(segments);
+        if (exif.Action == WebpChunkChange.Kind.Set)
+            segments.Insert(insertAt++, new Segment(WebpStructure.Exif, null, exif.Data!));
+        if (xmp.Action == WebpChunkChange.Kind.Set)
+            segments.Insert(insertAt, new Segment(WebpStructure.Xmp, null, xmp.Data!));
+
+        var hasExif = segments.Any(segment => segment.FourCC == WebpStructure.Exif);
+        var hasXmp = segments.Any(segment => segment.FourCC == WebpStructure.Xmp);
+        var createdVp8x = false;
+        if (structure.IsExtended)
+        {
+            segments[0] = new Segment(WebpStructure.Vp8x, null, Vp8xPayload(stream, structure, hasExif, hasXmp));
+        }
+        else if (hasExif || hasXmp)
+        {
+            segments.Insert(0, new Segment(WebpStructure.Vp8x, null, Vp8xPayload(stream, structure, hasExif, hasXmp)));
+            createdVp8x = true;
+        }
+
+        var oldLength = structure.FileLength;
+        var first = 0;
+        while (first < segments.Count && first < chunks.Count && IsUnchanged(stream, structure, segments[first], first))
+            first++;
+        if (first == segments.Count && segments.Count == chunks.Count)
+            return new WebpWriteResult(oldLength, oldLength, oldLength, false);
+
+        var rewrittenFrom = first < chunks.Count ? chunks[first].HeaderOffset : oldLength;
+        var shifted = segments.Skip(first).Where(segment => segment.Source is not null).Sum(segment => segment.Size(structure));
+        if (shifted > MaxShiftedBytes)
+            throw new InvalidOperationException(
+                $"WebP: writing the metadata would move {shifted} bytes of image data, more than {MaxShiftedBytes} allowed.");
+
+        // Every source chunk that moves is read before anything is written over it.
+        var tail = segments.Skip(first)
+            .Select(segment => (segment.FourCC, Payload: segment.Source is { } source ? ReadPayload(stream, chunks[source]) : segment.Payload))
+            .ToList();
+        stream.Position = rewrittenFrom;
+        foreach (var (fourCC, payload) in tail)
+            WriteChunk(stream, fourCC, payload);
+        var newLength = stream.Position;
+        stream.SetLength(newLength);
+
+        // The RIFF size counts everything after its own eight bytes.
+        Span<byte> riffSize = stackalloc byte[4];
+        BinaryPrimitives.WriteUInt32LittleEndian(riffSize, checked((uint)(newLength - 8)));
+        stream.Position = 4;
+        stream.Write(riffSize);
+        if (stream is FileStream file) file.Flush(flushToDisk: true); else stream.Flush();
+        return new WebpWriteResult(rewrittenFrom, oldLength, newLength, createdVp8x);
+    }
+
+    private static byte[] ReadPayload(Stream stream, WebpChunk chunk)
+    {
+        var data = new byte[checked((int)chunk.PayloadSize)];
+        stream.Position = chunk.PayloadOffset;
+        stream.ReadExactly(data);
+        return data;
+    }
+
     private static int AfterImageData(List<Segment> segments)
     {
         // Metadata goes after the last image-data chunk. With none present, the insertion point is
@@ -83,6 +163,9 @@ public static class WebpMetadataWriter
         if ((payload.Length & 1) == 1) output.WriteByte(0);
     }
 }
+
+/// <summary>Where a metadata write started rewriting, the file's length before and after, and whether it added a VP8X header.</summary>
+public readonly record struct WebpWriteResult(long RewrittenFrom, long OldLength, long NewLength, bool CreatedVp8x);
 
 /// <summary>Decoded canvas and bitstream properties for a WebP file.</summary>
 public readonly record struct WebpCanvas(int Width, int Height, bool Alpha, int BitsPerPixel);
