@@ -11,7 +11,6 @@ using SytaRio.Astro;
 using SytaRio.Astro.Fits;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Services.Imaging.Adjustments;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;

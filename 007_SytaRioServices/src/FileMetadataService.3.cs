@@ -14,7 +14,6 @@ using SytaRio.Services.Imaging.Metadata;
 using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Icc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
-using SytaRio.Services.Imaging.Metadata.Profiles.Photoshop;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
 using SytaRio.Services.Imaging.PixelFormats;
 using SytaRio.Services.Metadata.Gif;

@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using SytaRio.Core.Models;
 using SytaRio.Core.Interfaces;
 using Serilog;
-using SytaRio.Services.Imaging.Metadata.Codecs.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Iptc;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
 using SytaRio.Services.Metadata;

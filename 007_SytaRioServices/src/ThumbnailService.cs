@@ -14,7 +14,6 @@ using SytaRio.Data.Connection;
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.Formats;
 using SytaRio.Services.Imaging.Formats.Webp;
-using SytaRio.Services.Imaging.Pixels;
 using SytaRio.Services.Imaging.Processing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
