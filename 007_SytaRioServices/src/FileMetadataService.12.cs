@@ -41,7 +41,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         AddRawValue(overrides, "FocalLength", snapshot.FocalLength.HasValue ? snapshot.FocalLength.Value.ToString("0.##", CultureInfo.InvariantCulture) + " mm" : null);
         // The Orientation override uses the same display text as a stored Orientation tag. It is
         // left out when the flip maps to null or the mapping has no text for the value.
-        AddRawValue(overrides, "Orientation", MapRawFlipToExifOrientation(snapshot.Flip) is int orientation && TryFormatMappedExifValue(nameof(HeifProperties.Orientation), orientation, out var displayValue) ? displayValue : null);
+        AddRawValue(overrides, "Orientation", MapRawFlipToExifOrientation(snapshot.Flip) is int orientation && TryFormatMappedExifValue(nameof(ExifTag.Orientation), orientation, out var displayValue) ? displayValue : null);
 
         return overrides;
     }
@@ -412,8 +412,8 @@ public sealed partial class FileMetadataService : IFileMetadataService
 
         // Latitude and longitude need at least three rationals. Shorter or unparsable values fall
         // through to the remaining checks.
-        if ((string.Equals(definition.Name, nameof(HeifProperties.GPSLatitude), StringComparison.Ordinal)
-            || string.Equals(definition.Name, nameof(HeifProperties.GPSLongitude), StringComparison.Ordinal))
+        if ((string.Equals(definition.Name, nameof(ExifTag.GPSLatitude), StringComparison.Ordinal)
+            || string.Equals(definition.Name, nameof(ExifTag.GPSLongitude), StringComparison.Ordinal))
             && TryParseStoredRationalArray(storedValue, out var rationals)
             && rationals.Length >= 3)
         {
@@ -424,7 +424,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         // A single ushort is tried first, then int for negative or larger values, then arrays
         // joined with ", ". If all of these fail, the value falls through and the method returns
         // false.
-        if (string.Equals(definition.Name, nameof(HeifProperties.ISOSpeedRatings), StringComparison.Ordinal))
+        if (string.Equals(definition.Name, nameof(ExifTag.ISOSpeedRatings), StringComparison.Ordinal))
         {
             if (ushort.TryParse(storedValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var iso))
             {
@@ -453,9 +453,9 @@ public sealed partial class FileMetadataService : IFileMetadataService
 
         // Version tags are parsed as byte arrays. Bytes that TryFormatVersionValue rejects fall
         // through to false.
-        if ((string.Equals(definition.Name, nameof(HeifProperties.ExifVersion), StringComparison.Ordinal)
-            || string.Equals(definition.Name, nameof(HeifProperties.FlashpixVersion), StringComparison.Ordinal)
-            || string.Equals(definition.Name, nameof(HeifProperties.GPSVersionID), StringComparison.Ordinal))
+        if ((string.Equals(definition.Name, nameof(ExifTag.ExifVersion), StringComparison.Ordinal)
+            || string.Equals(definition.Name, nameof(ExifTag.FlashpixVersion), StringComparison.Ordinal)
+            || string.Equals(definition.Name, nameof(ExifTag.GPSVersionID), StringComparison.Ordinal))
             && TryParseStoredByteArray(storedValue, out var bytes)
             && TryFormatVersionValue(definition.Name, bytes, out formattedValue))
         {
@@ -513,7 +513,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return true;
         }
 
-        if (string.Equals(tagKey, nameof(HeifProperties.ExposureTime), StringComparison.Ordinal)
+        if (string.Equals(tagKey, nameof(ExifTag.ExposureTime), StringComparison.Ordinal)
             && TryGetExifNumericValue(value, out var exposureSeconds))
         {
             // The value is narrowed to float to reuse the raw-shutter formatter.
@@ -521,29 +521,29 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return true;
         }
 
-        if (string.Equals(tagKey, nameof(HeifProperties.FNumber), StringComparison.Ordinal)
+        if (string.Equals(tagKey, nameof(ExifTag.FNumber), StringComparison.Ordinal)
             && TryGetExifNumericValue(value, out var fNumber))
         {
             formattedValue = FormatFNumber(fNumber);
             return true;
         }
 
-        if ((string.Equals(tagKey, nameof(HeifProperties.ApertureValue), StringComparison.Ordinal)
-            || string.Equals(tagKey, nameof(HeifProperties.MaxApertureValue), StringComparison.Ordinal))
+        if ((string.Equals(tagKey, nameof(ExifTag.ApertureValue), StringComparison.Ordinal)
+            || string.Equals(tagKey, nameof(ExifTag.MaxApertureValue), StringComparison.Ordinal))
             && TryGetExifNumericValue(value, out var apex))
         {
             formattedValue = FormatApexAperture(apex);
             return true;
         }
 
-        if (string.Equals(tagKey, nameof(HeifProperties.ShutterSpeedValue), StringComparison.Ordinal)
+        if (string.Equals(tagKey, nameof(ExifTag.ShutterSpeedValue), StringComparison.Ordinal)
             && TryGetExifNumericValue(value, out var shutterApex))
         {
             formattedValue = FormatApexShutterSpeed(shutterApex);
             return true;
         }
 
-        if (string.Equals(tagKey, nameof(HeifProperties.ExposureBiasValue), StringComparison.Ordinal)
+        if (string.Equals(tagKey, nameof(ExifTag.ExposureBiasValue), StringComparison.Ordinal)
             && TryGetExifNumericValue(value, out var exposureBias))
         {
             // Two decimals at most; -0.3333 becomes "-0.33 eV".
@@ -551,8 +551,8 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return true;
         }
 
-        if ((string.Equals(tagKey, nameof(HeifProperties.FocalLength), StringComparison.Ordinal)
-            || string.Equals(tagKey, nameof(HeifProperties.FocalLengthIn35mmFilm), StringComparison.Ordinal))
+        if ((string.Equals(tagKey, nameof(ExifTag.FocalLength), StringComparison.Ordinal)
+            || string.Equals(tagKey, nameof(ExifTag.FocalLengthIn35mmFilm), StringComparison.Ordinal))
             && TryGetExifNumericValue(value, out var focalLength))
         {
             // 24.0 gives "24 mm" and 23.456 gives "23.46 mm".
@@ -560,7 +560,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return true;
         }
 
-        if (string.Equals(tagKey, nameof(HeifProperties.ISOSpeedRatings), StringComparison.Ordinal)
+        if (string.Equals(tagKey, nameof(ExifTag.ISOSpeedRatings), StringComparison.Ordinal)
             && TryFormatIsoValue(value, out formattedValue))
         {
             return true;
@@ -621,12 +621,12 @@ public sealed partial class FileMetadataService : IFileMetadataService
 
     private static bool IsDateTimeLikeTag(string tagKey)
     {
-        return tagKey is nameof(HeifProperties.DateTime)
-            or nameof(HeifProperties.DateTimeOriginal)
-            or nameof(HeifProperties.DateTimeDigitized)
-            or nameof(HeifProperties.OffsetTime)
-            or nameof(HeifProperties.OffsetTimeOriginal)
-            or nameof(HeifProperties.OffsetTimeDigitized);
+        return tagKey is nameof(ExifTag.DateTime)
+            or nameof(ExifTag.DateTimeOriginal)
+            or nameof(ExifTag.DateTimeDigitized)
+            or nameof(ExifTag.OffsetTime)
+            or nameof(ExifTag.OffsetTimeOriginal)
+            or nameof(ExifTag.OffsetTimeDigitized);
     }
 
     private static bool TryGetExifNumericValue(object? value, out double numericValue)

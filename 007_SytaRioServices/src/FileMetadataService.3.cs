@@ -285,7 +285,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             ct.ThrowIfCancellationRequested();
             using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 64 * 1024);
 
-            var embeddedMetadata = PngMetadataReader.Read(stream, copyEncodedChunks: true, out var structure);
+            var embeddedMetadata = PngMetadataReader.Read(stream, strict: true, out var structure);
             var parsedXmp = embeddedMetadata.Xmp is null ? null : new XmpProfile(embeddedMetadata.Xmp);
             if (parsedXmp is not null && !XmpParses(parsedXmp))
             {
@@ -478,7 +478,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             ct.ThrowIfCancellationRequested();
             using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 64 * 1024);
 
-            var embeddedMetadata = GifMetadataReader.Read(stream, copyExtensions: true, out var structure);
+            var embeddedMetadata = GifMetadataReader.Read(stream, strict: true, out var structure);
             var parsedXmp = embeddedMetadata.Xmp is null ? null : new XmpProfile(embeddedMetadata.Xmp);
             if (parsedXmp is not null && !XmpParses(parsedXmp))
             {

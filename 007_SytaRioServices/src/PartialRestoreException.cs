@@ -8,6 +8,12 @@ namespace SytaRio.Services;
 /// </summary>
 internal sealed class PartialRestoreException : Exception
 {
+    public PartialRestoreException(MetadataBlockRestoreResult result, Exception innerException)
+        : base(result.Message, innerException)
+    {
+        Result = result;
+    }
+
     /// <summary>
     /// Per-block outcome of the restore, carried by this exception to the caller.
     /// </summary>

@@ -1,6 +1,7 @@
 using SytaRio.Core;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 
 namespace SytaRio.Services;
 
@@ -20,7 +21,7 @@ public sealed class VideoPlaybackService(
         var streamUri = await _mediaStreamService.GetStreamUriAsync(resolved.PlaybackToken, ct).ConfigureAwait(false);
 
         return new MediaPlaybackSession(
-            Token: resolved.PlaybackToken,
+            PlaybackToken: resolved.PlaybackToken,
             FileName: resolved.FileName,
             Extension: resolved.Extension,
             MimeType: resolved.MimeType,

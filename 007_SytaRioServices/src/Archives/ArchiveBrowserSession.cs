@@ -1,5 +1,6 @@
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Services.Archives;
