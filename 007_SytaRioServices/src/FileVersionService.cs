@@ -1299,7 +1299,7 @@ public sealed class FileVersionService : IFileVersionService
                 return false;
             }
 
-            if (new FileInfo(blobPath).RevelviRenkTarget(returnFinalTarget: false) is not null)
+            if (new FileInfo(blobPath).ResolveLinkTarget(returnFinalTarget: false) is not null)
             {
                 return false;
             }
@@ -1310,7 +1310,7 @@ public sealed class FileVersionService : IFileVersionService
                 directory is not null && directory.FullName.Length >= storeRoot.Length;
                 directory = directory.Parent)
             {
-                if (directory.RevelviRenkTarget(returnFinalTarget: false) is not null)
+                if (directory.ResolveLinkTarget(returnFinalTarget: false) is not null)
                 {
                     return false;
                 }
