@@ -39,6 +39,73 @@ public sealed record PngColorDeclaration(
         }
     }
 
+    /// <summary>
+    /// Walks the PNG's chunks up to the first IDAT and reports what its colour chunks declare;
+    /// null when the file is not a PNG or cannot be read.
+    /// </summary>
+    public static PngColorDeclaration? TryRead(string filePath)
+    {
+        try
+        {
+            using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096);
+            Span<byte> signature = stackalloc byte[8];
+            if (stream.ReadAtLeast(signature, 8, throwOnEndOfStream: false) < 8
+                || !signature.SequenceEqual((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]))
+                return null;
+
+            bool icc = false, srgb = false;
+            double? gamma = null;
+            double[]? chromaticities = null;
+            Span<byte> header = stackalloc byte[8];
+            for (var count = 0; count < MaxChunks; count++)
+            {
+                if (stream.ReadAtLeast(header, 8, throwOnEndOfStream: false) < 8)
+                    return new PngColorDeclaration(icc, srgb, gamma, chromaticities, Complete: false);
+                var length = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header);
+                var type = System.Text.Encoding.ASCII.GetString(header[4..]);
+                if (type is "IDAT" or "IEND")
+                    return new PngColorDeclaration(icc, srgb, gamma, chromaticities);
+                if (length > int.MaxValue || stream.Position + length + 4 > stream.Length)
+                    return new PngColorDeclaration(icc, srgb, gamma, chromaticities, Complete: false);
+                switch (type)
+                {
+                    case "iCCP":
+                        icc = true;
+                        break;
+                    case "sRGB":
+                        srgb = true;
+                        break;
+                    case "gAMA" when length == 4:
+                        gamma = ReadUInt32(stream) / 100000.0;
+                        length = 0;
+                        break;
+                    case "cHRM" when length == 32:
+                        chromaticities = new double[8];
+                        for (var i = 0; i < 8; i++)
+                            chromaticities[i] = ReadUInt32(stream) / 100000.0;
+                        length = 0;
+                        break;
+                }
+
+                // Skips what was not read of the data, then the CRC.
+                stream.Seek(length + 4, SeekOrigin.Current);
+            }
+
+            return new PngColorDeclaration(icc, srgb, gamma, chromaticities, Complete: false);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    private static uint ReadUInt32(Stream stream)
+    {
+        Span<byte> value = stackalloc byte[4];
+        stream.ReadExactly(value);
+        return System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(value);
+    }
+
     // sRGB's white point and primaries, x 100000 as cHRM stores them; matched after rounding.
     private static readonly int[] SrgbChromaticities =
         [31270, 32900, 64000, 33000, 30000, 60000, 15000, 6000];

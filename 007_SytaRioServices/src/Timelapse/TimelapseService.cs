@@ -409,7 +409,7 @@ public sealed class TimelapseService : ITimelapseService
 
         // This final report has current equal to total and no file name, marking the analysis as
         // complete.
-        progress?.Report(new TimelapseProgress(TimelapsePhase.Analyzing, filePaths.Count, filePaths.Count));
+        progress?.Report(new TimelapseProgress(TimelapsePhase.Analyzing, filePaths.Count, filePaths.Count, null));
         return TimelapseSeriesValidator.Build(descriptors);
     }
 
@@ -489,7 +489,7 @@ public sealed class TimelapseService : ITimelapseService
         try
         {
             await FeedFramesAsync(process, frames, width, height, progress, ct).ConfigureAwait(false);
-            progress?.Report(new TimelapseProgress(TimelapsePhase.Finalizing, frames.Count, frames.Count));
+            progress?.Report(new TimelapseProgress(TimelapsePhase.Finalizing, frames.Count, frames.Count, null));
             // ffmpeg finishes the MP4 only after stdin is closed, which FeedFramesAsync does
             // before returning.
             await process.WaitForExitAsync(ct).ConfigureAwait(false);
