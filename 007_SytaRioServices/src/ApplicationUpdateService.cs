@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Services.System.Diagnostics;
 
 namespace SytaRio.Services;
 

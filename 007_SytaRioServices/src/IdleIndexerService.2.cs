@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using SytaRio.Astro.Models;
-using SytaRio.Astro.Services;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Data.Models;
 
 namespace SytaRio.Services;
 

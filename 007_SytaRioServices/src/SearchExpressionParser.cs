@@ -260,7 +260,7 @@ public sealed class SearchExpressionParser
                     return new SearchExpression.Field(new()
                     {
                         Code = fileTypeCode,
-                        Comparison = SearchComparison.Equal,
+                        Comparison = SearchComparison.Equals,
                         Operand = new() { Raw = token.Text }
                     });
                 }
@@ -362,9 +362,9 @@ public sealed class SearchExpressionParser
             return null;
         }
 
-        // Assumes the comparisons from Less through Range sit next to each other in the enum, with
-        // none of Equal, Exists or the default comparisons between them.
-        if (comparison is >= SearchComparison.Less and <= SearchComparison.Range && code.ValueKind == SearchFieldValueKind.Text)
+        // Ordering comparisons and ranges do not apply to text fields.
+        if (comparison is SearchComparison.LessThan or SearchComparison.LessThanOrEqual or SearchComparison.GreaterThan
+                or SearchComparison.GreaterThanOrEqual or SearchComparison.Range && code.ValueKind == SearchFieldValueKind.Text)
         {
             state.Report(new()
             {
@@ -409,27 +409,27 @@ public sealed class SearchExpressionParser
     {
         if (value.StartsWith(">=", StringComparison.Ordinal))
         {
-            return (SearchComparison.GreaterOrEqual, value[2..].Trim(' '), String.Empty);
+            return (SearchComparison.GreaterThanOrEqual, value[2..].Trim(' '), String.Empty);
         }
 
         if (value.StartsWith("<=", StringComparison.Ordinal))
         {
-            return (SearchComparison.LessOrEqual, value[2..].Trim(' '), String.Empty);
+            return (SearchComparison.LessThanOrEqual, value[2..].Trim(' '), String.Empty);
         }
 
         if (value.StartsWith('>'))
         {
-            return (SearchComparison.Greater, value[1..].Trim(' '), String.Empty);
+            return (SearchComparison.GreaterThan, value[1..].Trim(' '), String.Empty);
         }
 
         if (value.StartsWith('<'))
         {
-            return (SearchComparison.Less, value[1..].Trim(' '), String.Empty);
+            return (SearchComparison.LessThan, value[1..].Trim(' '), String.Empty);
         }
 
         if (value.StartsWith('='))
         {
-            return (SearchComparison.Equal, value[1..].Trim(' '), String.Empty);
+            return (SearchComparison.Equals, value[1..].Trim(' '), String.Empty);
         }
 
         if (code.ValueKind != SearchFieldValueKind.Text)
@@ -479,7 +479,7 @@ public sealed class SearchExpressionParser
             return null;
         }
 
-        if (code.ValueKind == SearchFieldValueKind.Date && !datePeriod)
+        if (code.ValueKind == SearchFieldValueKind.DateTime && !datePeriod)
         {
             state.Report(new()
             {

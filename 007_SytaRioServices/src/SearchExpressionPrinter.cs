@@ -71,7 +71,7 @@ public static class SearchExpressionPrinter
         // The insertion is always produced. The result only reports whether a date value could be
         // read in its stored form.
         insertion = PrintFieldValue(code, value);
-        return code.ValueKind != SearchFieldValueKind.Date
+        return code.ValueKind != SearchFieldValueKind.DateTime
                || SearchStoredDate.TryRead(value, out _, out _);
     }
 
@@ -87,7 +87,7 @@ public static class SearchExpressionPrinter
     {
         ArgumentNullException.ThrowIfNull(code);
 
-        string rawValue = code.ValueKind == SearchFieldValueKind.Date
+        string rawValue = code.ValueKind == SearchFieldValueKind.DateTime
             ? AsQueryDate(value)
             : FlattenForOneLine(value);
         // A ')' would end the field operand early and a '"' would open a quoted string, so either
@@ -181,8 +181,8 @@ public static class SearchExpressionPrinter
     private static string PrintField(SearchFieldPredicate predicate)
     {
         string column = '@' + MetadataFieldCodes.Render(predicate.Code);
-        // Contains is a bare presence test and is printed with no operand.
-        if (predicate.Comparison == SearchComparison.Contains)
+        // Exists is a bare presence test and is printed with no operand.
+        if (predicate.Comparison == SearchComparison.Exists)
         {
             return column;
         }

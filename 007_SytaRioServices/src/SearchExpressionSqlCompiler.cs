@@ -163,8 +163,8 @@ namespace SytaRio.Services;
         {
             return predicate.Code.Tier switch
             {
-                MetadataFieldTier.Structured => VisitIndexedScalar(predicate),
-                MetadataFieldTier.Description => VisitIndexedText(predicate),
+                MetadataFieldTier.IndexedScalar => VisitIndexedScalar(predicate),
+                MetadataFieldTier.IndexedText => VisitIndexedText(predicate),
                 _ => VisitCatalogJson(predicate),
             };
         }
@@ -206,7 +206,7 @@ namespace SytaRio.Services;
         private string VisitIndexedScalar(SearchFieldPredicate predicate)
         {
             string column = "m." + predicate.Code.IndexColumn;
-            if (predicate.Code.ValueKind == SearchFieldValueKind.Date)
+            if (predicate.Code.ValueKind == SearchFieldValueKind.DateTime)
             {
                 return VisitDate(predicate, column);
             }
@@ -230,13 +230,13 @@ namespace SytaRio.Services;
             SearchFieldPredicate predicate,
             string column)
         {
-            // Contains means the value is non-empty, and NULL counts as empty.
+            // Exists means the value is non-empty, and NULL counts as empty.
             string presence = "COALESCE(" + column + ", '') <> ''";
             string valueColumn = IndexedColumns.Any(
                     indexed => column.EndsWith(indexed, StringComparison.Ordinal))
                 ? column
                 : SearchCatalogJsonPredicate.Flattened(column);
-            if (predicate.Comparison == SearchComparison.Contains)
+            if (predicate.Comparison == SearchComparison.Exists)
             {
                 return presence;
             }
@@ -278,7 +278,7 @@ namespace SytaRio.Services;
 
         private string VisitNumber(SearchFieldPredicate predicate, string column)
         {
-            if (predicate.Comparison == SearchComparison.Contains)
+            if (predicate.Comparison == SearchComparison.Exists)
             {
                 return column + " IS NOT NULL";
             }
@@ -301,7 +301,7 @@ namespace SytaRio.Services;
 
         private string VisitDate(SearchFieldPredicate predicate, string column)
         {
-            if (predicate.Comparison == SearchComparison.Contains)
+            if (predicate.Comparison == SearchComparison.Exists)
             {
                 return "COALESCE(" + column + ", '') <> ''";
             }

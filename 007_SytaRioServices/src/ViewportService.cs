@@ -16,7 +16,7 @@ public sealed class ViewportService : SytaRio.Core.Interfaces.IViewportService
     private int _firstVisibleIndex;
     private int _lastVisibleIndex;
 
-    private Action<int, SytaRio.Core.Models.ViewportInfo>? _onViewportChanged;
+    private Action<int, SytaRio.Core.Stability.ViewportInfo>? _onViewportChanged;
 
     #region 公共属性
 
@@ -28,7 +28,7 @@ public sealed class ViewportService : SytaRio.Core.Interfaces.IViewportService
 
     #region IViewportService 实现
 
-    public event Action<int, SytaRio.Core.Models.ViewportInfo>? ViewportChanged
+    public event Action<int, SytaRio.Core.Stability.ViewportInfo>? ViewportChanged
     {
         add => _onViewportChanged += value;
         remove => _onViewportChanged -= value;
@@ -44,7 +44,7 @@ public sealed class ViewportService : SytaRio.Core.Interfaces.IViewportService
         RecalculateIndices();
     }
 
-    public SytaRio.Core.Models.ViewportInfo GetViewportInfo(
+    public SytaRio.Core.Stability.ViewportInfo GetViewportInfo(
         int totalCount, int nearBuffer = 2,
         double? viewportHeightOverride = null,
         double? itemHeightOverride = null,
@@ -61,9 +61,9 @@ public sealed class ViewportService : SytaRio.Core.Interfaces.IViewportService
         // nothing for zero items or non-positive item sizes.
         if (itemHeight <= 0 || itemWidth <= 0 || totalCount <= 0)
         {
-            return new SytaRio.Core.Models.ViewportInfo(
-                new SytaRio.Core.Models.ViewportRange(0, -1),
-                new SytaRio.Core.Models.ViewportRange(0, -1),
+            return new SytaRio.Core.Stability.ViewportInfo(
+                new SytaRio.Core.Stability.ViewportRange(0, -1),
+                new SytaRio.Core.Stability.ViewportRange(0, -1),
                 totalCount);
         }
 
@@ -96,9 +96,9 @@ public sealed class ViewportService : SytaRio.Core.Interfaces.IViewportService
         var nearFirstInfo = nearFirstRow * columnCount;
         var nearLastInfo = Math.Min(totalCount - 1, (nearLastRow + 1) * columnCount - 1);
 
-        return new SytaRio.Core.Models.ViewportInfo(
-            new SytaRio.Core.Models.ViewportRange(visibleFirstInfo, visibleLastInfo),
-            new SytaRio.Core.Models.ViewportRange(nearFirstInfo, nearLastInfo),
+        return new SytaRio.Core.Stability.ViewportInfo(
+            new SytaRio.Core.Stability.ViewportRange(visibleFirstInfo, visibleLastInfo),
+            new SytaRio.Core.Stability.ViewportRange(nearFirstInfo, nearLastInfo),
             totalCount);
     }
 
