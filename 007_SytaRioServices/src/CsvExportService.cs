@@ -182,6 +182,12 @@ internal sealed partial class CsvExportService : ICsvExportService
             });
     }
 
+    /// <summary>
+    /// The built-in profile for every provider, used while no profiles file exists.
+    /// </summary>
+    private static IReadOnlyDictionary<StockProviderType, CsvProfile> CreateFallbackProfiles()
+        => Enum.GetValues<StockProviderType>().Distinct().ToDictionary(provider => provider, CreateFallbackProfile);
+
     private static string ResolveOutputPath(CsvExportRequest request)
     {
         var destination = request.DestinationPath?.Trim() ?? string.Empty;

@@ -82,8 +82,8 @@ public sealed class DuplicateImageSearchService : IDuplicateImageService,
         return [new(
             "work.imageDuplicates",
             MemoryMeasurementKind.BoundedEstimate,
-            ItemCount: stages.Length,
-            Metadata: metadata)];
+            Count: stages.Length,
+            Counters: metadata)];
     }
 
     public Task<byte[]?> CreatePreviewAsync(

@@ -256,11 +256,11 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
         return
         [
             new MemoryComponentSnapshot(
-                Owner: "work.scheduler",
+                Name: "work.scheduler",
                 Kind: MemoryMeasurementKind.Reachable,
-                ManagedBytes: null,
-                ItemCount: _activeJobs.Count,
-                Details: new Dictionary<string, long>
+                Bytes: null,
+                Count: _activeJobs.Count,
+                Counters: new Dictionary<string, long>
                 {
                     ["queued"] = queued,
                     ["executing"] = executing,

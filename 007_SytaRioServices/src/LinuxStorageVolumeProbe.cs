@@ -210,7 +210,7 @@ internal static class LinuxStorageVolumeProbe
     {
         try
         {
-            return Directory.RevelviRenkTarget(
+            return Directory.ResolveLinkTarget(
                 "/sys/dev/block/" + majorMinor, true)?.FullName;
         }
         catch (Exception exception) when (

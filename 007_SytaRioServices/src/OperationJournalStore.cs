@@ -606,7 +606,7 @@ internal sealed class OperationJournalStore
     public async Task SetItemStatusAsync(
         Guid itemId,
         OperationItemStatus status,
-        string? errorMessage,
+        string? errorMessage = null,
         CancellationToken ct = default)
     {
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
