@@ -1,24 +1,36 @@
 namespace SytaRio.Services;
 
 /// <summary>
-/// Where a named AI content folder (AiContext, AiModels, AiPrompts, ...) lives: the copy shipped
-/// beside the application when there is one, else the folder of that name in the user's SytaRio
-/// data folder.
+/// Finds the folders of AI content that ship with the program (AiPrompts, AiContext, AiModels).
+/// They sit next to the executable; when the program runs from a build tree the folder is looked
+/// for in the Services project folder above it. When none exists the folder next to the
+/// executable is returned, so callers that write into it create it there.
 /// </summary>
-internal static class AiContentDirectory
+public static class AiContentDirectory
 {
-    private const string ApplicationFolder = "SytaRio";
+    private const string ServicesProjectFolderName = "007_SytaRioServices";
+    private const int MaxAncestorDepth = 6;
 
-    internal static string Resolve(string name)
+    public static string Resolve(string directoryName)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(name);
-        var shipped = Path.Combine(AppContext.BaseDirectory, name);
-        if (Directory.Exists(shipped))
-            return shipped;
+        ArgumentException.ThrowIfNullOrWhiteSpace(directoryName);
 
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-            ApplicationFolder,
-            name);
+        var baseDirectory = AppContext.BaseDirectory;
+        var current = new DirectoryInfo(baseDirectory);
+        for (var depth = 0; depth < MaxAncestorDepth && current is not null; depth++, current = current.Parent)
+        {
+            foreach (var candidate in new[]
+                     {
+                         Path.Combine(current.FullName, directoryName),
+                         Path.Combine(current.FullName, "SytaRio.Services", directoryName),
+                         Path.Combine(current.FullName, ServicesProjectFolderName, directoryName)
+                     })
+            {
+                if (Directory.Exists(candidate))
+                    return candidate;
+            }
+        }
+
+        return Path.Combine(baseDirectory, directoryName);
     }
 }
