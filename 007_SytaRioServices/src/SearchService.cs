@@ -199,7 +199,7 @@ public sealed class SearchService(
                     Filename: row.Filename,
                     ReleaseStatus: row.ReleaseStatus,
                     FileType: row.FileType,
-                    DateTakenKey: row.DateTakenKey,
+                    DateTaken: row.DateTakenKey,
                     CameraModel: row.CameraModel,
                     LensModel: row.LensModel,
                     Iso: row.Iso,
