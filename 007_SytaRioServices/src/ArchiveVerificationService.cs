@@ -38,9 +38,9 @@ public sealed class ArchiveVerificationService : IArchiveVerificationService
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(catalogFolderPath);
 
-        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogFolderPath, createDirectory: false);
+        var databasePath = CatalogStoragePathResolver.ResolveDatabasePath(catalogFolderPath, createIfMissing: false);
         // With no catalogue database there is no reference to compare against. The result is an
-        // empty report rather than an error, and no database is created, because createDirectory
+        // empty report rather than an error, and no database is created, because createIfMissing
         // is false.
         if (!StorageAvailabilityHelper.FileExistsSafe(databasePath))
         {
