@@ -11,5 +11,5 @@ public interface IClipService : IDisposable
     /// <summary>
     /// Scores each keyword against the image and returns it with its confidence.
     /// </summary>
-    Task<List<(string Keyword, float Confidence)>> ScoreKeywordsAsync(string imagePath, List<string> keywords, CancellationToken ct = default);
+    Task<List<(string Keyword, float Similarity)>> ScoreKeywordsAsync(string imagePath, List<string> keywords, CancellationToken ct = default);
 }

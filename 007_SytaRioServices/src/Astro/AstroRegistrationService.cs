@@ -4,7 +4,6 @@ using SytaRio.Astro.Measure;
 using SytaRio.Astro.Register;
 using SytaRio.Core.Engine;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Data.Connection;
 using SytaRio.Data.Repositories;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,3 @@
-using SytaRio.Services.ModelStorage;
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.PixelFormats;
 using SytaRio.Services.Imaging.Processing;

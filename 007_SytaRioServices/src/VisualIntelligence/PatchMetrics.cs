@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SytaRio.Core.Imaging;
 
 namespace SytaRio.Services.VisualIntelligence;
 

@@ -1,5 +1,4 @@
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
 

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using SytaRio.AI.Abstractions;
-using SytaRio.Core.VisualIntelligence;
 using SytaRio.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.ML.OnnxRuntime;

@@ -1,0 +1,6 @@
+namespace SytaRio.Services.VisualIntelligence;
+
+public interface IUpscaleAvailabilityService
+{
+    bool UpscaleAvailable { get; }
+}
