@@ -321,14 +321,14 @@ internal static class AiMetadataSelfHealingSanitizer
         // first 3 survivors are kept.
         IReadOnlyList<string> supplementalCategories = FilterCategoryCandidates(AttributionMetadataDraft.NormalizeCategories(
                 currentCategories.Concat(resolvedCategories),
-                limit: 6))
+                maxCount: 6))
             .Take(3)
             .ToArray();
         // An empty list can happen when every label fails IsValidCategoryCandidate. "lifestyle"
         // keeps the output from having no category.
         if (supplementalCategories.Count == 0)
         {
-            supplementalCategories = AttributionMetadataDraft.NormalizeCategories(new[] { "lifestyle" }, limit: 3);
+            supplementalCategories = AttributionMetadataDraft.NormalizeCategories(new[] { "lifestyle" }, maxCount: 3);
             repairActions.Add("Added fallback category label.");
         }
 
@@ -460,7 +460,7 @@ internal static class AiMetadataSelfHealingSanitizer
         // then "categories", then "supplementalcategories".
         return AttributionMetadataDraft.NormalizeCategories(
             (first ?? Array.Empty<string>()).Concat(second ?? Array.Empty<string>()).Concat(third ?? Array.Empty<string>()),
-            limit: 4);
+            maxCount: 4);
     }
 
     /// <summary>

@@ -216,7 +216,7 @@ public sealed class AttributionRecoveryEngine
         // Counts as recovered only when the model gave no usable primary code and context produced
         // one. A code supplied by the model and then changed during normalization is not counted
         // as recovered.
-        bool primaryRecovered = string.IsNullOrWhiteSpace(primaryCategory) && !string.IsNullOrWhiteSpace(categorySelection.PrimaryCategoryCode);
+        bool primaryRecovered = string.IsNullOrWhiteSpace(primaryCategory) && !string.IsNullOrWhiteSpace(categorySelection.PrimaryCategory);
         // Only counts as recovered when the model supplied no supplemental categories at all.
         // Topping up a partial list from fallback inputs is not reported as a recovery action.
         bool supplementalRecovered = categorySelection.SupplementalCategories.Count > 0 &&
@@ -237,7 +237,7 @@ public sealed class AttributionRecoveryEngine
             Title = title,
             Headline = headline,
             Description = description,
-            PrimaryCategory = categorySelection.PrimaryCategoryCode,
+            PrimaryCategory = categorySelection.PrimaryCategory,
             SupplementalCategories = categorySelection.SupplementalCategories,
             Keywords = keywordSanitization.Keywords
         };
@@ -348,7 +348,7 @@ public sealed class AttributionRecoveryEngine
             Title = title,
             Headline = headline,
             Description = description,
-            PrimaryCategory = categorySelection.PrimaryCategoryCode,
+            PrimaryCategory = categorySelection.PrimaryCategory,
             SupplementalCategories = categorySelection.SupplementalCategories,
             Keywords = keywordSanitization.Keywords
         };

@@ -43,7 +43,7 @@ public sealed class ExifContextService : IExifContextService
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         string normalizedPath = Path.GetFullPath(filePath);
-        FileMetadataResult metadata = await _fileMetadataService.LoadAsync(normalizedPath, ct).ConfigureAwait(false);
+        FileMetadataDocument metadata = await _fileMetadataService.LoadAsync(normalizedPath, ct).ConfigureAwait(false);
         // Duplicate tag keys collapse case-insensitively with the last value kept.
         IReadOnlyDictionary<string, string> exifFields = ToFieldMap(metadata.ExifFields);
 

@@ -1,6 +1,6 @@
 namespace SytaRio.Services.VisualIntelligence;
 
-public enum SpecialRegionKind
+public enum SkyRegionKind
 {
     HotPixel,
     ColdPixel,
