@@ -121,7 +121,7 @@ public sealed class ClipService : IClipService, IDisposable, SytaRio.Core.Interf
                 "clip.sessions",
                 SytaRio.Core.Models.MemoryMeasurementKind.Handles,
                 Count: visionLoaded + textLoaded,
-                Details: new Dictionary<string, long>
+                Counters: new Dictionary<string, long>
                 {
                     ["initialized"] = Volatile.Read(ref _initialized) ? 1 : 0,
                     ["disposed"] = disposed ? 1 : 0,

@@ -33,10 +33,10 @@ public sealed class OpenAiCompatibleEndpointService
         string prompt,
         IReadOnlyList<string> imagePaths,
         int maxTokens,
-        string organization,
-        string project,
-        IReadOnlyDictionary<string, string> additionalHeaders,
-        CancellationToken ct)
+        string organization = "",
+        string project = "",
+        IReadOnlyDictionary<string, string>? additionalHeaders = null,
+        CancellationToken ct = default)
     {
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? baseUri))
         {
@@ -210,11 +210,11 @@ public sealed class OpenAiCompatibleEndpointService
         string apiKey,
         string modelId,
         int timeoutSeconds,
-        int maxTokens,
-        string organization,
-        string project,
-        IReadOnlyDictionary<string, string> additionalHeaders,
-        CancellationToken ct)
+        int maxTokens = 0,
+        string organization = "",
+        string project = "",
+        IReadOnlyDictionary<string, string>? additionalHeaders = null,
+        CancellationToken ct = default)
     {
         Stopwatch sw = Stopwatch.StartNew();
         try
@@ -259,10 +259,10 @@ public sealed class OpenAiCompatibleEndpointService
         string baseUrl,
         string apiKey,
         int timeoutSeconds,
-        string organization,
-        string project,
-        IReadOnlyDictionary<string, string> additionalHeaders,
-        CancellationToken ct)
+        string organization = "",
+        string project = "",
+        IReadOnlyDictionary<string, string>? additionalHeaders = null,
+        CancellationToken ct = default)
     {
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? baseUri))
         {
@@ -646,7 +646,7 @@ public sealed class OpenAiCompatibleEndpointService
         string apiKey,
         string organization,
         string project,
-        IReadOnlyDictionary<string, string> additionalHeaders)
+        IReadOnlyDictionary<string, string>? additionalHeaders)
     {
         if (!string.IsNullOrWhiteSpace(apiKey))
         {

@@ -277,8 +277,7 @@ public sealed class ResilientImageAttributionService : IImageAttributionService
                     bestResult!.Recovery.Draft,
                     bestResult.Recovery.RepairableMetadataFieldKeys,
                     attempt,
-                    maxAttempts,
-                    invalidOutputHint: null)
+                    maxAttempts)
                 : _seoFormatterEngine.BuildMetadataPrompt(settings, globalContext, facts, attempt, maxAttempts);
             AppendAuditSection(requestAudit, useRepairMode ? "MetadataRepairPrompt" : "MetadataPrompt", attempt, prompt);
 

@@ -56,8 +56,8 @@ public sealed class AstroFileReader : IAstroFileReader
         return new AstroFrameGeometry(
             snapshot.Width.Value,
             snapshot.Height.Value,
-            planeCount: 3,
-            sourceKind: AstroFrameSourceKind.NativeRaw);
+            ChannelCount: 3,
+            Kind: AstroFrameSourceKind.Raw);
     }
 
     public AstroFrameMetadata? TryReadMetadata(string filePath, CancellationToken ct = default)
@@ -156,7 +156,7 @@ public sealed class AstroFileReader : IAstroFileReader
         // reaches the caller.
         try
         {
-            var source = FitsAstroFrameSource.TryOpen(filePath, out var verdict, cancellationToken: ct);
+            var source = FitsAstroFrameSource.TryOpen(filePath, out var verdict, ct: ct);
             if (source is null)
             {
                 _logger.LogDebug(
@@ -178,7 +178,7 @@ public sealed class AstroFileReader : IAstroFileReader
     {
         try
         {
-            var file = FitsHeaderReader.Read(filePath, cancellationToken: ct);
+            var file = FitsHeaderReader.Read(filePath, ct: ct);
             // Falls back to the primary header when the file has no image unit.
             return AstroKeywordMap.Map(file.PrimaryImage ?? file.Primary);
         }

@@ -63,7 +63,7 @@ public sealed class AstroScratchStore : IDisposable
         // because the streak search ran only on the first call.
         if (_frames.TryGetValue(key, out var existing))
         {
-            return new MaterializedFrame(existing.Width, existing.Height, trails: null);
+            return new MaterializedFrame(existing.Width, existing.Height, Trails: null);
         }
 
         try

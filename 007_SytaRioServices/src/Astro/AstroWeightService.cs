@@ -51,7 +51,7 @@ public sealed class AstroWeightService
         var frames = analyses.Select(analysis => new AstroFrameWeighting(
             analysis.RelativePath,
             useFrameWeights ? FrameWeightOf(analysis, baseline, profile) : 1.0,
-            Map: null)).ToList();
+            LocalWeights: null)).ToList();
 
         return new AstroWeighting(frames, _assessment?.Status ?? AstroAiStatus.NotInstalled);
     }
@@ -186,7 +186,7 @@ public sealed class AstroWeightService
 
             if (assessments[i] is { } result)
             {
-                weight = WeightComposer.Compose(weight, scale.Relative(result.FrameConfidence), useFrameWeights: true, influence);
+                weight = WeightComposer.Compose(weight, scale.Relative(result.FrameConfidence), defectFree: true, influence);
                 map = MapOf(result, scale, influence);
                 consulted++;
             }
@@ -235,7 +235,7 @@ public sealed class AstroWeightService
                     located.Data,
                     located.Width,
                     located.Height,
-                    NoiseEstimator.Coherent);
+                    NoiseEstimator.WholeFrameMad);
 
                 // A frame whose noise cannot be measured may still have its plane cached for
                 // assessment.
@@ -334,12 +334,12 @@ public sealed class AstroWeightService
     /// </summary>
     private static SessionBaseline BaselineOf(IReadOnlyList<AstroFrameAnalysis> analyses) =>
         new(
-            Frames: analyses.Count,
+            FrameCount: analyses.Count,
             FwhmMedian: Median(analyses.Select(analysis => analysis.Measurements.FwhmMedian)),
-            BackgroundMedian: Median(analyses.Select(analysis => analysis.Measurements.BackgroundMedian)),
-            StarCount: Median(analyses.Select(analysis => (double)analysis.Measurements.StarCount)),
+            BackgroundMedian: Median(analyses.Select(analysis => (double)analysis.Measurements.BackgroundMedian)),
+            StarCountMedian: Median(analyses.Select(analysis => (double)analysis.Measurements.StarCount)),
             StarFluxMedian: Median(analyses.Select(analysis => analysis.Measurements.StarFluxMedian)),
-            GradientFraction: Median(analyses.Select(analysis => analysis.Measurements.GradientFraction)),
+            GradientFractionMedian: Median(analyses.Select(analysis => analysis.Measurements.GradientFraction)),
             SnrMedian: Median(analyses.Select(analysis => analysis.Measurements.SnrMedian)));
 
     /// <summary>

@@ -138,7 +138,7 @@ public sealed partial class OnnxAstroAiAssessmentService : IAstroAiAssessmentSer
         {
             // The plane's own median is paired with the session's sigma; the session's median stands in when the plane
             // cannot be measured.
-            var measured = NoiseScale.Measure(plane.Span, width, height, NoiseEstimator.MedianAbsoluteDeviation);
+            var measured = NoiseScale.Measure(plane.Span, width, height, NoiseEstimator.WholeFrameMad);
             // With no measurable median from the plane, the session's median is used, so the
             // session sigma is always paired with some median.
             var signature = new NoiseStatistics(measured?.Median ?? reference.Median, reference.Sigma);

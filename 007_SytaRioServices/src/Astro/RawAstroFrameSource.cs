@@ -99,7 +99,7 @@ internal sealed class RawAstroFrameSource : IAstroFrameSource
             throw new InvalidOperationException("The RAW frame could not be decoded: " + FilePath);
         }
 
-        AstroLinearFrame? frame = AstroRawDecoder.DecodeLinear(FilePath, cancellationToken: ct);
+        AstroLinearFrame? frame = AstroRawDecoder.DecodeLinear(FilePath, ct: ct);
         if (frame is null)
         {
             _decodeFailed = true;

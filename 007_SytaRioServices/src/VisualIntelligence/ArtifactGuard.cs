@@ -1,5 +1,4 @@
 using SytaRio.Services.Imaging;
-using SytaRio.Services.Imaging.Compatibility;
 using SytaRio.Services.Imaging.PixelFormats;
 using SytaRio.Services.Imaging.Processing;
 

@@ -20,5 +20,10 @@ public enum ImageContentKind
     Document,
     Screenshot,
     TextHeavyImage,
-    GeneratedImage
+    GeneratedImage,
+    Portrait,
+    Logo,
+    Icon,
+    Pixel,
+    Noisy
 }

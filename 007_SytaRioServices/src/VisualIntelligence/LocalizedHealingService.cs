@@ -39,7 +39,7 @@ public sealed class LocalizedHealingService : ILocalizedHealingService
         frequency.LowFrequencyLayer.ConvertTo(lowU8, MatType.CV_8UC3);
 
         using var inpainted = new Mat();
-        Cv2.Inpaint(lowU8, safeMask, inpainted, 4.0, InpaintMethod.Telea);
+        Cv2.Inpaint(lowU8, safeMask, inpainted, 4.0, InpaintTypes.Telea);
 
         using var inpaintedFloat = new Mat();
         inpainted.ConvertTo(inpaintedFloat, MatType.CV_32FC3);
@@ -70,7 +70,7 @@ public sealed class LocalizedHealingService : ILocalizedHealingService
         {
             // Regions with no size or larger than the limit are never healed.
             if (region.SizePixels <= 0 || region.SizePixels > maxArea) continue;
-            var rect = SkinRetouchGeometry.ToPixelRect(region.BoundingBox, image.AnalysisWidth, image.AnalysisHeight, padding: 0.006f);
+            var rect = SkinRetouchGeometry.ToPixelRect(region.BoundingBox, image.AnalysisWidth, image.AnalysisHeight, expand: 0.006f);
             if (rect.Width <= 0 || rect.Height <= 0) continue;
 
             var center = new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);

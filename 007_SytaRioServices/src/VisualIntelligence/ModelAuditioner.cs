@@ -35,9 +35,9 @@ public static class ModelAuditioner
         if (candidates.Count < 2)
         {
             return new ModelSelectionResult(
-                defaultModelId, Selected: false,
-                Explanation: $"Audition skipped ({candidates.Count} candidate) → default {defaultModelId}.",
-                Scores: Array.Empty<ModelAuditionScore>());
+                defaultModelId, false,
+                $"Audition skipped ({candidates.Count} candidate) → default {defaultModelId}.",
+                Array.Empty<ModelAuditionScore>());
         }
 
         var scores = new List<ModelAuditionScore>();

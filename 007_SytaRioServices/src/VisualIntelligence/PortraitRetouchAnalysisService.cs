@@ -6,6 +6,7 @@ using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.PixelFormats;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
+using Size = OpenCvSharp.Size;
 
 namespace SytaRio.Services.VisualIntelligence;
 

@@ -17,7 +17,7 @@ public sealed record UpscaleSettings
 {
     public static UpscaleSettings Default { get; } = new();
 
-    public UpscaleUserMode Mode { get; init; } = UpscaleUserMode.Auto;
+    public UpscaleUserMode Mode { get; init; } = UpscaleUserMode.AutoNatural;
     public bool PreserveNaturalBlur { get; init; } = true;
     public bool AutomaticModelSelection { get; init; } = true;
     public bool ProtectText { get; init; } = true;

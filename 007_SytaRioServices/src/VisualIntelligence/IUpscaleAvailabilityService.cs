@@ -1,6 +1,0 @@
-namespace SytaRio.Services.VisualIntelligence;
-
-public interface IUpscaleAvailabilityService
-{
-    bool UpscaleAvailable { get; }
-}
