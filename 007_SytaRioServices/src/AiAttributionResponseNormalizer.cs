@@ -248,7 +248,7 @@ public sealed class AiAttributionResponseNormalizer
 
         // Splitting on both '\r' and '\n' while dropping empty entries treats "\r\n", "\n" and
         // blank lines alike.
-        foreach (var rawLine in raw.Split('\r', '\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var rawLine in raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var match = FieldLineRegex.Match(rawLine);
             if (match.Success)
@@ -312,7 +312,7 @@ public sealed class AiAttributionResponseNormalizer
         var fieldBuffers = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         string? activeField = null;
 
-        foreach (var rawLine in raw.Split('\r', '\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var rawLine in raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var match = FieldLineRegex.Match(rawLine);
             if (match.Success)
