@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Dapper;
 using SytaRio.Core.Models;
-using SytaRio.Data.Queries;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
