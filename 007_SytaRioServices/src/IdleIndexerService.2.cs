@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Data.Models;
 
 namespace SytaRio.Services;
 
