@@ -6,4 +6,10 @@ namespace SytaRio.Services.Astro;
 public interface IAstroIntegrationService
 {
     Task<AstroIntegrationRecord> IntegrateAsync(string catalogFolderPath, string sessionKey, AstroIntegrationOptions? options = null, IProgress<AstroIntegrationProgress>? progress = null, CancellationToken ct = default);
+    Task<AstroIntegrationRecord> IntegrateAsync(
+        string catalogFolderPath,
+        string sessionKey,
+        AstroIntegrationOptions? options = null,
+        IProgress<AstroIntegrationProgress>? progress = null,
+        CancellationToken ct = default);
 }
