@@ -6,10 +6,4 @@ namespace SytaRio.Services.Astro;
 public interface IAstroIntegrationService
 {
     Task<AstroIntegrationRecord> IntegrateAsync(string catalogFolderPath, string sessionKey, AstroIntegrationOptions? options = null, IProgress<AstroIntegrationProgress>? progress = null, CancellationToken ct = default);
-    Task<AstroIntegrationRecord> IntegrateAsync(
-        string catalogFolderPath,
-        string sessionKey,
-        AstroIntegrationOptions? options = null,
-        IProgress<AstroIntegrationProgress>? progress = null,
-        CancellationToken ct = default);
 }
