@@ -62,7 +62,7 @@ public partial class AstroIntegrationDialog : Window, INotifyPropertyChanged
         var nameScope = new NameScope();
 
         BindTr(this, TitleProperty, "Astro_Integrate_Title");
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         CanResize = false;
         Width = 1024;

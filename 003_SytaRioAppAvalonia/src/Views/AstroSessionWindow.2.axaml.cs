@@ -30,7 +30,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
     private void InitializeComponent()
     {
         Title = Tr("Astro_Window_Title");
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Width = 1320;
         Height = 800;

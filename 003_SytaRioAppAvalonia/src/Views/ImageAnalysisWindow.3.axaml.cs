@@ -48,7 +48,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         var nameScope = new NameScope();
 
         SetLocalized(this, TitleProperty, "ImageAnalysisWindow_WindowTitle");
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Width = 1240;
         Height = 860;

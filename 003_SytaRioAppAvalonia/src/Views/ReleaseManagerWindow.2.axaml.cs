@@ -35,7 +35,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
     private void InitializeComponent()
     {
         SetLocalized(this, TitleProperty, "ReleaseManagerWindow_Title");
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Width = 900;
         Height = 640;

@@ -544,4 +544,13 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     /// Raised on the UI thread, after the changed list has been reloaded.
     /// </summary>
     private void RaiseLibraryChanged() => LibraryChanged?.Invoke(this, EventArgs.Empty);
+
+    private void TitleBar_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        // Only a left press drags, standing in for the title bar the borderless window lacks.
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            BeginMoveDrag(e);
+    }
+
+    private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close();
 }

@@ -13,7 +13,7 @@ public partial class WatermarkDialog : Window, INotifyPropertyChanged
 {
     /// <summary>Stores or overwrites the preset named in PresetNameBox, then selects it;
     /// a blank name falls back on the selected preset</summary>
-    private async void OnSavePreset(object? sender, RoutedEventArgs e)
+    private async void SavePreset_Click(object? sender, RoutedEventArgs e)
     {
         // With no preset store, the preset buttons do nothing.
         if (_presetStore is not null)
@@ -90,7 +90,7 @@ public partial class WatermarkDialog : Window, INotifyPropertyChanged
         }
     }
     /// <summary>Deletes the selected preset</summary>
-    private async void OnDeletePreset(object? sender, RoutedEventArgs e)
+    private async void DeletePreset_Click(object? sender, RoutedEventArgs e)
     {
         if (_presetStore is not null && PresetBox.SelectedIndex >= 0 && PresetBox.SelectedIndex < _presets.Count)
         {
