@@ -10,21 +10,11 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SytaRio.App.Avalonia.Assets.Resources;
-using SytaRio.App.Avalonia.Helpers;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.AI.Abstractions;
-using SytaRio.AI.Selection;
-using SytaRio.Core.Abstractions;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Data;
-using SytaRio.Search;
-using SytaRio.Search.Abstractions;
-using SytaRio.App.Avalonia.Classify;
-using SytaRio.Services.Distribution;
 using SytaRio.Services.Archives;
-using CoreNetMedia = SytaRio.Core.Models.NetMedia;
 
 namespace SytaRio.App.Avalonia.ViewModels;
 

@@ -4,10 +4,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SytaRio.A2x.Interfaces;
-using SytaRio.App.Avalonia.Views.Dialogs;
 using SytaRio.Core;
-using SytaRio.Core.Collections;
 using SytaRio.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.Data.Common;
@@ -15,7 +12,6 @@ using System.Diagnostics;
 using static System.Diagnostics.Process;
 using System.Text.Json;
 using static SytaRio.Core.CoreHelper;
-using SytaRio.Avalonia;
 using System.Runtime;
 using Microsoft.Win32;
 

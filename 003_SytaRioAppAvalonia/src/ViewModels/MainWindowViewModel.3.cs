@@ -18,7 +18,6 @@ using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.Views;
-using SytaRio.Astro.Analysis;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;

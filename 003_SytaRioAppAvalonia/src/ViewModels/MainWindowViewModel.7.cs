@@ -12,7 +12,6 @@ using SytaRio.AI.Abstractions;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;
-using SytaRio.Services.SearchIndex;
 using Serilog;
 using SytaRio.App.Avalonia.Views;
 using SytaRio.Astro;

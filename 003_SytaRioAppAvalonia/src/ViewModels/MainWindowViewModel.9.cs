@@ -16,16 +16,12 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using SytaRio.Infrastructure;
-using SytaRio.Infrastructure.Data;
-using SytaRio.App.Avalonia.Resources;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.Views;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using static LibVLCSharp.Shared.MediaList;
-using IndexingVideoConvertProgress = SytaRio.Core.Interfaces.IndexingVideoConvertProgress;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 

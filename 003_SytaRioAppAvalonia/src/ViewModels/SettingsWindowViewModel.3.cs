@@ -15,15 +15,9 @@ using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Data;
 using SytaRio.Services;
-using AppTracePaths = SytaRio.Services.Diagnostics.TracePaths;
 using SytaRio.Services.Logging;
-using SytaRio.Services.Update;
 using LibVLCSharp.Shared;
-using ServicesHttpProxyClientFactory = SytaRio.Services.Http.HttpProxyClientFactory;
 using ServicesOpenAiAttributionModelCatalog = SytaRio.Services.OpenAiAttributionModelCatalog;
-using ServicesSqliteMigration = SytaRio.Services.SqliteMigration;
-using ServicesUserUiSettingsKeys = SytaRio.Services.UserUiSettingsKeys;
-using UiSettingsStore = SytaRio.Services.UserSettingsLogic.UserSettingsLogic;
 
 namespace SytaRio.App.Avalonia.ViewModels
 {

@@ -178,48 +178,6 @@ public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
         }
     }
 
-    [ObservableProperty]
-    public partial string OpenAiApiKey { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiManualModelId { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiTimeoutSeconds { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiOrganization { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiProject { get; set; }
-
-    [ObservableProperty]
-    public partial AiModelCatalogEntry? SelectedOpenAiModel { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiModelStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string OpenAiConnectionStatus { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsFetchingOpenAiModels { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsTestingOpenAiConnection { get; set; }
-
-    /// <summary>
-    /// The details and text-override flags are computed from this selection, so they are re-raised
-    /// whenever it changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(OpenRouterModelDetails))]
-    [NotifyPropertyChangedFor(nameof(IsOpenRouterTextOverrideActive))]
-    public partial AiModelCatalogEntry? SelectedOpenRouterModel { get; set; }
-
-    [ObservableProperty]
-    public partial AiModelCatalogEntry? SelectedOpenRouterTextModel { get; set; }
-
     public bool HasGeoPackageManagement => geoPackageService is not null;
 
     /// <summary>

@@ -8,69 +8,6 @@ namespace SytaRio.App.Avalonia.ViewModels;
 
 public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
 {
-    [ObservableProperty]
-    private ObservableCollection<UpscaleAcceleratorOption> upscaleAcceleratorOptions = [];
-
-    [ObservableProperty]
-    private UpscaleAcceleratorOption? selectedUpscaleAccelerator;
-
-    [ObservableProperty]
-    private ObservableCollection<UpscaleGpuOption> upscaleGpuOptions = [];
-
-    [ObservableProperty]
-    private UpscaleGpuOption? selectedUpscaleGpu;
-
-    [ObservableProperty]
-    private bool isTestingUpscaleAcceleration;
-
-    [ObservableProperty]
-    private string upscaleAccelerationTestStatus = Localizer.Tr("ImageUpscale_Acceleration_Test_Idle");
-
-    [ObservableProperty]
-    private bool isGeoPackageBusy;
-
-    [ObservableProperty]
-    private string geoRuntimeModeText;
-
-    [ObservableProperty]
-    private string geoRuntimeWarningText;
-
-    [ObservableProperty]
-    private bool hasGeoRuntimeWarning;
-
-    [ObservableProperty]
-    private string geoPackageStatus;
-
-    [ObservableProperty]
-    private bool isLiteGeoInstalled;
-
-    [ObservableProperty]
-    private string liteGeoStatusText;
-
-    [ObservableProperty]
-    private string liteGeoSizeText;
-
-    [ObservableProperty]
-    private string liteGeoPathText;
-
-    [ObservableProperty]
-    private string liteGeoInstallLabel;
-
-    [ObservableProperty]
-    private bool isExtendedGeoInstalled;
-
-    [ObservableProperty]
-    private string extendedGeoStatusText;
-
-    [ObservableProperty]
-    private string extendedGeoSizeText;
-
-    [ObservableProperty]
-    private string extendedGeoPathText;
-
-    [ObservableProperty]
-    private string extendedGeoInstallLabel;
-
     partial void OnSelectedUpscaleAcceleratorChanged(UpscaleAcceleratorOption? value) => PersistUpscaleAccelerationSettings();
 
     partial void OnSelectedUpscaleGpuChanged(UpscaleGpuOption? value) => PersistUpscaleAccelerationSettings();
