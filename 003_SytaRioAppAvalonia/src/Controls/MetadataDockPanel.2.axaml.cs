@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using SytaRio.Services;

@@ -22,11 +22,6 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
     /// </summary>
     private Border? MetadataLoadingOverlay => this.FindControl<Border>("MetadataLoadingOverlay");
 
-    public MetadataDockPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole panel in code in place of loading markup. Every named control is registered
     /// in a local name scope that is attached and completed only at the end, so FindControl lookups
@@ -521,78 +516,5 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
-    }
-
-    /// <summary>
-    /// Selection index 0 is the essentials item and 1 is the full item, in the order they are added
-    /// to the combo box. The state is written only when the index actually differs, which keeps
-    /// programmatic selections that echo the current mode from writing it again and restyling the
-    /// combo box.
-    /// </summary>
-    private void MetadataViewModeComboBox_SelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (DataContext is AppState state && sender is ComboBox comboBox)
-        {
-            int newIndex = comboBox.SelectedIndex;
-            if (state.MetadataViewMode != newIndex)
-            {
-                state.MetadataViewMode = newIndex;
-                UpdateComboBoxSelectedItemBrush(comboBox);
-            }
-        }
-    }
-
-    private void MetadataTabControl_SelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-    }
-
-    /// <summary>
-    /// Every click handler checks CanExecute before running, because the button's IsEnabled binding
-    /// can briefly lag behind the command state. Async commands are started and then deliberately
-    /// not awaited, so the UI thread returns immediately and the command reports its own progress
-    /// and errors.
-    /// </summary>
-    private void ApplyButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.ApplyMetadataCommand.CanExecute(null))
-            _ = state.ApplyMetadataCommand.ExecuteAsync(null);
-    }
-
-    private void RevertButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.RevertMetadataCommand.CanExecute(null))
-            state.RevertMetadataCommand.Execute(null);
-    }
-
-    private void LoadDetailedMetadataTabsButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.LoadDetailedMetadataTabsCommand.CanExecute(null))
-            _ = state.LoadDetailedMetadataTabsCommand.ExecuteAsync(null);
-    }
-
-    private void LocatePlaceButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.LocatePlaceNameFromAiGpsCommand.CanExecute(null))
-            _ = state.LocatePlaceNameFromAiGpsCommand.ExecuteAsync(null);
-    }
-
-    private void ApplyAiButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.ApplyAiMetadataHintsCommand.CanExecute(null))
-            _ = state.ApplyAiMetadataHintsCommand.ExecuteAsync(null);
-    }
-
-    private void GenerateAiButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.GenerateAiMetadataForSelectedThumbnailCommand.CanExecute(null))
-            _ = state.GenerateAiMetadataForSelectedThumbnailCommand.ExecuteAsync(null);
-    }
-
-    private void ApplyAiToIptcButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is AppState state && state.ApplyAiResultsToIptcCommand.CanExecute(null))
-        {
-            state.ApplyAiResultsToIptcCommand.Execute(null);
-        }
     }
 }

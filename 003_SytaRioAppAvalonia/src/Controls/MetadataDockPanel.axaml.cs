@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.DependencyInjection;
 using SytaRio.App.Avalonia.Controls;
 using SytaRio.App.Avalonia.Localization;
-using SytaRio.App.Avalonia.Windows;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using Avalonia;

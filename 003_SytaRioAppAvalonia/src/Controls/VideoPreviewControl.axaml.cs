@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -9,6 +10,7 @@ using Avalonia.Threading;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using LibVLCSharp.Shared;
 using System;
 using System.IO;

@@ -44,7 +44,7 @@ public sealed class FileTransferConflictResolutionDialogService : IFileTransferC
 
     private static Window GetOwnerWindow()
     {
-        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
+        if (global::Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
         {
             return null;
         }

@@ -32,9 +32,9 @@ public sealed class FileTransferHistoryDialogService : IFileTransferHistoryDecis
         });
     }
 
-    private static Avalonia.Controls.Window? GetOwnerWindow()
+    private static global::Avalonia.Controls.Window? GetOwnerWindow()
     {
-        return Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop
+        return global::Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop
             ? desktop.MainWindow
             : null;
     }

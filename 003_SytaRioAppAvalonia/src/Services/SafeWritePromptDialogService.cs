@@ -35,7 +35,7 @@ public sealed class SafeWritePromptDialogService : ISafeWritePromptService
 
     private static Window GetOwnerWindow()
     {
-        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
+        if (global::Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
         {
             return null;
         }

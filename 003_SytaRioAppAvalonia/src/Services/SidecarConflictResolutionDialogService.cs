@@ -32,7 +32,7 @@ public sealed class SidecarConflictResolutionDialogService : ISidecarConflictRes
 
     private static Window GetOwnerWindow()
     {
-        if (Avalonia.Application.Current?.ApplicationLifetime
+        if (global::Avalonia.Application.Current?.ApplicationLifetime
             is not IClassicDesktopStyleApplicationLifetime d)
             return null;
         return d.Windows.FirstOrDefault(w => w.IsActive)

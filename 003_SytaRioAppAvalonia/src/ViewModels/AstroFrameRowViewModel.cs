@@ -209,11 +209,3 @@ public partial class AstroFrameRowViewModel : ObservableObject
         OnPropertyChanged(nameof(ChoiceText));
     }
 }
-
-// Choix possibles pour une ligne de l'examen (ADR 081).
-public enum AstroFrameChoice
-{
-    Auto,
-    Keep,
-    Reject
-}

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 
-using SytaRio.App.Avalonia.Serialization;
 
 namespace SytaRio.App.Avalonia.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using System.Collections.Generic;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using System.ComponentModel;
 using Microsoft.Data.Sqlite;
 using SytaRio.Services;

@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using SytaRio.App.Avalonia.Imaging;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;

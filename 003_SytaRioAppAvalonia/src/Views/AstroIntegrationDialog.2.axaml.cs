@@ -17,8 +17,6 @@ public partial class AstroIntegrationDialog : Window, INotifyPropertyChanged
         InitializeComponent();
     }
 
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Keeps a slider, its numeric text box and its step buttons in sync.
     /// </summary>
@@ -63,7 +61,7 @@ public partial class AstroIntegrationDialog : Window, INotifyPropertyChanged
             syncing = false;
         }
 
-        internal void OnBoxLostFocus(object sender, FocusChangedEventArgs e)
+        internal void OnBoxLostFocus(object sender, RoutedEventArgs e)
         {
             // Rewrites the box from the clamped slider value, so "500" becomes "100".
             syncing = true;

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using SytaRio.Core;
-using SytaRio.Data.Models;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.Services;
 using System.Collections.Concurrent;

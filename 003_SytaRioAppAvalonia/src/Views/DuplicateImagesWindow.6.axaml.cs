@@ -6,11 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.ViewModels;
-using SytaRio.Core.IO;
-using SytaRio.Core.IO.Decoders;
-using SytaRio.Core.Processing;
-using SytaRio.Data.Database;
-using SytaRio.Data.Models;
 
 namespace SytaRio.App.Avalonia.Views;
 

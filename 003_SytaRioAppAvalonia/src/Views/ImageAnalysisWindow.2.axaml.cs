@@ -7,20 +7,20 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using SytaRio.App.Avalonia.Localization;
-using SytaRio.AI.Connections;
-using SytaRio.AI.Models;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.Formats.Jpeg;
 using SytaRio.Services.Imaging.Processing;
+using SytaRio.Services.Imaging.Formats;
 using System.Buffers;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using Color = Avalonia.Media.Color;
 
 namespace SytaRio.App.Avalonia.Views;
 

@@ -9,7 +9,6 @@ using Avalonia.Media.Imaging;
 using SytaRio.AI;
 using SytaRio.AI.Abstractions;
 using SytaRio.App.Avalonia.Services;
-using SytaRio.Core.Data;
 using SytaRio.Core.Engine;
 using SytaRio.Core.Models;
 using SytaRio.Services.Imaging;

@@ -12,12 +12,10 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using SytaRio.Abstractions.Models;
 using SytaRio.App.Avalonia.Controls;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.Services;
-using SytaRio.App.Avalonia.Theming;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SytaRio.App.Avalonia.Views;

@@ -9,6 +9,7 @@ using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;

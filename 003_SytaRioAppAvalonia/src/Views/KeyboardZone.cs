@@ -1,4 +1,3 @@
-using SytaRio.Services.FileSystemOperations;
 
 namespace SytaRio.App.Avalonia.Views;
 

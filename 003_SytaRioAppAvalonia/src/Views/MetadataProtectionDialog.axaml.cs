@@ -25,12 +25,12 @@ public partial class MetadataProtectionDialog : Window
     }
 
     private void RetryButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Retry);
-    private void ContinueButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Continue);
-    private void StopButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Stop);
+    private void ContinueButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Apply);
+    private void StopButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Cancel);
     /// <summary>
     /// Dismissing from the title bar stops the batch, like Escape on the Stop button.
     /// </summary>
-    private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Stop);
+    private void CloseButton_Click(object? sender, RoutedEventArgs e) => Close(UnprotectedBatchAction.Cancel);
 
     private void TitleBar_PointerPressed(object? sender, PointerPressedEventArgs e)
     {

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Media;
-using SytaRio.Services.FileSystemOperations;
 
 namespace SytaRio.App.Avalonia.Views;
 

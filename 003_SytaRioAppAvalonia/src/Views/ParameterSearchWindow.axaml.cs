@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.Core.Models;
 using SytaRio.Services;
-using SytaRio.UI.Localization;
 using System.Linq;
 
 namespace SytaRio.App.Avalonia.Views;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Services;
 using IOPath = System.IO.Path;
 

@@ -97,7 +97,6 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         };
     }
 
-    public event PropertyChangedEventHandler? PropertyChanged;
 
     public ReleaseDocumentKind[] ReleaseKindOptions
     {

@@ -545,7 +545,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     /// </summary>
     private void RaiseLibraryChanged() => LibraryChanged?.Invoke(this, EventArgs.Empty);
 
-    private void TitleBar_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    private void TitleBar_PointerPressed(object? sender, global::Avalonia.Input.PointerPressedEventArgs e)
     {
         // Only a left press drags, standing in for the title bar the borderless window lacks.
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)

@@ -23,11 +23,6 @@ namespace SytaRio.App.Avalonia.Views;
 /// <summary>Watermark settings with a live preview.</summary>
 public partial class WatermarkDialog : Window, INotifyPropertyChanged
 {
-    /// <summary>
-    /// How long the controls may sit still before a render is started. The preview re-reads and re-shades the source
-    /// for every render, so one per keystroke would be pointless work rather than overlapping work.
-    /// </summary>
-    private static readonly TimeSpan PreviewDelay = TimeSpan.FromMilliseconds(220);
 
     /// <summary>
     /// Renders the preview, superseding a render already under way.
