@@ -6,13 +6,20 @@ using SytaRio.Core.Interfaces;
 namespace SytaRio.Services;
 
 /// <summary>
+<<<<<<< HEAD
 /// Registers SytaRio as the handler of image extensions for the current user
 /// (HKCU\Software\Classes): a ProgID per extension whose open command runs the application, and
 /// the extension's default value pointing at it. Unregistering puts the previous handler back.
+=======
+/// Per-user image handler registration on Windows: an extension under HKCU\Software\Classes
+/// points at SytaRio's ProgId, whose open command starts the application with the file.
+/// Unregistering gives the extension back to the handler it had before.
+>>>>>>> svc-engine
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class WindowsFileAssociationService : IFileAssociationService
 {
+<<<<<<< HEAD
     private const string ClassesRoot = @"Software\Classes";
     private const string ProgIdPrefix = "SytaRio.";
     private const uint ShcneAssocChanged = 0x08000000;
@@ -49,10 +56,42 @@ public sealed class WindowsFileAssociationService : IFileAssociationService
 
         using var machine = Registry.ClassesRoot.OpenSubKey($@"{handler}\shell\open\command");
         return machine is not null;
+=======
+    private const string ProgId = "SytaRio.Image";
+    private const string ClassesRoot = @"Software\Classes";
+    private const int ShcneAssocChanged = 0x08000000;
+    private const int ShcnfIdList = 0;
+
+    [DllImport("shell32.dll")]
+    private static extern void SHChangeNotify(int eventId, int flags, IntPtr item1, IntPtr item2);
+
+    public bool IsSupported => true;
+
+    public bool IsAssociatedWithApplication(string extension) =>
+        string.Equals(GetCurrentHandler(extension), ProgId, StringComparison.OrdinalIgnoreCase);
+
+    public string? GetCurrentHandler(string extension)
+    {
+        var ext = Normalize(extension);
+        using var user = Registry.CurrentUser.OpenSubKey($@"{ClassesRoot}\{ext}");
+        if (user?.GetValue(null) is string own && own.Length > 0)
+            return own;
+        using var merged = Registry.ClassesRoot.OpenSubKey(ext);
+        return merged?.GetValue(null) as string is { Length: > 0 } handler ? handler : null;
+    }
+
+    public bool IsHandlerValid(string? handler)
+    {
+        if (string.IsNullOrWhiteSpace(handler))
+            return false;
+        using var key = Registry.ClassesRoot.OpenSubKey(handler);
+        return key is not null;
+>>>>>>> svc-engine
     }
 
     public Task RegisterAsync(string extension, string applicationPath, CancellationToken ct = default)
     {
+<<<<<<< HEAD
         ArgumentException.ThrowIfNullOrWhiteSpace(applicationPath);
         ct.ThrowIfCancellationRequested();
         var normalized = Normalize(extension);
@@ -74,12 +113,22 @@ public sealed class WindowsFileAssociationService : IFileAssociationService
             openWith.SetValue(progId, Array.Empty<byte>(), RegistryValueKind.None);
         }
 
+=======
+        ct.ThrowIfCancellationRequested();
+        using (var command = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{ProgId}\shell\open\command"))
+            command.SetValue(null, $"\"{applicationPath}\" \"%1\"");
+        using (var icon = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{ProgId}\DefaultIcon"))
+            icon.SetValue(null, $"\"{applicationPath}\",0");
+        using (var ext = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{Normalize(extension)}"))
+            ext.SetValue(null, ProgId);
+>>>>>>> svc-engine
         return Task.CompletedTask;
     }
 
     public Task UnregisterAsync(string extension, string? previousHandler, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
+<<<<<<< HEAD
         var normalized = Normalize(extension);
         var progId = ProgIdPrefix + normalized.TrimStart('.').ToLowerInvariant();
         using (var extensionKey = Registry.CurrentUser.CreateSubKey($@"{ClassesRoot}\{normalized}"))
@@ -98,6 +147,18 @@ public sealed class WindowsFileAssociationService : IFileAssociationService
         }
 
         Registry.CurrentUser.DeleteSubKeyTree($@"{ClassesRoot}\{progId}", throwOnMissingSubKey: false);
+=======
+        var path = $@"{ClassesRoot}\{Normalize(extension)}";
+        using var ext = Registry.CurrentUser.OpenSubKey(path, writable: true);
+        // Only an extension that still points at SytaRio is changed.
+        if (ext is not null && string.Equals(ext.GetValue(null) as string, ProgId, StringComparison.OrdinalIgnoreCase))
+        {
+            if (IsHandlerValid(previousHandler) && !string.Equals(previousHandler, ProgId, StringComparison.OrdinalIgnoreCase))
+                ext.SetValue(null, previousHandler!);
+            else
+                ext.DeleteValue(string.Empty, throwOnMissingValue: false);
+        }
+>>>>>>> svc-engine
         return Task.CompletedTask;
     }
 
@@ -109,7 +170,10 @@ public sealed class WindowsFileAssociationService : IFileAssociationService
         var trimmed = extension.Trim();
         return trimmed.StartsWith('.') ? trimmed.ToLowerInvariant() : "." + trimmed.ToLowerInvariant();
     }
+<<<<<<< HEAD
 
     [DllImport("shell32.dll")]
     private static extern void SHChangeNotify(uint eventId, uint flags, IntPtr item1, IntPtr item2);
+=======
+>>>>>>> svc-engine
 }
