@@ -37,10 +37,10 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
             TextAlignment = TextAlignment.Center
         };
         BindSecondaryForeground(message);
-        // ReflectionBinding resolves paths by name at runtime against the DataContext. Renaming a
+        // Binding resolves paths by name at runtime against the DataContext. Renaming a
         // view model property does not fail the build; the binding simply stops updating. The same
         // applies to every path string in this file.
-        message.Bind(IsVisibleProperty, new ReflectionBinding("ShowSelectionMessage"));
+        message.Bind(IsVisibleProperty, new Binding("ShowSelectionMessage"));
         return message;
     }
 
@@ -74,7 +74,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         };
         // Disabling horizontal scrolling limits the content to the viewer's width. Without it, the
         // wrapping TextBlocks in the sections would lay out at unbounded width and never wrap.
-        details.Bind(IsVisibleProperty, new ReflectionBinding("HasActiveSelection"));
+        details.Bind(IsVisibleProperty, new Binding("HasActiveSelection"));
         return details;
     }
 
@@ -85,19 +85,19 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         badges.Children.Add(CreateBadge("CommercialReadinessBrush", "CommercialReadinessText"));
 
         var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        summary.Bind(TextBlock.TextProperty, new ReflectionBinding("SummaryText"));
+        summary.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
 
         var info = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
-        info.Bind(TextBlock.TextProperty, new ReflectionBinding("InfoText"));
+        info.Bind(TextBlock.TextProperty, new Binding("InfoText"));
         BindSecondaryForeground(info);
-        info.Bind(IsVisibleProperty, new ReflectionBinding("HasInfoText"));
+        info.Bind(IsVisibleProperty, new Binding("HasInfoText"));
 
         var profileName = new Run { FontWeight = FontWeight.SemiBold };
-        profileName.Bind(Run.TextProperty, new ReflectionBinding("ValidationProfileName"));
+        profileName.Bind(Run.TextProperty, new Binding("ValidationProfileName"));
 
         var profile = new TextBlock { FontSize = 11 };
         BindSecondaryForeground(profile);
-        profile.Bind(IsVisibleProperty, new ReflectionBinding("HasValidationProfile"));
+        profile.Bind(IsVisibleProperty, new Binding("HasValidationProfile"));
         // The label text comes from AppText and is read once, while only the profile name Run is
         // bound. The literal " " keeps the two runs apart.
         profile.Inlines = new InlineCollection
@@ -138,7 +138,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
             FontWeight = FontWeight.SemiBold,
             FontSize = 11
         };
-        text.Bind(TextBlock.TextProperty, new ReflectionBinding(textPath));
+        text.Bind(TextBlock.TextProperty, new Binding(textPath));
 
         var badge = new Border
         {
@@ -146,7 +146,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
             CornerRadius = new CornerRadius(4),
             Child = text
         };
-        badge.Bind(Border.BackgroundProperty, new ReflectionBinding(brushPath));
+        badge.Bind(Border.BackgroundProperty, new Binding(brushPath));
         return badge;
     }
 
@@ -155,10 +155,10 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         // The section stays hidden unless HasValidationReasons is true, even if ValidationReasons
         // has items.
         var reasons = new ItemsControl { ItemTemplate = CreateValidationReasonTemplate() };
-        reasons.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("ValidationReasons"));
+        reasons.Bind(ItemsControl.ItemsSourceProperty, new Binding("ValidationReasons"));
 
         var section = new StackPanel { Spacing = 6 };
-        section.Bind(IsVisibleProperty, new ReflectionBinding("HasValidationReasons"));
+        section.Bind(IsVisibleProperty, new Binding("HasValidationReasons"));
         section.Children.Add(CreateSectionTitle("ReleaseImagePanel_Section_Validation"));
         section.Children.Add(reasons);
         return section;
@@ -185,11 +185,11 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
         // The picker and both buttons share the one CanEdit flag through the row, so they are
         // enabled and disabled together.
-        row.Bind(IsEnabledProperty, new ReflectionBinding("CanEdit"));
+        row.Bind(IsEnabledProperty, new Binding("CanEdit"));
 
         var picker = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, ItemTemplate = itemTemplate };
-        picker.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding(itemsPath));
-        picker.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding(selectedPath));
+        picker.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
+        picker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath));
         Grid.SetColumn(picker, 0);
         row.Children.Add(picker);
 
@@ -209,8 +209,8 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
     private static ListBox CreateLinkedList(double maxHeight, string itemsPath, string selectedPath, IDataTemplate itemTemplate)
     {
         var list = new ListBox { MaxHeight = maxHeight, ItemTemplate = itemTemplate };
-        list.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding(itemsPath));
-        list.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding(selectedPath));
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
+        list.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath));
         return list;
     }
 
@@ -223,9 +223,9 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         };
         // The options, the notes box and the attach rows use CanEdit, but Save and Restore have
         // their own flags. This lets them stay disabled until there are changes.
-        options.Bind(IsEnabledProperty, new ReflectionBinding("CanEdit"));
-        options.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("OverrideOptions"));
-        options.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("SelectedOverrideOption"));
+        options.Bind(IsEnabledProperty, new Binding("CanEdit"));
+        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("OverrideOptions"));
+        options.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOverrideOption"));
 
         var notes = new TextBox
         {
@@ -234,15 +234,15 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
             TextWrapping = TextWrapping.Wrap,
             PlaceholderText = AppText.Get("ReleaseImagePanel_Notes_Watermark")
         };
-        notes.Bind(IsEnabledProperty, new ReflectionBinding("CanEdit"));
+        notes.Bind(IsEnabledProperty, new Binding("CanEdit"));
         // TwoWay makes each edit in the notes box write back to OverrideNotes.
-        notes.Bind(TextBox.TextProperty, new ReflectionBinding("OverrideNotes") { Mode = BindingMode.TwoWay });
+        notes.Bind(TextBox.TextProperty, new Binding("OverrideNotes") { Mode = BindingMode.TwoWay });
 
         var saveButton = CreateIconButton("Common_Save", "IconSaveGeometry", SaveOverrideButton_Click);
-        saveButton.Bind(IsEnabledProperty, new ReflectionBinding("CanSaveOverrideChanges"));
+        saveButton.Bind(IsEnabledProperty, new Binding("CanSaveOverrideChanges"));
 
         var restoreButton = CreateIconButton("Common_Restore", "IconRevertGeometry", RestoreOverrideButton_Click);
-        restoreButton.Bind(IsEnabledProperty, new ReflectionBinding("CanRestoreOverrideChanges"));
+        restoreButton.Bind(IsEnabledProperty, new Binding("CanRestoreOverrideChanges"));
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.Children.Add(saveButton);
@@ -259,11 +259,11 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
     private static StackPanel CreateBusyIndicator()
     {
         var busyText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        busyText.Bind(TextBlock.TextProperty, new ReflectionBinding("BusyText"));
+        busyText.Bind(TextBlock.TextProperty, new Binding("BusyText"));
         BindSecondaryForeground(busyText);
 
         var indicator = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        indicator.Bind(IsVisibleProperty, new ReflectionBinding("IsBusy"));
+        indicator.Bind(IsVisibleProperty, new Binding("IsBusy"));
         // The progress bar is indeterminate, so it shows only that work is running, not how far it
         // has got. BusyText carries any detail.
         indicator.Children.Add(new ProgressBar

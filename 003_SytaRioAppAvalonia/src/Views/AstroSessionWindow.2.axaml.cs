@@ -60,7 +60,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
             FontWeight = FontWeight.SemiBold
         };
         BindResource(titleText, TextBlock.ForegroundProperty, "AppTitleBarForegroundBrush");
-        titleText.Bind(TextBlock.TextProperty, new ReflectionBinding(nameof(Title)));
+        titleText.Bind(TextBlock.TextProperty, new Binding(nameof(Title)));
 
         var closeIcon = new ShapePath
         {
@@ -125,13 +125,13 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
         toolbar.Children.Add(CreateToolbarSeparator());
 
         var integrateButton = CreateActionButton("Astro_Action_Integrate", IntegrateButton_Click, "CanIntegrate");
-        integrateButton.Bind(ToolTip.TipProperty, new ReflectionBinding("IntegrateToolTip"));
+        integrateButton.Bind(ToolTip.TipProperty, new Binding("IntegrationBlockedReason"));
         toolbar.Children.Add(integrateButton);
 
         toolbar.Children.Add(CreateToolbarSeparator());
 
-        toolbar.Children.Add(CreateActionButton("Astro_Action_KeepSelected", KeepSelectedButton_Click, "HasSelectedFrames"));
-        toolbar.Children.Add(CreateActionButton("Astro_Action_RejectSelected", RejectSelectedButton_Click, "HasSelectedFrames"));
+        toolbar.Children.Add(CreateActionButton("Astro_Action_KeepSelected", KeepSelectedButton_Click, "HasSelection"));
+        toolbar.Children.Add(CreateActionButton("Astro_Action_RejectSelected", RejectSelectedButton_Click, "HasSelection"));
         toolbar.Children.Add(CreateActionButton("Astro_Action_ClearChoices", ClearChoicesButton_Click, "HasSelectedSession"));
 
         var toolbarBorder = new Border
@@ -167,11 +167,11 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
             Text = Tr("Astro_Sessions_Empty")
         };
         DockPanel.SetDock(sessionsEmpty, Dock.Top);
-        sessionsEmpty.Bind(IsVisibleProperty, new ReflectionBinding("HasNoSessions"));
+        sessionsEmpty.Bind(IsVisibleProperty, new Binding("HasNoSessions"));
 
         SessionsList = new ListBox { Name = "SessionsList" };
-        SessionsList.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Sessions"));
-        SessionsList.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("SelectedSession"));
+        SessionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sessions"));
+        SessionsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSession"));
         SessionsList.SelectionChanged += SessionsList_SelectionChanged;
         SessionsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSessionListItem());
 
@@ -209,7 +209,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
             SelectionMode = DataGridSelectionMode.Extended
         };
-        FramesGrid.Bind(DataGrid.ItemsSourceProperty, new ReflectionBinding("Frames"));
+        FramesGrid.Bind(DataGrid.ItemsSourceProperty, new Binding("Frames"));
         ScrollViewer.SetHorizontalScrollBarVisibility(FramesGrid, ScrollBarVisibility.Auto);
         FramesGrid.DoubleTapped += FramesGrid_DoubleTapped;
         FramesGrid.SelectionChanged += FramesGrid_SelectionChanged;
@@ -262,7 +262,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
 
         // ── Barra de status ──────────────────────────────────────────────────
         var statusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        statusText.Bind(TextBlock.TextProperty, new ReflectionBinding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
 
         var statusDetailText = new TextBlock
         {
@@ -271,7 +271,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
             TextWrapping = TextWrapping.Wrap,
             MaxLines = 3
         };
-        statusDetailText.Bind(TextBlock.TextProperty, new ReflectionBinding("StatusDetail"));
+        statusDetailText.Bind(TextBlock.TextProperty, new Binding("ExplanationText"));
 
         var statusTexts = new StackPanel { Spacing = 2 };
         statusTexts.Children.Add(statusText);
@@ -286,9 +286,9 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
             Maximum = 1
         };
         Grid.SetColumn(progressBar, 1);
-        progressBar.Bind(RangeBase.ValueProperty, new ReflectionBinding("ProgressValue"));
-        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new ReflectionBinding("IsProgressIndeterminate"));
-        progressBar.Bind(IsVisibleProperty, new ReflectionBinding("IsProgressVisible"));
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("Progress"));
+        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+        progressBar.Bind(IsVisibleProperty, new Binding("IsBusy"));
 
         var statusGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         statusGrid.Children.Add(statusTexts);
@@ -315,7 +315,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
     }
 
     private static string Tr(string key) =>
-        SytaRio.App.Avalonia.Helpers.TranslationService.Instance[key];
+        SytaRio.App.Avalonia.Localization.Localizer.Instance[key];
 
     /// <summary>
     /// Binds to the resource observable so the brush follows theme changes instead of being read
@@ -331,7 +331,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
     {
         var button = new Button { Content = Tr(textKey) };
         button.Click += onClick;
-        button.Bind(IsEnabledProperty, new ReflectionBinding(isEnabledPath));
+        button.Bind(IsEnabledProperty, new Binding(isEnabledPath));
         return button;
     }
 
@@ -356,7 +356,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
         {
             Width = new DataGridLength(width),
             Header = Tr(headerKey),
-            Binding = new ReflectionBinding(bindingPath)
+            Binding = new Binding(bindingPath)
         };
         if (sortMemberPath != null)
             column.SortMemberPath = sortMemberPath;

@@ -275,8 +275,8 @@ namespace SytaRio.App.Avalonia.Views
                 Converter = BoolConverters.And,
                 Bindings =
                 {
-                    new ReflectionBinding("!HasResourceNodes"),
-                    new ReflectionBinding("!IsLoadingResources")
+                    new Binding("!HasResourceNodes"),
+                    new Binding("!IsLoadingResources")
                 }
             });
             resourceContent.Children.Add(noResourcesText);
@@ -291,7 +291,7 @@ namespace SytaRio.App.Avalonia.Views
 
             resourceTree.Styles.Add(CreateStyle(
                 x => x.OfType<TreeViewItem>(),
-                new Setter(TreeViewItem.IsExpandedProperty, new ReflectionBinding("IsExpanded") { Mode = BindingMode.TwoWay })));
+                new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay })));
             resourceTree.Styles.Add(CreateStyle(
                 x => x.OfType<PathIcon>().Class("resource-kind"),
                 new Setter(PathIcon.DataProperty, DynamicResource(PathIcon.DataProperty, "FolderClosedGeometry"))));
@@ -497,7 +497,7 @@ namespace SytaRio.App.Avalonia.Views
 
         private static void BindPath(AvaloniaObject target, AvaloniaProperty property, string path, BindingMode mode = BindingMode.Default)
         {
-            target.Bind(property, new ReflectionBinding(path) { Mode = mode });
+            target.Bind(property, new Binding(path) { Mode = mode });
         }
 
         private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)

@@ -46,6 +46,9 @@ public partial class OperationProgressWindow : Window
         HintTextBlock.IsVisible = !string.IsNullOrWhiteSpace(hint);
     }
 
+    /// <summary>Shows the time left (or what stands in for it) on the hint line.</summary>
+    public void UpdateRemaining(string remaining) => SetHint(remaining);
+
     public void SetCancelable(bool isCancelable)
     {
         CancelButton.IsVisible = isCancelable;
