@@ -8,8 +8,6 @@ using Avalonia.Media.Imaging;
 using Color = Avalonia.Media.Color;
 using Avalonia.Platform;
 using SytaRio.App.Avalonia.Localization;
-using SytaRio.AI.Connections;
-using SytaRio.AI.Models;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;
@@ -17,12 +15,14 @@ using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.Formats;
 using SytaRio.Services.Imaging.Formats.Jpeg;
 using SytaRio.Services.Imaging.Processing;
+using SytaRio.Services.Imaging.Formats;
 using System.Buffers;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using Color = Avalonia.Media.Color;
 
 namespace SytaRio.App.Avalonia.Views;
 

@@ -10,7 +10,6 @@ using Color = Avalonia.Media.Color;
 using SytaRio.AI;
 using SytaRio.AI.Abstractions;
 using SytaRio.App.Avalonia.Services;
-using SytaRio.Core.Data;
 using SytaRio.Core.Engine;
 using SytaRio.Core.Models;
 using SytaRio.Services.Imaging;

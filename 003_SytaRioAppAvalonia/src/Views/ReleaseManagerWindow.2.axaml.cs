@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Services;
 using IOPath = System.IO.Path;
 
@@ -35,7 +34,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
     private void InitializeComponent()
     {
         SetLocalized(this, TitleProperty, "ReleaseManagerWindow_Title");
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Width = 900;
         Height = 640;
