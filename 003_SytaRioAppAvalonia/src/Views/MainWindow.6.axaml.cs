@@ -396,7 +396,7 @@ public partial class MainWindow : Window
 
     private async void CheckForUpdatesMenuItem_Click(object? sender, RoutedEventArgs e)
     {
-        await CheckForApplicationUpdatesAsync(forcePrompt: true, showNoUpdateMessage: true);
+        await CheckForApplicationUpdatesAsync(force: true, showResult: true);
     }
 
     private void LicenseInfoMenuItem_Click(object? sender, RoutedEventArgs e)
