@@ -11,8 +11,6 @@ using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Services.Interfaces;
-using SytaRio.Services.Interfaces.Common;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using SytaRio.Core.AI;
 using System.IO;
 using Avalonia;
 using Avalonia.Controls;
@@ -15,12 +14,6 @@ using Avalonia.Platform.Storage;
 using AvaloniaApp = Avalonia.Application;
 using PathShape = Avalonia.Controls.Shapes.Path;
 using SytaRio.Services;
-using SytaRio.Core.Database.Models;
-using SytaRio.Core.Database.Repositories;
-using SytaRio.Core.Services;
-using SytaRio.Core.Services.Viewer;
-using SytaRio.Avalonia.Services;
-using SytaRio.Avalonia.ViewModels;
 
 namespace SytaRio.App.Avalonia.Views;
 

@@ -6,12 +6,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SytaRio.Astro;
-using SytaRio.Core.Geometry;
 using SytaRio.Core.Models;
-using SytaRio.Core.Services;
 using SytaRio.Data;
 using System.Collections.Concurrent;
-using MetadataClearPolicy = SytaRio.App.Avalonia.Models.MetadataClearPolicy;
 
 namespace SytaRio.App.Avalonia.Views;
 

@@ -358,10 +358,10 @@ public partial class MainWindow
         Dispatcher.UIThread.Post(() => EnsureKeyboardZoneFocus(zone), DispatcherPriority.Input);
     }
 
-    private void Window_ZoneGotFocus(object? sender, FocusChangedEventArgs e)
+    private void Window_ZoneGotFocus(object? sender, GotFocusEventArgs e)
     {
-        // Falls back to the newly focused element when the event has no visual source.
-        var zone = ResolveKeyboardZone(e.Source as Visual ?? e.NewFocusedElement as Visual);
+        // The source of a focus event is the newly focused element.
+        var zone = ResolveKeyboardZone(e.Source as Visual);
         // Menu focus does not change the zone here. Only opening a menu or a press on the menu bar
         // enters the menu zone.
         if (zone is KeyboardZone.None or KeyboardZone.Menu)
