@@ -167,7 +167,7 @@ public sealed class AvaloniaAppBootstrapper : IDisposable
             engineClient,
             null,
             callback => Dispatcher.UIThread.Post(callback),
-            engineManagesCatalogDatabase: true);
+            pollEvents: true);
         services.AddSingleton<ILibraryService>(engineRemote.Create<ILibraryService>());
         services.AddSingleton<INavigationStateService>(engineRemote.Create<INavigationStateService>());
         services.AddSingleton<IAttributionQueueService>(engineRemote.Create<IAttributionQueueService>());

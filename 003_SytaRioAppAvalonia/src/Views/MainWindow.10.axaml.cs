@@ -432,10 +432,10 @@ public partial class MainWindow : Window
         var capabilityCheckCompleted = await RunWithProgressWindowAsync(
             Localizer.Tr("MainWindow_Timelapse_Title"),
             Localizer.Tr("MainWindow_Timelapse_Checking"),
-            progressMax: 0,
-            isCancellable: true,
+            totalSteps: 0,
+            isCancelable: true,
             hint: null,
-            work: async (_, ct) => capability = await timelapseService.GetEncoderCapabilityAsync(ct).ConfigureAwait(true));
+            action: async (_, ct) => capability = await timelapseService.GetEncoderCapabilityAsync(ct).ConfigureAwait(true));
 
         // Cancelled or no answer: quit without a message.
         if (!capabilityCheckCompleted || capability is null)
@@ -474,10 +474,10 @@ public partial class MainWindow : Window
             var analysisCompleted = await RunWithProgressWindowAsync(
                 Localizer.Tr("MainWindow_Timelapse_Title"),
                 Localizer.Tr("MainWindow_Timelapse_Checking"),
-                progressMax: sources.Count,
-                isCancellable: true,
+                totalSteps: sources.Count,
+                isCancelable: true,
                 hint: null,
-                work: async (progress, ct) =>
+                action: async (progress, ct) =>
                 {
                     var ordering = new Progress<TimelapseProgress>(p => progress.Report(MapTimelapseProgress(p)));
                     series = await timelapseService
@@ -516,10 +516,10 @@ public partial class MainWindow : Window
                 await RunWithProgressWindowAsync(
                     Localizer.Tr("MainWindow_Timelapse_Title"),
                     Localizer.Tr("MainWindow_Timelapse_Encoding"),
-                    progressMax: series.Frames.Count,
-                    isCancellable: true,
+                    totalSteps: series.Frames.Count,
+                    isCancelable: true,
                     hint: Localizer.Tr("MainWindow_Timelapse_Hint"),
-                    work: async (progress, ct) =>
+                    action: async (progress, ct) =>
                     {
                         var encoding = new Progress<TimelapseProgress>(p => progress.Report(MapTimelapseProgress(p)));
                         result = await timelapseService

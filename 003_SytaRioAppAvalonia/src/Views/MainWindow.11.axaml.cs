@@ -118,7 +118,7 @@ public partial class MainWindow : Window
                 int total = reserved.Count;
                 await RunWithProgressWindowAsync(Tr("MainWindow_UpscaleX4_Title"),
                     Tr("MainWindow_UpscaleX4_Preparing"), 100,
-                    determinate: true,
+                    isCancelable: true,
                     Tr("MainWindow_UpscaleX4_Hint"),
                     async (progress, ct) =>
                     {

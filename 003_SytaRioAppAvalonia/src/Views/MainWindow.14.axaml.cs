@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             selectedPaths.Count == 1
                 ? Localizer.Tr("MainWindow_RemoveWeakAi_ConfirmSingle")
                 : Localizer.TrFormat("MainWindow_RemoveWeakAi_ConfirmMultipleFormat", selectedPaths.Count),
-            watermarkOption: null);
+            confirmLabel: null);
 
         if (!confirmed)
             return;
@@ -82,9 +82,9 @@ public partial class MainWindow : Window
             Localizer.Tr("MainWindow_RemoveWeakAi_Title"),
             Localizer.Tr("MainWindow_RemoveWeakAi_Preparing"),
             selectedPaths.Count,
-            allowCancel: true,
+            isCancelable: true,
             hint: Localizer.Tr("MainWindow_RemoveWeakAi_Hint"),
-            workAction: async (progress, token) =>
+            action: async (progress, token) =>
             {
                 var current = 0;
                 foreach (var path in selectedPaths)

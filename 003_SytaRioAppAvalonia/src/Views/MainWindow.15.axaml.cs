@@ -88,14 +88,14 @@ public partial class MainWindow : Window
         {
             if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.C)
             {
-                await CopySelectedFolderToClipboardAsync(move: false);
+                await CopySelectedFolderToClipboardAsync(cut: false);
                 e.Handled = true;
                 return;
             }
 
             if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.X)
             {
-                await CopySelectedFolderToClipboardAsync(move: true);
+                await CopySelectedFolderToClipboardAsync(cut: true);
                 e.Handled = true;
                 return;
             }
@@ -173,14 +173,14 @@ public partial class MainWindow : Window
 
         if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.C)
         {
-            await CopySelectedImagesToClipboardAsync(move: false);
+            await CopySelectedImagesToClipboardAsync(cut: false);
             e.Handled = true;
             return;
         }
 
         if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.X)
         {
-            await CopySelectedImagesToClipboardAsync(move: true);
+            await CopySelectedImagesToClipboardAsync(cut: true);
             e.Handled = true;
             return;
         }

@@ -273,9 +273,9 @@ public partial class MainWindow
         var completed = await RunWithProgressWindowAsync(
             Localizer.Tr("MainWindow_RecreateThumbnails_Title"),
             Localizer.Tr("MainWindow_RecreateThumbnails_Preparing"),
-            total, indeterminate: true,
-            onCancel: null,
-            work: async (progress, token) =>
+            total, isCancelable: true,
+            hint: null,
+            action: async (progress, token) =>
             {
                 cancellationToken = token;
                 await viewModel.RefreshSelectedThumbnailsAsync((status, done) =>

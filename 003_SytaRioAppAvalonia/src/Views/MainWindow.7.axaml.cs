@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             // the top.
             if (preservedOffsetY > 0.5)
             {
-                RestoreGridScrollOffset(preservedOffsetY, resetFocus: false);
+                RestoreGridScrollOffset(preservedOffsetY, pinToBottom: false);
             }
 
             // The rename succeeds even when related sidecar files need attention. In that case a
@@ -712,7 +712,7 @@ public partial class MainWindow : Window
             // The rebuild completes synchronously inside ApplyCustomOrder; the restore it
             // performs internally runs too early and the grid's own relayout resets the
             // offset to 0. Re-anchor once the rebuild has settled.
-            RestoreGridScrollOffset(preservedOffsetY, resetFocus: false);
+            RestoreGridScrollOffset(preservedOffsetY, pinToBottom: false);
         }
     }
 }

@@ -117,8 +117,8 @@ public partial class MainWindow
                 Localizer.Tr("MainWindow_TrimEdges_Title"),
                 Localizer.Tr("MainWindow_TrimEdges_Preparing"),
                 sources.Count,
-                cancellable: true,
-                operationHint: Localizer.Tr("MainWindow_TrimEdges_Hint"),
+                isCancelable: true,
+                hint: Localizer.Tr("MainWindow_TrimEdges_Hint"),
                 async (progress, ct) =>
                 {
                     for (var index = 0; index < sources.Count; index++)

@@ -472,7 +472,7 @@ public partial class MainWindow
             return;
         }
 
-        TransferPayload payload = ReadDragPayload(e.DataTransfer, preview: true);
+        TransferPayload payload = ReadDragPayload(e.DataTransfer, defaultMove: true);
 
         if (IsPreviewDragPayload(payload))
         {
@@ -544,7 +544,7 @@ public partial class MainWindow
             return;
         }
 
-        TransferPayload payload = ReadDragPayload(e.DataTransfer, preview: true);
+        TransferPayload payload = ReadDragPayload(e.DataTransfer, defaultMove: true);
         if (IsPreviewDragPayload(payload))
         {
             // Marks the internal drag as consumed here before any early exit.

@@ -513,7 +513,7 @@ public partial class MainWindow
     {
         UpdateDragGhostPosition();
 
-        var payload = ReadDragPayload(e.DataTransfer, preferApplicationValue: true);
+        var payload = ReadDragPayload(e.DataTransfer, defaultMove: true);
         // Reordering is decided only for in-app preview payloads over a card; any other payload
         // falls through to external-file or folder feedback.
         if (sender is Control { Tag: ImageFileItem targetImage } && IsPreviewDragPayload(payload))
@@ -561,7 +561,7 @@ public partial class MainWindow
     {
         // Auto-scroll stops first so the grid does not move while the drop is being applied.
         StopDragAutoScroll();
-        var payload = ReadDragPayload(e.DataTransfer, preferApplicationValue: true);
+        var payload = ReadDragPayload(e.DataTransfer, defaultMove: true);
         if (sender is Control { Tag: ImageFileItem targetImage } && IsPreviewDragPayload(payload))
         {
             // Set before the plan check so the drag source sees the drop as handled even when the

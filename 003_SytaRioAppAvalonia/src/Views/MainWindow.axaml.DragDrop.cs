@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         try
         {
             var paths = transferImages.Select(image => image.FilePath).ToArray();
-            preparedSource = await PrepareDragSourceAsync(paths, isInternal: false);
+            preparedSource = await PrepareDragSourceAsync(paths, folders: false);
             // A newer press replaces dragStartEventArgs while awaits are pending; in that case
             // this drag is abandoned.
             if (!ReferenceEquals(dragStartEventArgs, startArgs))
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
                 return false;
             }
 
-            var data = await CreateTransferDataAsync(paths, ownsLifetime: true, PreviewGridDragSource, false, preparedSource.Grant);
+            var data = await CreateTransferDataAsync(paths, move: true, PreviewGridDragSource, false, preparedSource.Grant);
             if (!ReferenceEquals(dragStartEventArgs, startArgs))
             {
                 // The data object was never handed to DoDragDropAsync, so it must be disposed
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             ShowDragGhost(transferImages);
             // The in-process payload is valid only while the native drag runs and is cleared in
             // the finally even if the drag throws.
-            nativePreviewDragPayload = new TransferPayload(paths, isInternal: true, PreviewGridDragSource, transferOriginId, preparedSource.Grant?.GrantId);
+            nativePreviewDragPayload = new TransferPayload(paths, Move: true, PreviewGridDragSource, transferOriginId, preparedSource.Grant?.GrantId);
             UiStallWatchdog.Mark("native image drag entered");
             DragDropEffects effect;
             try
@@ -190,8 +190,8 @@ public partial class MainWindow : Window
         DragSourcePreparation? preparedSource = null;
         try
         {
-            preparedSource = await PrepareDragSourceAsync(new[] { candidate.FullPath }, isInternal: true);
-            var data = await CreateTransferDataAsync(new[] { candidate.FullPath }, ownsLifetime: true, FolderTreeDragSource, false, preparedSource.Grant);
+            preparedSource = await PrepareDragSourceAsync(new[] { candidate.FullPath }, folders: true);
+            var data = await CreateTransferDataAsync(new[] { candidate.FullPath }, move: true, FolderTreeDragSource, false, preparedSource.Grant);
             // As with image drags, a replaced press abandons this drag and disposes the unused
             // data.
             if (!ReferenceEquals(folderDragStartArgs, startArgs))

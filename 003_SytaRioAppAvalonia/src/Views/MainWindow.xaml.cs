@@ -105,7 +105,7 @@ public partial class MainWindow : Window
     private static Button CreateDialogButton(
         string text,
         Action action,
-        bool isDefault = false,
+        bool isPrimary = false,
         bool isCancel = false)
     {
         var button = new Button
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             Content = text,
             MinWidth = 82,
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            IsDefault = isDefault,
+            IsDefault = isPrimary,
             IsCancel = isCancel
         };
         button.Click += (_, _) => action();
