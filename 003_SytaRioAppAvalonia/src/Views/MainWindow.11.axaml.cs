@@ -12,12 +12,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using SytaRio.App.Avalonia.Announcements;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Services;
-using SytaRio.Core.Events;
 using SytaRio.Core.Interfaces;
 using SytaRio.Services.VisualIntelligence;
 using Serilog;
@@ -120,7 +118,7 @@ public partial class MainWindow : Window
                 int total = reserved.Count;
                 await RunWithProgressWindowAsync(Tr("MainWindow_UpscaleX4_Title"),
                     Tr("MainWindow_UpscaleX4_Preparing"), 100,
-                    determinate: true,
+                    isCancelable: true,
                     Tr("MainWindow_UpscaleX4_Hint"),
                     async (progress, ct) =>
                     {

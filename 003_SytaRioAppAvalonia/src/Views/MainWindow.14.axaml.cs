@@ -11,8 +11,6 @@ using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.ViewModels;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
-using SytaRio.Services.Interfaces;
-using SytaRio.Services.Interfaces.Common;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
@@ -65,7 +63,7 @@ public partial class MainWindow : Window
             selectedPaths.Count == 1
                 ? Localizer.Tr("MainWindow_RemoveWeakAi_ConfirmSingle")
                 : Localizer.TrFormat("MainWindow_RemoveWeakAi_ConfirmMultipleFormat", selectedPaths.Count),
-            watermarkOption: null);
+            confirmLabel: null);
 
         if (!confirmed)
             return;
@@ -84,9 +82,9 @@ public partial class MainWindow : Window
             Localizer.Tr("MainWindow_RemoveWeakAi_Title"),
             Localizer.Tr("MainWindow_RemoveWeakAi_Preparing"),
             selectedPaths.Count,
-            allowCancel: true,
+            isCancelable: true,
             hint: Localizer.Tr("MainWindow_RemoveWeakAi_Hint"),
-            workAction: async (progress, token) =>
+            action: async (progress, token) =>
             {
                 var current = 0;
                 foreach (var path in selectedPaths)

@@ -13,26 +13,19 @@ using Avalonia.Media.Imaging;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using SytaRio.App.Avalonia.Behaviors;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.App.Avalonia.Controls;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.Core.Models;
-using AppIcons = SytaRio.App.Avalonia.Icons.MaterialIconFactory.Icons;
 using SytaRio.App.Avalonia.Converters;
 using SytaRio.App.Avalonia.Localization;
-using SytaRio.App.Avalonia.Services.Platform;
 using Avalonia.Controls.Primitives;
 using Avalonia.Threading;
-using SytaRio.Astro.DeepSky;
 using SytaRio.Astro.Imaging;
 using SytaRio.Core.Engine;
 using SytaRio.App.Avalonia.ViewModels;
-using SytaRio.Core.Imaging;
 using SytaRio.Core.Interfaces;
-using SytaRio.Core.Tagging;
 using SytaRio.Data;
-using SytaRio.Data.Catalog;
 using SytaRio.Data.Connection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -112,7 +105,7 @@ public partial class MainWindow : Window
     private static Button CreateDialogButton(
         string text,
         Action action,
-        bool isDefault = false,
+        bool isPrimary = false,
         bool isCancel = false)
     {
         var button = new Button
@@ -120,7 +113,7 @@ public partial class MainWindow : Window
             Content = text,
             MinWidth = 82,
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            IsDefault = isDefault,
+            IsDefault = isPrimary,
             IsCancel = isCancel
         };
         button.Click += (_, _) => action();
