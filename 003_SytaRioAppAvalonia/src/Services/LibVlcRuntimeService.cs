@@ -134,7 +134,7 @@ public sealed class LibVlcRuntimeService : IDisposable
 
             try
             {
-                Core.Initialize();
+                LibVLCSharp.Shared.Core.Initialize();
                 // Suppresses console output and the title and on-screen overlays drawn over the
                 // embedded video.
                 _libVlc = new LibVLC("--quiet", "--no-video-title-show", "--no-osd");

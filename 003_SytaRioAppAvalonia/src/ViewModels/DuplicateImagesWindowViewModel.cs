@@ -424,7 +424,7 @@ public sealed class DuplicateImagesWindowViewModel : ObservableObject, IDisposab
 
         foreach (var root in roots)
         {
-            root.RestoreState();
+            root.RestoreState(false);
         }
 
         // Network roots are listed first, and the rest are ordered by name with the platform's

@@ -25,25 +25,9 @@ public partial class FileTransferHistoryDialog : Window
         BodyText.Text = Localizer.Instance.Format(
             request.DestinationKeepsHistory ? "FileTransferHistory_KeepsHistoryBodyFormat" : "FileTransferHistory_NoHistoryBodyFormat",
             request.VersionCount,
-            FormatSize(request.VersionBytes));
+            ByteSizeFormatter.Format(request.VersionBytes));
         KeepCleanOriginalButton.IsDefault = request.DestinationKeepsHistory;
         SwapPasteTimeButton.IsDefault = !request.DestinationKeepsHistory;
-    }
-
-    /// <summary>One decimal place from 1024 bytes up, e.g. 1536 gives "1.5 KB".</summary>
-    private static string FormatSize(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = bytes;
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return unit == 0
-            ? $"{bytes} B"
-            : $"{value.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture)} {units[unit]}";
     }
 
     private void KeepCleanOriginalButton_Click(object? sender, RoutedEventArgs e) => Close(FileTransferHistoryAction.KeepCleanOriginalBothDates);
