@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using SytaRio.App.Avalonia.Views;
 using SytaRio.Core.Interfaces;
-using SytaRio.Services.Licensing;
 
 namespace SytaRio.App.Avalonia;
 
@@ -24,7 +23,7 @@ internal static class TrialFeatureGuard
         {
             // The trial's state is read afresh, so an expiry since the last look counts now.
             gate.Refresh();
-            allowed = gate is EntitlementGate entitlement ? entitlement.IsEntitled(module) : gate.AiFeaturesEnabled;
+            allowed = gate.IsEntitled(module);
         }
 
         if (allowed)
