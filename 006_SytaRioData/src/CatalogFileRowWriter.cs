@@ -1,4 +1,5 @@
 using Dapper;
+using Microsoft.Data.Sqlite;
 using SytaRio.Data.Connection;
 
 namespace SytaRio.Data;
@@ -53,6 +54,22 @@ public static class CatalogFileRowWriter
                 PixelSha256 = pixelSha256,
                 HashedAtUtc = DateTime.UtcNow.ToString("O")
             }, ct);
+
+    /// <summary>Rebuilds the filter index entries of the given rows on an open connection.</summary>
+    internal static Task RefreshFilterIndexAsync(
+        SqliteConnection connection,
+        SqliteTransaction? transaction,
+        IReadOnlyList<string> relativePaths,
+        CancellationToken ct = default)
+        => CatalogService.UpsertFileFilterIndexForRelativePathsAsync(connection, transaction, relativePaths, ct);
+
+    /// <summary>Drops the filter index entries of the given paths on an open connection.</summary>
+    internal static Task RemoveFilterIndexAsync(
+        SqliteConnection connection,
+        SqliteTransaction? transaction,
+        IReadOnlyList<string> relativePaths,
+        CancellationToken ct = default)
+        => CatalogService.DeleteFileFilterIndexEntriesAsync(connection, transaction, relativePaths, ct);
 
     private static Task ExecuteAsync(string databasePath, string sql, object parameters, CancellationToken ct)
         => SqliteWriteCoordinator.RunSerializedAsync(databasePath, async writeCt =>

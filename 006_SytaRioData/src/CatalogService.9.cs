@@ -470,7 +470,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                 appMetadataJson,
                 indexedAt,
                 sections,
-                FileMetadataService.IsRawFileExtension(Path.GetExtension(filePath)));
+                MediaFileSupport.IsRawExtension(Path.GetExtension(filePath)));
         }
 
         // Only the first reference's database is named here, although all candidate relative paths

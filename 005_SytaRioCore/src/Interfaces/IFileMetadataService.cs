@@ -41,6 +41,18 @@ public interface IFileMetadataService
     /// It takes the same three JSON parts as CreateDocumentFromStorage, so a hash and a document
     /// can come from one stored row. Any part may be null.
     /// </summary>
+    /// <summary>
+    /// A document for the file built from its path alone, without reading the file.
+    /// </summary>
+    FileMetadataDocument CreateDocument(string filePath)
+        => CreateDocumentFromStorage(filePath, null, null, null);
+
+    /// <summary>
+    /// Reads the file's metadata from the file itself (the catalogue's fallback when it has no row).
+    /// </summary>
+    Task<FileMetadataDocument> GetFileMetadataAsync(string filePath, FileMetadataSections sections, CancellationToken ct = default)
+        => LoadAsync(filePath, ct);
+
     string ComputeStorageHash(string? exifJson, string? iptcJson, string? appMetadataJson);
     Task<FileMetadataField> UpdateFieldAsync(string filePath, FileMetadataField field, string newValue, CancellationToken ct = default);
     Task<IReadOnlyList<FileMetadataField>> UpdateFieldsAsync(string filePath, IReadOnlyList<FileMetadataFieldUpdate> updates, CancellationToken ct = default);

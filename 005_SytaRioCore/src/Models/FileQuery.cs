@@ -96,4 +96,6 @@ public sealed class RenamedFile
 {
     public required string OldRelativePath { get; init; }
     public required string NewRelativePath { get; init; }
+    /// <summary>The file's full path at its new place.</summary>
+    public string? FilePath { get; init; }
 }

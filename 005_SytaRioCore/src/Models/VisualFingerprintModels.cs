@@ -40,6 +40,8 @@ public sealed class VisualFingerprintComputationResult
 public sealed class VisualFingerprintRecord
 {
     public required Guid Id { get; init; }
+    /// <summary>The stored fingerprint_id: <see cref="Id"/> as text, null while Id is empty.</summary>
+    public string? FingerprintId => Id == Guid.Empty ? null : Id.ToString();
     public required Guid MediaFileId { get; init; }
     public required string FingerprintType { get; init; }
     public required string FingerprintProfile { get; init; }
