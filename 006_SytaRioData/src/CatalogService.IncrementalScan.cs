@@ -11,19 +11,23 @@ public sealed partial class CatalogService
     /// <summary>
     /// Starts one incremental scan of the folder on the thread pool, so StartIncrementalScan
     /// returns at once; the task ends when the scan (and any queued follow-up request) is done.
+    /// The scan counts as active from this call on, so WaitForActiveScansAsync covers it.
     /// </summary>
     private Task StartIncrementalScanCoreAsync(string folderPath, IReadOnlyList<string> prioritizedRelativePaths, CancellationToken scanToken)
-        => Task.Run(() => RunIncrementalScanCoreAsync(folderPath, prioritizedRelativePaths, scanToken), CancellationToken.None);
+    {
+        BeginScanOperation();
+        return Task.Run(() => RunIncrementalScanCoreAsync(folderPath, prioritizedRelativePaths, scanToken), CancellationToken.None);
+    }
 
     /// <summary>
     /// Scans folderPath against the current catalogue while that folder is still current.
-    /// Cancellation reports "Paused"; an unavailable drive marks the catalogue for a rescan.
+    /// Cancellation reports "Paused"; an unavailable drive marks the catalogue for a rescan. Ends
+    /// the scan operation its starter began.
     /// </summary>
     private async Task RunIncrementalScanCoreAsync(string folderPath, IReadOnlyList<string> prioritizedRelativePaths, CancellationToken scanToken)
     {
         var scanRunId = Interlocked.Increment(ref _nextIncrementalScanRunId);
         RawMetadataWorkQueue? rawMetadataQueue = null;
-        BeginScanOperation();
         try
         {
             await using var folderAccess = await CatalogWorkAccess.AcquireFoldersAsync([folderPath], scanToken).ConfigureAwait(false);

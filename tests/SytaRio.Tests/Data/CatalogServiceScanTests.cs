@@ -103,6 +103,27 @@ public sealed class CatalogServiceScanTests
     }
 
     [Fact]
+    public async Task The_incremental_scan_the_desktop_starts_indexes_the_folder_in_the_background()
+    {
+        using var temp = new TempFolder();
+        var (catalog, photos) = await OpenAsync(temp);
+        Write(photos, "a.jpg", 100, DateTime.UtcNow);
+        Write(photos, "b.mp4", 100, DateTime.UtcNow);
+        await catalog.OpenAsync(photos);
+        var updated = new List<string>();
+        catalog.CatalogUpdated += (_, folder) => updated.Add(folder);
+
+        catalog.StartIncrementalScan(photos, ["b.mp4"]);
+        await catalog.WaitForActiveScansAsync().WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(["a.jpg", "b.mp4"], (await catalog.GetFilesAsync()).Select(f => f.RelativePath).Order());
+        Assert.Equal(2, catalog.Current!.FileCount);
+        Assert.False(catalog.Current.NeedsRescan);
+        Assert.Equal([photos], updated);
+        await catalog.CloseAsync();
+    }
+
+    [Fact]
     public async Task A_file_renamed_outside_the_program_keeps_its_row()
     {
         using var temp = new TempFolder();
