@@ -34,4 +34,24 @@ public sealed class AstroSessionRepositoryTests
         Assert.Equal(["m31-ha"], (await repository.GetSessionsAsync(database)).Select(s => s.SessionKey));
         Assert.Empty(await repository.GetFramesAsync(database, oiii.SessionId));
     }
+
+    [Theory]
+    [InlineData(AstroSessionInclusion.Keep)]
+    [InlineData(AstroSessionInclusion.Reject)]
+    public async Task A_choice_the_user_made_survives_grouping_the_sessions_again(AstroSessionInclusion choice)
+    {
+        using var temp = new TempFolder();
+        var database = temp.Combine("catalog.db");
+        var repository = new AstroSessionRepository();
+        await repository.ReplaceSessionsAsync(database, [Session("m31-ha", "a.fits", "b.fits")]);
+        var sessionId = Assert.Single(await repository.GetSessionsAsync(database)).SessionId;
+        await repository.SetInclusionAsync(database, sessionId, "b.fits", choice);
+
+        await repository.ReplaceSessionsAsync(database, [Session("m31-ha", "a.fits", "b.fits")]);
+
+        sessionId = Assert.Single(await repository.GetSessionsAsync(database)).SessionId;
+        var frames = await repository.GetFramesAsync(database, sessionId);
+        Assert.Equal(choice, Assert.Single(frames, f => f.RelativePath == "b.fits").Inclusion);
+        Assert.Equal(AstroSessionInclusion.Automatic, Assert.Single(frames, f => f.RelativePath == "a.fits").Inclusion);
+    }
 }
