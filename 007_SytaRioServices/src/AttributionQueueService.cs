@@ -575,15 +575,15 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
                         }
                         catch (OpenRouterQuotaUnavailableException quotaException) when (!itemCts.IsCancellationRequested && !ct.IsCancellationRequested)
                         {
-                            var resumeDelay = quotaException.RetryAfter > TimeSpan.Zero ? quotaException.RetryAfter : TimeSpan.FromSeconds(5);
+                            var quotaResumeDelay = quotaException.RetryAfter > TimeSpan.Zero ? quotaException.RetryAfter : TimeSpan.FromSeconds(5);
                             _logger.LogWarning(
                                 "AI attribution paused by OpenRouter quota. ItemId={ItemId} FilePath={FilePath} Reason={Reason} RetryAfter={RetryAfter}",
                                 claim.Item.ItemId,
                                 claim.Item.FilePath,
                                 quotaException.Reason,
-                                resumeDelay);
+                                quotaResumeDelay);
                             RaiseStateChanged();
-                            await Task.Delay(resumeDelay, itemCts.Token).ConfigureAwait(false);
+                            await Task.Delay(quotaResumeDelay, itemCts.Token).ConfigureAwait(false);
                         }
                     }
                 }
@@ -1266,7 +1266,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
             token = _stateChangedCts.Token;
         }
 
-        _ = Task.Run(async () =>
+        Task.Run(async () =>
         {
             try
             {

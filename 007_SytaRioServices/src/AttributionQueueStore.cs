@@ -807,8 +807,8 @@ LIMIT 1
     public async Task SetItemStatusAsync(
         Guid itemId,
         AttributionItemStatus status,
-        AttributionMetadataDraft? result,
-        string? error,
+        AttributionMetadataDraft? result = null,
+        string? error = null,
         CancellationToken ct = default)
     {
         await EnsureInitializedAsync(ct).ConfigureAwait(false);

@@ -5,5 +5,8 @@ public interface ITrialFeatureGate
 {
     bool AiFeaturesEnabled { get; }
 
+    /// <summary>Whether the licence or the trial currently grants the module ("core", "ai.tagging", ...).</summary>
+    bool IsEntitled(string module);
+
     void Refresh();
 }
