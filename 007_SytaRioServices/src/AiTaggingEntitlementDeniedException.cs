@@ -1,26 +1,19 @@
+using SytaRio.Core;
 using SytaRio.Core.Interfaces;
 
 namespace SytaRio.Services;
 
 /// <summary>
-/// Thrown before a paid AI-tagging step (a model call or a metadata apply) when neither the
-/// licence nor the trial grants the <c>ai.tagging</c> module any more.
+/// Raised when AI tagging is asked for while neither the licence nor the trial entitles the
+/// "ai.tagging" module. A missing gate entitles nothing.
 /// </summary>
-public sealed class AiTaggingEntitlementDeniedException : Exception
+public sealed class AiTaggingEntitlementDeniedException()
+    : InvalidOperationException("AI tagging is not available: the licence or trial does not include it.")
 {
-    public const string Module = "ai.tagging";
-
-    public AiTaggingEntitlementDeniedException()
-        : base("AI tagging is not available: the trial has ended and no licence grants it.")
-    {
-    }
-
-    /// <summary>Without a gate (tools and tests that build the services by hand) nothing is gated.</summary>
-    public static bool IsAllowed(ITrialFeatureGate? gate) => gate is null || gate.IsEntitled(Module);
+    public static bool IsAllowed(ITrialFeatureGate? gate) => gate?.IsEntitled(LicenseModules.AiTagging) == true;
 
     public static void ThrowIfDenied(ITrialFeatureGate? gate)
     {
-        if (!IsAllowed(gate))
-            throw new AiTaggingEntitlementDeniedException();
+        if (!IsAllowed(gate)) throw new AiTaggingEntitlementDeniedException();
     }
 }

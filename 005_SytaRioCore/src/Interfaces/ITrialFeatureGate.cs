@@ -5,7 +5,7 @@ public interface ITrialFeatureGate
 {
     bool AiFeaturesEnabled { get; }
 
-    /// <summary>Whether the licence or the trial currently grants the module ("core", "ai.tagging", ...).</summary>
+    /// <summary>Whether the module (see LicenseModules) may be used now.</summary>
     bool IsEntitled(string module);
 
     void Refresh();
