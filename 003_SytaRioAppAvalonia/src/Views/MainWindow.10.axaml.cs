@@ -155,7 +155,7 @@ public partial class MainWindow : Window
     }
 
     private async void RemoveWeakAiResultsMenuItem_Click(object? sender, RoutedEventArgs e)
-        => await RemoveWeakAiResultsForSelectionAsync();
+        => await RemoveWeakAiFromSelectedAsync();
 
     private void InitializeSearchCompletion()
     {

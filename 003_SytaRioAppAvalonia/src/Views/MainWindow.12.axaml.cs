@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
-using FluentIcons.Avalonia;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.ViewModels;

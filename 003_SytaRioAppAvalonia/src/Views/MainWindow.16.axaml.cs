@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -38,7 +39,7 @@ public partial class MainWindow : Window
         card.AddHandler(DragDrop.DragLeaveEvent, ImageCard_DragLeave, CardRouting);
         card.AddHandler(DragDrop.DropEvent, ImageCard_Drop, CardRouting);
         card.AddHandler(InputElement.TappedEvent, ImageCard_Tapped, CardRouting);
-        card.AddHandler(InputElement.ContextRequestedEvent, ImageCard_ContextRequested, CardRouting);
+        card.AddHandler(Control.ContextRequestedEvent, ImageCard_ContextRequested, CardRouting);
         card.AddHandler(InputElement.DoubleTappedEvent, ImageCard_DoubleTapped, CardRouting);
 
         // The root panel stacks the content, the selection overlay and the drop markers in the

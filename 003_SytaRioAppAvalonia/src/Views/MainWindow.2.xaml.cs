@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         DataFormat.CreateStringApplicationFormat("sytario.transfer-grant");
     // Filter-menu entries for the badge states the gallery can display,
     // so the user can isolate one state.
-    private static readonly (string Key, string Label)[] SupportedBadgeFilterOptions =
+    private static readonly (string Code, string Description)[] SupportedBadgeFilterOptions =
     [
         ("ai_draft", "AI attribution draft"),
         ("ai_error", "AI generation error"),

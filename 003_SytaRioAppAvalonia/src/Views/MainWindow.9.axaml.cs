@@ -497,7 +497,7 @@ public partial class MainWindow
                 Slider or
                 TabItem or
                 MenuItem or
-                ContextMenu or
+                global::Avalonia.Controls.ContextMenu or
                 FlyoutPresenter or
                 ScrollBar)
             {

@@ -61,7 +61,7 @@ public partial class MainWindow
         // this press has gone far enough to become a drag.
         dragCandidateImage = imageItem;
         dragStartEventArgs = e;
-        dragStartPoint = properties.Position;
+        dragStartPoint = e.GetPosition(this);
         // When the pressed card is already part of a multi-selection and no modifier is held,
         // collapsing to a single selection now would shrink the set about to be dragged. The
         // collapse is left to Tapped, which only fires if no drag starts.
@@ -77,8 +77,8 @@ public partial class MainWindow
             viewModel.SelectedFileCount,
             e.KeyModifiers,
             deferSingleSelection,
-            properties.Position.X,
-            properties.Position.Y);
+            e.GetPosition(this).X,
+            e.GetPosition(this).Y);
         if (!deferSingleSelection)
         {
             ApplyImageSelection(viewModel, imageItem, e.KeyModifiers);
@@ -161,7 +161,7 @@ public partial class MainWindow
         // on one of its members.
         if (!imageItem.IsSelected)
         {
-            viewModel.SelectImage(imageItem, clearOtherSelections: true);
+            viewModel.SelectImage(imageItem, clearExisting: true);
         }
     }
 
@@ -189,7 +189,7 @@ public partial class MainWindow
         }
         else
         {
-            viewModel.SelectImage(image, clearOtherSelections: true);
+            viewModel.SelectImage(image, clearExisting: true);
         }
 
         Log.Verbose(
@@ -502,7 +502,7 @@ public partial class MainWindow
 
         if (sender is Control { Tag: ImageFileItem imageItem })
         {
-            viewModel.SelectImage(imageItem, clearOtherSelections: true);
+            viewModel.SelectImage(imageItem, clearExisting: true);
         }
 
         await OpenImagePreviewAsync(viewModel);

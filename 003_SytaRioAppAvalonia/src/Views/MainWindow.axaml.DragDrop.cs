@@ -18,7 +18,7 @@ namespace SytaRio.App.Avalonia.Views;
 
 public partial class MainWindow : Window
 {
-    private async Task<bool> TryStartImageDragAsync(PointerEventArgs e, MainWindowViewModel viewModel)
+    private async Task<bool> TryStartImageDragAsync(MainWindowViewModel viewModel, PointerEventArgs e)
     {
         var candidate = dragCandidateImage;
         var startArgs = dragStartEventArgs;

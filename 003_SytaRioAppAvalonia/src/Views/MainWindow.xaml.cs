@@ -36,6 +36,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Avalonia.Controls.Shapes;
+using Path = System.IO.Path;
 using System.Diagnostics;
 
 namespace SytaRio.App.Avalonia.Views;
@@ -81,7 +82,7 @@ public partial class MainWindow : Window
         buttons.Children.Add(CreateDialogButton(Localizer.Tr("Common_Cancel"), () =>
         {
             dialog.Close();
-        }, isDefault: false, isCancel: true));
+        }, isPrimary: false, isCancel: true));
         // A null confirmLabel falls back to the localized OK text.
         buttons.Children.Add(CreateDialogButton(confirmLabel ?? Localizer.Tr("Common_OK"), () =>
         {
