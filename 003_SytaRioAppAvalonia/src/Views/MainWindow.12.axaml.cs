@@ -63,6 +63,7 @@ public partial class MainWindow : Window
         private bool disposed;
 
         internal MainWindowViewModel? ViewModel => vm;
+        internal IReadOnlyList<string> Paths => paths;
         internal int SourcePathCount => paths.Count;
         internal EngineTransferGrant? Grant { get; set; }
         internal bool CatalogWasClosed { get; set; }

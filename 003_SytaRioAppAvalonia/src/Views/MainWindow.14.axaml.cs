@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var failed = 0;
         var updated = new List<(string Path, bool IsWeakAi, bool IsWeakNima)>();
 
-        // With throwOnCancelled false, cancelling returns false instead of throwing. Catalog
+        // Cancelling returns false instead of throwing. Catalog
         // writes made before the cancel stay in place, but none of the collected view-model
         // updates or the summary are applied.
         var progressCompleted = await RunWithProgressWindowAsync(
@@ -205,8 +205,7 @@ public partial class MainWindow : Window
                         Message = Localizer.Tr("MainWindow_RemoveWeakAi_InProgress")
                     });
                 }
-            },
-            throwOnCancelled: false);
+            });
 
         if (!progressCompleted)
             return;

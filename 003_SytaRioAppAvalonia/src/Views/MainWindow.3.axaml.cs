@@ -197,7 +197,7 @@ public partial class MainWindow : global::Avalonia.Controls.Window
 
         // The check mark has already toggled, so it holds the value to store. This applies to this
         // folder alone.
-        try { await policy.SetAsync(node.FullPath!, FolderCtxSafeWrites.IsChecked, propagate: false); }
+        try { await policy.SetAsync(node.FullPath!, FolderCtxSafeWrites.IsChecked, applyToNested: false); }
         catch (Exception ex) { ReportPendingOrError(Localizer.TrFormat("MainWindowCb_Err_SafeWritesFailedFormat", ex.Message)); }
     }
 
@@ -211,7 +211,7 @@ public partial class MainWindow : global::Avalonia.Controls.Window
         }
 
         // Re-apply this folder's resolved value and push it down to the nested folders.
-        try { await policy.SetAsync(node.FullPath!, policy.Resolve(node.FullPath!).Enabled, propagate: true); }
+        try { await policy.SetAsync(node.FullPath!, policy.Resolve(node.FullPath!).Enabled, applyToNested: true); }
         catch (Exception ex) { ReportPendingOrError(Localizer.TrFormat("MainWindowCb_Err_SafeWritesFailedFormat", ex.Message)); }
     }
 

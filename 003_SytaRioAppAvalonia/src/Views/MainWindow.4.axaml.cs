@@ -286,8 +286,7 @@ public partial class MainWindow
                         progress.Report(new OperationProgressUpdate(status, done, total));
                     }, token)
                     .ConfigureAwait(true);
-            },
-            showCancel: true);
+            });
 
         // When the run neither completed nor was cancelled, no status is set here.
         if (completed)

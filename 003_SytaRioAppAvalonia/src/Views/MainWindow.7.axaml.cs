@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             // warning is added to the status message instead of reporting an error.
             ReportPendingOrError(WithSidecarWarning(
                 Localizer.TrFormat("MainWindowCb_Err_RenamedFormat", Path.GetFileName(renamedPath)),
-                renameResult.SidecarPathsNeedingAttention.Count > 0));
+                renameResult.SidecarPathsNeedingAttention.Count));
         }
         catch (Exception ex)
         {

@@ -659,7 +659,7 @@ public partial class MainWindow
             return;
         }
 
-        viewModel.SelectImage(image, preserveMultiSelection: true);
+        viewModel.SelectImage(image, clearExisting: false);
         ScrollSelectedImageIntoView();
     }
 
