@@ -18,6 +18,7 @@ using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Services;
 using SytaRio.Core.Interfaces;
 using SytaRio.Services.VisualIntelligence;
+using UpscaleMemoryPlanner = SytaRio.Services.Imaging.UpscaleMemoryPlanner;
 using Serilog;
 using SytaRio.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
