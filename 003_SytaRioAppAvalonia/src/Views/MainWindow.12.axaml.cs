@@ -11,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
-using FluentIcons.Avalonia;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.Models;
 using SytaRio.App.Avalonia.ViewModels;
@@ -64,6 +63,7 @@ public partial class MainWindow : Window
         private bool disposed;
 
         internal MainWindowViewModel? ViewModel => vm;
+        internal IReadOnlyList<string> Paths => paths;
         internal int SourcePathCount => paths.Count;
         internal EngineTransferGrant? Grant { get; set; }
         internal bool CatalogWasClosed { get; set; }
