@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Core.Video;
 
 namespace SytaRio.Services;
 

@@ -51,7 +51,7 @@ namespace SytaRio.Services
         /// <summary>
         /// Whether the edits waiting as drafts were made against something the catalog's head no
         /// longer holds. A draft carries the hash of the metadata it was based on
-        /// (<see cref="SidecarEditDraft.BaseMetadataHash"/>); while that equals the row's hash the
+        /// (<see cref="StoredMetadataEditDraft.BaseMetadataHash"/>); while that equals the row's hash the
         /// draft is current. Otherwise, when the row holds a colour profile, the hash is computed
         /// again without that field, and a match there still counts as current. Unknown when there
         /// is no draft, no base or no stored hash.
@@ -65,7 +65,7 @@ namespace SytaRio.Services
 
             try
             {
-                SidecarEditDraft? draft = (await catalogService.GetMetadataEditDraftAsync(masterPath, ct).ConfigureAwait(false));
+                StoredMetadataEditDraft? draft = (await catalogService.GetMetadataEditDraftAsync(masterPath, ct).ConfigureAwait(false));
                 string? basedOn = draft?.BaseMetadataHash;
                 // An absent or empty base hash leaves staleness unknown rather than stale.
                 if (basedOn is not (not null and { Length: > 0 })
@@ -184,7 +184,7 @@ namespace SytaRio.Services
         }
 
         private static bool IsTag(JsonElement field, string key)
-            => field.TryGetProperty(nameof(AppMetadataField.TagKey), out JsonElement tag)
+            => field.TryGetProperty(nameof(FileMetadataField.TagKey), out JsonElement tag)
                && tag.ValueKind == JsonValueKind.String
                && tag.ValueEquals(key);
 

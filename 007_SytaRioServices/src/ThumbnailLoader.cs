@@ -373,8 +373,8 @@ public sealed class ThumbnailLoader : IThumbnailLoader, IDisposable, IMemoryDiag
                 new MemoryComponentSnapshot(
                     "work.thumbnails",
                     MemoryMeasurementKind.ApproximateObjectSize,
-                    EntryCount: _requestedSessions.Count,
-                    Details: new Dictionary<string, long>
+                    Count: _requestedSessions.Count,
+                    Counters: new Dictionary<string, long>
                     {
                         ["queued"] = _pendingQueue.Count,
                         ["running"] = _runningPaths.Count,

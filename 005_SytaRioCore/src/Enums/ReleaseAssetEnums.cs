@@ -67,4 +67,12 @@ public enum ReleasePreviewState
 
     /// <summary>Rendering failed; the document text is unaffected.</summary>
     Failed,
+
+    /// <summary>No preview has been built for the document yet (no preview assets).</summary>
+    NotBuilt,
+
+    /// <summary>A preview exists but belongs to an older generation of the document.</summary>
+    Stale,
+
+    MissingAssets = NotBuilt,
 }

@@ -71,11 +71,48 @@ namespace SytaRio.Core.Models
 
         public ApplicationUpdateInfo Update { get; init; }
 
+        /// <summary>
+        /// The newest version the check saw; without a feed answer it repeats the current version.
+        /// </summary>
+        public string LatestVersion { get; init; } = string.Empty;
+
+        public int LatestVersionNumber { get; init; }
+
         public string Message { get; init; }
 
         /// <summary>
         /// This defaults to the moment the object is constructed unless the creator sets it.
         /// </summary>
         public DateTimeOffset CheckedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+
+        public static ApplicationUpdateCheckResult Disabled(string currentVersion, int currentVersionNumber, long currentBuildStamp) => new()
+        {
+            Status = ApplicationUpdateCheckStatus.Disabled,
+            CurrentVersion = currentVersion,
+            CurrentVersionNumber = currentVersionNumber,
+            CurrentBuildStamp = currentBuildStamp,
+            LatestVersion = currentVersion,
+            LatestVersionNumber = currentVersionNumber,
+        };
+
+        /// <summary>
+        /// A failed check. With bestEffortUnsupportedInDebug (debug builds) the failure is reported
+        /// as Unavailable, so no error is put in front of the user.
+        /// </summary>
+        public static ApplicationUpdateCheckResult Failed(
+            string currentVersion,
+            string message,
+            bool bestEffortUnsupportedInDebug = false,
+            int currentVersionNumber = 0,
+            long currentBuildStamp = 0) => new()
+        {
+            Status = bestEffortUnsupportedInDebug ? ApplicationUpdateCheckStatus.Unavailable : ApplicationUpdateCheckStatus.Failed,
+            CurrentVersion = currentVersion,
+            CurrentVersionNumber = currentVersionNumber,
+            CurrentBuildStamp = currentBuildStamp,
+            LatestVersion = currentVersion,
+            LatestVersionNumber = currentVersionNumber,
+            Message = message,
+        };
     }
 }

@@ -19,7 +19,17 @@ public enum VisualFocusSceneType
     Abstract,
     ManMade,
     Natural,
-    Other
+    Other,
+    AnimalPortrait,
+    SmallSubject,
+    Architecture,
+    Landscape,
+    SubjectFallback,
+    Table,
+    GeneralSubject = Subject,
+    SubjectObject = Subject,
+    Animal = AnimalPortrait,
+    Macro = SmallSubject
 }
 
 public enum VisualFocusTargetStrategy
@@ -27,7 +37,16 @@ public enum VisualFocusTargetStrategy
     PrimarySubject,
     Face,
     EyeVicinity,
-    VisualCenter
+    VisualCenter,
+    SaliencyFallback,
+    None,
+    Unknown,
+    Subject = PrimarySubject,
+    DominantSubject = PrimarySubject,
+    EyeFocus = Face,
+    Eyes = Face,
+    SaliencyRegion = SaliencyFallback,
+    SceneWide = None
 }
 
 public enum FocusQualityClassification
@@ -35,7 +54,13 @@ public enum FocusQualityClassification
     Focused,
     Borderline,
     OutOfFocus,
-    UnableToDetermine
+    UnableToDetermine,
+    Sharp = Focused,
+    TargetFocused = Focused,
+    ReviewRecommended = Borderline,
+    PossiblyOutOfFocus = OutOfFocus,
+    Unclear = UnableToDetermine,
+    Unknown = UnableToDetermine
 }
 
 public sealed class VisualObservation

@@ -11,13 +11,30 @@ public enum VisualAnalysisStage
     Queued,
     WarmingModels,
     ReadingImage,
+    Preparing,
     DetectingSubjects,
+    DetectingFaces,
+    AnalyzingSaliency,
     AnalyzingComposition,
     AnalyzingFocus,
+    SuggestingCrop,
+    DetectingEdgeArtifacts,
+    Saving,
     StabilizingResult,
     Completed,
     Cancelled,
-    Failed
+    Failed,
+    // The analysis service's short names for the same steps, in the same order.
+    Prepare = Preparing,
+    Subject = DetectingSubjects,
+    Faces = DetectingFaces,
+    Saliency = AnalyzingSaliency,
+    Composition = AnalyzingComposition,
+    Focus = AnalyzingFocus,
+    Crop = SuggestingCrop,
+    Persist = DetectingEdgeArtifacts,
+    Flags = Saving,
+    Complete = Completed
 }
 
 public sealed class VisualAnalysisProgress

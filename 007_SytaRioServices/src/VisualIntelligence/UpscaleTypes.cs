@@ -65,5 +65,10 @@ public enum UpscalePhase
     NaturalnessAnalysis,
     ArtifactCheck,
     Blending,
-    Saving
+    Saving,
+    // The desktop's names for the same phases.
+    LoadingImage = Analyzing,
+    DownloadingModel = Downloading,
+    RunningModel = NeuralUpscale,
+    ClassicalUpsample = ClassicalPreparation
 }
