@@ -1,6 +1,7 @@
 using SytaRio.Services.Imaging;
 using SytaRio.Services.Imaging.PixelFormats;
 using SytaRio.Services.Imaging.Processing;
+using SytaRio.Services.Imaging.Processing.Processors.Transforms;
 
 namespace SytaRio.Services.VisualIntelligence;
 
