@@ -768,6 +768,14 @@ public sealed partial class FileMetadataService : IFileMetadataService
         return rewrittenJpeg.ToArray();
     }
 
+    private static void WriteJpegSegment(Stream output, JpegSegment segment)
+    {
+        Span<byte> head = [0xFF, segment.Marker, 0, 0];
+        BinaryPrimitives.WriteUInt16BigEndian(head[2..], (ushort)(segment.Payload.Length + 2));
+        output.Write(head);
+        output.Write(segment.Payload);
+    }
+
     private static (List<JpegSegment> Segments, byte[] TrailingScanData) ParseJpegSegments(byte[] jpegBytes)
     {
         var segments = new List<JpegSegment>();
@@ -882,7 +890,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         {
             rewritten.Insert(
                 iptcIndex < 0 ? rewritten.Count : iptcIndex,
-                new PhotoshopResourceBlock(1028, iptcNameBytes, iptcData, isRaw: false));
+                new PhotoshopResourceBlock(1028, iptcNameBytes, iptcData, HasDataPadding: (iptcData.Length & 1) != 0));
         }
 
         return rewritten;

@@ -566,6 +566,26 @@ public sealed partial class FileMetadataService : IFileMetadataService
     /// edit set built only from them is empty, and ComposeContainerExif then keeps the segment
     /// untouched.
     /// </summary>
+    private static HashSet<byte> EditedIimDatasets(IReadOnlyList<FileMetadataFieldUpdate> updates)
+    {
+        var datasets = new HashSet<byte>();
+        foreach (var update in updates)
+        {
+            if (!string.Equals(update.Field.Section, "IPTC", StringComparison.Ordinal))
+            {
+                continue;
+            }
+
+            var definition = IptcDefinitions.FirstOrDefault(item => string.Equals(item.Key, update.Field.TagKey, StringComparison.Ordinal));
+            foreach (var tag in definition?.Tags ?? [])
+            {
+                datasets.Add((byte)tag);
+            }
+        }
+
+        return datasets;
+    }
+
     private static IReadOnlySet<ushort> EditedExifTagIds(IReadOnlyList<FileMetadataFieldUpdate> updates)
     {
         var tags = new HashSet<ushort>();
