@@ -340,7 +340,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                 null,
                 sidecarState.IptcValues,
                 emptyExifValues,
-                forceWritableIptc: true))
+                canWrite: true))
             .ToList();
         var fileFields = BuildVideoFileFields(probe, null);
         return new FileMetadataDocument

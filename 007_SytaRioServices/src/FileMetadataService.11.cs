@@ -544,7 +544,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             {
                 // Tries the full preview first and uses a thumbnail of up to 1600 as the fallback.
                 var rawBytes = RawImageDecoder.DecodePreviewJpeg(filePath)
-                    ?? RawImageDecoder.DecodeThumbnailJpeg(filePath, 1600);
+                    ?? RawImageDecoder.DecodeThumbnailJpeg(filePath, 1600, 90);
                 return BuildFileFieldsFromPreviewBytes(rawBytes, indexedAt);
             }
 
