@@ -54,4 +54,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                 return s;
         }
     }
+
+    /// <summary>A date in the one form every reader's text of it normalises to.</summary>
+    private static string CanonicalDate(string s) => NormalizeMetadataDateTimeForXmp(s) ?? s;
 }

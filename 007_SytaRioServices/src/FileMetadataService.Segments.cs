@@ -3,6 +3,7 @@ using SytaRio.Services.Imaging.Metadata.Profiles.Exif;
 using SytaRio.Services.Imaging.Metadata.Profiles.Xmp;
 using SytaRio.Services.MetadataBlocks;
 using System.Buffers.Binary;
+using System.Globalization;
 
 namespace SytaRio.Services;
 
@@ -15,6 +16,32 @@ public sealed partial class FileMetadataService
     private static IReadOnlySet<string> EditedTagKeys(IReadOnlyList<FileMetadataFieldUpdate> updates)
     {
         return updates.Select(static update => update.Field.TagKey).ToHashSet(StringComparer.Ordinal);
+    }
+
+    /// <summary>
+    /// An XMP date (yyyy-MM-dd with an optional time and zone) in the display form the other date
+    /// fields use; the time zone is dropped and the clock time kept. Other text is returned as it is.
+    /// </summary>
+    private static string? FormatXmpDateTimeForDisplay(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return value;
+        }
+
+        var text = value.Trim();
+        var time = text.IndexOf('T');
+        var zone = time > 0 ? text.IndexOfAny(['Z', '+', '-'], time) : -1;
+        var local = zone > 0 ? text[..zone] : text;
+        string[] dateTimeFormats = ["yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm"];
+        if (DateTime.TryParseExact(local, dateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateTime))
+        {
+            return dateTime.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        return DateTime.TryParseExact(local, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+            ? date.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)
+            : value;
     }
 
     /// <summary>The XMP packet as it is embedded (JPEG APP1, TIFF tag 700, WebP and PNG chunks).</summary>
