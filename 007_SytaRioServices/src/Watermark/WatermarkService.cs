@@ -261,7 +261,7 @@ public sealed partial class WatermarkService : IWatermarkService
         int displayWidth, int displayHeight, double scale, int orientation)
     {
         WatermarkStamp stamp = WatermarkStampRenderer.Render(settings, displayWidth, displayHeight, scale);
-        double margin = WatermarkGeometry.ResolveMarginPixels(settings) * scale;
+        double margin = WatermarkGeometry.ResolveMarginPixels(settings, displayWidth, displayHeight) * scale;
         // Rounded, not truncated: 1333 * 0.2 = 266.6 gives 267.
         int canvasWidth = (int)Math.Round(displayWidth * scale);
         int canvasHeight = (int)Math.Round(displayHeight * scale);

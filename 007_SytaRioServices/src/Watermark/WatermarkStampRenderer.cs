@@ -70,10 +70,12 @@ public static class WatermarkStampRenderer
             // Both bounds start at 0 so the pen origin is always inside the measured width, even
             // when ink starts to the right of it.
             float minLeft = 0, maxRight = 0;
+            using var measure = new SKPaint(font);
             for (int i = 0; i < lines.Length; i++)
             {
                 if (lines[i].Length == 0) continue;
-                font.MeasureText(lines[i], out var bounds);
+                var bounds = new SKRect();
+                measure.MeasureText(lines[i], ref bounds);
                 minLeft = MathF.Min(minLeft, bounds.Left);
                 // The wider of the shaped advance and the unshaped ink bounds is used, so neither
                 // trailing advance nor overhanging ink is cut off.
@@ -383,6 +385,7 @@ public static class WatermarkStampRenderer
         var points = new List<SKPoint>();
         var followedRuns = new List<ShapedRun>();
         float x = 0;
+        using var paint = new SKPaint(font);
         foreach (var (text, rightToLeft, script) in ordered)
         {
             using var buffer = new HarfBuzzSharp.Buffer();
@@ -394,7 +397,7 @@ public static class WatermarkStampRenderer
             buffer.Direction = rightToLeft ? Direction.RightToLeft : Direction.LeftToRight;
             // Shaping starts at the running pen x, so the returned points are already in line
             // coordinates.
-            var result = shaper.Shape(buffer, x, 0, font);
+            var result = shaper.Shape(buffer, x, 0, paint);
             for (int i = 0; i < result.Codepoints.Length; i++)
             {
                 glyphs.Add((ushort)result.Codepoints[i]);
@@ -568,7 +571,7 @@ public static class WatermarkStampRenderer
         try
         {
             using var canvas = new SKCanvas(surface);
-            using var paint = new SKPaint { IsAntialias = true };
+            using var paint = new SKPaint { IsAntialias = true, FilterQuality = SKFilterQuality.Medium };
             canvas.Clear(SKColors.Transparent);
             canvas.Translate(w / 2f, h / 2f);
             canvas.RotateDegrees((float)s.RotationDegrees);
@@ -577,8 +580,7 @@ public static class WatermarkStampRenderer
                 sizePixels / 2f, heightPixels / 2f);
             // Linear filtering with mipmaps keeps a logo smooth when it is shrunk far below its
             // decoded size.
-            canvas.DrawImage(image, destination,
-                new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear), paint);
+            canvas.DrawImage(image, destination, paint);
             return ToStamp(surface);
         }
         finally { surface.Dispose(); }
