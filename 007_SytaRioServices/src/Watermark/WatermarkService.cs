@@ -95,7 +95,7 @@ public sealed partial class WatermarkService : IWatermarkService
                 try
                 {
                     string path = await ApplyOneAsync(source, normalized, options, reserved, ct).ConfigureAwait(false);
-                    results.Add(new WatermarkFileResult(source, path, null, WatermarkFailureKind.Written, null));
+                    results.Add(new WatermarkFileResult(source, path, null, WatermarkFailureKind.None, null));
                 }
                 catch (OperationCanceledException)
                 {
