@@ -95,7 +95,7 @@ public sealed partial class WatermarkService : IWatermarkService
                 try
                 {
                     string path = await ApplyOneAsync(source, normalized, options, reserved, ct).ConfigureAwait(false);
-                    results.Add(new WatermarkFileResult(source, path, null, WatermarkFailureKind.Written, null));
+                    results.Add(new WatermarkFileResult(source, path, null, WatermarkFailureKind.None, null));
                 }
                 catch (OperationCanceledException)
                 {
@@ -261,7 +261,7 @@ public sealed partial class WatermarkService : IWatermarkService
         int displayWidth, int displayHeight, double scale, int orientation)
     {
         WatermarkStamp stamp = WatermarkStampRenderer.Render(settings, displayWidth, displayHeight, scale);
-        double margin = WatermarkGeometry.ResolveMarginPixels(settings) * scale;
+        double margin = WatermarkGeometry.ResolveMarginPixels(settings, displayWidth, displayHeight) * scale;
         // Rounded, not truncated: 1333 * 0.2 = 266.6 gives 267.
         int canvasWidth = (int)Math.Round(displayWidth * scale);
         int canvasHeight = (int)Math.Round(displayHeight * scale);
