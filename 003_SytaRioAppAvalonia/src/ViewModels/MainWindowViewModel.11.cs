@@ -189,7 +189,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Turning active sort off while sorting by a field other than Time or Name freezes the
         // current order as a custom order. Returning early skips the refresh and save, so the list
         // keeps that frozen order.
-        if (!value && !IsSearchMode && CurrentSortField is not (FileSortField.Time or FileSortField.Name))
+        if (!value && !IsSearchMode && CurrentSortField is not (FileSortField.ImageTakenTime or FileSortField.FileName))
         {
             var sortField = CurrentSortField;
             appliedOneShotSortField = sortField;

@@ -11,7 +11,6 @@ using System.Data.Common;
 using System.Diagnostics;
 using static System.Diagnostics.Process;
 using System.Text.Json;
-using static SytaRio.Core.CoreHelper;
 using System.Runtime;
 using Microsoft.Win32;
 
@@ -35,7 +34,8 @@ namespace SytaRio.App.Avalonia.ViewModels
             Size,
             ImageType,
             ModifiedDate,
-            ImageTakenTime
+            ImageTakenTime,
+            Diskorder
         }
     }
 }

@@ -13,7 +13,6 @@ using SytaRio.Core.Models;
 using SytaRio.Core.Ordering;
 using SytaRio.Services.Archives;
 using SytaRio.Data.Repositories;
-using static SytaRio.App.Avalonia.Services.LogRedaction;
 using Serilog;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Threading;
@@ -565,7 +564,7 @@ public partial class MainWindowViewModel
         // When active sorting is off, choosing any field other than Name or Diskorder sorts once
         // and freezes the result as the custom order instead of switching the live sort field.
         var oneShot = !IsActiveSortEnabled && !IsSearchMode &&
-                      sortField is not FileSortField.Name and not FileSortField.Diskorder;
+                      sortField is not FileSortField.FileName and not FileSortField.Diskorder;
         if (oneShot)
         {
             ApplyOneShotSort(sortField, IsSortDescending);

@@ -191,7 +191,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 .ThenBy(image => image.FileName, NaturalStringComparer.OrdinalIgnoreCase);
         }
 
-        if (sortField == FileSortField.Disk)
+        if (sortField == FileSortField.Diskorder)
         {
             // Filesystem enumeration order, with the file name as a tie-breaker.
             return source
