@@ -17,7 +17,7 @@ namespace SytaRio.App.Avalonia.ViewModels
 {
     public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
     {
-        private void InvalidateOpenAiSettings(bool clearModels = false)
+        private void InvalidateOpenAiSettings(bool invalidateCompatibility = false)
         {
             bool wasFetching = IsFetchingOpenAiModels;
             // Bumping these counters makes every fetch or test still in flight treat its result as
@@ -28,7 +28,7 @@ namespace SytaRio.App.Avalonia.ViewModels
             IsFetchingOpenAiModels = false;
             IsTestingOpenAiConnection = false;
             OpenAiConnectionStatus = string.Empty;
-            if (clearModels)
+            if (invalidateCompatibility)
             {
                 openAiSelectedModelId = null;
                 SelectedOpenAiModel = null;

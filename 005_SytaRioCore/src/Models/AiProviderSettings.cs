@@ -396,8 +396,8 @@ public sealed class AiProviderSettings
         ManagedPort = 41434,
         ManagedAutoStart = true
     };
-    public ExternalEndpointAiSettings ExternalEndpoint { get; init; } = new();
-    public OpenRouterAiSettings OpenRouter { get; init; } = new();
+    public ExternalEndpointAiSettings ExternalEndpoint { get; set; } = new();
+    public OpenRouterAiSettings OpenRouter { get; set; } = new();
     public OpenAiSettings OpenAi { get; init; } = new();
 }
 
