@@ -480,7 +480,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                     string.Equals(field.Section, "File", StringComparison.Ordinal)
                     && !string.Equals(field.TagKey, "IndexedAt", StringComparison.Ordinal))
                 .ToList(),
-            includeExtendedDateTimeFields: true);
+            includeEmptyColorProfile: true);
     }
 
     private IReadOnlyList<FileMetadataField> BuildFileFieldsFromStorage(

@@ -424,7 +424,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             PublicationReceipt publishedReceipt;
             try
             {
-                publishedReceipt = await GuardedPublication.PublishAsync(tempPath, filePath, composedAgainstSha256, rewrittenSha256, overwrite: true, ct).ConfigureAwait(false);
+                publishedReceipt = await GuardedPublication.PublishAsync(tempPath, filePath, composedAgainstSha256, rewrittenSha256, carryTheReplacedFilesIdentity: true, ct).ConfigureAwait(false);
             }
             catch (PublicationMoveException)
             {

@@ -418,8 +418,8 @@ public sealed partial class FileMetadataService : IFileMetadataService
         AfterSidecarComposedAgainstReadForTests?.Invoke(xmpPath);
         var metadataDocument = await BuildRawMetadataDocumentAsync(
             filePath,
-            fallbackFields: null,
-            systemSnapshot: null,
+            previewBytes: null,
+            rawSnapshot: null,
             ct,
             captured).ConfigureAwait(false);
         var exifFieldsByTag = metadataDocument.ExifFields.ToDictionary(
@@ -469,13 +469,11 @@ public sealed partial class FileMetadataService : IFileMetadataService
         var exifJson = SerializeFields(
             exifFieldsByTag.Values
                 .Where(field => RawEditableExifKeys.Contains(field.TagKey)
-                    && !RawStandardMappedExifKeys.Contains(field.TagKey)).ToList(),
-            sortFields: false);
+                    && !RawStandardMappedExifKeys.Contains(field.TagKey)).ToList());
         var iptcJson = SerializeFields(
             iptcFieldsByTag.Values
                 .Where(field => RawEditableIptcKeys.Contains(field.TagKey)
-                    && !XmpMappedIptcKeys.Contains(field.TagKey)).ToList(),
-            sortFields: false);
+                    && !XmpMappedIptcKeys.Contains(field.TagKey)).ToList());
 
         SetRawXmpCustomJson(descriptions, SytaRioExifJsonName, exifJson);
         SetRawXmpCustomJson(descriptions, SytaRioIptcJsonName, iptcJson);

@@ -270,6 +270,24 @@ public sealed partial class FileMetadataService : IFileMetadataService
             SetXmpArrayValues(description, IptcCoreNamespace + "SubjectCode", RdfBagName,
                 SubjectCodesOf(GetFieldValue(iptcFields, "SubjectReference")));
         }
+        // Whether a field is edited; without a list of edits nothing counts as edited.
+        bool Edited(params string[] tagKeys) => editedTagKeys != null && tagKeys.Any(editedTagKeys.Contains);
+
+        // Whether an XMP property is written: every one on a full write, else only those whose
+        // fields were edited.
+        bool Xmp(XName propertyName, params string[] tagKeys) => editedTagKeys == null || Edited(tagKeys);
+
+        // An unedited list keeps the stored entries when there are any, else the text split up.
+        IReadOnlyList<string> Resolve(string tagKey, string? text) =>
+            storedEntries != null && storedEntries.TryGetValue(tagKey, out IReadOnlyList<string>? stored) && stored.Count > 0
+                ? stored
+                : tagKey == "Keywords" ? SplitKeywordText(text) : SplitMultiValueText(text);
+
+        bool XmpPropertyExists(XName propertyName) =>
+            description.Element(propertyName) != null || description.Attribute(propertyName) != null;
+
+        bool HasXmpDate(XName propertyName) =>
+            !string.IsNullOrWhiteSpace(ReadXmpSimpleValue(description, propertyName));
     }
 
     /// <summary>

@@ -231,7 +231,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         {
             try
             {
-                var (_, _, _, exifProfile, _, _, colorProfile) = await IdentifyEmbeddedAsync(filePath, ct: ct).ConfigureAwait(false);
+                var (_, _, _, exifProfile, _, _, colorProfile) = await IdentifyEmbeddedAsync(filePath, null, ct).ConfigureAwait(false);
                 return CreateColorProfileField(filePath, colorProfile, exifProfile);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
@@ -278,10 +278,10 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return await LoadFitsMetadataAsync(filePath, ct).ConfigureAwait(false);
         }
 
-        var (width, height, fileSize, exifProfile, iptcProfile, xmpProfile, colorProfile) = await IdentifyEmbeddedAsync(filePath, ct: ct).ConfigureAwait(false);
-        var fileFields = BuildFileFields(width, height, fileSize, null, CreateColorProfileField(filePath, colorProfile, exifProfile));
+        var (width, height, bitsPerPixel, exifProfile, iptcProfile, xmpProfile, colorProfile) = await IdentifyEmbeddedAsync(filePath, null, ct).ConfigureAwait(false);
+        var fileFields = BuildFileFields(width, height, bitsPerPixel, null, CreateColorProfileField(filePath, colorProfile, exifProfile));
         var canWrite = CanEditMetadataNow(filePath);
-        var xmpState = LoadEmbeddedXmpState(xmpProfile, copyrightProxyForCr3: false);
+        var xmpState = LoadEmbeddedXmpState(xmpProfile, strict: false);
         var exifValuesByTag = BuildExifValueMap(exifProfile);
 
         // This needs the EXIF value map, so it runs after BuildExifValueMap.
@@ -311,7 +311,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
     {
         if (RawImageDecoder.IsRawFile(filePath))
         {
-            return await CreateRawStorageSnapshotAsync(filePath, ct: ct);
+            return await CreateRawStorageSnapshotAsync(filePath, null, ct);
         }
 
         if (MediaFileSupport.IsVideoPath(filePath))
@@ -324,13 +324,13 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return await CreateFitsStorageSnapshotAsync(filePath, ct).ConfigureAwait(false);
         }
 
-        var (width, height, fileSize, exifProfile, iptcProfile, xmpProfile, colorProfile) = await IdentifyEmbeddedAsync(filePath, ct: ct).ConfigureAwait(false);
-        var xmpState = LoadEmbeddedXmpState(xmpProfile, copyrightProxyForCr3: false);
+        var (width, height, bitsPerPixel, exifProfile, iptcProfile, xmpProfile, colorProfile) = await IdentifyEmbeddedAsync(filePath, null, ct).ConfigureAwait(false);
+        var xmpState = LoadEmbeddedXmpState(xmpProfile, strict: false);
         var exifValuesByTag = BuildExifValueMap(exifProfile);
         // Keep this order the same as in LoadCoreAsync, or stored snapshots will disagree with
         // live loads.
         xmpState = PreferEmbeddedModifyDate(xmpState, xmpProfile, exifValuesByTag);
-        var fileFields = BuildFileFields(width, height, fileSize, null, CreateColorProfileField(filePath, colorProfile, exifProfile));
+        var fileFields = BuildFileFields(width, height, bitsPerPixel, null, CreateColorProfileField(filePath, colorProfile, exifProfile));
         var exifFields = ExifDefinitions.Select(definition =>
             CreateStorageExifField(definition, exifValuesByTag, xmpState.ExifValues)).ToList();
         var iptcFields = IptcDefinitions.Select(definition =>
@@ -420,7 +420,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         // editability ignores canWrite.
         if (isVideoFile)
         {
-            var iptcFields = wantIptc
+            var videoIptcFields = wantIptc
                 ? IptcDefinitions.Select(definition =>
                 {
                     storedIptcFields.TryGetValue(definition.Key, out var storedField);
@@ -447,7 +447,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                 StatusMessage = "Video metadata is read from and written to sidecar XMP.",
                 FileFields = fileFields,
                 ExifFields = Array.Empty<FileMetadataField>(),
-                IptcFields = iptcFields
+                IptcFields = videoIptcFields
             };
         }
 
@@ -607,7 +607,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                     updates,
                     null,
                     null),
-                targetFilePath: filePath,
+                claimPath: filePath,
                 ct).ConfigureAwait(false);
 
         try

@@ -311,6 +311,28 @@ public static class PngTextChunk
         }
     }
 
+    /// <summary>
+    ///   A raw profile as <see cref="DecodeRawProfile"/> reads it: a line break, the name line,
+    ///   the length padded to eight places, and the bytes as lowercase hexadecimal digits, 72 a
+    ///   line. The result is Latin-1 text for <see cref="BuildCompressedText"/>.
+    /// </summary>
+    public static byte[] EncodeRawProfile(string name, byte[] bytes)
+    {
+        var text = new StringBuilder(name.Length + 16 + bytes.Length * 2 + bytes.Length / 36 + 2);
+        text.Append('\n').Append(name).Append('\n').Append(bytes.Length.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(8)).Append('\n');
+        for (int i = 0; i < bytes.Length; i++)
+        {
+            text.Append(bytes[i].ToString("x2", System.Globalization.CultureInfo.InvariantCulture));
+            if ((i + 1) % 36 == 0)
+            {
+                text.Append('\n');
+            }
+        }
+
+        text.Append('\n');
+        return Encoding.ASCII.GetBytes(text.ToString());
+    }
+
     /// <summary>The keywords of raw profiles holding Exif.</summary>
     public static readonly IReadOnlyList<string> LegacyExifKeywords =
     [
