@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace SytaRio.Services;
 
-public sealed class PortraitRetouchPackageService : IPortraitRetouchPackageService
+public sealed class PortraitRetouchPackageService : IPortraitRetouchPackageService, IPortraitRetouchAvailabilityService
 {
     private static readonly IReadOnlyList<DownloadableAiAsset> RequiredAssets = AiAssetCatalog.PortraitRetouchPackageAssets;
 

@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SytaRio.AI.Abstractions;
 using SytaRio.Services.VisualIntelligence;
+using SytaRio.Services.Imaging.Memory;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -167,13 +168,13 @@ public static class ServiceCollectionExtensions
             // own dedicated SQLite file.
             return new LibraryService(catalogRegistryDbPath, sharedSettingsDbPath, userSettingsDbPath, searchDbPath);
         });
-        // ICatalogRowRefresher and IStoredHashInvalidation both forward to the single
-        // CatalogService instance, so CatalogService must implement both. Nothing in
+        // ICatalogRowRefresher (through CatalogRowRefresher's lazy accessor) and
+        // IStoredHashInvalidation both reach the single CatalogService instance. Nothing in
         // CatalogService's own dependency chain may require either alias. The container's cycle
         // check cannot see through factory delegates, so such a cycle would not be reported ahead
         // of time.
         services.AddSingleton<ICatalogRowRefresher>(
-            sp => sp.GetRequiredService<ICatalogService>());
+            sp => new CatalogRowRefresher(() => sp.GetRequiredService<ICatalogService>()));
         // Registration order does not matter for these factories, because each one runs only on
         // first resolution. OperationGate, for example, asks for IFileVersionService, which is
         // registered after it.
