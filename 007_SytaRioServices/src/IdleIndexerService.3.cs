@@ -59,7 +59,7 @@ namespace SytaRio.Services
                 // the scheduled probe time.
                 if (resource.NextUnavailableProbeUtc.HasValue && resource.NextUnavailableProbeUtc.Value > DateTime.UtcNow)
                     continue;
-                if (await ShouldSkipResourceAsync(resource, ct, allowWhenOffline: false))
+                if (await ShouldSkipResourceAsync(resource, ct, allowLowImageShareBypass: false))
                     continue;
 
                 // The catalog file is checked again here because removable storage can disappear
@@ -293,7 +293,7 @@ namespace SytaRio.Services
 
             // The hash columns are ensured before querying because older catalogs may predate
             // content_sha256, and the SELECT would fail without it.
-            await EnsureContentHashColumnsAsync(connection, ct).ConfigureAwait(false);
+            await EnsureSchemaInternalAsync(connection, ct).ConfigureAwait(false);
 
             // Only rows that still lack a content hash, never-indexed rows first, in small chunks.
             await using var command = connection.CreateCommand();

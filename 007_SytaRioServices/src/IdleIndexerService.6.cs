@@ -109,15 +109,14 @@ public sealed partial class IdleIndexerService : IIdleIndexerService, IDisposabl
         if (mappedEntry is not null)
         {
             // A mapped folder that has vanished is marked unavailable in both the folder map and
-            // the resource state. The mapped entry is updated without the active generation.
+            // the resource state.
             if (!StorageAvailabilityHelper.DirectoryExistsSafe(folderPath))
             {
                 await UpdateMappedFolderIndexStateAsync(
                         folderPath,
-                        isIndexed: false,
-                        message: "Mapped folder is unavailable.",
-                        ct,
-                        useActiveGeneration: false);
+                        success: false,
+                        error: "Mapped folder is unavailable.",
+                        ct);
                 await MarkResourceUnavailableAsync(folderPath, "Mapped folder is unavailable.", ct)
                     .ConfigureAwait(false);
                 await WriteLogAsync(
@@ -227,7 +226,7 @@ public sealed partial class IdleIndexerService : IIdleIndexerService, IDisposabl
         updatedEntries.Add(discoveredParent.Entry);
         // Children are sorted so that the upsert order does not depend on file-system enumeration
         // order.
-        foreach (var child in discoveredParent.Children.OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
+        foreach (var child in discoveredParent.ChildFolders.OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
             if (ShouldExcludeFolderFromMap(child, selectedDeviceMap.RootPath))
                 continue;

@@ -163,7 +163,7 @@ public sealed partial class IdleIndexerService : IIdleIndexerService, IDisposabl
             // A null path means nothing is running, so there is nothing to yield. Matching ignores
             // case and covers the folder and everything beneath it.
             shouldCancel = currentPath != null &&
-                           IsWithinFolderTree(currentPath, normalizedPath, caseSensitive: false);
+                           IsSameOrDescendantPath(currentPath, normalizedPath);
         }
 
         if (!shouldCancel) return;
@@ -204,8 +204,8 @@ public sealed partial class IdleIndexerService : IIdleIndexerService, IDisposabl
             lastCycleUtc = _lastCycleUtc;
         }
 
-        // Unavailable folders are probed again when building a snapshot.
-        var resources = await LoadMergedResourcesAsync(ct, reprobeUnavailable: true);
+        // The snapshot lists every catalog, suppressed ones included.
+        var resources = await LoadMergedResourcesAsync(ct, includeSuppressedCatalogs: true);
         var rebuildState = await _libraryService.GetSearchRebuildStateAsync(ct);
         return new IdleIndexerSnapshot
         {
