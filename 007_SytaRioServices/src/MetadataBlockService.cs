@@ -135,7 +135,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
         // The blocks of the baseline are put back into the file as it is now; the rest of the
         // file stands.
         var rebuilt = format == MetadataBlockFormat.Jpeg
-            ? JpegMetadataBlocks.Rebuild(currentBytes, blocks, allowExtended: version == 1)
+            ? JpegMetadataBlocks.Rebuild(currentBytes, blocks, everyMetadataSegment: version == 1)
             : PngMetadataBlocks.Rebuild(currentBytes, blocks);
 
         return await ReplaceInPlaceAsync(
@@ -382,8 +382,8 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
                 var receipt = await GuardedPublication.PublishAsync(
                     temporaryPath,
                     targetPath,
-                    approvedSha256: targetEntry?.Capture.Sha256,
-                    appearedSha256: null,
+                    expectedTargetSha256: targetEntry?.Capture.Sha256,
+                    stagedSha256: null,
                     true,
                     ct).ConfigureAwait(false);
 
@@ -612,7 +612,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
         await custody.RefusePublicationAsync(
             capture.TargetPath,
             $"'{Path.GetFileName(capture.TargetPath)}' is not the revision this restore was about any more.",
-            createdItem: true,
+            keepCopy: true,
             CancellationToken.None).ConfigureAwait(false);
     }
 
@@ -689,8 +689,8 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
                 receipt = await GuardedPublication.PublishAsync(
                     tempPath,
                     filePath,
-                    approvedSha256: capturedSha256,
-                    appearedSha256: Sha256Of(rebuilt),
+                    expectedTargetSha256: capturedSha256,
+                    stagedSha256: Sha256Of(rebuilt),
                     true,
                     ct).ConfigureAwait(false);
             }
@@ -708,7 +708,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
                 // The file changed after this view of it was taken. Leaving the journal's
                 // request where it is would hold its copy against a file no movement ever touched.
                 if (custody is not null && custodyPath is not null)
-                    await custody.RefusePublicationAsync(filePath, ex.Message, createdItem: true, CancellationToken.None).ConfigureAwait(false);
+                    await custody.RefusePublicationAsync(filePath, ex.Message, keepCopy: true, CancellationToken.None).ConfigureAwait(false);
                 return NotThatRevisionAnyMore(filePath);
             }
 
@@ -735,7 +735,7 @@ public sealed class MetadataBlockService(ILogger<MetadataBlockService>? logger =
             // be all that is left of the file.
             if (!published && !moveMayHaveRun && custody is not null && custodyPath is not null)
             {
-                await custody.RefusePublicationAsync(filePath, ex.Message, createdItem: true, CancellationToken.None).ConfigureAwait(false);
+                await custody.RefusePublicationAsync(filePath, ex.Message, keepCopy: true, CancellationToken.None).ConfigureAwait(false);
             }
 
             throw;

@@ -995,8 +995,8 @@ public sealed class OperationGate : IOperationGate
             File.Copy(snapshot.CustodyPath!, staged, overwrite: false);
             try
             {
-                await GuardedPublication.PublishAsync(staged, snapshot.SourcePath, expectedContentSha256: snapshot.PublishedSha256,
-                    snapshot.ContentSha256, replaceExisting: allowDestinationRemoval, ct).ConfigureAwait(false);
+                await GuardedPublication.PublishAsync(staged, snapshot.SourcePath, expectedTargetSha256: snapshot.PublishedSha256,
+                    snapshot.ContentSha256, carryTheReplacedFilesIdentity: allowDestinationRemoval, ct).ConfigureAwait(false);
             }
             catch (PublicationMoveException)
             {
@@ -1044,10 +1044,10 @@ public sealed class OperationGate : IOperationGate
             File.Copy(snapshot.CustodyPath!, staged, overwrite: false);
             try
             {
-                // expectedContentSha256 is null and replaceExisting is false because the path was
+                // expectedTargetSha256 is null because the path was
                 // empty when checked. A file arriving in between is not overwritten.
-                await GuardedPublication.PublishAsync(staged, snapshot.SourcePath, expectedContentSha256: null,
-                    snapshot.ContentSha256, replaceExisting: false, ct).ConfigureAwait(false);
+                await GuardedPublication.PublishAsync(staged, snapshot.SourcePath, expectedTargetSha256: null,
+                    snapshot.ContentSha256, carryTheReplacedFilesIdentity: false, ct).ConfigureAwait(false);
             }
             catch (PublicationMoveException)
             {

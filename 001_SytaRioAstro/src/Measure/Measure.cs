@@ -41,9 +41,9 @@ public static class SkyBalance
         ArgumentNullException.ThrowIfNull(planes);
         ArgumentNullException.ThrowIfNull(mask);
 
-        // A Neutral target, a monochrome frame and an unusable mask all leave the gains at one.
+        // An Off target, a monochrome frame and an unusable mask all leave the gains at one.
         // The mask's fraction is still reported.
-        if (target == SkyColourTarget.Neutral || planes.Count < 3 || !mask.IsUsable)
+        if (target == SkyColourTarget.Off || planes.Count < 3 || !mask.IsUsable)
             return SkyColourCorrection.None with { SkyFraction = mask.Fraction };
 
         double[] sky = new double[3];

@@ -11,7 +11,8 @@ public enum AstroStackMethod
 public enum AstroSkyColour
 {
     Preserve,
-    Remove
+    Remove,
+    CoolNight
 }
 
 public enum AstroSkyLevel
@@ -21,11 +22,13 @@ public enum AstroSkyLevel
     NearBlack
 }
 
+[Flags]
 public enum AstroOutputFormats
 {
-    Xisf,
-    Fits,
-    Both
+    Xisf = 4,
+    Fits = 1,
+    Tiff = 2,
+    Both = Fits | Tiff
 }
 
 // User choices for one run.

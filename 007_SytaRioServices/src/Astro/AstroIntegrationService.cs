@@ -252,7 +252,13 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
             // --- Stage 3: plan resources from measured dimensions ------------------
             var stackOptions = new StackOptions
             {
-                Method = options.Method,
+                Method = options.Method switch
+                {
+                    AstroStackMethod.Average => StackMethod.Average,
+                    AstroStackMethod.Median => StackMethod.Median,
+                    // Minimum/maximum rejection has no combiner of its own; it is clipped like SigmaClip.
+                    _ => StackMethod.SigmaClip
+                },
                 ClipSigma = options.ClipSigma
             };
             StripPlan plan = StripPlanner.Plan(
@@ -338,7 +344,7 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
             SkySupport support = SkySupport.Everywhere;
             SkyMask? skyMask = null;
             if (channelCount >= 3
-                && (options.SkyColour != AstroSkyColour.None
+                && (options.SkyColour != AstroSkyColour.Preserve
                     || options.RemoveLightPollution
                     || options.RemoveVignetting
                     || options.ColourBoost > 0))
@@ -363,13 +369,12 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
                 }
 
                 // The sky colour is taken from the same pixels that were just searched for the sky, so what is measured and what is stacked cannot disagree about where the sky is.
-                if (options.SkyColour != AstroSkyColour.None)
+                if (options.SkyColour != AstroSkyColour.Preserve)
                 {
                     sky = SkyBalance.Measure(channels, found,
                         options.SkyColour switch
                         {
-                            AstroSkyColour.PhotometricNeutral => SkyColourTarget.PhotometricNeutral,
-                            AstroSkyColour.Subtraction => SkyColourTarget.Subtraction,
+                            AstroSkyColour.CoolNight => SkyColourTarget.CoolNight,
                             _ => SkyColourTarget.Neutral
                         });
                 }
