@@ -84,6 +84,15 @@ namespace SytaRio.App.Avalonia.Models
             }
         }
 
+        /// <summary>Grid item for a catalog row of the folder at <paramref name="folderPath"/>.</summary>
+        public static ImageFileItem FromCatalogRow(SytaRio.Core.Interfaces.CatalogFile row, string folderPath)
+        {
+            var item = new ImageFileItem();
+            item.Hydrate(System.IO.Path.Combine(folderPath, row.RelativePath), row.Size, row.Modified, row.FileId, row.CustomOrder);
+            item.HasStoredMetadataDraft = row.MetadataDraft;
+            return item;
+        }
+
         /// <summary>Unhydrated stub loaded from the library; call <see cref="Hydrate"/> before use.</summary>
         public ImageFileItem()
         {

@@ -25,7 +25,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Opens an image folder and loads it into the grid.
     /// </summary>
-    public async Task BrowseToFolderAsync(string folderPath, CancellationToken ct)
+    public async Task LoadFolderAsync(string folderPath, CancellationToken ct = default)
     {
         StopCatalogAvailabilityWatch();
 
@@ -92,7 +92,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 if (alreadyVisible)
                 {
-                    await RefreshNetworkRootAsync(folderLoadCt, force: true).ConfigureAwait(true);
+                    await RefreshNetworkRootAsync(folderLoadCt, expand: true).ConfigureAwait(true);
                 }
 
                 // A bare server path has no directory to list: it only updates navigation and
@@ -187,8 +187,10 @@ public partial class MainWindowViewModel : ViewModelBase
                     var result = new List<ImageFileItem>(catalogRows.Count);
                     foreach (var row in catalogRows)
                     {
-                        var item = ImageFileItem.FromCatalogRow(row);
+                        var item = ImageFileItem.FromCatalogRow(row, normalizedFolderPath);
                         item.SetCardSize(initialCardWidth, initialCardHeight);
+                        ApplyAiDraftPresentation(item, row.AiMetadataJson);
+                        ApplyReviewBadgePresentation(item, row.AppMetadataJson);
                         result.Add(item);
                     }
 
@@ -210,7 +212,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 // Disk order is not part of the catalog rows, so it is assigned here, before
                 // presentation is applied.
-                if (CurrentSortField == GallerySortField.DiskOrder)
+                if (CurrentSortField == FileSortField.Diskorder)
                 {
                     await AssignDiskOrderAsync(allImages, folderLoadCt).ConfigureAwait(true);
                 }
@@ -357,7 +359,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 // Only the current load may block the engine view, so a superseded one cannot
                 // affect the folder now shown.
-                BlockEngineCatalogView(folderPath);
+                BlockEngineCatalogView(folderPath, connectionLost: false);
             }
         }
         catch (Exception ex)

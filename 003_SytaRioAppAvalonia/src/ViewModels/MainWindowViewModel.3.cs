@@ -139,6 +139,7 @@ public partial class MainWindowViewModel
     public bool IsOneShotSortByImageType => appliedOneShotSortField == FileSortField.ImageType;
     public bool IsOneShotSortByModifiedDate => appliedOneShotSortField == FileSortField.ModifiedDate;
     public bool IsOneShotSortByImageTakenTime => appliedOneShotSortField == FileSortField.ImageTakenTime;
+    public bool IsSortDirectionApplicable => (appliedOneShotSortField ?? CurrentSortField) is not (FileSortField.Custom or FileSortField.Diskorder);
     public bool IsSortForward => IsSortDirectionApplicable && !IsSortDescending;
     public bool IsSortBackward => IsSortDirectionApplicable && IsSortDescending;
 

@@ -69,12 +69,19 @@ public partial class MainWindowViewModel
             {
                 if (FindFolderNode(oldPath) is { } childNode &&
                     !childNode.IsPlaceholder && !childNode.IsVirtualGroup &&
-                    IsSameOrChildPath(childNode.FullPath, CurrentFolderPath))
+                    CurrentFolderPath is { } currentFolder && IsPathAtOrUnder(currentFolder, childNode.FullPath))
                 {
-                    NavigateAwayFromMissingFolder(childNode.ParentFolder?.FullPath ?? parent);
+                    NavigateAwayFromMissingFolder(childNode.Parent?.FullPath ?? parent);
                 }
             });
         }
+    }
+
+    /// <summary>Leaves a folder that vanished from disk for its parent, or the nearest folder above it that still exists.</summary>
+    private void NavigateAwayFromMissingFolder(string? parentPath)
+    {
+        if (string.IsNullOrWhiteSpace(parentPath)) return;
+        _ = LoadFolderAsync(FindNearestExistingAncestor(parentPath) ?? parentPath);
     }
 
     private void OnFolderTreeWatcherError(object? sender, ErrorEventArgs e)
@@ -249,8 +256,8 @@ public partial class MainWindowViewModel
     public async Task EnsureFolderChildrenAsync(FolderNode? node, CancellationToken ct = default)
     {
         if (node is null) return;
-        // Unlike other loads, an empty folder gets no placeholder child here.
-        await LoadFolderChildrenAsync(node, showPlaceholderOnEmpty: false, ct).ConfigureAwait(true);
+        // Loads the children once; an already loaded node is left as it is.
+        await LoadFolderChildrenAsync(node, forceRefresh: false, ct).ConfigureAwait(true);
     }
 
     // ------------------------------------------------------------------ Image detail / selection

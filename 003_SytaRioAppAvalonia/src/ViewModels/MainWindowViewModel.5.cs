@@ -83,7 +83,7 @@ public partial class MainWindowViewModel
             // incremented count, so for 3 images the counts run 0,1,1,2,2,3.
             report?.Invoke(Localizer.TrFormat("MainWindow_Status_RecreatingThumbnail_Format", image.FileName), rebuilt);
 
-            ThumbnailResult result = await thumbnailService
+            ThumbnailGenerationResult result = await thumbnailService
                 .RefreshThumbnailAsync(image.FilePath, ct)
                 .ConfigureAwait(true);
             // When the refresh returns no result, the cache is checked instead. If neither yields
@@ -92,7 +92,7 @@ public partial class MainWindowViewModel
             string newPath = result?.ThumbnailPath ?? thumbnailService.TryGetCached(image.FilePath);
 
             if (!string.IsNullOrWhiteSpace(newPath) && File.Exists(newPath))
-                await AssignThumbnailFromFileAsync(image, newPath, bringIntoView: true).ConfigureAwait(true);
+                await AssignThumbnailFromFileAsync(image, newPath, forceReload: true).ConfigureAwait(true);
 
             rebuilt++;
             report?.Invoke(Localizer.TrFormat("MainWindow_Status_RecreatingThumbnail_Format", image.FileName), rebuilt);
@@ -620,8 +620,8 @@ public partial class MainWindowViewModel
         // Prefers the closest ready drive letter below the removed one: removing E: with C: and F:
         // ready picks C:. Only if none lies below is the lowest letter chosen.
         string? below = roots
-            .Where(r => DriveLetter(r) != 0 && DriveLetter(r) < removedLetter)
-            .OrderByDescending(DriveLetter)
+            .Where(r => GetDriveLetter(r) != 0 && GetDriveLetter(r) < removedLetter)
+            .OrderByDescending(GetDriveLetter)
             .FirstOrDefault();
         if (below is not null)
         {
@@ -629,8 +629,8 @@ public partial class MainWindowViewModel
         }
 
         return roots
-            .Where(r => DriveLetter(r) != 0)
-            .OrderBy(DriveLetter)
+            .Where(r => GetDriveLetter(r) != 0)
+            .OrderBy(GetDriveLetter)
             .FirstOrDefault();
     }
 
@@ -702,8 +702,8 @@ public partial class MainWindowViewModel
 
     private async Task LoadFolderChildrenAsync(
         FolderNode node,
-        bool forceRefresh,
-        CancellationToken ct)
+        bool forceRefresh = false,
+        CancellationToken ct = default)
     {
         // Archive locations take their own loading path before the placeholder and service checks.
         if (node.IsArchiveLocation)

@@ -268,7 +268,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // A host missing from the cached network list triggers one forced reload before giving
             // up, since the list may have been read before that host appeared.
-            await LoadFolderChildrenAsync(networkRoot, force: true, ct);
+            await LoadFolderChildrenAsync(networkRoot, forceRefresh: true, ct);
             hostNode = networkRoot.Children.FirstOrDefault(
                 child => !child.IsPlaceholder && IsSamePath(child.FullPath, serverPath));
         }
@@ -313,7 +313,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (Find(parent, target) is { } found)
             return found;
 
-        await LoadFolderChildrenAsync(parent, force: true, ct);
+        await LoadFolderChildrenAsync(parent, forceRefresh: true, ct);
         return Find(parent, target);
     }
 
@@ -328,7 +328,7 @@ public partial class MainWindowViewModel : ViewModelBase
             return null;
 
         if (IsSearchMode)
-            ExitSearchModeCore(restoreFolder: false);
+            ExitSearchModeCore(restoreTreeSelection: false);
 
         await LoadFolderAsync(folder!, ct);
 
@@ -347,7 +347,7 @@ public partial class MainWindowViewModel : ViewModelBase
             if (item is not null)
                 StatusMessage = Localizer.TrFormat("MainWindowVm_Status_RevealClearedFilters", item.FileName);
         }
-        if (item is not null) SelectImage(item, scrollIntoView: true);
+        if (item is not null) SelectImage(item, clearExisting: true);
         return item;
     }
 

@@ -403,7 +403,7 @@ public partial class MainWindowViewModel : ViewModelBase {
         }
 
         // ConfigureAwait(true) resumes on the UI thread, because IsExpanded is bound to the view.
-        await LoadFolderChildrenAsync(networkRoot, updateCurrentState: true, ct).ConfigureAwait(true);
+        await LoadFolderChildrenAsync(networkRoot, forceRefresh: true, ct).ConfigureAwait(true);
 
         if (expand) {
             networkRoot.IsExpanded = true;

@@ -419,7 +419,7 @@ public partial class MainWindowViewModel
 
         try
         {
-            var platforms = await stockLibraryService.GetStockPlatformsAsync(includeRetired: false, ct).ConfigureAwait(true);
+            var platforms = await stockLibraryService.GetStockPlatformsAsync(includeDeleted: false, ct).ConfigureAwait(true);
             LastStockPlatforms = platforms;
             return platforms;
         }

@@ -185,7 +185,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public event EventHandler<string>? TreeArchiveInvalidated;
     internal event Action<FolderNode, (long Length, long Modified), ArchiveNotSupportedException>? TreeArchiveRejected;
 
-    internal ArchiveBrowserService ArchiveBrowserService { get; } = new(NullLogger<ArchiveBrowserService>.Instance);
+    internal ArchiveBrowserService? ArchiveBrowserService { get; }
 
     public event System.Action? AiFeaturesDisabledByTrial;
     public bool HasRecentSearches => RecentSearches.Count > 0;
