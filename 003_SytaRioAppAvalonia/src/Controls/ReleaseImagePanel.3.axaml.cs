@@ -31,7 +31,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
     {
         var message = new TextBlock
         {
-            Text = AppText.Get("ReleaseImagePanel_Summary_SelectImages"),
+            Text = Localizer.Tr("ReleaseImagePanel_Summary_SelectImages"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Center
@@ -98,11 +98,11 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         var profile = new TextBlock { FontSize = 11 };
         BindSecondaryForeground(profile);
         profile.Bind(IsVisibleProperty, new Binding("HasValidationProfile"));
-        // The label text comes from AppText and is read once, while only the profile name Run is
+        // The label text comes from Localizer.Tr and is read once, while only the profile name Run is
         // bound. The literal " " keeps the two runs apart.
         profile.Inlines = new InlineCollection
         {
-            new Run(AppText.Get("ReleaseImagePanel_ValidationProfileLabel")),
+            new Run(Localizer.Tr("ReleaseImagePanel_ValidationProfileLabel")),
             " ",
             profileName
         };
@@ -232,7 +232,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
             AcceptsReturn = true,
             MinHeight = 60,
             TextWrapping = TextWrapping.Wrap,
-            PlaceholderText = AppText.Get("ReleaseImagePanel_Notes_Watermark")
+            Watermark = Localizer.Tr("ReleaseImagePanel_Notes_Watermark")
         };
         notes.Bind(IsEnabledProperty, new Binding("CanEdit"));
         // TwoWay makes each edit in the notes box write back to OverrideNotes.
@@ -278,10 +278,10 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
     }
 
     private static TextBlock CreateSectionTitle(string key) =>
-        new() { Text = AppText.Get(key), FontWeight = FontWeight.SemiBold };
+        new() { Text = Localizer.Tr(key), FontWeight = FontWeight.SemiBold };
 
     /// <summary>
-    /// The tooltip text is read from AppText once, when the button is created. The "icon" class
+    /// The tooltip text is read from Localizer.Tr once, when the button is created. The "icon" class
     /// lets styles target these buttons.
     /// </summary>
     private static Button CreateIconButton(string toolTipKey, string iconKey, EventHandler<RoutedEventArgs> onClick)
@@ -293,7 +293,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
         };
         button.Classes.Add("icon");
         button.Click += onClick;
-        ToolTip.SetTip(button, AppText.Get(toolTipKey));
+        ToolTip.SetTip(button, Localizer.Tr(toolTipKey));
         return button;
     }
 

@@ -158,7 +158,7 @@ public partial class VideoPreviewControl : UserControl, IDisposable
                 using (var context = rendered.CreateDrawingContext())
                     context.DrawImage(_videoBitmap, new Rect(0, 0, thumbnailSize.Width, thumbnailSize.Height));
             using var output = new MemoryStream();
-            rendered.Save(output, new PngBitmapEncoderOptions());
+            rendered.Save(output);
             return output.ToArray();
         }
         finally

@@ -87,7 +87,7 @@ public partial class CatalogMaintenanceConsentWindow : Window
                     LoginItemsButton.IsVisible = true;
                     return;
                 }
-                if (status != (enabled ? MacCatalogMaintenanceStatus.Enabled : MacCatalogMaintenanceStatus.Disabled))
+                if (status != (enabled ? MacCatalogMaintenanceStatus.Enabled : MacCatalogMaintenanceStatus.NotRegistered))
                 {
                     ShowStatus(enabled ? "CatalogMaintenance_InstallFailed" : "CatalogMaintenance_DisableFailed");
                     return;
