@@ -1,0 +1,34 @@
+using SytaRio.App.Avalonia.ViewModels;
+using SytaRio.Core.Models;
+using SytaRio.Tests.Duplicates;
+using Xunit;
+
+namespace SytaRio.Tests.ViewModels;
+
+/// <summary>
+/// The duplicates window's view model over the real duplicate services and a catalogue the test
+/// writes, opened the way the main window's menu opens it (the current folder, every other choice
+/// at its default).
+/// </summary>
+public sealed class DuplicateImagesWindowViewModelTests
+{
+    [Fact]
+    public async Task A_search_from_the_window_lists_the_duplicate_group()
+    {
+        var (catalog, folder) = await DuplicateCatalog.CreateAsync();
+        using var _ = catalog;
+        using var viewModel = new DuplicateImagesWindowViewModel(
+            catalog.Search, catalog.Deletion, catalog.Reports, new DuplicateImageSearchRequest { FolderPath = folder });
+        Assert.True(viewModel.SearchCommand.CanExecute(null));
+
+        await viewModel.SearchAsync();
+
+        Assert.False(viewModel.IsSearching);
+        var group = Assert.Single(viewModel.Groups);
+        Assert.Equal(DuplicateImageMatchKind.Exact, group.Group.Kind);
+        Assert.Equal(["harbour-copy.png", "harbour.png"], group.Members.Select(m => Path.GetFileName(m.Match.File.FullPath)).Order());
+        Assert.Same(group, viewModel.SelectedGroup);
+        Assert.True(viewModel.HasReport);
+        Assert.False(viewModel.HasPartialWarning);
+    }
+}
