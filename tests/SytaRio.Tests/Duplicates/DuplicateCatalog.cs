@@ -65,6 +65,15 @@ internal sealed class DuplicateCatalog : IDisposable
         return (catalog, folder);
     }
 
+    /// <summary>Adds a second catalogue folder holding one copy of harbour.png and indexes it.</summary>
+    public async Task<string> AddArchiveAsync(string photos)
+    {
+        var archive = Directory.CreateDirectory(_temp.Combine("archive")).FullName;
+        File.Copy(Path.Combine(photos, "harbour.png"), Path.Combine(archive, "harbour-2019.png"));
+        await IndexAsync(archive);
+        return archive;
+    }
+
     public async Task IndexAsync(string folder)
     {
         var scanner = new CatalogService(

@@ -31,4 +31,24 @@ public sealed class DuplicateImagesWindowViewModelTests
         Assert.True(viewModel.HasReport);
         Assert.False(viewModel.HasPartialWarning);
     }
+
+    // Fails today: the window offers AllIndexedLibraries / FolderDatabase / FolderTree, the catalogue
+    // reader (006 DuplicateImageCatalogReader.cs:25,35) knows AllCatalogs / CurrentFolderAndSubFolders,
+    // and the enum (005 Models/DuplicateImageSearchScope.cs) carries both sets, so "all libraries"
+    // reads only the current folder's catalogue (and nothing at all when no folder is open).
+    [Fact(Skip = "DuplicateImageSearchScope has two names for each scope; see the comment above.")]
+    public async Task The_default_all_libraries_scope_also_searches_the_other_catalogues()
+    {
+        var (catalog, folder) = await DuplicateCatalog.CreateAsync();
+        using var _ = catalog;
+        await catalog.AddArchiveAsync(folder);
+        using var viewModel = new DuplicateImagesWindowViewModel(
+            catalog.Search, catalog.Deletion, catalog.Reports, new DuplicateImageSearchRequest { FolderPath = folder });
+        Assert.Equal(DuplicateImageSearchScope.AllIndexedLibraries, viewModel.SelectedScope.Value);
+
+        await viewModel.SearchAsync();
+
+        var group = Assert.Single(viewModel.Groups);
+        Assert.Equal(["harbour-2019.png", "harbour-copy.png", "harbour.png"], group.Members.Select(m => Path.GetFileName(m.Match.File.FullPath)).Order());
+    }
 }
