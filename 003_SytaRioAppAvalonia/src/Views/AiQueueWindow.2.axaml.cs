@@ -84,7 +84,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
             return;
 
         foreach (var jobId in visibleJobIds)
-            await _queueService.RetryJobAsync(jobId, resetFailedOnly: true).ConfigureAwait(true);
+            await _queueService.RetryJobAsync(jobId, failedOnly: true).ConfigureAwait(true);
 
         await RefreshAsync(SelectedJob?.Record.JobId).ConfigureAwait(true);
     }
@@ -177,7 +177,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
         }
         else
         {
-            await _queueService.RetryJobAsync(SelectedJob.Record.JobId, resetFailedOnly: true).ConfigureAwait(true);
+            await _queueService.RetryJobAsync(SelectedJob.Record.JobId, failedOnly: true).ConfigureAwait(true);
         }
 
         await RefreshAsync(SelectedJob.Record.JobId).ConfigureAwait(true);

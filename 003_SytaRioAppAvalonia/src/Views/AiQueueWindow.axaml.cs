@@ -379,7 +379,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
 
         if (e.Key == global::Avalonia.Input.Key.Enter && SelectedItem is not null)
         {
-            _ = RetrySelectedItemAsync();
+            _ = RetrySelectedJobAsync();
             e.Handled = true;
             return;
         }

@@ -412,7 +412,7 @@ public partial class ArchiveBrowserView : UserControl, IDisposable
         }
     }
 
-    private void Item_Click(object? sender, RoutedEventArgs _)
+    private void Item_Click(object? sender, RoutedEventArgs e)
     {
         if (closed || listingError != null || sender is not Control { DataContext: ArchiveBrowserItem item }) return;
         if (item.IsFolder)

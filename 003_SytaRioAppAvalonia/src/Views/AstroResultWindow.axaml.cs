@@ -22,6 +22,14 @@ public partial class AstroResultWindow : Window
     private readonly AstroIntegrationRecord _record;
     private readonly TimeSpan? _waited;
 
+    /// <summary>Parameterless constructor for the Avalonia XAML loader; it has no record and no DataContext.</summary>
+    public AstroResultWindow()
+    {
+        InitializeComponent();
+        _catalogFolder = string.Empty;
+        _record = new AstroIntegrationRecord();
+    }
+
     public AstroResultWindow(string catalogFolder, AstroIntegrationRecord record, TimeSpan? waited = null)
     {
         InitializeComponent();
