@@ -5,6 +5,6 @@ public enum DuplicateImageSearchScope
     AllIndexedLibraries,
     FolderDatabase,
     FolderTree,
-    AllCatalogs,
-    CurrentFolderAndSubFolders,
+    AllCatalogs = AllIndexedLibraries,
+    CurrentFolderAndSubFolders = FolderTree,
 }

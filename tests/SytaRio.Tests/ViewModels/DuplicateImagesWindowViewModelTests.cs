@@ -32,11 +32,7 @@ public sealed class DuplicateImagesWindowViewModelTests
         Assert.False(viewModel.HasPartialWarning);
     }
 
-    // Fails today: the window offers AllIndexedLibraries / FolderDatabase / FolderTree, the catalogue
-    // reader (006 DuplicateImageCatalogReader.cs:25,35) knows AllCatalogs / CurrentFolderAndSubFolders,
-    // and the enum (005 Models/DuplicateImageSearchScope.cs) carries both sets, so "all libraries"
-    // reads only the current folder's catalogue (and nothing at all when no folder is open).
-    [Fact(Skip = "DuplicateImageSearchScope has two names for each scope; see the comment above.")]
+    [Fact]
     public async Task The_default_all_libraries_scope_also_searches_the_other_catalogues()
     {
         var (catalog, folder) = await DuplicateCatalog.CreateAsync();
