@@ -532,9 +532,9 @@ public sealed class OperationGate : IOperationGate
                     "Not yet claimed - nothing was touched.");
         }
 
-        // Only Planned, InProgress and Failed can be mid-write. Other statuses already record a
+        // Only Planned, Applying and Failed can be mid-write. Other statuses already record a
         // final outcome.
-        if (item.Status is not (OperationItemStatus.Planned or OperationItemStatus.InProgress or OperationItemStatus.Failed))
+        if (item.Status is not (OperationItemStatus.Planned or OperationItemStatus.Applying or OperationItemStatus.Failed))
             return Propose(item, OperationItemRecoveryAction.NoActionRequired, $"Already terminal ({item.Status}).")
                 with { HasRecordedCustody = hasRecordedCustody };
 
@@ -745,7 +745,7 @@ public sealed class OperationGate : IOperationGate
             var snapshots = await store.GetSnapshotsForItemAsync(item.ItemId, ct).ConfigureAwait(false);
             // A Planned item with a snapshot or version reference was claimed far enough to take
             // custody, so it counts as touched even though its status never advanced.
-            var wasTouched = item.Status is OperationItemStatus.InProgress or OperationItemStatus.Applied
+            var wasTouched = item.Status is OperationItemStatus.Applying or OperationItemStatus.Applied
                                  or OperationItemStatus.Failed or OperationItemStatus.UndoFailed
                              || (item.Status == OperationItemStatus.Planned &&
                                  (snapshots.Count > 0 || item.VersionReference is not null));
