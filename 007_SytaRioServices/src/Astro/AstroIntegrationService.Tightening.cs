@@ -32,18 +32,20 @@ public sealed partial class AstroIntegrationService
         FloatPlane measured = channels[channelCount >= 3 ? 1 : 0];
         BackgroundModel background = BackgroundEstimator.Estimate(measured, BackgroundOptions.Default, ct);
         StarField stars = StarDetector.Detect(measured, background, 0f, ct: ct);
-        PsfField field = PsfField.Measure(measured, background, stars, ct: ct);
-        if (field.MeasuredCells == 0)
+        if (stars.Count == 0)
         {
-            _logger.LogInformation("[ASTRO-STACK] No star could be measured, so the stars are left as they are.");
+            _logger.LogInformation("[ASTRO-STACK] No star was found, so the stars are left as they are.");
             return channels;
         }
+
+        // Cells with too few stars of their own take the frame-wide median shape.
+        PsfField field = PsfField.Measure(measured, background, stars, ct: ct);
 
         // The sky level is the pedestal the deconvolution works above; it is only trusted where
         // enough sky was found to measure it.
         double floor = skyMask is { IsUsable: true } ? skyLevel : 0;
         _logger.LogInformation(
-            "[ASTRO-STACK] Tightening {Stars} stars' shape over {Cells} cells, {Iterations} iterations, above a sky of {Sky:0.#####} (noise {Noise:0.#####}).",
+            "[ASTRO-STACK] Tightening against the shape of {Stars} stars, {Cells} cells measured on their own, {Iterations} iterations, above a sky of {Sky:0.#####} (noise {Noise:0.#####}).",
             stars.Count, field.MeasuredCells, iterations, floor, skyNoise);
 
         using OnnxPlaneConvolver? convolver = _onnx is null
