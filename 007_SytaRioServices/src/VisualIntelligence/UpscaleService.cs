@@ -19,6 +19,8 @@ public sealed class UpscaleService : IUpscaleService
 {
     private const int ClassicalScale = 4;
     private const int DefaultTileSize = 128;
+    /// <summary>Output rows per band of ClassicalUpscaler, which reports completed bands.</summary>
+    private const int ClassicalBandRows = 256;
 
     private readonly IModelRegistry _modelRegistry;
     private readonly IModelLoaderService _modelLoaderService;
@@ -130,7 +132,7 @@ public sealed class UpscaleService : IUpscaleService
                 canvas,
                 ClassicalScale,
                 ClassicalResampler.Lanczos3,
-                new Progress<int>(percent => Report(UpscalePhase.ClassicalPreparation, percent, 100)),
+                new Progress<int>(band => Report(UpscalePhase.ClassicalPreparation, band, (canvas.Height + ClassicalBandRows - 1) / ClassicalBandRows)),
                 ct);
             Report(UpscalePhase.Saving);
             canvas.Save(outputPath, encoder);
