@@ -51,10 +51,10 @@ public sealed class UpscaleService : IUpscaleService
     public async Task<UpscaleResult> UpscaleAsync(
         string sourcePath,
         string destinationPath,
-        bool useDisk,
+        bool preferDisk,
         IProgress<UpscaleProgress> progress,
-        CancellationToken ct,
-        UpscaleMode mode = UpscaleMode.Auto,
+        CancellationToken cancellationToken,
+        UpscaleMode pipelineMode = UpscaleMode.Auto,
         bool legacyNeuralOnly = false,
         UpscaleSettings? settings = null)
     {
@@ -65,14 +65,14 @@ public sealed class UpscaleService : IUpscaleService
             => progress?.Report(new UpscaleProgress { Phase = phase, CurrentFile = fileName, Completed = completed, Total = total });
 
         Report(UpscalePhase.Preparing);
-        settings ??= await _settingsStore.LoadAsync(ct).ConfigureAwait(false);
+        settings ??= await _settingsStore.LoadAsync(cancellationToken).ConfigureAwait(false);
 
         Report(UpscalePhase.Analyzing);
-        ImageContentAnalysisResult analysis = await _contentAnalyzer.AnalyzeAsync(sourcePath, ct).ConfigureAwait(false);
+        ImageContentAnalysisResult analysis = await _contentAnalyzer.AnalyzeAsync(sourcePath, cancellationToken).ConfigureAwait(false);
         UpscaleStrategyDecision decision = _strategySelector.Select(analysis);
         foreach (string reason in decision.Reasons)
         {
-            _logger.LogInformation("Upscale strategy for {File}: {Reason}", fileName, reason);
+            _logger.LogInformation("Upscale strategy for {File} (mode {Mode}): {Reason}", fileName, pipelineMode, reason);
         }
 
         Report(UpscalePhase.ModelSelection);
@@ -83,7 +83,7 @@ public sealed class UpscaleService : IUpscaleService
             throw new InvalidOperationException($"The upscale model '{modelId}' is not installed.");
         }
 
-        using RasterImage<Rgb24> source = await RasterImage.LoadAsync<Rgb24>(sourcePath, ct).ConfigureAwait(false);
+        using RasterImage<Rgb24> source = await RasterImage.LoadAsync<Rgb24>(sourcePath, cancellationToken).ConfigureAwait(false);
         string outputPath = UpscaleOutputNaming.NextNonCollidingPath(destinationPath);
         IImageEncoder encoder = UpscaleOutputNaming.IsJpeg(outputPath)
             ? new Imaging.Formats.Jpeg.JpegEncoder { Quality = Math.Clamp(settings.JpegQuality, 1, 100) }
@@ -93,7 +93,7 @@ public sealed class UpscaleService : IUpscaleService
         {
             var device = new OnnxDeviceRequest { Preference = settings.Accelerator, DeviceIndex = settings.PreferredGpuIndex };
             Report(UpscalePhase.LoadingModel);
-            LoadedOnnxModel model = await _modelLoaderService.GetOrLoadAsync(modelId, ct, device).ConfigureAwait(false);
+            LoadedOnnxModel model = await _modelLoaderService.GetOrLoadAsync(modelId, cancellationToken, device).ConfigureAwait(false);
             UpscaleModelProfile? profile = UpscaleModelProfileCatalog.BuiltIn.FirstOrDefault(p => string.Equals(p.Id, modelId, StringComparison.OrdinalIgnoreCase));
             int tileSize = profile?.TileSize ?? DefaultTileSize;
             int overlap = decision.RecommendedOverlap > 0 ? decision.RecommendedOverlap : profile?.RecommendedOverlap ?? 32;
@@ -102,12 +102,12 @@ public sealed class UpscaleService : IUpscaleService
                 source,
                 tileSize,
                 overlap,
-                useDisk,
+                preferDisk,
                 tile => RunTile(model.Session, tile),
                 BlendWindowKind.RaisedCosine,
                 computeDiagnostics: false,
                 (done, total) => Report(UpscalePhase.NeuralUpscale, done, total),
-                ct), ct).ConfigureAwait(false);
+                cancellationToken), cancellationToken).ConfigureAwait(false);
             using (outcome.Canvas)
             {
                 if (outcome.HasZeroWeight || outcome.HasNonFinite)
@@ -116,7 +116,7 @@ public sealed class UpscaleService : IUpscaleService
                 }
 
                 Report(UpscalePhase.Saving);
-                await Task.Run(() => outcome.Canvas.Save(outputPath, encoder), ct).ConfigureAwait(false);
+                await Task.Run(() => outcome.Canvas.Save(outputPath, encoder), cancellationToken).ConfigureAwait(false);
             }
 
             return new UpscaleResult(outputPath, outcome.Geometry.Scale, outcome.TileCount, model.ExecutionProvider);
@@ -126,17 +126,17 @@ public sealed class UpscaleService : IUpscaleService
         Report(UpscalePhase.ClassicalPreparation);
         await Task.Run(() =>
         {
-            using IUpscaleCanvas canvas = UpscaleCanvasFactory.Create(useDisk, source.Width * ClassicalScale, source.Height * ClassicalScale);
+            using IUpscaleCanvas canvas = UpscaleCanvasFactory.Create(preferDisk, source.Width * ClassicalScale, source.Height * ClassicalScale);
             new ClassicalUpscaler().UpscaleTo(
                 source,
                 canvas,
                 ClassicalScale,
                 ClassicalResampler.Lanczos3,
                 new Progress<int>(band => Report(UpscalePhase.ClassicalPreparation, band, (canvas.Height + ClassicalBandRows - 1) / ClassicalBandRows)),
-                ct);
+                cancellationToken);
             Report(UpscalePhase.Saving);
             canvas.Save(outputPath, encoder);
-        }, ct).ConfigureAwait(false);
+        }, cancellationToken).ConfigureAwait(false);
         return new UpscaleResult(outputPath, ClassicalScale, 0, "Classical");
     }
 
