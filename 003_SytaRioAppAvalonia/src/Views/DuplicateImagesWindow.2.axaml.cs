@@ -7,6 +7,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -17,6 +18,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using SytaRio.App.Avalonia.Localization;
 using SytaRio.App.Avalonia.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SytaRio.App.Avalonia.Views
 {

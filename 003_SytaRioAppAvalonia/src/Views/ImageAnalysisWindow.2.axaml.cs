@@ -22,7 +22,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Color = Avalonia.Media.Color;
+using Path = System.IO.Path;
 
 namespace SytaRio.App.Avalonia.Views;
 

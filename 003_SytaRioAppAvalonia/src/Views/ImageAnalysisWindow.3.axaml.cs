@@ -331,17 +331,17 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         resultStack.Children.Add(CreateSectionHeader("ImageAnalysisWindow_Header_MainSubjects", new Thickness(0)));
         // Each list is paired with an empty hint bound to its own flag, so a section says "none"
         // rather than collapsing to just a header.
-        resultStack.Children.Add(CreateItemsList("MainSubjects", new FuncDataTemplate<DisplaySubject>((item, _) => CreateMainSubjectItem(item))));
+        resultStack.Children.Add(CreateItemsList("Subjects", new FuncDataTemplate<DisplaySubject>((item, _) => CreateMainSubjectItem(item))));
         resultStack.Children.Add(CreateEmptyHint("HasNoSubjects", "ImageAnalysisWindow_Label_NoSubjects"));
 
         resultStack.Children.Add(CreateSectionHeader("ImageAnalysisWindow_Header_Composition", new Thickness(0, 18, 0, 0)));
         resultStack.Children.Add(CreateItemsList("CompositionObservations", new FuncDataTemplate<DisplayObservation>((item, _) => CreateCompositionItem(item))));
-        resultStack.Children.Add(CreateEmptyHint("HasNoCompositionObservations", "ImageAnalysisWindow_Label_NoObservations"));
+        resultStack.Children.Add(CreateEmptyHint("HasNoComposition", "ImageAnalysisWindow_Label_NoObservations"));
 
         resultStack.Children.Add(CreateSectionHeader("ImageAnalysisWindow_Header_Focus", new Thickness(0, 18, 0, 0)));
         resultStack.Children.Add(CreateSecondaryText("FocusSummary", new Thickness(0, 8, 0, 0)));
         resultStack.Children.Add(CreateItemsList("FocusObservations", new FuncDataTemplate<DisplayObservation>((item, _) => CreateFocusItem(item))));
-        resultStack.Children.Add(CreateEmptyHint("HasNoFocusObservations", "ImageAnalysisWindow_Label_NoObservations"));
+        resultStack.Children.Add(CreateEmptyHint("HasNoFocus", "ImageAnalysisWindow_Label_NoObservations"));
 
         resultStack.Children.Add(CreateSectionHeader("ImageAnalysisWindow_Header_Crop", new Thickness(0, 18, 0, 0)));
         resultStack.Children.Add(CreateCropPanel());
@@ -422,6 +422,45 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         };
         BindResource(text, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         text.Bind(TextBlock.TextProperty, new Binding(textPath));
+        return text;
+    }
+
+    private static Control CreateMainSubjectItem(DisplaySubject item) => BuildSubjectCard();
+
+    private static Control CreateCompositionItem(DisplayObservation item) => CreateObservationCard();
+
+    private static Control CreateFocusItem(DisplayObservation item) => CreateObservationCard();
+
+    private static Control CreateEdgeArtifactItem(DisplayObservation item) => CreateObservationCard();
+
+    /// <summary>A card for one observation; its fill and border come from the item, so safety findings show red.</summary>
+    private static Control CreateObservationCard()
+    {
+        var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        message.Bind(TextBlock.TextProperty, new Binding(nameof(DisplayObservation.Message)));
+
+        var card = new Border
+        {
+            Margin = new Thickness(0, 8, 0, 0),
+            Padding = new Thickness(10),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Child = message
+        };
+        card.Bind(Border.BackgroundProperty, new Binding(nameof(DisplayObservation.BackgroundBrush)));
+        card.Bind(Border.BorderBrushProperty, new Binding(nameof(DisplayObservation.BorderBrush)));
+        return card;
+    }
+
+    private static Control CreateTechnicalDetailItem(string item)
+    {
+        var text = new TextBlock
+        {
+            Margin = new Thickness(0, 4, 0, 0),
+            TextWrapping = TextWrapping.Wrap,
+            Text = item
+        };
+        BindResource(text, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         return text;
     }
 

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -13,6 +14,7 @@ using SytaRio.App.Avalonia.Localization;
 using SytaRio.Core.Models;
 using SytaRio.Services;
 using IOPath = System.IO.Path;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SytaRio.App.Avalonia.Views;
 
@@ -221,7 +223,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         dock.Children.Add(filters);
 
         var searchBox = new TextBox();
-        SetLocalized(searchBox, TextBox.PlaceholderTextProperty, "ReleaseManagerWindow_Av_SearchWatermark");
+        SetLocalized(searchBox, TextBox.WatermarkProperty, "ReleaseManagerWindow_Av_SearchWatermark");
         BindPath(searchBox, TextBox.TextProperty, "SearchText", BindingMode.TwoWay);
         filters.Children.Add(searchBox);
 
@@ -493,6 +495,51 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         section.Children.Add(linkedList);
 
         return section;
+    }
+
+    /// <summary>One document of the list: its name above its kind and status.</summary>
+    private static Control BuildDocumentListItem()
+    {
+        var item = new StackPanel { Spacing = 2, Margin = new Thickness(0, 2, 0, 2) };
+
+        var name = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        BindPath(name, TextBlock.TextProperty, nameof(ReleaseDocumentRecord.DisplayName));
+        item.Children.Add(name);
+
+        var state = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var kind = new TextBlock { FontSize = 11 };
+        BindPath(kind, TextBlock.TextProperty, nameof(ReleaseDocumentRecord.ReleaseKind));
+        BindResource(kind, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
+        state.Children.Add(kind);
+        var status = new TextBlock { FontSize = 11 };
+        BindPath(status, TextBlock.TextProperty, nameof(ReleaseDocumentRecord.DocumentStatus));
+        BindResource(status, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
+        state.Children.Add(status);
+        item.Children.Add(state);
+
+        return item;
+    }
+
+    private static Control BuildAvailablePersonItem() => BuildDisplayNameItem();
+
+    private static Control BuildDocumentPersonItem() => BuildDisplayNameItem();
+
+    private static Control BuildAvailablePropertySubjectItem() => BuildDisplayNameItem();
+
+    private static Control BuildDocumentPropertySubjectItem() => BuildDisplayNameItem();
+
+    private static Control BuildAvailableGroupItem() => BuildDisplayNameItem();
+
+    private static Control BuildDocumentGroupItem() => BuildDisplayNameItem();
+
+    private static Control BuildSupersededByItem() => BuildDisplayNameItem();
+
+    /// <summary>People, property subjects, groups and documents all show their DisplayName.</summary>
+    private static Control BuildDisplayNameItem()
+    {
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        BindPath(name, TextBlock.TextProperty, "DisplayName");
+        return name;
     }
 
     private Control BuildStatusBar()

@@ -250,8 +250,8 @@ public partial class WatermarkDialog : Window, INotifyPropertyChanged
             SizeMode = (WatermarkSizeMode)Math.Clamp(SizeModeBox.SelectedIndex, 0, 4),
             Size = Number(SizeBox, 4),
             MarginMode = MarginModeBox.SelectedIndex == 1
-                ? WatermarkMarginMode.Pixels
-                : WatermarkMarginMode.Percent,
+                ? WatermarkMarginMode.FixedPoint
+                : WatermarkMarginMode.PercentOfLongSide,
             Margin = Number(MarginBox, 0),
             Dpi = Number(DpiBox, 300),
             RotationDegrees = Number(RotationBox, 0),
@@ -307,7 +307,7 @@ public partial class WatermarkDialog : Window, INotifyPropertyChanged
             SizeModeBox.SelectedIndex = (int)value.SizeMode;
             SizeBox.Value = (decimal)value.Size;
             // This mapping must mirror ReadSettings: index 1 is pixels and 0 is percent.
-            MarginModeBox.SelectedIndex = value.MarginMode == WatermarkMarginMode.Pixels ? 1 : 0;
+            MarginModeBox.SelectedIndex = value.MarginMode == WatermarkMarginMode.FixedPoint ? 1 : 0;
             MarginBox.Value = (decimal)value.Margin;
             DpiBox.Value = (decimal)value.Dpi;
             RotationBox.Value = (decimal)value.RotationDegrees;

@@ -324,7 +324,7 @@ public partial class WatermarkDialog : Window, INotifyPropertyChanged
     private void SuffixBox_TextChanged(object? sender, TextChangedEventArgs e) => UpdateCanApply();
 
     /// <summary>The index of the family named by <paramref name="name"/>, or -1.</summary>
-    private int FindFamily(string name)
+    private int FindFamilyIndex(string name)
     {
         // Matching ignores case, so a stored family name with different casing still selects its
         // entry.
