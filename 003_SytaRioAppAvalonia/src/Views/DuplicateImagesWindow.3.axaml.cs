@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -186,5 +187,50 @@ public partial class DuplicateImagesWindow : Window
         // A virtualizing panel creates containers only for visible rows, keeping long duplicate
         // lists cheap.
         return new FuncTemplate<Panel?>(() => new VirtualizingStackPanel());
+    }
+
+    private Grid DuplicateResultsGrid => this.Get<Grid>("DuplicateResultsGrid");
+
+    private ToggleButton ResourceExclusionsToggle => this.Get<ToggleButton>("ResourceExclusionsToggle");
+
+    private static Control CreateSearchModeItem() => CreateLabelTemplate().Build(null)!;
+
+    private static Control CreateSearchScopeItem() => CreateLabelTemplate().Build(null)!;
+
+    private static Control CreateDataSourceItem() => CreateLabelTemplate().Build(null)!;
+
+    private static Control CreateResourceNodeItem() => CreateResourceTemplate().Build(null)!;
+
+    private static Panel CreateGroupsPanel() => CreateGroupItemsPanel().Build();
+
+    private static Control CreateGroupItem() => CreateGroupItemTemplate().Build(null)!;
+
+    private static Panel CreateMembersPanel() => CreateItemsPanelTemplate().Build()!;
+
+    /// <summary>One member card; its named parts are found through the card's own name scope.</summary>
+    private Control CreateMemberItem()
+    {
+        var context = new MemberCardContext(this, new NameScope());
+        var card = (Control)XamlClosure_13.Build_8(context);
+        NameScope.SetNameScope(card, context.AvaloniaNameScope);
+        context.AvaloniaNameScope.Complete();
+        return card;
+    }
+
+    private Control CreateIssueItem() => (Control)XamlClosure_13.Build_9(new MemberCardContext(this, new NameScope()));
+
+    private partial class XamlClosure_13
+    {
+        private static MemberCardContext CreateContext(IServiceProvider serviceProvider) => (MemberCardContext)serviceProvider;
+    }
+
+    /// <summary>What a card builder is handed: the window the card belongs to and the name scope of the card.</summary>
+    private sealed class MemberCardContext(DuplicateImagesWindow rootObject, INameScope nameScope) : IServiceProvider
+    {
+        public DuplicateImagesWindow RootObject { get; } = rootObject;
+
+        public INameScope AvaloniaNameScope { get; } = nameScope;
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 }

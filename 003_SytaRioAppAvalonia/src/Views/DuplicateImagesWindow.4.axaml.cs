@@ -48,7 +48,7 @@ public partial class DuplicateImagesWindow : Window
             {
                 TextWrapping = TextWrapping.Wrap
             };
-            details.Bind(TextBlock.TextProperty, new Binding("Details"));
+            details.Bind(TextBlock.TextProperty, new Binding("RepresentativeName"));
             panel.Children.Add(details);
 
             // Unlike the lines above, the caption does not wrap.
@@ -56,7 +56,7 @@ public partial class DuplicateImagesWindow : Window
             {
                 Opacity = 0.7
             };
-            caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+            caption.Bind(TextBlock.TextProperty, new Binding("SizeText"));
             panel.Children.Add(caption);
 
             return panel;

@@ -218,7 +218,7 @@ public partial class DuplicateImagesWindow : Window
             {
                 if (ViewModel is { } viewModel)
                 {
-                    viewModel.StatusMessage = exception.Message;
+                    viewModel.ReportError(exception);
                 }
             }
         }
@@ -239,7 +239,7 @@ public partial class DuplicateImagesWindow : Window
             {
                 if (ViewModel is { } viewModel)
                 {
-                    viewModel.StatusMessage = exception.Message;
+                    viewModel.ReportError(exception);
                 }
             }
         }
