@@ -66,9 +66,9 @@ namespace SytaRio.App.Avalonia.Views
                 ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSearchModeItem())
             };
             Register(nameScope, searchModeBox, "SearchModeBox");
-            BindPath(searchModeBox, ItemsControl.ItemsSourceProperty, "SearchModes");
-            BindPath(searchModeBox, SelectingItemsControl.SelectedItemProperty, "SelectedSearchMode", BindingMode.TwoWay);
-            BindPath(searchModeBox, InputElement.IsEnabledProperty, "CanChangeSearchMode");
+            BindPath(searchModeBox, ItemsControl.ItemsSourceProperty, "Modes");
+            BindPath(searchModeBox, SelectingItemsControl.SelectedItemProperty, "SelectedMode", BindingMode.TwoWay);
+            BindPath(searchModeBox, InputElement.IsEnabledProperty, "IsModeEditable");
             searchOptions.Children.Add(CreateLabeledPanel("DuplicateImagesWindow_Mode", searchModeBox));
 
             var searchScopeBox = new ComboBox
@@ -77,8 +77,8 @@ namespace SytaRio.App.Avalonia.Views
                 ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSearchScopeItem())
             };
             Register(nameScope, searchScopeBox, "SearchScopeBox");
-            BindPath(searchScopeBox, ItemsControl.ItemsSourceProperty, "SearchScopes");
-            BindPath(searchScopeBox, SelectingItemsControl.SelectedItemProperty, "SelectedSearchScope", BindingMode.TwoWay);
+            BindPath(searchScopeBox, ItemsControl.ItemsSourceProperty, "Scopes");
+            BindPath(searchScopeBox, SelectingItemsControl.SelectedItemProperty, "SelectedScope", BindingMode.TwoWay);
             BindPath(searchScopeBox, InputElement.IsEnabledProperty, "!IsSearching");
             searchOptions.Children.Add(CreateLabeledPanel("DuplicateImagesWindow_Scope", searchScopeBox));
 
@@ -102,13 +102,13 @@ namespace SytaRio.App.Avalonia.Views
             var cancelSearchButton = new Button { Margin = new Thickness(0, 20, 8, 6) };
             Register(nameScope, cancelSearchButton, "CancelSearchButton");
             ApplyTranslation(cancelSearchButton, ContentControl.ContentProperty, "Common_Cancel");
-            BindPath(cancelSearchButton, Button.CommandProperty, "CancelSearchCommand");
+            BindPath(cancelSearchButton, Button.CommandProperty, "CancelCommand");
             searchOptions.Children.Add(cancelSearchButton);
 
             var loadReportButton = new Button { Margin = new Thickness(0, 20, 0, 6) };
             Register(nameScope, loadReportButton, "LoadReportButton");
             ApplyTranslation(loadReportButton, ContentControl.ContentProperty, "DuplicateImagesWindow_LoadReport");
-            BindPath(loadReportButton, Button.CommandProperty, "LoadReportCommand");
+            BindPath(loadReportButton, Button.CommandProperty, "LoadLastReportCommand");
             searchOptions.Children.Add(loadReportButton);
 
             var dataSourceHintText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
@@ -118,7 +118,7 @@ namespace SytaRio.App.Avalonia.Views
 
             var scopePathText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.75 };
             Register(nameScope, scopePathText, "ScopePathText");
-            BindPath(scopePathText, TextBlock.TextProperty, "ScopePath");
+            BindPath(scopePathText, TextBlock.TextProperty, "ScopePathText");
             header.Children.Add(scopePathText);
 
             var referenceBorder = new Border
@@ -130,7 +130,7 @@ namespace SytaRio.App.Avalonia.Views
             BindPath(referenceBorder, Visual.IsVisibleProperty, "HasReference");
             var referenceText = new TextBlock { TextWrapping = TextWrapping.Wrap };
             Register(nameScope, referenceText, "ReferenceText");
-            BindPath(referenceText, TextBlock.TextProperty, "ReferenceSummary");
+            BindPath(referenceText, TextBlock.TextProperty, "ReferenceText");
             referenceBorder.Child = referenceText;
             header.Children.Add(referenceBorder);
 
@@ -140,7 +140,7 @@ namespace SytaRio.App.Avalonia.Views
             header.Children.Add(reportSummaryText);
 
             var reportDetailsText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            BindPath(reportDetailsText, TextBlock.TextProperty, "ReportDetails");
+            BindPath(reportDetailsText, TextBlock.TextProperty, "ReportScopeText");
             BindPath(reportDetailsText, Visual.IsVisibleProperty, "HasReport");
             header.Children.Add(reportDetailsText);
 
@@ -200,7 +200,7 @@ namespace SytaRio.App.Avalonia.Views
             };
             Register(nameScope, resourceHeading, "ResourceExclusionsHeading");
             BindPath(resourceHeading, TextBlock.TextProperty, "ResourceExclusionsTitle");
-            BindPath(resourceHeading, Visual.IsVisibleProperty, "IsResourcePaneExpanded");
+            BindPath(resourceHeading, Visual.IsVisibleProperty, "IsResourcePaneOpen");
             resourceHeader.Children.Add(resourceHeading);
 
             var resourceToggle = new ToggleButton
@@ -215,7 +215,7 @@ namespace SytaRio.App.Avalonia.Views
             };
             Grid.SetColumn(resourceToggle, 1);
             Register(nameScope, resourceToggle, "ResourceExclusionsToggle");
-            BindPath(resourceToggle, ToggleButton.IsCheckedProperty, "IsResourcePaneExpanded", BindingMode.TwoWay);
+            BindPath(resourceToggle, ToggleButton.IsCheckedProperty, "IsResourcePaneOpen", BindingMode.TwoWay);
             BindPath(resourceToggle, ToolTip.TipProperty, "ResourceExclusionsTitle");
             ApplyTranslation(resourceToggle, AutomationProperties.NameProperty, "DuplicateImagesWindow_ToggleResourceExclusions");
             resourceHeader.Children.Add(resourceToggle);
@@ -229,7 +229,7 @@ namespace SytaRio.App.Avalonia.Views
                 Height = 12,
                 Data = Geometry.Parse("M1,0 8,7 1,14 0,13 6,7 0,1Z")
             };
-            BindPath(expandIcon, Visual.IsVisibleProperty, "!IsResourcePaneExpanded");
+            BindPath(expandIcon, Visual.IsVisibleProperty, "!IsResourcePaneOpen");
             toggleIcons.Children.Add(expandIcon);
 
             var collapseIcon = new PathIcon
@@ -238,7 +238,7 @@ namespace SytaRio.App.Avalonia.Views
                 Height = 12,
                 Data = Geometry.Parse("M7,0 0,7 7,14 8,13 2,7 8,1Z")
             };
-            BindPath(collapseIcon, Visual.IsVisibleProperty, "IsResourcePaneExpanded");
+            BindPath(collapseIcon, Visual.IsVisibleProperty, "IsResourcePaneOpen");
             toggleIcons.Children.Add(collapseIcon);
 
             var resourceHints = new StackPanel
@@ -247,22 +247,22 @@ namespace SytaRio.App.Avalonia.Views
                 Margin = new Thickness(10, 0, 10, 6)
             };
             Grid.SetRow(resourceHints, 1);
-            BindPath(resourceHints, Visual.IsVisibleProperty, "IsResourcePaneExpanded");
+            BindPath(resourceHints, Visual.IsVisibleProperty, "IsResourcePaneOpen");
             resourceGrid.Children.Add(resourceHints);
 
             var resourceExclusionsHint = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
             ApplyTranslation(resourceExclusionsHint, TextBlock.TextProperty, "DuplicateImagesWindow_ResourceExclusionsHint");
-            BindPath(resourceExclusionsHint, Visual.IsVisibleProperty, "HasResourceNodes");
+            BindPath(resourceExclusionsHint, Visual.IsVisibleProperty, "HasResourceChoices");
             resourceHints.Children.Add(resourceExclusionsHint);
 
             var loadingResourcesText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
             ApplyTranslation(loadingResourcesText, TextBlock.TextProperty, "DuplicateImagesWindow_LoadingResourceFolders");
-            BindPath(loadingResourcesText, Visual.IsVisibleProperty, "IsLoadingResources");
+            BindPath(loadingResourcesText, Visual.IsVisibleProperty, "IsLoadingResourceFolders");
             resourceHints.Children.Add(loadingResourcesText);
 
             var resourceContent = new Grid();
             Grid.SetRow(resourceContent, 2);
-            BindPath(resourceContent, Visual.IsVisibleProperty, "IsResourcePaneExpanded");
+            BindPath(resourceContent, Visual.IsVisibleProperty, "IsResourcePaneOpen");
             resourceGrid.Children.Add(resourceContent);
 
             var noResourcesText = new TextBlock
@@ -277,17 +277,17 @@ namespace SytaRio.App.Avalonia.Views
                 Converter = BoolConverters.And,
                 Bindings =
                 {
-                    new Binding("!HasResourceNodes"),
-                    new Binding("!IsLoadingResources")
+                    new Binding("!HasResourceChoices"),
+                    new Binding("!IsLoadingResourceFolders")
                 }
             });
             resourceContent.Children.Add(noResourcesText);
 
             var resourceTree = new TreeView();
             Register(nameScope, resourceTree, "ResourceExclusionsTree");
-            BindPath(resourceTree, ItemsControl.ItemsSourceProperty, "ResourceNodes");
-            BindPath(resourceTree, Visual.IsVisibleProperty, "HasResourceNodes");
-            BindPath(resourceTree, InputElement.IsEnabledProperty, "CanEditResourceExclusions");
+            BindPath(resourceTree, ItemsControl.ItemsSourceProperty, "ResourceRoots");
+            BindPath(resourceTree, Visual.IsVisibleProperty, "HasResourceChoices");
+            BindPath(resourceTree, InputElement.IsEnabledProperty, "IsReviewEnabled");
             ScrollViewer.SetHorizontalScrollBarVisibility(resourceTree, ScrollBarVisibility.Auto);
             ScrollViewer.SetVerticalScrollBarVisibility(resourceTree, ScrollBarVisibility.Auto);
 
@@ -334,7 +334,7 @@ namespace SytaRio.App.Avalonia.Views
                 ResizeBehavior = GridResizeBehavior.PreviousAndNext
             };
             Grid.SetColumn(resourceSplitter, 1);
-            BindPath(resourceSplitter, Visual.IsVisibleProperty, "IsResourcePaneExpanded");
+            BindPath(resourceSplitter, Visual.IsVisibleProperty, "IsResourcePaneOpen");
             resultsGrid.Children.Add(resourceSplitter);
 
             var groupsGrid = new Grid();
@@ -449,7 +449,7 @@ namespace SytaRio.App.Avalonia.Views
                 TextWrapping = TextWrapping.Wrap
             };
             Register(nameScope, selectionText, "SelectionText");
-            BindPath(selectionText, TextBlock.TextProperty, "SelectionSummary");
+            BindPath(selectionText, TextBlock.TextProperty, "SelectionText");
             footer.Children.Add(selectionText);
 
             var clearSelectionButton = new Button();

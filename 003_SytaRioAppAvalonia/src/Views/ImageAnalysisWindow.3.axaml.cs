@@ -213,7 +213,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             Foreground = Brushes.White,
             FontWeight = FontWeight.SemiBold
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("CropOverlayText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("CropOverlayLabel"));
         CropOverlayBadge.Child = badgeText;
 
         return previewBorder;
@@ -241,7 +241,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             FontSize = 18,
             FontWeight = FontWeight.SemiBold
         };
-        headerTitle.Bind(TextBlock.TextProperty, new Binding("HeaderTitle"));
+        headerTitle.Bind(TextBlock.TextProperty, new Binding("FileName"));
         header.Children.Add(headerTitle);
 
         var headerSubtitle = new TextBlock
@@ -250,7 +250,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             TextWrapping = TextWrapping.Wrap
         };
         BindResource(headerSubtitle, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
-        headerSubtitle.Bind(TextBlock.TextProperty, new Binding("HeaderSubtitle"));
+        headerSubtitle.Bind(TextBlock.TextProperty, new Binding("SummaryLine"));
         header.Children.Add(headerSubtitle);
         detailsGrid.Children.Add(header);
 
@@ -287,7 +287,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             BorderBrush = Brush.Parse("#FFB91C1C"),
             BorderThickness = new Thickness(1)
         };
-        errorBorder.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        errorBorder.Bind(Visual.IsVisibleProperty, new Binding("IsErrorVisible"));
 
         var errorStack = new StackPanel();
         var errorTitle = new TextBlock { FontWeight = FontWeight.SemiBold };
@@ -311,7 +311,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         var resultBorder = new Border { Background = Brushes.Transparent };
         // A single visibility flag hides every result section together, rather than each section
         // tracking state on its own.
-        resultBorder.Bind(Visual.IsVisibleProperty, new Binding("HasResult"));
+        resultBorder.Bind(Visual.IsVisibleProperty, new Binding("IsReportVisible"));
 
         var resultStack = new StackPanel();
         resultBorder.Child = resultStack;
@@ -322,7 +322,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             RowDefinitions = new RowDefinitions("Auto,Auto")
         };
-        infoGrid.Children.Add(CreateInfoCell("ImageAnalysisWindow_Label_AnalysisVersion", "AnalysisVersionText", 0, 0, new Thickness(0, 0, 8, 8)));
+        infoGrid.Children.Add(CreateInfoCell("ImageAnalysisWindow_Label_AnalysisVersion", "AnalysisVersion", 0, 0, new Thickness(0, 0, 8, 8)));
         infoGrid.Children.Add(CreateInfoCell("ImageAnalysisWindow_Label_Provider", "ProviderText", 0, 1, new Thickness(8, 0, 0, 8)));
         infoGrid.Children.Add(CreateInfoCell("ImageAnalysisWindow_Label_Created", "CreatedText", 1, 0, new Thickness(0, 0, 8, 0)));
         infoGrid.Children.Add(CreateInfoCell("ImageAnalysisWindow_Label_FacesPresent", "FacesPresentText", 1, 1, new Thickness(8, 0, 0, 0)));
@@ -339,7 +339,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         resultStack.Children.Add(CreateEmptyHint("HasNoComposition", "ImageAnalysisWindow_Label_NoObservations"));
 
         resultStack.Children.Add(CreateSectionHeader("ImageAnalysisWindow_Header_Focus", new Thickness(0, 18, 0, 0)));
-        resultStack.Children.Add(CreateSecondaryText("FocusSummary", new Thickness(0, 8, 0, 0)));
+        resultStack.Children.Add(CreateSecondaryText("FocusSummaryLine", new Thickness(0, 8, 0, 0)));
         resultStack.Children.Add(CreateItemsList("FocusObservations", new FuncDataTemplate<DisplayObservation>((item, _) => CreateFocusItem(item))));
         resultStack.Children.Add(CreateEmptyHint("HasNoFocus", "ImageAnalysisWindow_Label_NoObservations"));
 
@@ -478,10 +478,10 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
 
         var cropStack = new StackPanel();
         var cropTitle = new TextBlock { FontWeight = FontWeight.SemiBold };
-        cropTitle.Bind(TextBlock.TextProperty, new Binding("CropTitle"));
+        cropTitle.Bind(TextBlock.TextProperty, new Binding("CropExplanation"));
         cropStack.Children.Add(cropTitle);
         cropStack.Children.Add(CreateSecondaryText("CropSummary", new Thickness(0, 6, 0, 0)));
-        cropStack.Children.Add(CreateSecondaryText("CropDimensions", new Thickness(0, 6, 0, 0)));
+        cropStack.Children.Add(CreateSecondaryText("CropMetrics", new Thickness(0, 6, 0, 0)));
         cropStack.Children.Add(CreateSecondaryText("CropReason", new Thickness(0, 6, 0, 0)));
 
         cropBorder.Child = cropStack;
@@ -498,7 +498,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         // Spans both detail rows so the overlay covers the header as well as the scrolling
         // content.
         Grid.SetRowSpan(overlay, 2);
-        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+        overlay.Bind(Visual.IsVisibleProperty, new Binding("IsLoadingVisible"));
 
         var card = new Border
         {
@@ -534,7 +534,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
             TextAlignment = TextAlignment.Center,
             TextWrapping = TextWrapping.Wrap
         };
-        loadingMessage.Bind(TextBlock.TextProperty, new Binding("LoadingMessage"));
+        loadingMessage.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         cardStack.Children.Add(loadingMessage);
 
         var progress = new ProgressBar
@@ -546,7 +546,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         };
         // One-way because the progress bar only displays the value; the 0 to 100 range means the
         // bound value is read as a percentage.
-        progress.Bind(RangeBase.ValueProperty, new Binding("LoadingProgress") { Mode = BindingMode.OneWay });
+        progress.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent") { Mode = BindingMode.OneWay });
         cardStack.Children.Add(progress);
 
         return overlay;
@@ -571,7 +571,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
 
         var status = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         BindResource(status, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("FooterText"));
         dock.Children.Add(status);
 
         var primaryButton = new Button { MinWidth = 96 };
@@ -580,14 +580,14 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         primaryButton.Bind(ContentControl.ContentProperty, new Binding("PrimaryActionText"));
         dock.Children.Add(primaryButton);
 
-        var trimButton = CreateCropActionButton("CanTrimEdges", "TrimEdgesText", TrimEdgesButton_Click);
+        var trimButton = CreateCropActionButton("CanTrimEdges", "TrimEdgesButtonText", TrimEdgesButton_Click);
         SetLocalized(trimButton, ToolTip.TipProperty, "ImageAnalysisWindow_TrimEdges_Tooltip");
         dock.Children.Add(trimButton);
 
-        var autocropButton = CreateCropActionButton("CanAutocrop", "AutocropText", AutocropButton_Click);
+        var autocropButton = CreateCropActionButton("CanAutocrop", "AutocropButtonText", AutocropButton_Click);
         // The tooltip repeats the button's bound text, so a label cut off by narrow widths can
         // still be read.
-        autocropButton.Bind(ToolTip.TipProperty, new Binding("AutocropText"));
+        autocropButton.Bind(ToolTip.TipProperty, new Binding("AutocropButtonText"));
         dock.Children.Add(autocropButton);
 
         return footer;

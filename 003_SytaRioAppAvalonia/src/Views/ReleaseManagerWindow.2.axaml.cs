@@ -21,7 +21,7 @@ namespace SytaRio.App.Avalonia.Views;
 public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
-    /// Raised by this window itself, so the string paths bound below ("Documents", "IsIdle",
+    /// Raised by this window itself, so the string paths bound below ("Documents", "CanRunMaintenance",
     /// "HasSelectedDocument" and the rest) resolve against whatever DataContext the window is
     /// given; a renamed property breaks its binding silently rather than at compile time.
     /// </summary>
@@ -139,8 +139,8 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         // ImportKinds supplies the choices, and SelectedImportKind holds the one the import button
         // uses.
         var importKindBox = new ComboBox { Width = 150 };
-        BindPath(importKindBox, ItemsControl.ItemsSourceProperty, "ImportKinds");
-        BindPath(importKindBox, ComboBox.SelectedItemProperty, "SelectedImportKind");
+        BindPath(importKindBox, ItemsControl.ItemsSourceProperty, "ReleaseKindOptions");
+        BindPath(importKindBox, ComboBox.SelectedItemProperty, "ImportReleaseKind");
         panel.Children.Add(importKindBox);
 
         var importButton = new Button();
@@ -166,11 +166,11 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         panel.Children.Add(separator);
 
         var recheckStorageButton = CreateIconButton("IconSaveGeometry", "ReleaseManagerWindow_Av_RecheckStorage_ToolTip", RecheckStorageButton_Click, new Thickness(8, 4, 8, 4));
-        BindPath(recheckStorageButton, InputElement.IsEnabledProperty, "IsIdle");
+        BindPath(recheckStorageButton, InputElement.IsEnabledProperty, "CanRunMaintenance");
         panel.Children.Add(recheckStorageButton);
 
         var recomputeValidationButton = CreateIconButton("IconApplyGeometry", "ReleaseManagerWindow_Av_RecomputeValidation_ToolTip", RecomputeValidationButton_Click, new Thickness(8, 4, 8, 4));
-        BindPath(recomputeValidationButton, InputElement.IsEnabledProperty, "IsIdle");
+        BindPath(recomputeValidationButton, InputElement.IsEnabledProperty, "CanRunMaintenance");
         panel.Children.Add(recomputeValidationButton);
 
         return bar;
@@ -224,12 +224,12 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
 
         var searchBox = new TextBox();
         SetLocalized(searchBox, TextBox.WatermarkProperty, "ReleaseManagerWindow_Av_SearchWatermark");
-        BindPath(searchBox, TextBox.TextProperty, "SearchText", BindingMode.TwoWay);
+        BindPath(searchBox, TextBox.TextProperty, "FilterText", BindingMode.TwoWay);
         filters.Children.Add(searchBox);
 
         var statusFilterBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        BindPath(statusFilterBox, ItemsControl.ItemsSourceProperty, "StatusFilters");
-        BindPath(statusFilterBox, ComboBox.SelectedItemProperty, "SelectedStatusFilter");
+        BindPath(statusFilterBox, ItemsControl.ItemsSourceProperty, "QuickFilters");
+        BindPath(statusFilterBox, ComboBox.SelectedItemProperty, "SelectedQuickFilter");
         filters.Children.Add(statusFilterBox);
 
         var savedSearchRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
@@ -273,7 +273,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         scroller.Content = details;
 
         var summary = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
-        BindPath(summary, TextBlock.TextProperty, "SelectedDocumentSummary");
+        BindPath(summary, TextBlock.TextProperty, "SelectedDocumentMetaText");
         BindResource(summary, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         details.Children.Add(summary);
 
@@ -285,7 +285,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         details.Children.Add(BuildLinkSection(
             "ReleaseManagerWindow_People",
             "AvailablePeople",
-            "SelectedAvailablePerson",
+            "SelectedPersonToAttach",
             new FuncDataTemplate<ReleasePersonRecord>((_, _) => BuildAvailablePersonItem()),
             AttachDocumentPersonButton_Click,
             DetachDocumentPersonButton_Click,
@@ -296,18 +296,18 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         details.Children.Add(BuildLinkSection(
             "ReleaseManagerWindow_PropertySubjects",
             "AvailablePropertySubjects",
-            "SelectedAvailablePropertySubject",
+            "SelectedPropertyToAttach",
             new FuncDataTemplate<PropertySubjectRecord>((_, _) => BuildAvailablePropertySubjectItem()),
             AttachDocumentPropertyButton_Click,
             DetachDocumentPropertyButton_Click,
             "DocumentPropertySubjects",
-            "SelectedDocumentPropertySubject",
+            "SelectedDocumentProperty",
             new FuncDataTemplate<PropertySubjectRecord>((_, _) => BuildDocumentPropertySubjectItem())));
 
         details.Children.Add(BuildLinkSection(
             "ReleaseManagerWindow_Groups",
             "AvailableGroups",
-            "SelectedAvailableGroup",
+            "SelectedGroupToAttach",
             new FuncDataTemplate<ReleaseGroupRecord>((_, _) => BuildAvailableGroupItem()),
             AttachDocumentGroupButton_Click,
             DetachDocumentGroupButton_Click,
@@ -338,8 +338,8 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         // The image and the message share one panel and lie on top of each other; HasPreviewImage
         // and HasPreviewMessage decide which one shows.
         var image = new Image { Stretch = Stretch.Uniform };
-        BindPath(image, Image.SourceProperty, "PreviewImage");
-        BindPath(image, Visual.IsVisibleProperty, "HasPreviewImage");
+        BindPath(image, Image.SourceProperty, "SelectedPreviewImage");
+        BindPath(image, Visual.IsVisibleProperty, "HasSelectedPreviewImage");
         panel.Children.Add(image);
 
         var message = new TextBlock
@@ -350,8 +350,8 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
             TextAlignment = TextAlignment.Center,
             Margin = new Thickness(16)
         };
-        BindPath(message, TextBlock.TextProperty, "PreviewMessage");
-        BindPath(message, Visual.IsVisibleProperty, "HasPreviewMessage");
+        BindPath(message, TextBlock.TextProperty, "PreviewPlaceholderText");
+        BindPath(message, Visual.IsVisibleProperty, "ShowPreviewPlaceholder");
         BindResource(message, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         panel.Children.Add(message);
 
@@ -380,8 +380,8 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
 
         var statusBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(statusBox, 1);
-        BindPath(statusBox, ItemsControl.ItemsSourceProperty, "Statuses");
-        BindPath(statusBox, ComboBox.SelectedItemProperty, "SelectedStatus");
+        BindPath(statusBox, ItemsControl.ItemsSourceProperty, "DocumentStatusOptions");
+        BindPath(statusBox, ComboBox.SelectedItemProperty, "DocumentStatusDraft");
         statusRow.Children.Add(statusBox);
 
         // The two date fields are plain text bound to EffectiveFromText and EffectiveToText. Date
@@ -389,17 +389,17 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         var datesRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
         section.Children.Add(datesRow);
 
-        var effectiveFrom = CreateLabeledTextBox("ReleaseManagerWindow_Av_EffectiveFrom", "EffectiveFromText");
+        var effectiveFrom = CreateLabeledTextBox("ReleaseManagerWindow_Av_EffectiveFrom", "EffectiveFromDraft");
         Grid.SetColumn(effectiveFrom, 0);
         datesRow.Children.Add(effectiveFrom);
 
-        var effectiveTo = CreateLabeledTextBox("ReleaseManagerWindow_Av_EffectiveTo", "EffectiveToText");
+        var effectiveTo = CreateLabeledTextBox("ReleaseManagerWindow_Av_EffectiveTo", "EffectiveToDraft");
         Grid.SetColumn(effectiveTo, 2);
         datesRow.Children.Add(effectiveTo);
 
         // The superseded-by picker appears only when ShowSupersededBy is true.
         var supersededPanel = new StackPanel { Spacing = 4 };
-        BindPath(supersededPanel, Visual.IsVisibleProperty, "ShowSupersededBy");
+        BindPath(supersededPanel, Visual.IsVisibleProperty, "IsReplacementSelectionEnabled");
         section.Children.Add(supersededPanel);
 
         var supersededLabel = new TextBlock { FontSize = 11 };
@@ -411,8 +411,8 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemTemplate = new FuncDataTemplate<ReleaseDocumentRecord>((_, _) => BuildSupersededByItem())
         };
-        BindPath(supersededBox, ItemsControl.ItemsSourceProperty, "SupersedingCandidates");
-        BindPath(supersededBox, ComboBox.SelectedItemProperty, "SelectedSupersededBy");
+        BindPath(supersededBox, ItemsControl.ItemsSourceProperty, "ReplacementDocuments");
+        BindPath(supersededBox, ComboBox.SelectedItemProperty, "SelectedReplacementDocument");
         supersededPanel.Children.Add(supersededBox);
 
         var notesLabel = new TextBlock { FontSize = 11 };
@@ -425,7 +425,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
             MinHeight = 56,
             TextWrapping = TextWrapping.Wrap
         };
-        BindPath(notesBox, TextBox.TextProperty, "IssuerNotes", BindingMode.TwoWay);
+        BindPath(notesBox, TextBox.TextProperty, "IssuerNotesDraft", BindingMode.TwoWay);
         section.Children.Add(notesBox);
 
         // Edits to status, dates, replacement and notes stay in the bound properties until this
