@@ -341,11 +341,11 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
             "revoked_documents" => document.DocumentStatus == ReleaseDocumentStatus.Revoked,
             "superseded_documents" => document.DocumentStatus == ReleaseDocumentStatus.Superseded,
             "expired_documents" => document.EffectiveToUtc is { } t && t < DateTime.UtcNow,
-            "source_unavailable" => document.SourceState is ReleaseSourceState.NeedsResolve or ReleaseSourceState.Missing,
+            "source_unavailable" => document.SourceState is ReleaseSourceState.Unreachable or ReleaseSourceState.Missing,
             "preview_problem" => document.PreviewState is ReleasePreviewState.NotBuilt or ReleasePreviewState.Failed or ReleasePreviewState.Stale,
             "active_only" => document.DocumentStatus == ReleaseDocumentStatus.Active,
-            "model_only" => document.ReleaseKind is ReleaseDocumentKind.ModelRelease or ReleaseDocumentKind.Mixed,
-            "property_only" => document.ReleaseKind == ReleaseDocumentKind.PropertyRelease,
+            "model_only" => document.ReleaseKind is ReleaseDocumentKind.Model or ReleaseDocumentKind.GroupModel,
+            "property_only" => document.ReleaseKind == ReleaseDocumentKind.Property,
             _ => true,
         };
     }
@@ -358,14 +358,14 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         // preview. Superseded with no replacement is blocking, but superseded with a replacement
         // is only a warning.
         bool isBlocking =
-            document.SourceState is ReleaseSourceState.NeedsResolve or ReleaseSourceState.Missing
+            document.SourceState is ReleaseSourceState.Unreachable or ReleaseSourceState.Missing
             || document.DocumentStatus == ReleaseDocumentStatus.Revoked
             || (document.DocumentStatus == ReleaseDocumentStatus.Superseded && document.ReplacedByDocumentId is null)
             || (document.EffectiveToUtc is not null && document.EffectiveToUtc < now);
 
         bool hasWarning =
             (document.DocumentStatus == ReleaseDocumentStatus.Superseded && document.ReplacedByDocumentId is not null)
-            || document.DocumentStatus is ReleaseDocumentStatus.Unknown or ReleaseDocumentStatus.Expired
+            || document.DocumentStatus is ReleaseDocumentStatus.Draft
             || (document.EffectiveFromUtc is not null && document.EffectiveFromUtc > now)
             || document.PreviewState is ReleasePreviewState.NotBuilt or ReleasePreviewState.Failed or ReleasePreviewState.Stale;
 

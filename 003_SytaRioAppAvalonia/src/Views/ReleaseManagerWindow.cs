@@ -268,7 +268,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         set => SetField(ref _selectedReplacementDocument, value);
     }
 
-    public bool IsReplacementSelectionEnabled => DocumentStatusDraft == ReleaseDocumentStatus.Replaced;
+    public bool IsReplacementSelectionEnabled => DocumentStatusDraft == ReleaseDocumentStatus.Superseded;
 
     private void RefreshReplacementDocuments()
     {

@@ -14,12 +14,6 @@ public enum ReleaseDocumentKind
 
     /// <summary>A generic, named ongoing-consent document.</summary>
     GenericConsent,
-
-    /// <summary>A document that releases both people and property.</summary>
-    Mixed,
-
-    ModelRelease = Model,
-    PropertyRelease = Property,
 }
 
 /// <summary>The lifecycle of a document revision (DEV §17.3: revocation never rewrites a package).</summary>
@@ -39,14 +33,6 @@ public enum ReleaseDocumentStatus
 
     /// <summary>Retained for evidence but removed from day-to-day selection.</summary>
     Archived,
-
-    /// <summary>The status could not be determined.</summary>
-    Unknown,
-
-    /// <summary>Past the end of its validity period.</summary>
-    Expired,
-
-    Replaced = Superseded,
 }
 
 /// <summary>Whether a catalogued source image is still legally linked to a release document.</summary>
@@ -65,9 +51,6 @@ public enum ReleaseSourceState
     /// <summary>The document was imported, not authored here: its text travels with the release record
     /// but its signed page and any raster have no local source.</summary>
     ImportedOnly,
-
-    /// <summary>The link must be resolved again by the user before the source can be trusted.</summary>
-    NeedsResolve,
 }
 
 /// <summary>State of a derived document preview (DEV §17.2).</summary>
