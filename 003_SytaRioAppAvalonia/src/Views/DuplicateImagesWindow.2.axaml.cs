@@ -522,7 +522,7 @@ namespace SytaRio.App.Avalonia.Views
             // a plain value; a binding must go through Bind, because SetValue would store the
             // binding object itself as the value.
             object? value = new TrExtension(key).ProvideValue(new ValueTargetProvider(target, property));
-            if (value is BindingBase binding)
+            if (value is IBinding binding)
             {
                 target.Bind(property, binding);
             }

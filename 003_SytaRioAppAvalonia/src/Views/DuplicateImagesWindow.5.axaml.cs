@@ -228,9 +228,9 @@ public partial class DuplicateImagesWindow : Window
 		private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
 		{
 			object value = new TrExtension(key).ProvideValue(serviceProvider);
-			// A BindingBase passed to SetValue would be stored as the property's value instead of
+			// A binding passed to SetValue would be stored as the property's value instead of
 			// being resolved, so it has to go through Bind.
-			if (value is BindingBase binding)
+			if (value is IBinding binding)
 			{
 				target.Bind(property, binding);
 			}

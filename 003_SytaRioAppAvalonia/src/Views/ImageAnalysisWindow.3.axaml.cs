@@ -633,7 +633,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
     private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
     {
         var value = new TrExtension(key).ProvideValue(new LocalizedValueTarget(target, property));
-        if (value is BindingBase binding)
+        if (value is IBinding binding)
         {
             target.Bind(property, binding);
         }

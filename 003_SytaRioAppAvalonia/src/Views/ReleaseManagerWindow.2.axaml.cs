@@ -644,7 +644,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
     private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
     {
         var value = new TrExtension(key).ProvideValue(null!);
-        if (value is BindingBase binding)
+        if (value is IBinding binding)
         {
             target.Bind(property, binding);
         }
