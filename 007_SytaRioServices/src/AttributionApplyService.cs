@@ -196,7 +196,7 @@ internal sealed class AttributionApplyService
 
             return new AttributionApplyOutcome
             {
-                FinalStatus = AttributionItemStatus.Success,
+                FinalStatus = AttributionItemStatus.Completed,
                 Message = settings.Execution.WriteToFile
                     ? "Metadata was written to the file and catalog."
                     : "Metadata was applied to the catalog."

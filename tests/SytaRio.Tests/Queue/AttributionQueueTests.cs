@@ -4,6 +4,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
+using SytaRio.Services;
 using SytaRio.Tests.Ai;
 using SytaRio.Tests.Data;
 using Xunit;
@@ -11,15 +12,15 @@ using Xunit;
 namespace SytaRio.Tests.Queue;
 
 /// <summary>
-/// One photo through the attribution queue as the engine starts it (AttributionQueueHost mirrors
+/// One photo through the attribution queue as the engine starts it (AttributionQueueHost builds
 /// AddSytaRioServices; EngineBackend.Startup calls Start), with an OpenAI-compatible provider on a
-/// loopback server. The job keeps the result as the catalogue's AI draft: writing it into the file
-/// needs FileMetadataService, which is not in the build yet.
+/// loopback server: the reply is written into the file's IPTC fields by FileMetadataService and
+/// read back from the file.
 /// </summary>
 public sealed class AttributionQueueTests
 {
     [Fact]
-    public async Task A_queued_photo_is_sent_to_the_provider_and_its_reply_becomes_the_catalogue_draft()
+    public async Task A_queued_photo_is_sent_to_the_provider_and_its_reply_is_written_into_the_file()
     {
         var content = "{\"title\": \"Red boat in a quiet harbour\", \"description\": \"A red fishing boat rests on calm water in a quiet harbour at sunrise.\", \"keywords\": [\"boat\", \"harbour\", \"sunrise\", \"fishing\", \"water\"]}";
         using var server = new LoopbackServer(_ => (200, JsonSerializer.Serialize(new { choices = new[] { new { message = new { role = "assistant", content } } } })));
@@ -38,25 +39,27 @@ public sealed class AttributionQueueTests
             },
         });
         var photos = Directory.CreateDirectory(temp.Combine("photos")).FullName;
-        var photo = Path.Combine(photos, "harbour.png");
+        var photo = Path.Combine(photos, "harbour.jpg");
         using (var image = new Image<Rgb24>(800, 600, new Rgb24(200, 30, 30)))
-            image.SaveAsPng(photo);
+            image.SaveAsJpeg(photo);
         var catalog = services.GetRequiredService<ICatalogService>();
         var state = await catalog.OpenAsync(photos);
         await catalog.ScanAsync();
         var row = Assert.Single(await catalog.GetFilesAsync());
+        // The user has seen the notice that AI jobs change originals; until then writes are held.
+        await services.GetRequiredService<OriginalsChangeNoticeState>().AcknowledgeAsync();
 
         var queue = services.GetRequiredService<IAttributionQueueService>();
         queue.Start();
         var job = await queue.EnqueueJobAsync(new AttributionJobRequest
         {
-            Settings = new AttributionJobSettings { Execution = new AttributionExecutionSettings { StoreDraftOnly = true } },
+            Settings = new AttributionJobSettings { Execution = new AttributionExecutionSettings { ModerateBeforeApplying = false, WriteToFile = true } },
             Items =
             [
                 new AttributionSourceFile
                 {
                     FileId = row.FileId, CatalogId = state.Id, CatalogFolderPath = photos,
-                    CatalogDatabasePath = state.DatabasePath!, FilePath = photo, RelativePath = "harbour.png",
+                    CatalogDatabasePath = state.DatabasePath!, FilePath = photo, RelativePath = "harbour.jpg",
                 },
             ],
         });
@@ -74,13 +77,12 @@ public sealed class AttributionQueueTests
                 && url.GetProperty("url").GetString()!.StartsWith("data:image/jpeg;base64,", StringComparison.Ordinal));
         }
 
-        Assert.Equal(AttributionItemStatus.Skipped, item.Status);
-        Assert.Equal("Red boat in a quiet harbour", item.Result?.Title);
-        var draft = await catalog.GetAiMetadataDraftAsync(state.DatabasePath!, "harbour.png");
-        Assert.NotNull(draft?.Result);
-        Assert.Equal("Red boat in a quiet harbour", draft!.Result!.Title);
-        Assert.StartsWith("A red fishing boat rests on calm water", draft.Result.Description);
-        Assert.Contains("harbour", draft.Result.Keywords);
+        Assert.True(item.Status == AttributionItemStatus.Completed, $"{item.Status}: {item.Error}");
+        var written = await services.GetRequiredService<IFileMetadataService>().LoadAsync(photo);
+        string Iptc(string tag) => Assert.Single(written.IptcFields, field => field.TagKey == tag).Value;
+        Assert.Equal("Red boat in a quiet harbour", Iptc("Name"));
+        Assert.StartsWith("A red fishing boat rests on calm water", Iptc("Caption"));
+        Assert.Contains("harbour", Iptc("Keywords").Split(", "));
         await catalog.CloseAsync();
     }
 
