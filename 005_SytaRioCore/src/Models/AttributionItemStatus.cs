@@ -30,7 +30,6 @@ public enum AttributionItemStatus
     Queued,
     Blocked,
     Held,
-    Success,
     BalanceError,
     AwaitingConfirmation,
 }
