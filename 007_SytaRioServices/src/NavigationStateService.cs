@@ -25,6 +25,7 @@ public sealed class NavigationStateService : INavigationStateService
 	/// ending in ':'. Renaming one leaves values saved under the old name unread.
 	/// </summary>
 	private const string KeyLastOpened = "last_opened_folder_path";
+	private const string KeyLastSelectedPath = "last_selected_file_path";
 	private const string KeyUiLanguage = "ui_language";
 	private const string KeyThumbnailWidth = "thumbnail_width";
 	private const string KeyLoggingVerbosity = "logging_verbosity";
@@ -113,6 +114,12 @@ public sealed class NavigationStateService : INavigationStateService
             string normalized = NormalizePath(path);
             await _libraryService.SetSettingAsync(KeyLastOpened, normalized, ct);
         }
+	}
+
+	public async Task UpdateLastSelectedPathAsync(string path, CancellationToken ct = default)
+	{
+		if (!string.IsNullOrEmpty(path))
+			await _libraryService.SetSettingAsync(KeyLastSelectedPath, NormalizePath(path), ct);
 	}
 
 	/// <summary>

@@ -169,7 +169,7 @@ public partial class MetadataDockPanel : UserControl
             if (reloadExif || reloadIptc)
             {
                 var token = _loadCts?.Token ?? CancellationToken.None;
-                await LoadSingleTabAsync(path, forceReload: false, reloadExif, reloadIptc, token);
+                await LoadSingleTabAsync(path, applyFile: false, reloadExif, reloadIptc, token);
                 if (reloadExif)
                 {
                     _loadedSingleSelectionSections.Add(SingleSectionExif);

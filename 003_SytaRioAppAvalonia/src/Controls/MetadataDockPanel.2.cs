@@ -431,7 +431,7 @@ namespace SytaRio.App.Avalonia.Controls
             // loads through the explicit Load buttons.
             if (_currentFilePaths.Count == 1 && _loadCts?.IsCancellationRequested == false)
                 _ = EnsureCurrentSingleSelectionSectionLoadedAsync(
-                    force: false,
+                    forceReload: false,
                     _loadCts.Token,
                     selected);
             RefreshSupplementalPanelsIfActive();
@@ -713,7 +713,7 @@ namespace SytaRio.App.Avalonia.Controls
                     if (storedValueLookup is not null &&
                         storedValueLookup.TryGetValue((item.Section, item.TagKey), out var storedRead))
                     {
-                        item.ApplySavedValue(item.EditableValue, storedRead.StoredValue, storedRead.Found, true);
+                        item.ApplySavedValue(item.EditableValue, storedRead.Value, storedRead.IsMixed, true);
                     }
                     else
                     {

@@ -48,7 +48,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        titleText.Bind(TextBlock.TextProperty, new Binding("MetadataTitle"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("FileName"));
         root.Children.Add(titleText);
 
         var subtitleText = new TextBlock
@@ -58,7 +58,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             FontSize = 10
         };
         Grid.SetRow(subtitleText, 1);
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("MetadataSubtitle"));
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("FilePath"));
         BindResource(subtitleText, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         root.Children.Add(subtitleText);
 
@@ -72,7 +72,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         Grid.SetRow(toolbarBorder, 2);
         BindResource(toolbarBorder, Border.BackgroundProperty, "AppSurfaceBackgroundBrush");
         BindResource(toolbarBorder, Border.BorderBrushProperty, "AppBorderBrush");
-        toolbarBorder.Bind(IsEnabledProperty, new Binding("IsMetadataViewEnabled"));
+        toolbarBorder.Bind(IsEnabledProperty, new Binding("ShowMetadataFieldToolbar"));
         root.Children.Add(toolbarBorder);
 
         var toolbar = new StackPanel
@@ -111,7 +111,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         var applyButton = new Button();
         applyButton.Classes.Add("icon");
         applyButton.Click += ApplyButton_Click;
-        applyButton.Bind(IsEnabledProperty, new Binding("HasPendingMetadataChanges"));
+        applyButton.Bind(IsEnabledProperty, new Binding("CanApplyMetadataChanges"));
         SetLocalized(applyButton, ToolTip.TipProperty, "MetadataDockPanel_Apply_Button");
         applyButton.Content = CreateIcon("IconApplyGeometry");
         toolbar.Children.Add(applyButton);
@@ -119,7 +119,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         var revertButton = new Button { Margin = new Thickness(6, 0, 0, 0) };
         revertButton.Classes.Add("icon");
         revertButton.Click += RevertButton_Click;
-        revertButton.Bind(IsEnabledProperty, new Binding("HasPendingMetadataChanges"));
+        revertButton.Bind(IsEnabledProperty, new Binding("CanApplyMetadataChanges"));
         SetLocalized(revertButton, ToolTip.TipProperty, "MetadataDockPanel_Revert_ToolTip");
         revertButton.Content = CreateIcon("IconRevertGeometry");
         toolbar.Children.Add(revertButton);
@@ -130,7 +130,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             ColumnDefinitions = new ColumnDefinitions("100,8,*")
         };
         Grid.SetRow(fieldHeader, 3);
-        fieldHeader.Bind(IsVisibleProperty, new Binding("ShowMetadataFieldHeader"));
+        fieldHeader.Bind(IsVisibleProperty, new Binding("ShowMetadataFieldToolbar"));
         var fieldNameHeader = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -151,20 +151,20 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         root.Children.Add(tabControl);
 
         var exifGrid = new Grid();
-        var exifList = CreateFieldList("ExifFields", fieldRowTemplate);
-        exifList.Bind(IsVisibleProperty, new Binding("ShowExifFields"));
+        var exifList = CreateFieldList("ExifDisplayItems", fieldRowTemplate);
+        exifList.Bind(IsVisibleProperty, new Binding("ShowExifTabContent"));
         exifGrid.Children.Add(exifList);
-        exifGrid.Children.Add(CreateMultiSelectNotice("ShowExifMultiSelectNotice"));
+        exifGrid.Children.Add(CreateMultiSelectNotice("ShowExifLazyPlaceholder"));
         tabControl.Items.Add(CreateTab(SingleSectionExif, "MetadataDockPanel_Tab_Exif", exifGrid));
 
         var iptcGrid = new Grid();
-        var iptcList = CreateFieldList("IptcFields", fieldRowTemplate);
-        iptcList.Bind(IsVisibleProperty, new Binding("ShowIptcFields"));
+        var iptcList = CreateFieldList("IptcDisplayItems", fieldRowTemplate);
+        iptcList.Bind(IsVisibleProperty, new Binding("ShowIptcTabContent"));
         iptcGrid.Children.Add(iptcList);
-        iptcGrid.Children.Add(CreateMultiSelectNotice("ShowIptcMultiSelectNotice"));
+        iptcGrid.Children.Add(CreateMultiSelectNotice("ShowIptcLazyPlaceholder"));
         tabControl.Items.Add(CreateTab(SingleSectionIptc, "MetadataDockPanel_Tab_Iptc", iptcGrid));
 
-        tabControl.Items.Add(CreateTab(SingleSectionFile, "MetadataDockPanel_Tab_File", CreateFieldList("FileFields", fieldRowTemplate)));
+        tabControl.Items.Add(CreateTab(SingleSectionFile, "MetadataDockPanel_Tab_File", CreateFieldList("FileDisplayItems", fieldRowTemplate)));
 
         var releasePanel = new ReleaseImagePanel { Name = "ReleasePanel" };
         nameScope.Register("ReleasePanel", releasePanel);
@@ -191,7 +191,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             TextWrapping = TextWrapping.Wrap,
             FontSize = 10
         };
-        statusText.Bind(TextBlock.TextProperty, new Binding("MetadataStatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         statusBorder.Child = statusText;
         root.Children.Add(statusBorder);
 
@@ -201,7 +201,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             Background = new ImmutableSolidColorBrush(0x7F000000)
         };
         Grid.SetRowSpan(overlay, 6);
-        overlay.Bind(IsVisibleProperty, new Binding("IsApplyingMetadata"));
+        overlay.Bind(IsVisibleProperty, new Binding("IsMetadataOperationInProgress"));
         root.Children.Add(overlay);
 
         var overlayCard = new Border
@@ -237,7 +237,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             TextWrapping = TextWrapping.Wrap
         };
         BindResource(applyingMessage, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
-        applyingMessage.Bind(TextBlock.TextProperty, new Binding("ApplyProgressMessage"));
+        applyingMessage.Bind(TextBlock.TextProperty, new Binding("MetadataOperationStatusMessage"));
         overlayContent.Children.Add(applyingMessage);
 
         var applyingProgress = new ProgressBar
@@ -246,8 +246,8 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             Height = 12,
             Minimum = 0
         };
-        applyingProgress.Bind(RangeBase.MaximumProperty, new Binding("ApplyProgressMaximum"));
-        applyingProgress.Bind(RangeBase.ValueProperty, new Binding("ApplyProgressValue") { Mode = BindingMode.OneWay });
+        applyingProgress.Bind(RangeBase.MaximumProperty, new Binding("MetadataOperationProgressMaximum"));
+        applyingProgress.Bind(RangeBase.ValueProperty, new Binding("MetadataOperationProgressValue") { Mode = BindingMode.OneWay });
         overlayContent.Children.Add(applyingProgress);
 
         var applyingDetail = new TextBlock
@@ -256,7 +256,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             HorizontalAlignment = HorizontalAlignment.Center
         };
         BindResource(applyingDetail, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
-        applyingDetail.Bind(TextBlock.TextProperty, new Binding("ApplyProgressText"));
+        applyingDetail.Bind(TextBlock.TextProperty, new Binding("MetadataOperationProgressText"));
         overlayContent.Children.Add(applyingDetail);
 
         NameScope.SetNameScope(this, nameScope);
@@ -296,7 +296,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         {
             ItemTemplate = new FuncDataTemplate<AiMetadataRow>((_, _) => CreateAiPromptHintRow())
         };
-        hintRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("AiPromptHintRows"));
+        hintRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("AiHintFields"));
         aiContent.Children.Add(hintRows);
 
         var locateButton = new Button
@@ -306,7 +306,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             Margin = new Thickness(0, 0, 0, 4)
         };
         locateButton.Classes.Add("icon-text");
-        locateButton.Bind(IsEnabledProperty, new Binding("CanLocatePlaceFromAiGps"));
+        locateButton.Bind(IsEnabledProperty, new Binding("CanLocatePlaceHint"));
         locateButton.Click += LocatePlaceButton_Click;
         SetLocalized(locateButton, ToolTip.TipProperty, "MetadataDockPanel_Ai_LocatePlaceFromGps_ToolTip");
         locateButton.Content = CreateIconText("IconLocationGeometry", "MetadataDockPanel_Ai_LocatePlaceFromGps_Button");
@@ -326,7 +326,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         {
             ItemTemplate = new FuncDataTemplate<AiMetadataRow>((_, _) => CreateAiGeneratedRow())
         };
-        resultRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("AiGeneratedRows"));
+        resultRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("AiResultFields"));
         aiContent.Children.Add(resultRows);
 
         var aiStatusText = new TextBlock
@@ -337,7 +337,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         };
         Grid.SetRow(aiStatusText, 1);
         BindResource(aiStatusText, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
-        aiStatusText.Bind(TextBlock.TextProperty, new Binding("AiMetadataStatusText"));
+        aiStatusText.Bind(TextBlock.TextProperty, new Binding("AiStatusMessage"));
         aiGrid.Children.Add(aiStatusText);
 
         var aiActions = new StackPanel
@@ -351,7 +351,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
 
         var saveHintsButton = new Button { Padding = new Thickness(7, 5, 7, 5) };
         saveHintsButton.Classes.Add("icon");
-        saveHintsButton.Bind(IsEnabledProperty, new Binding("CanApplyAiMetadataHints"));
+        saveHintsButton.Bind(IsEnabledProperty, new Binding("HasAiPendingChanges"));
         saveHintsButton.Click += ApplyAiButton_Click;
         SetLocalized(saveHintsButton, ToolTip.TipProperty, "MetadataDockPanel_Ai_SaveHints_Button");
         saveHintsButton.Content = CreateIcon("IconSaveGeometry");
@@ -366,7 +366,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
 
         var applyToIptcButton = new Button { Padding = new Thickness(10, 5, 10, 5) };
         applyToIptcButton.Classes.Add("icon-text");
-        applyToIptcButton.Bind(IsEnabledProperty, new Binding("CanApplyAiResultsToIptc"));
+        applyToIptcButton.Bind(IsEnabledProperty, new Binding("CanApplyAiToIptc"));
         applyToIptcButton.Click += ApplyAiToIptcButton_Click;
         SetLocalized(applyToIptcButton, ToolTip.TipProperty, "MetadataDockPanel_Ai_ApplyToIptc_Button");
         var applyToIptcContent = new StackPanel();
@@ -433,7 +433,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         };
         BindResource(loadingText, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
         SetLocalized(loadingText, TextBlock.TextProperty, "MetadataDockPanel_Loading");
-        loadingText.Bind(IsVisibleProperty, new Binding("IsLoadingDetailedMetadataTabs"));
+        loadingText.Bind(IsVisibleProperty, new Binding("IsDetailedMetadataTabsLoading"));
         content.Children.Add(loadingText);
 
         var loadingBar = new ProgressBar
@@ -442,7 +442,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             Height = 10,
             IsIndeterminate = true
         };
-        loadingBar.Bind(IsVisibleProperty, new Binding("IsLoadingDetailedMetadataTabs"));
+        loadingBar.Bind(IsVisibleProperty, new Binding("IsDetailedMetadataTabsLoading"));
         content.Children.Add(loadingBar);
 
         return notice;
@@ -516,5 +516,71 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
+    }
+
+    // The controls InitializeComponent registers by name; null until it has run.
+    private TabControl? MetadataTabControl => this.FindControl<TabControl>("MetadataTabControl");
+    private ComboBox? MetadataViewModeComboBox => this.FindControl<ComboBox>("MetadataViewModeComboBox");
+    private ReleaseImagePanel? ReleasePanel => this.FindControl<ReleaseImagePanel>("ReleasePanel");
+    private StockImagePanel? StocksPanel => this.FindControl<StockImagePanel>("StocksPanel");
+
+    /// <summary>One file shows its name; several show their count.</summary>
+    private static string ResolveDisplayName(IReadOnlyList<string> paths) => paths.Count == 1
+        ? Path.GetFileName(paths[0])
+        : Localizer.TrFormat("MetadataDockPanel_FileName_MultipleSelection_Format", paths.Count);
+
+    private static string DescribeLoadException(Exception ex)
+        => ex.InnerException is { } inner && inner.Message != ex.Message
+            ? $"{ex.Message} ({inner.Message})"
+            : ex.Message;
+
+    private bool IsCurrentSingleSelectionSectionSelected(string section)
+        => string.Equals(
+            ResolveTabSectionKey((MetadataTabControl?.SelectedItem as TabItem)?.Tag as string),
+            section,
+            StringComparison.Ordinal);
+
+    /// <summary>The release panel loads itself with the selection; the tab is only marked loaded.</summary>
+    private void LoadReleaseTabForSingleSelection() => _loadedSingleSelectionSections.Add(SingleSectionReleases);
+
+    private void LoadStockTabForSingleSelection() => _loadedSingleSelectionSections.Add(SingleSectionStocks);
+
+    private IDataTemplate CreateFieldRowTemplate()
+        => new FuncDataTemplate<MetadataDisplayItem>((_, _) => BuildFieldRow(null!), supportsRecycling: true);
+
+    /// <summary>An editable prompt hint: label above a text box, several lines where the row allows.</summary>
+    private static Control CreateAiPromptHintRow()
+    {
+        var row = new StackPanel { Margin = new Thickness(0, 0, 0, 6), Spacing = 2 };
+        var label = new TextBlock { FontSize = 10 };
+        BindResource(label, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(AiMetadataRow.Label)));
+        row.Children.Add(label);
+
+        var box = new TextBox { FontSize = 10, TextWrapping = TextWrapping.Wrap };
+        box.Bind(TextBox.TextProperty, new Binding(nameof(AiMetadataRow.Value)) { Mode = BindingMode.TwoWay });
+        box.Bind(TextBox.AcceptsReturnProperty, new Binding(nameof(AiMetadataRow.IsMultiline)));
+        row.Children.Add(box);
+        return row;
+    }
+
+    /// <summary>A generated value: label beside the read-only, selectable text.</summary>
+    private static Control CreateAiGeneratedRow()
+    {
+        var row = new Grid
+        {
+            Margin = new Thickness(0, 0, 0, 4),
+            ColumnDefinitions = new ColumnDefinitions("100,8,*")
+        };
+        var label = new TextBlock { FontSize = 10, VerticalAlignment = VerticalAlignment.Top };
+        BindResource(label, TextBlock.ForegroundProperty, "AppSecondaryForegroundBrush");
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(AiMetadataRow.Label)));
+        row.Children.Add(label);
+
+        var value = new SelectableTextBlock { FontSize = 10, TextWrapping = TextWrapping.Wrap };
+        Grid.SetColumn(value, 2);
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(AiMetadataRow.Value)));
+        row.Children.Add(value);
+        return row;
     }
 }

@@ -32,7 +32,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         // Resource observables update the brush when the theme changes, where a one-time lookup
         // would keep the old colour.
         groupHeader.Bind(TextBlock.ForegroundProperty, groupHeader.GetResourceObservable("AppControlForegroundBrush"));
-        groupHeader.Bind(TextBlock.TextProperty, new Binding("GroupTitle"));
+        groupHeader.Bind(TextBlock.TextProperty, new Binding("GroupHeader"));
         root.Children.Add(groupHeader);
 
         var fieldRow = new Grid
@@ -62,7 +62,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         };
         Grid.SetColumn(label, 0);
         label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppSecondaryForegroundBrush"));
-        label.Bind(TextBlock.TextProperty, new Binding("Field.Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Field.DisplayName"));
         fieldRow.Children.Add(label);
 
         var editorDock = new DockPanel();
@@ -80,7 +80,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         // The buttons must be docked and added before the border, because the last DockPanel child
         // fills what is left; adding them after would let the editor take the whole width.
         DockPanel.SetDock(dateButtons, Dock.Right);
-        dateButtons.Bind(Visual.IsVisibleProperty, new Binding("Field.IsDate"));
+        dateButtons.Bind(Visual.IsVisibleProperty, new Binding("Field.IsEditableDateTimeField"));
         dateButtons.Children.Add(CreateDateButton("MetadataDockPanel_Date_Pick_ToolTip", "IconCalendarGeometry", DateCalendarButton_Click));
         dateButtons.Children.Add(CreateDateButton("MetadataDockPanel_Date_RevertField_ToolTip", "IconRevertGeometry", DateRevertButton_Click));
         dateButtons.Children.Add(CreateDateButton("MetadataDockPanel_Date_ClearField_ToolTip", "IconCloseGeometry", DateClearButton_Click));
@@ -93,7 +93,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             CornerRadius = new CornerRadius(3),
         };
         editorBorder.Bind(Border.BorderBrushProperty, editorBorder.GetResourceObservable("AppBorderBrush"));
-        editorBorder.Bind(Border.BorderThicknessProperty, new Binding("EditorBorderThickness"));
+        editorBorder.Bind(Border.BorderThicknessProperty, new Binding("FieldBorderThickness"));
         editorDock.Children.Add(editorBorder);
 
         var valueBox = new MinorityScriptHighlightTextBox
@@ -104,9 +104,9 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         };
         // AcceptsReturn with wrapping lets values hold several lines, so the row height grows with
         // the text.
-        valueBox.Bind(MinorityScriptHighlightTextBox.TextProperty, new Binding("Field.Value"));
+        valueBox.Bind(MinorityScriptHighlightTextBox.TextProperty, new Binding("Field.EditableValue"));
         valueBox.Bind(MinorityScriptHighlightTextBox.IsReadOnlyProperty, new Binding("Field.IsReadOnly"));
-        valueBox.Bind(MinorityScriptHighlightTextBox.EnableMinorityScriptHighlightProperty, new Binding("Field.EnableMinorityScriptHighlight"));
+        valueBox.Bind(MinorityScriptHighlightTextBox.EnableMinorityScriptHighlightProperty, new Binding("Field.SupportsMinorityScriptHighlight"));
         valueBox.Bind(TextBox.ForegroundProperty, valueBox.GetResourceObservable("AppControlForegroundBrush"));
         editorBorder.Child = valueBox;
 

@@ -841,8 +841,8 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
     private void RefreshDisplayItems()
     {
         // File rows are shown read-only, while EXIF and IPTC rows can be edited.
-        BuildGroupedDisplayItems(FileDisplayItems, FileFields, isEditable: false);
-        BuildGroupedDisplayItems(ExifDisplayItems, ExifFields, isEditable: true);
-        BuildGroupedDisplayItems(IptcDisplayItems, IptcFields, isEditable: true);
+        BuildGroupedDisplayItems(FileDisplayItems, FileFields, withGroups: false);
+        BuildGroupedDisplayItems(ExifDisplayItems, ExifFields, withGroups: true);
+        BuildGroupedDisplayItems(IptcDisplayItems, IptcFields, withGroups: true);
     }
 }

@@ -276,7 +276,7 @@ public sealed class AiMetadataRow : INotifyPropertyChanged
 {
     private string _value;
 
-    public AiMetadataRow(string key, string label, string value, bool isMultiline)
+    public AiMetadataRow(string key, string label, string value, bool isMultiline = false)
     {
         Key = key;
         Label = label;

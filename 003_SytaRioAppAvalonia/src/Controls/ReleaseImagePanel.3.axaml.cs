@@ -10,6 +10,7 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using SytaRio.Core.Models;
 
 namespace SytaRio.App.Avalonia.Controls;
 
@@ -307,4 +308,66 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
     /// </summary>
     private static Geometry? FindGeometry(string key) =>
         Application.Current?.FindResource(key) as Geometry;
+
+    private static IDataTemplate CreateAvailablePersonTemplate() =>
+        new FuncDataTemplate<ReleasePersonRecord>((_, _) => CreateItem(nameof(ReleasePersonRecord.DisplayName), nameof(ReleasePersonRecord.AgeCategory)));
+
+    private static IDataTemplate CreateLinkedPersonTemplate() =>
+        new FuncDataTemplate<ImageReleasePersonLinkView>((_, _) => CreateItem(nameof(ImageReleasePersonLinkView.DisplayName), nameof(ImageReleasePersonLinkView.LinkRole)));
+
+    private static IDataTemplate CreateAvailablePropertySubjectTemplate() =>
+        new FuncDataTemplate<PropertySubjectRecord>((_, _) => CreateItem(nameof(PropertySubjectRecord.DisplayName), nameof(PropertySubjectRecord.SubjectKind)));
+
+    private static IDataTemplate CreateLinkedPropertySubjectTemplate() =>
+        new FuncDataTemplate<ImageReleasePropertyLinkView>((_, _) => CreateItem(nameof(ImageReleasePropertyLinkView.DisplayName), nameof(ImageReleasePropertyLinkView.PropertyRole)));
+
+    private static IDataTemplate CreateAvailableReleaseDocumentTemplate() =>
+        new FuncDataTemplate<ReleaseDocumentRecord>((_, _) => CreateItem(nameof(ReleaseDocumentRecord.DisplayName), nameof(ReleaseDocumentRecord.ReleaseKind)));
+
+    private static IDataTemplate CreateAssignedReleaseDocumentTemplate() =>
+        new FuncDataTemplate<ImageAssignedReleaseView>((_, _) => CreateItem(nameof(ImageAssignedReleaseView.DisplayName), nameof(ImageAssignedReleaseView.CoverageScopeSummary)));
+
+    /// <summary>Severity in its colour, then the message and, when there is one, the hint.</summary>
+    private static IDataTemplate CreateValidationReasonTemplate() =>
+        new FuncDataTemplate<ValidationReasonItem>((_, _) =>
+        {
+            var row = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 0, 4) };
+            var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            var severity = new TextBlock { FontWeight = FontWeight.SemiBold };
+            severity.Bind(TextBlock.TextProperty, new Binding(nameof(ValidationReasonItem.SeverityLabel)));
+            severity.Bind(TextBlock.ForegroundProperty, new Binding(nameof(ValidationReasonItem.SeverityBrush)));
+            line.Children.Add(severity);
+            var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            message.Bind(TextBlock.TextProperty, new Binding(nameof(ValidationReasonItem.Message)));
+            line.Children.Add(message);
+            row.Children.Add(line);
+            var hint = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
+            BindSecondaryForeground(hint);
+            hint.Bind(TextBlock.TextProperty, new Binding(nameof(ValidationReasonItem.Hint)));
+            hint.Bind(IsVisibleProperty, new Binding(nameof(ValidationReasonItem.Hint)) { Converter = global::Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
+            row.Children.Add(hint);
+            return row;
+        });
+
+    private static IDataTemplate CreateOverrideOptionTemplate() =>
+        new FuncDataTemplate<OverrideOption>((_, _) =>
+        {
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding(nameof(OverrideOption.DisplayName)));
+            return text;
+        });
+
+    /// <summary>A name with a secondary detail line under it.</summary>
+    private static Control CreateItem(string namePath, string detailPath)
+    {
+        var item = new StackPanel { Spacing = 1 };
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Bind(TextBlock.TextProperty, new Binding(namePath));
+        item.Children.Add(name);
+        var detail = new TextBlock { FontSize = 10, TextTrimming = TextTrimming.CharacterEllipsis };
+        BindSecondaryForeground(detail);
+        detail.Bind(TextBlock.TextProperty, new Binding(detailPath));
+        item.Children.Add(detail);
+        return item;
+    }
 }

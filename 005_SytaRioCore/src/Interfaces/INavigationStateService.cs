@@ -14,6 +14,8 @@ public interface INavigationStateService
     /// </summary>
     Task<string?> GetStartupFolderAsync(CancellationToken ct = default);
     Task SaveLastOpenedFolderAsync(string path, CancellationToken ct = default);
+    /// <summary>Remembers the file last selected in the metadata panel.</summary>
+    Task UpdateLastSelectedPathAsync(string path, CancellationToken ct = default);
     /// <summary>
     /// Unlike most getters here this never returns null, so a language is always resolved even
     /// before the first save.
