@@ -512,7 +512,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         // returns a binding, the text follows language changes; any other value is a fixed
         // snapshot set once.
         object? value = new TrExtension(key).ProvideValue(null!);
-        if (value is BindingBase binding)
+        if (value is IBinding binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);

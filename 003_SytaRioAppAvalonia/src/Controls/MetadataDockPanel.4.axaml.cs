@@ -122,7 +122,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
             button.AddHandler(Button.ClickEvent, handler, RoutingStrategies.Direct | RoutingStrategies.Bubble);
             // The tooltip text is resolved through the markup extension with the caller's service
             // provider, so localisation works even though the row is built in code.
-            ToolTip.SetTip(button, new TrExtension(toolTipKey).ProvideValue(serviceProvider));
+            button.Bind(ToolTip.TipProperty, (IBinding)new TrExtension(toolTipKey).ProvideValue(serviceProvider));
             button.Content = new PathIcon
             {
                 Data = this.FindResource(iconKey) as Geometry,

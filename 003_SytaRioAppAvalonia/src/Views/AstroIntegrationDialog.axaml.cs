@@ -538,7 +538,7 @@ public partial class AstroIntegrationDialog : Window, INotifyPropertyChanged
     private static void BindTr(AvaloniaObject target, AvaloniaProperty property, string key)
     {
         object value = new TrExtension(key).ProvideValue(null!);
-        if (value is BindingBase binding)
+        if (value is IBinding binding)
             target.Bind(property, binding);
         else
             target.SetValue(property, value);
