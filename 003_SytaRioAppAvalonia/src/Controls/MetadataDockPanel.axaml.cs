@@ -336,7 +336,7 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
                 RebuildDisplayItems(IptcDisplayItems, Array.Empty<MetadataDisplayItem>());
                 // forceReload is true because the lazy marks were just cleared. Only the tab
                 // currently shown is fetched here.
-                await EnsureCurrentSingleSelectionSectionLoadedAsync(true, localCt);
+                await EnsureCurrentSingleSelectionSectionLoadedAsync(true, localCt, (MetadataTabControl?.SelectedItem as TabItem)?.Tag as string);
             }
             else
             {
