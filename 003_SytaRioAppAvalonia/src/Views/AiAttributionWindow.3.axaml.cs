@@ -187,8 +187,9 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
             (_selection.Count == 1 || !IsPerImageMode))
             placeHint = await TryResolvePlaceForFileAsync(
                 _selection[0].FilePath,
-                backfillHintText: false,
-                refreshPreview: false).ConfigureAwait(true);
+                persistResolvedValue: false,
+                updateUi: false,
+                CancellationToken.None).ConfigureAwait(true);
 
         AttributionPromptSettings promptSettings = BuildPromptSettingsFromUi(placeHint);
         // Settings and per-file hints are saved before enqueueing, so they persist even if the
@@ -255,8 +256,8 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         }
 
         // Unlike the enqueue path, this writes the resolved place back into the hint box and
-        // refreshes the preview.
-        await TryResolvePlaceForFileAsync(_selection[0].FilePath, backfillHintText: true, refreshPreview: true).ConfigureAwait(true);
+        // keeps it as the user's own hint.
+        await TryResolvePlaceForFileAsync(_selection[0].FilePath, persistResolvedValue: true, updateUi: true, CancellationToken.None).ConfigureAwait(true);
     }
 
     private async void ApproveButton_Click(object? sender, RoutedEventArgs e)
@@ -350,7 +351,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async void RequeueWeakReviewButton_Click(object? sender, RoutedEventArgs e)
     {
-        await RequeueWeakReviewItemsAsync().ConfigureAwait(true);
+        await OnQueueRequeueWeakAiTaggingResultsClick(sender, e).ConfigureAwait(true);
     }
 
     private async void ApplyAllButton_Click(object? sender, RoutedEventArgs e)

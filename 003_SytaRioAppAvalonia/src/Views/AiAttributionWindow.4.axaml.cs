@@ -515,7 +515,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     {
         if (_selection.Count == 0)
         {
-            ApplySelectionPromptHintsToUi(string.Empty, string.Empty, string.Empty);
+            ApplySelectionPromptHintsToUi(string.Empty, string.Empty, string.Empty, false);
             _selectionPromptHintsDirty = false;
             return;
         }
@@ -588,7 +588,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private void ResetSelectionPromptHintsForMultiSelection()
     {
-        ApplySelectionPromptHintsToUi(string.Empty, string.Empty, string.Empty);
+        ApplySelectionPromptHintsToUi(string.Empty, string.Empty, string.Empty, false);
         _selectionPromptHintsDirty = false;
     }
 
