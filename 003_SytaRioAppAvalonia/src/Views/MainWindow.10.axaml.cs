@@ -140,7 +140,7 @@ public partial class MainWindow : Window
             // The index is the slot within that repeater, which is what the row arithmetic in
             // ScrollImageIntoView expects.
             var slotIndex = repeater.DataContext is ImageGroupViewModel group
-                ? group.Images.IndexOf(image)
+                ? (group.Images as System.Collections.IList)?.IndexOf(image) ?? -1
                 : DataContext is MainWindowViewModel vm
                     ? vm.Images.IndexOf(image)
                     : -1;

@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         // settings object is not changed.
         if (legacyNeuralOnly)
         {
-            settings = settings with { Mode = UpscaleUserMode.Legacy };
+            settings = settings with { Mode = UpscaleUserMode.LegacyNeuralOnly };
         }
 
         // Read after the override so the legacy flag passed to the service matches the mode in the
@@ -158,10 +158,10 @@ public partial class MainWindow : Window
                             {
                                 var result = await upscaleService.UpscaleAsync(
                                         sourcePath, outputPath,
-                                        preferDisk: plan.UseDisk,
+                                        useDisk: plan.UseDisk,
                                         progress: reporter,
-                                        cancellationToken: ct,
-                                        pipelineMode: settings.PipelineMode,
+                                        ct: ct,
+                                        mode: settings.PipelineMode,
                                         legacyNeuralOnly: effectiveLegacy,
                                         settings: settings)
                                     .ConfigureAwait(true);
@@ -258,8 +258,7 @@ public partial class MainWindow : Window
         }
 
         string prefix = TrFormat("MainWindow_UpscaleX4_BatchItemFormat", fileIndex + 1, total, fileName);
-        var result = update;
-        result.Status = prefix + " — " + update.Status;
+        var result = update with { Status = prefix + " — " + update.Status };
         return result;
     }
 

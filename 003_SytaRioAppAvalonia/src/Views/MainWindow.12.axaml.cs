@@ -115,7 +115,7 @@ public partial class MainWindow : Window
                 // If completion was never observed but a grant exists, the transfer is completed
                 // with no effect.
                 if (!CompletionObserved && Grant is not null)
-                    await owner.CompleteDragSourceAsync(this, DragDropEffects.None);
+                    await owner.ObserveDragTransferCompletionAsync(this, DragDropEffects.None);
                 if (vm is not null && (folders || CatalogWasClosed || ShouldRefresh))
                     await vm.RefreshAsync();
                 if (folders && vm is not null)

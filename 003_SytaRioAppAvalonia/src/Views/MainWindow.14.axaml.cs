@@ -68,6 +68,7 @@ public partial class MainWindow : Window
         if (!confirmed)
             return;
 
+#if MAINWINDOW_OLDER_WEAK_AI_TAGS // another design (weak-AI catalogue tags); RemoveWeakAiRun is the built pass
         var analyzed = 0;
         var removed = 0;
         var kept = 0;
@@ -214,7 +215,27 @@ public partial class MainWindow : Window
         // whose tags were written; failed files keep their previous visual state.
         foreach (var (path, isWeakAi, isWeakNima) in updated)
             vm.UpdateAiDraftStateByPath(path, isWeakAi, isWeakNima);
+#else
+        // The pass itself is RemoveWeakAiRun (MainWindow.13): stored AI drafts are re-analysed and
+        // weak results cleared; the counts feed the summary below.
+        var run = new RemoveWeakAiRun(selectedPaths, catalogService, qualityPipeline, autoContextService);
+        var progressCompleted = await RunWithProgressWindowAsync(
+            Localizer.Tr("MainWindow_RemoveWeakAi_Title"),
+            Localizer.Tr("MainWindow_RemoveWeakAi_Preparing"),
+            selectedPaths.Count,
+            isCancelable: true,
+            hint: Localizer.Tr("MainWindow_RemoveWeakAi_Hint"),
+            action: run.RunAsync);
 
+        if (!progressCompleted)
+            return;
+
+        foreach (var (path, hasDraft, hasError) in run.Updated)
+            vm.UpdateAiDraftStateByPath(path, hasDraft, hasError);
+
+        var (analyzed, removed, kept, skipped, failed) = (run.Analyzed, run.Removed, run.Kept, run.Skipped, run.Failed);
+
+#endif
         // The metadata panel reloads its current files so it shows the changed tags. A reload
         // failure is ignored so the summary is still reported.
         if (removed > 0 || kept > 0)

@@ -23,6 +23,7 @@ namespace SytaRio.App.Avalonia.Views;
 
 public partial class MainWindow
 {
+#if MAINWINDOW17_FOLDER_NODE_PRESS // repeats MainWindow.2's handler, which is the one built (DUPLICATES.md)
     private void FolderNodeText_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(this);
@@ -74,6 +75,7 @@ public partial class MainWindow
             return;
         }
     }
+#endif
 
     private Control BuildFolderNodeContent(IServiceProvider serviceProvider)
     {

@@ -1,6 +1,12 @@
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using SytaRio.App.Avalonia.Models;
@@ -9,6 +15,7 @@ using SytaRio.App.Avalonia.Localization;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services.Archives;
+using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace SytaRio.App.Avalonia.Views;
 
@@ -204,4 +211,27 @@ public partial class MainWindow
             ReportPendingOrError(Localizer.TrFormat("MainWindow_Status_ValidationProfileFailedFormat", ex.Message));
         }
     }
+
+    /// <summary>
+    /// Template of the folder tree's expander toggle: a chevron that points right, and down while
+    /// the node is expanded, on a transparent face that takes the clicks.
+    /// </summary>
+    private static FuncControlTemplate<ToggleButton> CreateFolderExpanderTemplate() =>
+        new((toggle, _) =>
+        {
+            var chevron = new ShapePath
+            {
+                Data = Geometry.Parse("M 0,0 L 4,4 L 0,8"),
+                StrokeThickness = 1.5,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            chevron.Bind(ShapePath.StrokeProperty, chevron.GetResourceObservable("AppSecondaryForegroundBrush"));
+            chevron.Bind(Visual.RenderTransformProperty, new Binding(nameof(ToggleButton.IsChecked))
+            {
+                Source = toggle,
+                Converter = new FuncValueConverter<bool?, ITransform?>(isChecked => isChecked == true ? new RotateTransform(90) : null),
+            });
+            return new Border { Background = Brushes.Transparent, Child = chevron };
+        });
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             {
                 // The data object was never handed to DoDragDropAsync, so it must be disposed
                 // here.
-                data.Dispose();
+                (data as IDisposable)?.Dispose();
                 return false;
             }
 
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                 UiStallWatchdog.Mark("native image drag returned");
             }
             HideDragGhost();
-            await CompleteDragSourceAsync(preparedSource, effect);
+            await ObserveDragTransferCompletionAsync(preparedSource, effect);
             Log.Verbose("[DND-DIAG] DoDragDropAsync completed; file='{FileName}'; effect='{Effect}'", candidate.FileName, effect);
             return true;
         }
@@ -196,14 +196,14 @@ public partial class MainWindow : Window
             // data.
             if (!ReferenceEquals(folderDragStartArgs, startArgs))
             {
-                data.Dispose();
+                (data as IDisposable)?.Dispose();
                 return;
             }
 
             ShowFolderDragGhost(candidate);
             var effect = await DragDrop.DoDragDropAsync(startArgs, data, DragDropEffects.Copy | DragDropEffects.Move);
             HideDragGhost();
-            await CompleteDragSourceAsync(preparedSource, effect);
+            await ObserveDragTransferCompletionAsync(preparedSource, effect);
         }
         catch (Exception ex)
         {

@@ -295,6 +295,7 @@ public partial class MainWindow : Window
             !string.Equals(browser.ArchivePath, path, PathStringComparison))
             return;
 
+        CloseArchiveView();
         await NavigateGuardedAsync(() =>
             viewModel.CloseArchiveViewForInvalidatedTreeArchiveAsync(path));
     }

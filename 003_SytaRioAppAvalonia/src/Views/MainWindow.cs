@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         // Only selected images that carry this badge are updated, so the count in the status
         // message is the number actually changed.
         List<ImageFileItem> images = viewModel.GetSelectedImages()
-            .Where(image => image.HasReviewBadge(badgeCode))
+            .Where(image => HasReviewBadge(image, badgeCode))
             .ToList();
         if (images.Count == 0)
         {

@@ -341,6 +341,7 @@ public partial class MainWindow : Window
         }
     }
 
+#if MAINWINDOW_OLDER_DRAG_COMPLETION // older form of ObserveDragTransferCompletionAsync (MainWindow.cs), which the drag sources call
     private async Task CompleteDragSourceAsync(DragSourcePreparation preparation, DragDropEffects nativeEffect)
     {
         await using var _ = preparation;
@@ -390,6 +391,7 @@ public partial class MainWindow : Window
             preparation.Dispose();
         }
     }
+#endif
 
     private async Task<IReadOnlyList<string>> TransferPayloadIntoFolderAsync(
         TransferPayload payload,
@@ -549,6 +551,7 @@ public partial class MainWindow : Window
             return;
         }
 
+#if MAINWINDOW_OLDER_DUPLICATES_HOST // another design of the duplicate window; the built one takes the services and DuplicateWindowCallbacks
         var (folderPath, catalog) = await vm.ResolveSelectedFolderForActionAsync();
         if (folderPath is null || catalog is null)
         {
@@ -638,6 +641,35 @@ public partial class MainWindow : Window
                 await vm.ReloadChangedFolderListOnlyAsync(folderPath, generation);
             }
         }
+#else
+        if (App.Services is not { } services || services.GetService<ILibraryService>() is not { } library)
+        {
+            return;
+        }
+
+        // The window reports back through DuplicateWindowCallbacks (MainWindow.13), which needs the
+        // window itself, so the open and reveal callbacks read it once it exists.
+        DuplicateWindowCallbacks? callbacks = null;
+        var resourceSelection = await LoadDuplicateResourceExclusionsAsync(library);
+        var dialog = new DuplicateImagesWindow(
+            services.GetRequiredService<IDuplicateImageService>(),
+            services.GetRequiredService<IDuplicateImageDeletionService>(),
+            services.GetService<IDuplicateImageReportStore>(),
+            request with
+            {
+                ExcludedResourcePaths = resourceSelection.ExcludedResourcePaths,
+                IncludedResourcePaths = resourceSelection.IncludedResourcePaths
+            },
+            file => callbacks!.OpenPreviewAsync(file),
+            file => callbacks!.RevealInMainWindowAsync(file),
+            autoStartReference: true,
+            resourcePaths: await LoadDuplicateResourcePathsAsync(library),
+            loadIndexedResourcePaths: async _ => await LoadDuplicateResourcePathsAsync(library));
+        callbacks = new DuplicateWindowCallbacks(this, library, dialog);
+        dialog.ExcludedResourcesChanged += callbacks.OnExclusionsChanged;
+        dialog.FilesDeleted += callbacks.OnImagesDeleted;
+        dialog.Show(this);
+#endif
     }
     private static async Task<string[]> LoadDuplicateResourcePathsAsync(ILibraryService library)
     {

@@ -3,7 +3,7 @@ namespace SytaRio.Core.Models;
 /// <summary>
 /// One selectable value of a local filter with how many files carry it.
 /// </summary>
-public sealed class CatalogLocalFilterOptionValue
+public sealed record CatalogLocalFilterOptionValue
 {
     public required string Key { get; init; }
 
@@ -17,6 +17,9 @@ public sealed class CatalogLocalFilterOptionValue
 /// </summary>
 public sealed class CatalogLocalFilterOptions
 {
+    /// <summary>Readiness key of files fit for any (commercial) submission; other keys hold only conditionally.</summary>
+    public const string SubmissionReadinessAlways = "commercial_ready";
+
     public IReadOnlyList<CatalogLocalFilterOptionValue> FileTypes { get; init; } =
         Array.Empty<CatalogLocalFilterOptionValue>();
 
