@@ -100,4 +100,19 @@ public partial class MainWindow
         if (DataContext is MainWindowViewModel viewModel)
             await viewModel.RefreshFolderNodesAsync([parentFolder]);
     }
+
+    /// <summary>
+    /// Asked once per window while no release tier is chosen; releases are set up in the release
+    /// manager, which opens on confirmation.
+    /// </summary>
+    private async Task PromptForReleaseTierAsync()
+    {
+        if (await ConfirmAsync(
+                Localizer.Tr("MainWindow_ReleaseTier_Title"),
+                Localizer.Tr("MainWindow_ReleaseTier_Message"),
+                Localizer.Tr("MainWindow_ReleaseTier_Open")))
+        {
+            ReleaseManagerMenuItem_Click(this, new global::Avalonia.Interactivity.RoutedEventArgs());
+        }
+    }
 }
