@@ -426,7 +426,7 @@ public sealed class EngineExitObservation : IDisposable
             // Checks the start time as well as the id, so a new process that reused the same id is
             // rejected.
             if (process.HasExited ||
-                process.StartTime.ToUniversalTime().Ticks != expected.StartedAtUtcTicks)
+                !EngineProcessProbe.IsSameStart(process.StartTime.ToUniversalTime().Ticks, expected.StartedAtUtcTicks))
                 throw new InvalidOperationException(
                     "The engine process can no longer be verified.");
         }

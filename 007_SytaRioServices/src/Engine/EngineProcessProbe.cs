@@ -16,6 +16,14 @@ internal sealed class EngineProcessProbe : IEngineProcessProbe
         return new EngineProcessIdentity(process.Id, process.StartTime.ToUniversalTime().Ticks);
     }
 
+    /// <summary>
+    /// Whether two start times name one process start. Linux reckons a start time from a boot time
+    /// that each process works out for itself, so another process reads the same start a fraction of
+    /// a millisecond apart; Windows reads it exactly.
+    /// </summary>
+    internal static bool IsSameStart(long startedAtUtcTicks, long otherStartedAtUtcTicks) =>
+        Math.Abs(startedAtUtcTicks - otherStartedAtUtcTicks) < TimeSpan.TicksPerSecond;
+
     public EngineProcessStatus GetStatus(EngineProcessIdentity process)
     {
         if (process.ProcessId <= 0)
@@ -26,7 +34,7 @@ internal sealed class EngineProcessProbe : IEngineProcessProbe
             if (running.HasExited)
                 return EngineProcessStatus.Dead;
             // Another start time under the same id means the id was reused after the owner exited.
-            return running.StartTime.ToUniversalTime().Ticks == process.StartedAtUtcTicks
+            return IsSameStart(running.StartTime.ToUniversalTime().Ticks, process.StartedAtUtcTicks)
                 ? EngineProcessStatus.Alive
                 : EngineProcessStatus.Dead;
         }

@@ -27,7 +27,7 @@ public sealed record EngineProcessIdentity(
             // A matching PID with a different start time means the ID was reused by another
             // process, so the owning process has already exited.
             if (process.HasExited
-                || process.StartTime.ToUniversalTime().Ticks != StartedAtUtcTicks)
+                || !EngineProcessProbe.IsSameStart(process.StartTime.ToUniversalTime().Ticks, StartedAtUtcTicks))
             {
                 return;
             }
