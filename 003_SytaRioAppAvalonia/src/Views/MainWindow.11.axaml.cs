@@ -158,10 +158,10 @@ public partial class MainWindow : Window
                             {
                                 var result = await upscaleService.UpscaleAsync(
                                         sourcePath, outputPath,
-                                        useDisk: plan.UseDisk,
+                                        preferDisk: plan.UseDisk,
                                         progress: reporter,
-                                        ct: ct,
-                                        mode: settings.PipelineMode,
+                                        cancellationToken: ct,
+                                        pipelineMode: settings.PipelineMode,
                                         legacyNeuralOnly: effectiveLegacy,
                                         settings: settings)
                                     .ConfigureAwait(true);
