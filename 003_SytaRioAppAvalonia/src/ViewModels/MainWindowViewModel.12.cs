@@ -47,10 +47,11 @@ public partial class MainWindowViewModel : ViewModelBase
                 // Recorded only after WaitAsync succeeds, so the finally block releases the gate
                 // only when this call actually holds it.
                 engineNavigationGateHeld = true;
-                // When the engine catalog view opens the folder, the rest of the disk and catalog
+                // When the engine does not grant the catalog view (busy, connection lost, or a newer
+                // load took over), the folder stays blocked and the rest of the disk and catalog
                 // path is skipped entirely.
                 if (IsActiveFolderLoad(loadGeneration)
-                    && await TryOpenEngineCatalogViewAsync(folderPath, loadGeneration, folderLoadCt).ConfigureAwait(true))
+                    && !await TryOpenEngineCatalogViewAsync(folderPath, loadGeneration, folderLoadCt).ConfigureAwait(true))
                 {
                     return;
                 }
