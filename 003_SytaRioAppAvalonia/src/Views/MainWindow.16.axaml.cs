@@ -70,13 +70,13 @@ public partial class MainWindow : Window
 
         // Badge colours are packed ARGB values, with alpha in the top byte. Each badge is visible
         // only while its flag on the item is true.
-        badges.Children.Add(CreateBadge(4281232460u, "AI", 4293459955u, "HasAi", "MainWindow_GridBadge_AiTooltip"));
-        badges.Children.Add(CreateBadge(4287257118u, "MD", 4294963936u, "HasMd", "MainWindow_GridBadge_MdTooltip"));
-        badges.Children.Add(CreateBadge(4289935930u, "PO", 4294967295u, "HasPo", "MainWindow_GridBadge_PoTooltip"));
-        badges.Children.Add(CreateBadge(4289226264u, "PC", 4294967295u, "HasPc", "MainWindow_GridBadge_PcTooltip"));
-        badges.Children.Add(CreateBadge(4290256442u, "PI", 4294967295u, "HasPi", "MainWindow_GridBadge_PiTooltip"));
-        badges.Children.Add(CreateBadge(4281879695u, "RN", 4294967295u, "HasRn", "MainWindow_GridBadge_RnTooltip"));
-        badges.Children.Add(CreateBadge(4282338403u, "V", 4293455607u, "HasVersions", "MainWindow_GridBadge_VersionsTooltip"));
+        badges.Children.Add(CreateBadge(4281232460u, "AI", 4293459955u, "HasStoredAiDraft", "MainWindow_GridBadge_AiTooltip"));
+        badges.Children.Add(CreateBadge(4287257118u, "MD", 4294963936u, "HasStoredMetadataDraft", "MainWindow_GridBadge_MdTooltip"));
+        badges.Children.Add(CreateBadge(4289935930u, "PO", 4294967295u, "HasPossibleOutOfFocusIssue", "MainWindow_GridBadge_PoTooltip"));
+        badges.Children.Add(CreateBadge(4289226264u, "PC", 4294967295u, "HasPossibleCorrectableCompositionIssue", "MainWindow_GridBadge_PcTooltip"));
+        badges.Children.Add(CreateBadge(4290256442u, "PI", 4294967295u, "HasPossibleInvalidCompositionIssue", "MainWindow_GridBadge_PiTooltip"));
+        badges.Children.Add(CreateBadge(4281879695u, "RN", 4294967295u, "HasRetouchSuggested", "MainWindow_GridBadge_RnTooltip"));
+        badges.Children.Add(CreateBadge(4282338403u, "V", 4293455607u, "HasStoredVersions", "MainWindow_GridBadge_VersionsTooltip"));
 
         // The number badge joins the same stack as the status badges, so it follows whichever of
         // them are visible.
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        typeText.Bind(TextBlock.TextProperty, new Binding("ExtensionText"));
+        typeText.Bind(TextBlock.TextProperty, new Binding("Extension"));
         typeBadge.Child = typeText;
         badgeArea.Children.Add(typeBadge);
 
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
         // The name is docked to the bottom before the preview is added. With LastChildFill, the
         // preview as last child takes the remaining space.
         DockPanel.SetDock(nameText, Dock.Bottom);
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
         content.Children.Add(nameText);
 
         // Preview
@@ -196,8 +196,8 @@ public partial class MainWindow : Window
         root.Children.Add(selection);
 
         // Drop markers
-        root.Children.Add(CreateDropMarker(HorizontalAlignment.Left, "IsDropBefore"));
-        root.Children.Add(CreateDropMarker(HorizontalAlignment.Right, "IsDropAfter"));
+        root.Children.Add(CreateDropMarker(HorizontalAlignment.Left, "IsInsertBeforeTarget"));
+        root.Children.Add(CreateDropMarker(HorizontalAlignment.Right, "IsInsertAfterTarget"));
 
         return card;
     }
