@@ -30,6 +30,8 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
+        // Set before the tabs are added: adding them selects one, and its handler looks controls up.
+        NameScope.SetNameScope(this, nameScope);
 
         IDataTemplate fieldRowTemplate = CreateFieldRowTemplate();
         Resources.Add("FieldRowTemplate", fieldRowTemplate);
@@ -259,7 +261,6 @@ public partial class MetadataDockPanel : UserControl, INotifyPropertyChanged
         applyingDetail.Bind(TextBlock.TextProperty, new Binding("MetadataOperationProgressText"));
         overlayContent.Children.Add(applyingDetail);
 
-        NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }
 
