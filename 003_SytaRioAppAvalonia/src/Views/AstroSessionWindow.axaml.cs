@@ -786,7 +786,7 @@ public partial class AstroSessionWindow : Window, INotifyPropertyChanged
 
 
 
-            await window.ShowImagesAsync(images, selected, animateTransition: true).ConfigureAwait(true);
+            await window.ShowImagesAsync(images, selected).ConfigureAwait(true);
 
             await window.ShowDialog(this).ConfigureAwait(true);
 

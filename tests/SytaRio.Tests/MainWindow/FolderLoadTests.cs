@@ -3,6 +3,8 @@ using SytaRio.App.Avalonia.ViewModels;
 
 namespace SytaRio.Tests.MainWindow;
 
+// The desktop's view models and windows share Avalonia's dispatcher: one at a time.
+[Collection("Desktop")]
 public sealed class FolderLoadTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("sytario-mw-").FullName;

@@ -12,6 +12,8 @@ namespace SytaRio.Tests.Settings;
 /// The main window's "configure the AI provider" prompt resolves the settings window with its view
 /// model and asks it to open on the AI provider tab before showing it.
 /// </summary>
+// The desktop's view models and windows share Avalonia's dispatcher: one at a time.
+[Collection("Desktop")]
 public sealed class SettingsWindowTests
 {
     [Fact]

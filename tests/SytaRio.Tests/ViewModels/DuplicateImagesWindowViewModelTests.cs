@@ -10,6 +10,8 @@ namespace SytaRio.Tests.ViewModels;
 /// writes, opened the way the main window's menu opens it (the current folder, every other choice
 /// at its default).
 /// </summary>
+// The desktop's view models and windows share Avalonia's dispatcher: one at a time.
+[Collection("Desktop")]
 public sealed class DuplicateImagesWindowViewModelTests
 {
     [Fact]

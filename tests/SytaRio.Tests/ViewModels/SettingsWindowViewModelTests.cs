@@ -11,6 +11,8 @@ namespace SytaRio.Tests.ViewModels;
 /// The settings window's view model saves through NavigationStateService into the real settings
 /// databases, and a later window (a later start: new services over the same files) reads it back.
 /// </summary>
+// The desktop's view models and windows share Avalonia's dispatcher: one at a time.
+[Collection("Desktop")]
 public sealed class SettingsWindowViewModelTests
 {
     [Fact]
