@@ -451,10 +451,10 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                 continue;
             }
 
-            var exifJson = reader.GetString(0);
-            var iptcJson = reader.GetString(1);
-            var appMetadataJson = reader.GetString(2);
-            var indexedAt = reader.GetString(3);
+            var exifJson = reader.IsDBNull(0) ? null : reader.GetString(0);
+            var iptcJson = reader.IsDBNull(1) ? null : reader.GetString(1);
+            var appMetadataJson = reader.IsDBNull(2) ? null : reader.GetString(2);
+            var indexedAt = reader.IsDBNull(3) ? null : reader.GetString(3);
             SytaRio.Data.Diagnostics.DatabasePerformanceDiagnostics.Shared.Complete(
                 nameof(GetFileMetadataAsync),
                 "ReadCatalogRow",
@@ -491,10 +491,10 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
 
     private FileMetadataDocument CreateCatalogMetadataDocumentFromStorage(
         string filePath,
-        string exifJson,
-        string iptcJson,
-        string appMetadataJson,
-        string indexedAt,
+        string? exifJson,
+        string? iptcJson,
+        string? appMetadataJson,
+        string? indexedAt,
         FileMetadataSections sections,
         bool isRawFile)
     {

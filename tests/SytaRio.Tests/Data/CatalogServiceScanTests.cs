@@ -103,6 +103,28 @@ public sealed class CatalogServiceScanTests
     }
 
     [Fact]
+    public async Task A_catalogued_photo_without_exif_or_iptc_opens_from_its_stored_row()
+    {
+        using var temp = new TempFolder();
+        using var images = new SytaRio.Tests.Metadata.TestFolder();
+        var library = new LibraryService(temp.Combine("catalog_registry.db"), temp.Combine("config.db"), temp.Combine("user-config.db"), temp.Combine("search.db"));
+        await library.InitializeAsync();
+        var metadata = new SytaRio.Services.FileMetadataService(SytaRio.Tests.Ai.Stub<IVideoMetadataProbeService>.Create(new()));
+        var catalog = new CatalogService(library, Stand<IThumbnailService>.Create(ThumbnailStand), metadata,
+            Stand<IVisualFingerprintService>.Create(_ => null), Stand<ISearchIndexService>.Create(_ => null),
+            NullLogger<CatalogService>.Instance, NullLoggerFactory.Instance);
+        var photo = images.Image("plain.jpg", 32, 24);
+
+        await catalog.OpenAsync(images.Path);
+        await catalog.ScanAsync();
+        var document = await catalog.GetFileMetadataAsync(photo);
+
+        Assert.Equal(photo, document.FilePath);
+        Assert.Contains(document.FileFields, field => field.Value.Contains("32"));
+        await catalog.CloseAsync();
+    }
+
+    [Fact]
     public async Task The_incremental_scan_the_desktop_starts_indexes_the_folder_in_the_background()
     {
         using var temp = new TempFolder();
