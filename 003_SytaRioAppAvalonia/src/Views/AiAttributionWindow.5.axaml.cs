@@ -15,7 +15,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// Copies every draft field and replaces only QualityResult, leaving the source draft
     /// unchanged.
     /// </summary>
-    private static StoredAiMetadataDraft CreateStoredDraftWithQualityResult(
+    internal static StoredAiMetadataDraft CreateStoredDraftWithQualityResult(
         StoredAiMetadataDraft draft,
         MetadataQualityResult? qualityResult)
     {
@@ -34,7 +34,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         };
     }
 
-    private static PromptContext BuildStoredDraftPromptContext(
+    internal static PromptContext BuildStoredDraftPromptContext(
         string filePath,
         StoredAiMetadataDraft draft,
         PromptAutoContext autoContext,
@@ -62,7 +62,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// Rebuilds a generation result from a stored draft without calling the model. Blank keywords
     /// are dropped before Select, so Position counts only the kept keywords.
     /// </summary>
-    private static AiGenerationResult CreateStoredDraftGenerationResult(
+    internal static AiGenerationResult CreateStoredDraftGenerationResult(
         StoredAiMetadataDraft draft,
         FinalMetadata metadata)
     {
@@ -91,7 +91,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// A positive stored count is clamped to 5..49, so 3 becomes 5 and 60 becomes 49. Zero or a
     /// negative count falls back to 40.
     /// </summary>
-    private static int ResolveStoredDraftTargetKeywordCount(StoredAiMetadataDraft draft)
+    internal static int ResolveStoredDraftTargetKeywordCount(StoredAiMetadataDraft draft)
         => draft.Prompt.KeywordsCount > 0
             ? Math.Clamp(draft.Prompt.KeywordsCount, 5, 49)
             : 40;

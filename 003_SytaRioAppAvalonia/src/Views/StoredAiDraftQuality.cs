@@ -6,7 +6,7 @@ namespace SytaRio.App.Avalonia.Views;
 /// <summary>
 /// Re-analyses the quality of a stored AI metadata draft without calling the model, and stores a
 /// quality result with a draft. The main window's weak-AI removal uses it; AiAttributionWindow
-/// holds the same steps as private members of its own.
+/// holds the same steps for its own window; the draft helpers are its.
 /// </summary>
 internal static class StoredAiDraftQuality
 {
@@ -49,8 +49,8 @@ internal static class StoredAiDraftQuality
         // other feeds the prompt context.
         var structuredAutoContext = await autoContextService.BuildResultAsync(filePath, ct).ConfigureAwait(false);
         var autoContext = await autoContextService.BuildAsync(filePath, ct).ConfigureAwait(false);
-        var promptContext = BuildStoredDraftPromptContext(filePath, draft, autoContext, structuredAutoContext);
-        var generationResult = CreateStoredDraftGenerationResult(draft, metadata);
+        var promptContext = AiAttributionWindow.BuildStoredDraftPromptContext(filePath, draft, autoContext, structuredAutoContext);
+        var generationResult = AiAttributionWindow.CreateStoredDraftGenerationResult(draft, metadata);
 
         // Insufficient when fewer distinct keywords exist than the target. For example, 35
         // keywords against a target of 40 gives IsInsufficient true. Keywords differing only in
@@ -68,15 +68,15 @@ internal static class StoredAiDraftQuality
                 FinalKeywords = keywordScores,
                 DebugInfo = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
-                    ["targetCount"] = ResolveStoredDraftTargetKeywordCount(draft).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ["targetCount"] = AiAttributionWindow.ResolveStoredDraftTargetKeywordCount(draft).ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["source"] = "stored-ai-draft-reanalysis"
                 },
-                IsInsufficient = keywordScores.Length < ResolveStoredDraftTargetKeywordCount(draft)
+                IsInsufficient = keywordScores.Length < AiAttributionWindow.ResolveStoredDraftTargetKeywordCount(draft)
             },
             PromptContext = promptContext,
             AutoContext = structuredAutoContext,
             GenerationResult = generationResult,
-            TargetKeywordCount = ResolveStoredDraftTargetKeywordCount(draft)
+            TargetKeywordCount = AiAttributionWindow.ResolveStoredDraftTargetKeywordCount(draft)
         }, ct).ConfigureAwait(false);
     }
 
@@ -86,128 +86,6 @@ internal static class StoredAiDraftQuality
     /// </summary>
     public static StoredAiMetadataDraft WithQualityResult(
         StoredAiMetadataDraft draft,
-        MetadataQualityResult? qualityResult)
-    {
-        return new StoredAiMetadataDraft
-        {
-            Version = draft.Version,
-            Prompt = draft.Prompt,
-            Result = draft.Result,
-            RawRequest = draft.RawRequest,
-            RawResponse = draft.RawResponse,
-            ParsedStructuredOutput = draft.ParsedStructuredOutput,
-            GeneratedAtUtc = draft.GeneratedAtUtc,
-            ErrorMessage = draft.ErrorMessage,
-            ErrorOccurredAtUtc = draft.ErrorOccurredAtUtc,
-            QualityResult = qualityResult,
-        };
-    }
-
-    private static PromptContext BuildStoredDraftPromptContext(
-        string filePath,
-        StoredAiMetadataDraft draft,
-        PromptAutoContext autoContext,
-        AutoContextResult? structuredAutoContext)
-    {
-        var fileInfo = new FileInfo(filePath);
-        return new PromptContext
-        {
-            ImageInfo = new PromptImageInfo
-            {
-                FilePath = filePath,
-                FileName = Path.GetFileName(filePath),
-                Extension = Path.GetExtension(filePath),
-                MediaKind = ResolvePromptMediaKind(filePath),
-                FileSizeBytes = fileInfo.Exists ? fileInfo.Length : null,
-            },
-            AutoContext = autoContext,
-            StructuredAutoContext = structuredAutoContext,
-            UserHint = BuildStoredDraftUserHint(draft.Prompt),
-            AiMode = draft.Prompt.AiMode,
-        };
-    }
-
-    /// <summary>
-    /// Rebuilds a generation result from a stored draft without calling the model. Blank keywords
-    /// are dropped before Select, so Position counts only the kept keywords.
-    /// </summary>
-    private static AiGenerationResult CreateStoredDraftGenerationResult(
-        StoredAiMetadataDraft draft,
-        FinalMetadata metadata)
-    {
-        return new AiGenerationResult
-        {
-            Prompt = draft.RawRequest,
-            RawResponse = draft.RawResponse,
-            ParsedStructuredOutput = draft.ParsedStructuredOutput,
-            Metadata = metadata,
-            KeywordCandidates = draft.Result.Keywords
-                .Where(static keyword => !string.IsNullOrWhiteSpace(keyword))
-                .Select(static (keyword, index) => new KeywordCandidate
-                {
-                    Text = keyword,
-                    NormalizedText = keyword.Trim().ToLowerInvariant(),
-                    Source = "stored-draft",
-                    InitialWeight = 1.0,
-                    Position = index,
-                    Keyword = keyword,
-                })
-                .ToArray(),
-        };
-    }
-
-    /// <summary>
-    /// A positive stored count is clamped to 5..49, so 3 becomes 5 and 60 becomes 49. Zero or a
-    /// negative count falls back to 40.
-    /// </summary>
-    private static int ResolveStoredDraftTargetKeywordCount(StoredAiMetadataDraft draft)
-        => draft.Prompt.KeywordsCount > 0
-            ? Math.Clamp(draft.Prompt.KeywordsCount, 5, 49)
-            : 40;
-
-    private static string? BuildStoredDraftUserHint(StoredAiMetadataPrompt? prompt)
-    {
-        if (prompt is null)
-        {
-            return null;
-        }
-
-        var parts = new[]
-        {
-            NormalizeOptionalText(prompt.PlaceHint),
-            NormalizeOptionalText(prompt.ObjectHint),
-            NormalizeOptionalText(prompt.PromptHint),
-        }
-        .Where(static part => !string.IsNullOrWhiteSpace(part))
-        .ToArray();
-
-        // Non-empty hints are joined in the order place, object, prompt; for example, "Rome" and
-        // "fountain" give "Rome. fountain".
-        return parts.Length == 0 ? null : string.Join(". ", parts);
-    }
-
-    private static string ResolvePromptMediaKind(string filePath)
-    {
-        var extension = Path.GetExtension(filePath);
-        if (string.IsNullOrWhiteSpace(extension))
-        {
-            return "image";
-        }
-
-        // Any extension outside this fixed video list, including an unknown one, is treated as an
-        // image.
-        return extension.TrimStart('.').ToLowerInvariant() switch
-        {
-            "mp4" => "video",
-            "mov" => "video",
-            "avi" => "video",
-            "mkv" => "video",
-            "wmv" => "video",
-            "webm" => "video",
-            _ => "image",
-        };
-    }
-
-    private static string? NormalizeOptionalText(string? value)
-        => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+        MetadataQualityResult? qualityResult) =>
+        AiAttributionWindow.CreateStoredDraftWithQualityResult(draft, qualityResult);
 }
