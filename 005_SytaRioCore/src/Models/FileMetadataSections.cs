@@ -7,7 +7,9 @@ public enum FileMetadataSections
     File = 1,
     Exif = 2,
     Iptc = 4,
-    Common = 8,
-    AppMetadata = 16,
-    All = File | Exif | Iptc | Common | AppMetadata,
+    // The panel asks for File, the metadata service reads Common, attribution AppMetadata:
+    // all three are the file section built from the stored app-metadata JSON.
+    Common = File,
+    AppMetadata = File,
+    All = File | Exif | Iptc,
 }

@@ -65,6 +65,18 @@ public sealed class FileMetadataServiceTests
     }
 
     [Fact]
+    public void The_file_tab_alone_asks_for_the_file_section_and_gets_its_fields()
+    {
+        using var folder = new TestFolder();
+        var path = folder.Image("photo.jpg", 64, 48);
+
+        var document = NewService().CreateDocumentFromStorage(path, null, null, null, null, FileMetadataSections.File);
+
+        Assert.NotEmpty(document.FileFields);
+        Assert.Empty(document.ExifFields);
+    }
+
+    [Fact]
     public async Task A_read_only_file_is_written_and_stays_read_only()
     {
         using var folder = new TestFolder();
