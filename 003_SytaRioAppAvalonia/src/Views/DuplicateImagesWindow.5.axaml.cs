@@ -56,12 +56,12 @@ public partial class DuplicateImagesWindow : Window
 			// must match the Name set on the control.
 			nameScope.Register("MarkFileCheckBox", markFileCheckBox);
 			SetLocalized(markFileCheckBox, ContentControl.ContentProperty, "DuplicateImagesWindow_MarkForDeletion", context);
-			// TwoWay writes the user's tick back to IsMarkedForDeletion; with the default mode a
+			// TwoWay writes the user's tick back to IsMarked; with the default mode a
 			// checked box would never reach the item.
-			markFileCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsMarkedForDeletion") { Mode = BindingMode.TwoWay });
-			// Shares CanDelete with the delete button, so a file that cannot be deleted can be
+			markFileCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsMarked") { Mode = BindingMode.TwoWay });
+			// Shares CanMark with the delete button, so a file that cannot be deleted can be
 			// neither marked nor deleted here.
-			markFileCheckBox.Bind(InputElement.IsEnabledProperty, new Binding("CanDelete"));
+			markFileCheckBox.Bind(InputElement.IsEnabledProperty, new Binding("CanMark"));
 
 			var titleText = new TextBlock
 			{
@@ -71,12 +71,12 @@ public partial class DuplicateImagesWindow : Window
 			};
 			header.Children.Add(titleText);
 			Grid.SetColumn(titleText, 1);
-			titleText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+			titleText.Bind(TextBlock.TextProperty, new Binding("Name"));
 
 			var protectedText = new TextBlock { FontWeight = FontWeight.SemiBold };
 			content.Children.Add(protectedText);
 			SetLocalized(protectedText, TextBlock.TextProperty, "DuplicateImagesWindow_ProtectedReference", context);
-			protectedText.Bind(Visual.IsVisibleProperty, new Binding("IsProtectedReference"));
+			protectedText.Bind(Visual.IsVisibleProperty, new Binding("IsProtected"));
 
 			var pathText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
 			content.Children.Add(pathText);
@@ -84,7 +84,7 @@ public partial class DuplicateImagesWindow : Window
 
 			var statusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			content.Children.Add(statusText);
-			statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+			statusText.Bind(TextBlock.TextProperty, new Binding("MatchText"));
 
 			// The color is packed as 0xAARRGGBB, so the leading FF makes the text fully opaque.
 			var staleText = new TextBlock
@@ -94,7 +94,7 @@ public partial class DuplicateImagesWindow : Window
 			};
 			content.Children.Add(staleText);
 			SetLocalized(staleText, TextBlock.TextProperty, "DuplicateImagesWindow_StaleMetadata", context);
-			staleText.Bind(Visual.IsVisibleProperty, new Binding("IsMetadataStale"));
+			staleText.Bind(Visual.IsVisibleProperty, new Binding("MetadataMayBeStale"));
 
 			// Left column is fixed at 220 pixels for the preview and file facts; the star column
 			// takes the rest of the card width.
@@ -124,8 +124,8 @@ public partial class DuplicateImagesWindow : Window
 
 			var previewImage = new Image { Stretch = Stretch.Uniform };
 			previewGrid.Children.Add(previewImage);
-			previewImage.Bind(Image.SourceProperty, new Binding("Thumbnail"));
-			previewImage.Bind(Visual.IsVisibleProperty, new Binding("HasThumbnail"));
+			previewImage.Bind(Image.SourceProperty, new Binding("Preview"));
+			previewImage.Bind(Visual.IsVisibleProperty, new Binding("HasPreview"));
 
 			var noPreviewText = new TextBlock
 			{
@@ -138,15 +138,15 @@ public partial class DuplicateImagesWindow : Window
 			SetLocalized(noPreviewText, TextBlock.TextProperty, "DuplicateImagesWindow_NoPreview", context);
 			// The "!" prefix negates HasThumbnail, so exactly one of the image and this text is
 			// visible at a time; both share one grid cell.
-			noPreviewText.Bind(Visual.IsVisibleProperty, new Binding("!HasThumbnail"));
+			noPreviewText.Bind(Visual.IsVisibleProperty, new Binding("!HasPreview"));
 
 			var fileNameText = new TextBlock();
 			leftColumn.Children.Add(fileNameText);
-			fileNameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+			fileNameText.Bind(TextBlock.TextProperty, new Binding("Name"));
 
 			var dimensionsText = new TextBlock();
 			leftColumn.Children.Add(dimensionsText);
-			dimensionsText.Bind(TextBlock.TextProperty, new Binding("DimensionsText"));
+			dimensionsText.Bind(TextBlock.TextProperty, new Binding("ResolutionText"));
 
 			var folderText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			leftColumn.Children.Add(folderText);
@@ -181,7 +181,7 @@ public partial class DuplicateImagesWindow : Window
 
 			var fileSizeText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			rightColumn.Children.Add(fileSizeText);
-			fileSizeText.Bind(TextBlock.TextProperty, new Binding("FileSizeText"));
+			fileSizeText.Bind(TextBlock.TextProperty, new Binding("SizeText"));
 
 			var modifiedText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			rightColumn.Children.Add(modifiedText);
@@ -216,7 +216,7 @@ public partial class DuplicateImagesWindow : Window
 			nameScope.Register("DeleteFileButton", deleteFileButton);
 			SetLocalized(deleteFileButton, ContentControl.ContentProperty, "DuplicateImagesWindow_DeleteFile", context);
 			deleteFileButton.Click += window.DeleteFile_Click;
-			deleteFileButton.Bind(InputElement.IsEnabledProperty, new Binding("CanDelete"));
+			deleteFileButton.Bind(InputElement.IsEnabledProperty, new Binding("CanMark"));
 
 			return card;
 		}
