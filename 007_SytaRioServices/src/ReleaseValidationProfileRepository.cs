@@ -25,6 +25,7 @@ SELECT
     is_deleted AS IsDeleted,
     deleted_utc AS DeletedUtc
 FROM validation_profiles
+
 """;
 
     private readonly string _databasePath;
