@@ -2,7 +2,6 @@ using SytaRio.Astro.Imaging;
 using SytaRio.Astro.Measure;
 using SytaRio.Core.Models;
 using Microsoft.Extensions.Logging;
-using AstroFileReader = SytaRio.Astro.Imaging.IAstroFileReader;
 
 namespace SytaRio.Services.Astro;
 
@@ -22,10 +21,10 @@ public sealed class AstroFrameAnalysisService : IAstroFrameAnalysisService
     /// </summary>
     private const int GreenChannel = 1;
 
-    private readonly AstroFileReader _reader;
+    private readonly IAstroFileReader _reader;
     private readonly ILogger<AstroFrameAnalysisService> _logger;
 
-    public AstroFrameAnalysisService(AstroFileReader reader,
+    public AstroFrameAnalysisService(IAstroFileReader reader,
         ILogger<AstroFrameAnalysisService> logger)
     {
         _reader = reader;
