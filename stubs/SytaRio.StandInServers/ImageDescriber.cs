@@ -23,7 +23,7 @@ internal static partial class ImageDescriber
 
     public static string Describe(string prompt, IReadOnlyList<string> images)
     {
-        var facts = images.Select(Analyse).OfType<Facts>().FirstOrDefault();
+        var facts = images.Select(Analyse).FirstOrDefault(found => found is not null);
         var promptWords = WordPattern().Matches(prompt)
             .Select(m => m.Value.ToLowerInvariant())
             .Where(w => w.Length >= 4 && !Instructions.Contains(w))
