@@ -76,6 +76,8 @@ public sealed partial class CatalogService
                     await connection.ExecuteAsync(new CommandDefinition(sql, cancellationToken: writeCt)).ConfigureAwait(false);
                 foreach (var (column, type) in AddedFileColumns)
                     await EnsureColumnExistsAsync(connection, "files", column, type, writeCt).ConfigureAwait(false);
+                await EnsureColumnExistsAsync(connection, "release_assignments", "scope_key", "TEXT", writeCt).ConfigureAwait(false);
+                await EnsureColumnExistsAsync(connection, "release_assignments", "scope_json", "TEXT", writeCt).ConfigureAwait(false);
                 await connection.ExecuteAsync(new CommandDefinition(
                     "CREATE INDEX IF NOT EXISTS idx_files_custom_order ON files(custom_order);" +
                     "CREATE INDEX IF NOT EXISTS idx_files_custom_rank ON files(custom_rank);",

@@ -57,6 +57,16 @@ public sealed class CatalogServiceScanTests
     }
 
     [Fact]
+    public async Task An_opened_catalogue_answers_the_release_assignments_of_a_file()
+    {
+        using var temp = new TempFolder();
+        var (catalog, photos) = await OpenAsync(temp);
+        var state = await catalog.OpenAsync(photos);
+
+        Assert.Empty(await new SytaRio.Data.Repositories.ReleaseAssignmentRepository().GetAssignmentsForFileAsync(state.DatabasePath!, Guid.NewGuid()));
+    }
+
+    [Fact]
     public async Task A_scan_indexes_new_files_then_updates_changed_and_removes_vanished_ones()
     {
         using var temp = new TempFolder();
