@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     private Control CreateSubfolderCard()
     {
         var card = new Button();
-        card.Bind(Layoutable.WidthProperty, new Binding("ThumbnailSize"));
+        card.Bind(Layoutable.WidthProperty, new Binding("CardWidth"));
         card.Bind(Layoutable.HeightProperty, new Binding("CardHeight"));
         card.Margin = new Thickness(0, 0, 2, 2);
         card.Padding = new Thickness(0);
@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         card.BorderThickness = new Thickness(0);
         // Tag carries the bound Folder, because the same handler methods are attached to every
         // card.
-        card.Bind(Control.TagProperty, new Binding("Folder"));
+        card.Bind(Control.TagProperty, new Binding("Node"));
         card.Cursor = new Cursor(StandardCursorType.Hand);
         DragDrop.SetAllowDrop(card, true);
         // Bubble routing is included so drags over the icon or name text, not just the card
@@ -70,8 +70,8 @@ public partial class MainWindow : Window
 
         var preview = new Border();
         Grid.SetRow(preview, 0);
-        preview.Bind(Layoutable.WidthProperty, new Binding("ThumbnailSize"));
-        preview.Bind(Layoutable.HeightProperty, new Binding("ThumbnailSize"));
+        preview.Bind(Layoutable.WidthProperty, new Binding("CardWidth"));
+        preview.Bind(Layoutable.HeightProperty, new Binding("CardWidth"));
         preview.Bind(Border.BackgroundProperty, preview.GetResourceObservable("AppPreviewPlaceholderBrush"));
         contentGrid.Children.Add(preview);
 
@@ -82,8 +82,8 @@ public partial class MainWindow : Window
             Stretch = Stretch.Uniform,
             Data = Geometry.Parse("M2,12 L19,12 L23,18 L46,18 C49,18 51,20 51,23 L51,44 C51,47 49,49 46,49 L6,49 C3,49 1,47 1,44 L1,15 C1,13 2,12 2,12 Z M4,20 L48,20 L48,44 C48,45 47,46 46,46 L6,46 C5,46 4,45 4,44 Z")
         };
-        folderIcon.Bind(Layoutable.WidthProperty, new Binding("IconWidth"));
-        folderIcon.Bind(Layoutable.HeightProperty, new Binding("IconHeight"));
+        folderIcon.Bind(Layoutable.WidthProperty, new Binding("GlyphWidth"));
+        folderIcon.Bind(Layoutable.HeightProperty, new Binding("GlyphHeight"));
         folderIcon.Bind(PathShape.FillProperty, folderIcon.GetResourceObservable("AppSecondaryForegroundBrush"));
         preview.Child = folderIcon;
 
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.NoWrap
         };
         Grid.SetRow(nameText, 1);
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         contentGrid.Children.Add(nameText);
 
         // Alpha 0x33 is 51 of 255, which makes the tint about 20% opaque. Hit testing is off so
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             IsHitTestVisible = false
         };
         selectionOverlay.Bind(Border.BorderBrushProperty, selectionOverlay.GetResourceObservable("AppSelectionBorderBrush"));
-        selectionOverlay.Bind(Visual.IsVisibleProperty, new Binding("Folder.IsSelected"));
+        selectionOverlay.Bind(Visual.IsVisibleProperty, new Binding("Node.IsSelected"));
         // Overlays are added after the frame so they draw on top of it.
         rootGrid.Children.Add(selectionOverlay);
 
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
             Background = new ImmutableSolidColorBrush(0x33D64545u),
             IsHitTestVisible = false
         };
-        dropOverlay.Bind(Visual.IsVisibleProperty, new Binding("Folder.IsDropTarget"));
+        dropOverlay.Bind(Visual.IsVisibleProperty, new Binding("Node.IsDropTarget"));
         // Added last, the drop overlay draws above the selection overlay when both are visible.
         rootGrid.Children.Add(dropOverlay);
 
