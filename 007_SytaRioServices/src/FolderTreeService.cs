@@ -7,7 +7,7 @@ namespace SytaRio.Services;
 /// <summary>
 /// Builds the folder tree: the mounted volumes as roots, then a virtual "Network" group holding
 /// the network shares the user added by hand (grouped by host). Below a root, children are the
-/// visible subfolders in natural name order; a folder that has subfolders of its own carries a
+/// visible subfolders in natural name order, then the archives; a folder that has subfolders (or archives) carries a
 /// placeholder child so the tree shows it as expandable before it is loaded.
 /// </summary>
 public sealed class FolderTreeService : IFolderTreeService
@@ -188,6 +188,18 @@ public sealed class FolderTreeService : IFolderTreeService
                     AddPlaceholder(node);
                 children.Add(node);
             }
+
+            // Archives stand in the tree beside the subfolders; their contents are read when expanded.
+            foreach (var file in new DirectoryInfo(folderPath).EnumerateFiles())
+            {
+                ct.ThrowIfCancellationRequested();
+                if (!file.Name.StartsWith('.') && Archives.ArchiveMediaReader.IsArchivePath(file.FullName))
+                {
+                    var archive = new FolderNode { FullPath = file.FullName, Name = file.Name, ArchivePath = file.FullName, ArchiveVersion = (file.LastWriteTimeUtc.Ticks, file.Length) };
+                    AddPlaceholder(archive);
+                    children.Add(archive);
+                }
+            }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -209,7 +221,8 @@ public sealed class FolderTreeService : IFolderTreeService
     {
         try
         {
-            return new DirectoryInfo(folderPath).EnumerateDirectories().Any(IsVisible);
+            return new DirectoryInfo(folderPath).EnumerateDirectories().Any(IsVisible)
+                || Directory.EnumerateFiles(folderPath).Any(Archives.ArchiveMediaReader.IsArchivePath);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
