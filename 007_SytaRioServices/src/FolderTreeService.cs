@@ -7,7 +7,7 @@ namespace SytaRio.Services;
 /// <summary>
 /// Builds the folder tree: the mounted volumes as roots, then a virtual "Network" group holding
 /// the network shares the user added by hand (grouped by host). Below a root, children are the
-/// visible subfolders in natural name order, then the archives; a folder that has subfolders (or archives) carries a
+/// visible subfolders and archives in natural name order; a folder that has subfolders or archives carries a
 /// placeholder child so the tree shows it as expandable before it is loaded.
 /// </summary>
 public sealed class FolderTreeService : IFolderTreeService
