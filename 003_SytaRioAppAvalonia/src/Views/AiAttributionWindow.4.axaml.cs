@@ -592,7 +592,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         _selectionPromptHintsDirty = false;
     }
 
-    private async Task<MetadataQualityResult> AnalyzeStoredAiDraftQualityAsync(string filePath, StoredAiMetadataDraft draft, CancellationToken ct)
+    internal static async Task<MetadataQualityResult> AnalyzeStoredAiDraftQualityAsync(IAiQualityPipelineService qualityPipeline, IAutoContextService? autoContextService, string filePath, StoredAiMetadataDraft draft, CancellationToken ct)
     {
         var metadata = new FinalMetadata
         {
@@ -623,15 +623,15 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
         // Two separate context builds: the structured result is passed as AutoContext, and the
         // other feeds the prompt context.
-        var structuredAutoContext = await _autoContextService.BuildResultAsync(filePath, ct).ConfigureAwait(true);
-        var autoContext = await _autoContextService.BuildAsync(filePath, ct).ConfigureAwait(true);
+        var structuredAutoContext = await autoContextService.BuildResultAsync(filePath, ct).ConfigureAwait(true);
+        var autoContext = await autoContextService.BuildAsync(filePath, ct).ConfigureAwait(true);
         var promptContext = BuildStoredDraftPromptContext(filePath, draft, autoContext, structuredAutoContext);
         var generationResult = CreateStoredDraftGenerationResult(draft, metadata);
 
         // Insufficient when fewer distinct keywords exist than the target. For example, 35
         // keywords against a target of 40 gives IsInsufficient true. Keywords differing only in
         // case count once.
-        return await _aiQualityPipelineService.AnalyzeAsync(new QualityAnalysisRequest
+        return await qualityPipeline.AnalyzeAsync(new QualityAnalysisRequest
         {
             FilePath = filePath,
             Metadata = metadata,

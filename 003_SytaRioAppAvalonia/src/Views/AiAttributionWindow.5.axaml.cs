@@ -34,7 +34,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         };
     }
 
-    internal static PromptContext BuildStoredDraftPromptContext(
+    private static PromptContext BuildStoredDraftPromptContext(
         string filePath,
         StoredAiMetadataDraft draft,
         PromptAutoContext autoContext,
@@ -62,7 +62,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// Rebuilds a generation result from a stored draft without calling the model. Blank keywords
     /// are dropped before Select, so Position counts only the kept keywords.
     /// </summary>
-    internal static AiGenerationResult CreateStoredDraftGenerationResult(
+    private static AiGenerationResult CreateStoredDraftGenerationResult(
         StoredAiMetadataDraft draft,
         FinalMetadata metadata)
     {
@@ -91,7 +91,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// A positive stored count is clamped to 5..49, so 3 becomes 5 and 60 becomes 49. Zero or a
     /// negative count falls back to 40.
     /// </summary>
-    internal static int ResolveStoredDraftTargetKeywordCount(StoredAiMetadataDraft draft)
+    private static int ResolveStoredDraftTargetKeywordCount(StoredAiMetadataDraft draft)
         => draft.Prompt.KeywordsCount > 0
             ? Math.Clamp(draft.Prompt.KeywordsCount, 5, 49)
             : 40;

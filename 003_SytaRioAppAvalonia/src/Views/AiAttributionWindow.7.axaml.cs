@@ -109,7 +109,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
                         continue;
                     }
 
-                    var quality = await AnalyzeStoredAiDraftQualityAsync(item.FilePath, draftForAnalysis, CancellationToken.None)
+                    var quality = await AnalyzeStoredAiDraftQualityAsync(_aiQualityPipelineService, _autoContextService, item.FilePath, draftForAnalysis, CancellationToken.None)
                         .ConfigureAwait(true);
                     analyzedCount++;
                     if (quality.IsWeakResult)
