@@ -93,7 +93,7 @@ public sealed class LicensingStartTests : IDisposable
 
         public void Dispose()
         {
-            _listener.Stop();
+            // Close alone: Stop then Close re-binds the port on Unix, which another test may hold by then.
             _listener.Close();
             try { _loop.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
         }
