@@ -328,8 +328,8 @@ internal static class SearchQuerySqlBuilder
         {
             CatalogLocalGroupingMode.FileType => "COALESCE(m.file_type, '')",
             CatalogLocalGroupingMode.Date => "CASE WHEN COALESCE(m.date_taken, '') = '' THEN '' ELSE substr(m.date_taken, 1, 10) END",
-            CatalogLocalGroupingMode.Camera => "COALESCE(m.camera_model, '')",
-            CatalogLocalGroupingMode.Lens => "COALESCE(m.lens_model, '')",
+            CatalogLocalGroupingMode.CameraModel => "COALESCE(m.camera_model, '')",
+            CatalogLocalGroupingMode.LensModel => "COALESCE(m.lens_model, '')",
             CatalogLocalGroupingMode.ISO => "CASE WHEN m.iso IS NULL THEN '' ELSE printf('%010d', m.iso) END",
             _ => "''"
         };

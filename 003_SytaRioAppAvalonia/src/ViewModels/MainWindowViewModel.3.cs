@@ -40,8 +40,8 @@ public partial class MainWindowViewModel
     {
         CatalogLocalGroupingMode.FileType => Localizer.TrFormat("MainWindow_GroupLabel_FileTypeFormat", PreviewGroups.Count),
         CatalogLocalGroupingMode.DateTaken => Localizer.TrFormat("MainWindow_GroupLabel_DateTakenFormat", PreviewGroups.Count),
-        CatalogLocalGroupingMode.Camera => Localizer.TrFormat("MainWindow_GroupLabel_CameraFormat", PreviewGroups.Count),
-        CatalogLocalGroupingMode.Lens => Localizer.TrFormat("MainWindow_GroupLabel_LensFormat", PreviewGroups.Count),
+        CatalogLocalGroupingMode.CameraModel => Localizer.TrFormat("MainWindow_GroupLabel_CameraFormat", PreviewGroups.Count),
+        CatalogLocalGroupingMode.LensModel => Localizer.TrFormat("MainWindow_GroupLabel_LensFormat", PreviewGroups.Count),
         CatalogLocalGroupingMode.Iso => Localizer.TrFormat("MainWindow_GroupLabel_IsoFormat", PreviewGroups.Count),
         _ => string.Empty
     };
@@ -50,8 +50,8 @@ public partial class MainWindowViewModel
     public bool IsGridUngrouped => !IsSearchMode && CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.None;
     public bool IsCatalogLocalGroupingByFileType => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.FileType;
     public bool IsCatalogLocalGroupingByDateTaken => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.DateTaken;
-    public bool IsCatalogLocalGroupingByCamera => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.Camera;
-    public bool IsCatalogLocalGroupingByLens => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.Lens;
+    public bool IsCatalogLocalGroupingByCamera => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.CameraModel;
+    public bool IsCatalogLocalGroupingByLens => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.LensModel;
     public bool IsCatalogLocalGroupingByIso => CurrentCatalogLocalGrouping == CatalogLocalGroupingMode.Iso;
 
     public bool HasActiveCatalogLocalFilters =>

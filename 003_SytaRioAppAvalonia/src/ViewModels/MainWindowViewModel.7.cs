@@ -447,8 +447,8 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             CatalogLocalGroupingMode.FileType => string.IsNullOrWhiteSpace(image.FileType) ? Localizer.Tr("MainWindow_Group_UnknownType") : image.FileType,
             CatalogLocalGroupingMode.Date => image.Modified.ToString("yyyy-MM-dd"),
-            CatalogLocalGroupingMode.Camera => Localizer.Tr("MainWindow_Group_UnknownCamera"),
-            CatalogLocalGroupingMode.Lens => Localizer.Tr("MainWindow_Group_UnknownLens"),
+            CatalogLocalGroupingMode.CameraModel => Localizer.Tr("MainWindow_Group_UnknownCamera"),
+            CatalogLocalGroupingMode.LensModel => Localizer.Tr("MainWindow_Group_UnknownLens"),
             CatalogLocalGroupingMode.Iso => Localizer.Tr("MainWindow_Group_UnknownIso"),
             _ => Localizer.Tr("MainWindow_Group_AllImages")
         };
