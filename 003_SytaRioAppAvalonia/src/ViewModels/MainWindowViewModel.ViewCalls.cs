@@ -12,29 +12,25 @@ namespace SytaRio.App.Avalonia.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel
 {
-    /// <summary>The review badges a user may clear from images (out of focus, composition, retouch).</summary>
-    private static readonly string[] RemovableReviewBadgeCodes = ["PO", "PC", "PI", "RN"];
-
     /// <summary>True while a long operation or a search is running, so another one must not start.</summary>
     public bool IsBusy => IsProgressVisible || IsSearching;
 
     /// <summary>
-    /// Clears every removable review badge of the files in the catalogue, then on the shown items.
-    /// Returns how many files were updated.
+    /// Clears one review badge of the files in the catalogue, then on the shown items; their other
+    /// badges stay. Returns how many files were updated.
     /// </summary>
-    public async Task<int> ClearImageBadgeAsync(IEnumerable<string> filePaths)
+    public async Task<int> ClearImageBadgeAsync(IEnumerable<string> filePaths, string badgeCode)
     {
         var paths = filePaths.Where(path => !string.IsNullOrWhiteSpace(path)).ToList();
         foreach (var path in paths)
         {
-            await catalogService.UpdateReviewBadgesAsync(path, Array.Empty<string>(), RemovableReviewBadgeCodes)
+            await catalogService.UpdateReviewBadgesAsync(path, Array.Empty<string>(), [badgeCode])
                 .ConfigureAwait(true);
         }
 
         var pathSet = paths.ToHashSet(OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
         var items = Images.Where(image => pathSet.Contains(image.FilePath)).ToList();
-        foreach (var code in RemovableReviewBadgeCodes)
-            ClearReviewBadgeOnItems(items, code);
+        ClearReviewBadgeOnItems(items, badgeCode);
         return paths.Count;
     }
 

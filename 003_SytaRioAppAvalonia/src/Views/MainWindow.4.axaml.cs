@@ -308,6 +308,13 @@ public partial class MainWindow
             return;
         }
 
+        // The item's Tag names the one badge to clear.
+        var badgeCode = ReviewBadgeMetadata.Normalize((sender as MenuItem)?.Tag as string);
+        if (badgeCode is null)
+        {
+            return;
+        }
+
         var selectedImages = viewModel.GetSelectedImages();
         if (selectedImages.Count == 0)
         {
@@ -315,11 +322,10 @@ public partial class MainWindow
             return;
         }
 
-        // Only images that carry at least one removable review badge are sent. The status message
-        // reports them as candidates/selected, for example "3/10".
+        // Only images that carry the chosen badge are sent. The status message reports them as
+        // candidates/selected, for example "3/10".
         var candidates = selectedImages
-            .Where(image => image.HasPossibleOutOfFocusIssue || image.HasPossibleCorrectableCompositionIssue ||
-                            image.HasPossibleInvalidCompositionIssue || image.HasRetouchSuggested)
+            .Where(image => HasReviewBadge(image, badgeCode))
             .ToList();
         if (candidates.Count == 0)
         {
@@ -329,7 +335,7 @@ public partial class MainWindow
 
         try
         {
-            var cleared = await viewModel.ClearImageBadgeAsync(candidates.Select(image => image.FilePath));
+            var cleared = await viewModel.ClearImageBadgeAsync(candidates.Select(image => image.FilePath), badgeCode);
             // Reloads the metadata panel so it no longer shows the cleared badges. The call is not
             // awaited.
             MetadataPanel.LoadFilesAsync(MetadataPanel.CurrentFilePaths);
