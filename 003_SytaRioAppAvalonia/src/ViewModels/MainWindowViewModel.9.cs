@@ -445,13 +445,15 @@ public partial class MainWindowViewModel : ViewModelBase {
 
     private bool TryGetTrackedImage(string filePath, out ImageFileItem image) {
         string normalizedPath = NormalizePath(filePath);
-        if (filesByPath.TryGetValue(normalizedPath, out ImageFileItem? cached)) {
-            image = cached;
+        // A search result is looked up first: while results are shown, the folder's own item for
+        // the same path is hidden and its card never realized.
+        if (searchResultsByPath.TryGetValue(normalizedPath, out ImageFileItem? searchCached)) {
+            image = searchCached;
             return true;
         }
 
-        if (searchResultsByPath.TryGetValue(normalizedPath, out ImageFileItem? searchCached)) {
-            image = searchCached;
+        if (filesByPath.TryGetValue(normalizedPath, out ImageFileItem? cached)) {
+            image = cached;
             return true;
         }
 
