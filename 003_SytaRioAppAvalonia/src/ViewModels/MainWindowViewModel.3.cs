@@ -529,9 +529,15 @@ public partial class MainWindowViewModel
             foreach (var (fullPath, file) in prepared.rows)
             {
                 // Existing items keep their instance and decoded thumbnail; only the AI draft,
-                // review badge and stored-draft flags are refreshed from the row.
+                // review badge and stored-draft flags are refreshed from the row, and an item read
+                // from disk before the catalog held it is hydrated with the row's id and order.
                 if (filesByPath.TryGetValue(fullPath, out var existing))
                 {
+                    if (!existing.IsHydrated)
+                    {
+                        existing.Hydrate(fullPath, file.Size, file.Modified, file.FileId, file.CustomOrder);
+                    }
+
                     ApplyAiDraftPresentation(existing, file.AiMetadataJson);
                     ApplyReviewBadgePresentation(existing, file.AppMetadataJson);
                     existing.HasStoredMetadataDraft = file.MetadataDraft;
