@@ -707,6 +707,12 @@ public partial class MainWindow : Window
         {
             // Cleared in finally so a thrown check does not block every later check.
             _isUpdateCheckInProgress = false;
+            // The running notice goes back to the window's idle status once the check is over.
+            if (showResult &&
+                DataContext is MainWindowViewModel finishedViewModel)
+            {
+                finishedViewModel.StatusMessage = Localizer.Tr("MainWindow_Status_Ready");
+            }
         }
     }
 }
