@@ -159,7 +159,7 @@ public static class CatalogSettingsStore
                SELECT setting_key AS Key, setting_value AS Value FROM catalog_settings WHERE setting_key LIKE @Prefix
                """,
                new { Prefix = prefix + "%" },
-               flags: CommandFlags.NoCache,
+               flags: CommandFlags.Buffered | CommandFlags.NoCache,
                cancellationToken: ct))
             .ConfigureAwait(false);
          foreach (var row in rows)
