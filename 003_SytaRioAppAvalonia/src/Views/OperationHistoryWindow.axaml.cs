@@ -120,9 +120,10 @@ public partial class OperationHistoryWindow : Window
     private static string DescribeStatus(OperationRecord operation)
     {
         string? verified = DescribeVerification(operation.VerificationNote);
+        string status = Localizer.Tr($"History_Status_{operation.Status}");
         return verified is null
-            ? operation.Status.ToString()
-            : $"{operation.Status} · {verified}";
+            ? status
+            : $"{status} · {verified}";
     }
 
     private static string? DescribeVerification(string? note)
