@@ -60,6 +60,7 @@ public partial class App : Application
             Services = startup.Services;
             ApplySavedUiLanguage(startup.Services);
             desktop.MainWindow = new MainWindow(startup.Services.GetRequiredService<MainWindowViewModel>());
+            OperationRecoveryWindow.OfferRecoveryOnCatalogOpen(desktop.MainWindow, startup.Services);
             StartLicensing(startup.Services);
             desktop.Exit += (_, _) =>
             {

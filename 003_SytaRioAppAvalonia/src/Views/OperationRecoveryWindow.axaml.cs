@@ -205,10 +205,10 @@ public partial class OperationRecoveryWindow : Window
     {
         // Items that already reached a final status read as finished, whatever action the proposal
         // holds for them.
-        if (proposal.Item.Status is OperationItemStatus.Succeeded
+        if (proposal.Item.Status is OperationItemStatus.Succeeded or OperationItemStatus.Applied
             or OperationItemStatus.Skipped
             or OperationItemStatus.Cancelled
-            or OperationItemStatus.RolledBack)
+            or OperationItemStatus.RolledBack or OperationItemStatus.Reverted)
         {
             return Localizer.Tr("Recovery_Action_Finished");
         }

@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Data.Sqlite;
+using SytaRio.App.Avalonia.Views;
 using SytaRio.Core.Models;
 using SytaRio.Services;
 using Xunit;
@@ -50,6 +51,22 @@ public sealed class OperationRecoveryTests : IDisposable
         Assert.Equal(OperationStatus.Undone, rolledBack.Status);
         Assert.Equal(edited, await File.ReadAllBytesAsync(photo));
         Assert.Empty(await restarted.GetUnfinishedAsync(_root));
+    }
+
+    [Fact]
+    public async Task The_start_finds_a_running_operation_and_proposes_finalising_it()
+    {
+        var photo = Path.Combine(_root, "photo.jpg");
+        await File.WriteAllBytesAsync(photo, Jpeg("title"));
+        var scope = await new OperationGate().BeginAsync(_root, RestorePlan(photo));
+        await (await scope.ClaimNextAsync())!.AppliedAsync();
+
+        // The process "dies" before the operation completes; the next start checks the catalogue.
+        var pending = Assert.Single(await OperationRecoveryWindow.FindPendingAsync(new OperationGate(), _root));
+
+        Assert.Equal(scope.Operation.OperationId, pending.Operation.OperationId);
+        Assert.Equal(OperationStatus.Running, pending.Operation.Status);
+        Assert.True(pending.NeedsOnlyFinalising && pending.CanResume && pending.CanRollBack);
     }
 
     private OperationPlan RestorePlan(string photo) => new()
