@@ -46,8 +46,10 @@ public sealed partial class FileMetadataService : IFileMetadataService
         if (string.Equals(left, right, StringComparison.Ordinal))
             return true;
 
+        // A keyword list is split on semicolons and commas alike, as the writer splits it.
         if (tagKey is "Keywords" or "XPKeywords")
-            return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(CanonicalPlannedFieldValue(tagKey, left), CanonicalPlannedFieldValue(tagKey, right),
+                StringComparison.OrdinalIgnoreCase);
 
         if (tagKey is "DateTime" or "DateTimeOriginal" or "CreatedDateTime" or "ReleaseDateTime" or "DateTimeDigitized")
         {

@@ -119,6 +119,29 @@ public sealed class FileMetadataServiceTests
         Assert.Equal("these are notes, not a picture", await File.ReadAllTextAsync(path));
     }
 
+    [Fact]
+    public async Task A_keyword_edit_on_two_photos_reads_back_consistent()
+    {
+        using var folder = new TestFolder();
+        string[] paths = [folder.Image("a.jpg", 32, 32), folder.Image("b.jpg", 32, 32)];
+        // The read-back runs where the folder has a catalogue database.
+        await new FileVersionService().SetVersioningEnabledAsync(folder.Path, false);
+        var gate = new OperationGate();
+        var service = new FileMetadataService(Stub<IVideoMetadataProbeService>.Create(new()), gate);
+        var updates = new[] { Edit(await service.LoadAsync(paths[0]), "IPTC", "Keywords", "sky, test") };
+
+        var scope = await gate.BeginAsync(folder.Path, MetadataOperationPlan.ForFiles(paths, updates, folder.Path));
+        using (gate.EnterScope(scope))
+        {
+            foreach (var path in paths)
+                await service.UpdateFieldsAsync(path, updates);
+        }
+        var completed = await scope.CompleteAsync();
+
+        // Typed with a comma, kept as two IPTC keywords and as the typed text in the app's XMP block.
+        Assert.Equal(OperationStatus.Completed, completed.Status);
+    }
+
     private static byte[] Pixels(string path)
     {
         using var image = Image.Load<Rgb24>(path);
