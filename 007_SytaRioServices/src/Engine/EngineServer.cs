@@ -294,8 +294,8 @@ public static class EngineServer
                 var work = new RequestWork(connectionStop.Token);
                 running.TryAdd(request.RequestId, work);
                 // Handlers run without awaiting so the read loop keeps accepting cancels and new
-                // requests; a handler exception is not observed here and no response is written
-                // for it.
+                // requests; a handler exception is answered with the error the client turns back
+                // into that exception.
                 _ = Task.Run(async () =>
                 {
                     try
@@ -303,6 +303,10 @@ public static class EngineServer
                         await WriteAsync(await HandleAsync(
                             request, sessionId.Value, hello.Process.ProcessId, work.Token)
                             .ConfigureAwait(false)).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        await WriteAsync(Error(request, ex)).ConfigureAwait(false);
                     }
                     finally
                     {
@@ -490,5 +494,22 @@ public static class EngineServer
     {
         RequestId = request.RequestId,
         Error = message
+    };
+
+    // A handler's exception carries the code and fields EngineClient turns back into it; any
+    // other exception is a plain error.
+    private static EngineResponse Error(EngineRequest request, Exception ex) => ex switch
+    {
+        Core.Engine.EngineCatalogBusyException busy => Error(request, ex.Message) with { ErrorCode = "catalog-busy",
+            CanonicalFolderPath = busy.CanonicalFolderPath, OwnerProcessId = busy.OwnerProcessId, IsWorkConflict = busy.IsWorkConflict },
+        OperationCanceledException => Error(request, ex.Message) with { ErrorCode = "cancelled" },
+        Core.Models.AiProviderBillingException billing => Error(request, ex.Message) with
+            { ErrorCode = "provider-billing", ErrorArgument = billing.ErrorCode },
+        Core.Models.OpenAiAttributionModelUnsupportedException model => Error(request, ex.Message) with
+            { ErrorCode = "unsupported-model", ErrorArgument = model.ModelId },
+        UnapprovedWriteException => Error(request, ex.Message) with { ErrorCode = "unapproved-write" },
+        InvalidOperationException => Error(request, ex.Message) with { ErrorCode = "invalid-operation" },
+        UnauthorizedAccessException => Error(request, ex.Message) with { ErrorCode = "unauthorized" },
+        _ => Error(request, ex.Message)
     };
 }

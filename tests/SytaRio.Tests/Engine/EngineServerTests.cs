@@ -112,6 +112,39 @@ public sealed class EngineServerTests : IDisposable
     }
 
     [Fact]
+    public async Task RefusedWorkReachesTheClientAsCatalogBusyWithItsFields()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_data, "photos")).FullName;
+        var pipe = "sytario-test-" + Guid.NewGuid().ToString("N");
+        using var holder = StartChild();
+        using var contender = StartChild();
+        var engine = EngineServer.RunCoreAsync(
+            _data, pipe, new EngineProcessProbe(), TimeSpan.FromSeconds(60), null, null, null, null, _stop.Token,
+            verifyPeerIdentity: false);
+        try
+        {
+            await using var a = await ConnectAsync(pipe, IdentityOf(holder));
+            await using var b = await ConnectAsync(pipe, IdentityOf(contender));
+            var work = JsonSerializer.SerializeToElement(new { folderPaths = new[] { folder } });
+            await a.InvokeAsync("acquireWork", work, _stop.Token);
+
+            // The registry's refusal is answered, not left pending, and comes back as itself.
+            var busy = await Assert.ThrowsAsync<EngineCatalogBusyException>(
+                () => b.InvokeAsync("acquireWork", work, _stop.Token).WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(folder, busy.CanonicalFolderPath);
+            Assert.Equal(holder.Id, busy.OwnerProcessId);
+            Assert.True(busy.IsWorkConflict);
+        }
+        finally
+        {
+            holder.Kill();
+            contender.Kill();
+            _stop.Cancel();
+            await engine.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+    }
+
+    [Fact]
     public async Task ANewWindowNeedsALaunchReservationWithinTheCapOfTwo()
     {
         var pipe = "sytario-test-" + Guid.NewGuid().ToString("N");
