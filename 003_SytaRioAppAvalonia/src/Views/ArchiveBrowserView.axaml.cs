@@ -428,12 +428,12 @@ public partial class ArchiveBrowserView : UserControl, IDisposable
     private async Task OpenMediaAsync(ArchiveBrowserItem item)
     {
         if (item.Entry is not { } entry) return;
-        // This is the first preview opened while listing. mediaInFolder is rebuilt from what has
+        // This is the first preview opened from the folder. mediaInFolder is rebuilt from what has
         // streamed so far, in the same name order ShowFolder uses for non-folders, so that
-        // Previous and Next have a stable sequence.
-        if (selected == null && session == null)
+        // Previous and Next have a stable sequence; while listing, the listing pauses.
+        if (selected == null)
         {
-            if (ownsListing)
+            if (ownsListing && session == null)
                 listingPause = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
             mediaInFolder = folder.Children.Where(i => !i.IsFolder)

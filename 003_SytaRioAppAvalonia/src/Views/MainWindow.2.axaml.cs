@@ -424,9 +424,16 @@ public partial class MainWindow
         if (DataContext is not MainWindowViewModel viewModel)
             return;
 
+        // The context menu's own SelectionChanged bubbles up to the tree; only the tree's own
+        // selection change counts.
+        if (!ReferenceEquals(e.Source, FolderTreeView))
+            return;
+
         // Any right-click target is forgotten on a selection change so the context menu never acts
-        // on a stale node.
-        folderContextNode = null;
+        // on a stale node; while that menu is open it stays (the press refocuses the tree, which
+        // selects its selected node again).
+        if (FolderTreeView.ContextMenu?.IsOpen != true)
+            folderContextNode = null;
 
         // Selections applied from the view model are mirrored only; navigating again would loop
         // back into the view model.

@@ -274,6 +274,8 @@ public partial class MainWindow : global::Avalonia.Controls.Window
         if (DataContext is MainWindowViewModel viewModel
             && sender is global::Avalonia.Controls.Control { Tag: FolderNode node })
         {
+            // The archive view is closed first so it does not stay over the folder the crumb opens.
+            CloseArchiveView();
             await viewModel.NavigateToBreadcrumbAsync(node);
         }
     }

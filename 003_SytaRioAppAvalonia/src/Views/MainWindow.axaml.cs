@@ -1,6 +1,7 @@
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -48,6 +49,7 @@ public partial class MainWindow : Window
             viewModel.TreeArchiveRejected += ViewModel_TreeArchiveRejected;
         }
         InitializeSearchCompletion();
+        BreadcrumbItems.ItemTemplate = new FuncDataTemplate<FolderNode>((_, _) => BuildBreadcrumbItem());
         FolderTreeView.AddHandler(TreeViewItem.ExpandedEvent, FolderTreeViewItem_Expanded, RoutingStrategies.Bubble | RoutingStrategies.Direct);
         FolderTreeView.AddHandler(TreeViewItem.CollapsedEvent, FolderTreeViewItem_Collapsed, RoutingStrategies.Bubble | RoutingStrategies.Direct);
         FolderTreeView.AddHandler(PointerPressedEvent, FolderTreeView_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: false);
