@@ -349,6 +349,12 @@ public partial class MainWindow : Window
         await WatermarkSelectionAsync();
     }
 
+    private async void UpscaleMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        // The stored upscale mode applies; only a caller asking for the legacy mode overrides it.
+        await UpscaleSelectedImageAsync(legacyNeuralOnly: false);
+    }
+
     private static OperationProgressUpdate MapWatermarkProgress(WatermarkProgress p)
     {
         if (p.Phase == WatermarkPhase.Processing)

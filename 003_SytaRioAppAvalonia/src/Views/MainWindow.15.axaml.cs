@@ -46,6 +46,14 @@ public partial class MainWindow : Window
             return;
         }
 
+        // Ctrl+O, the Open folder item's gesture; the item's handler closes an archive view itself.
+        if (e.Key == Key.O && e.KeyModifiers == KeyModifiers.Control)
+        {
+            e.Handled = true;
+            OpenFolderMenuItem_Click(this, e);
+            return;
+        }
+
         // While an archive is shown, only F5 is handled here; every other key returns unhandled,
         // so folder and image shortcuts never act behind the archive.
         if (ArchiveView is { } archiveView)
