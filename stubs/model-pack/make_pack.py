@@ -94,8 +94,8 @@ def contrast_map(g, rgb, keep=None):
 def yolo(path):
     """YOLOv10 end-to-end shape: [1,3,640,640] RGB 0..1 (letterboxed with grey 114) -> [1,1,6]
     x1,y1,x2,y2,score,class: one box around the 16 px cells near the strongest (8 cells at most away) whose
-    colour contrast reaches half of it; score from that contrast; class person when the box is taller than
-    wide, else potted plant."""
+    colour contrast reaches half of it; score from that contrast; class person when some of those cells are
+    skin-coloured, else car."""
     g = G()
     grey = g.op('ReduceSum', g.op('Abs', g.op('Sub', 'images', 114 / 255)), np.array([1], np.int64))
     keep = g.op('Cast', g.op('Greater', grey, 1e-3), to=T.FLOAT)  # 0 on the letterbox padding
@@ -120,8 +120,10 @@ def yolo(path):
     x1, x2 = span(2)
     y1, y2 = span(3)
     score = g.op('Clip', g.op('Mul', top, 2.0), 0.0, 0.95)
-    tall = g.op('Greater', g.op('Sub', y2, y1), g.op('Mul', g.op('Sub', x2, x1), 1.3))
-    cls = g.op('Where', tall, 0.0, 58.0)
+    skin_cells = g.op('AveragePool', skin(g, 'images', 1.0), kernel_shape=[16, 16], strides=[16, 16])
+    skin_hits = g.op('Mul', g.op('Cast', g.op('Greater', skin_cells, 0.01), to=T.FLOAT), hit)
+    person = g.op('Greater', g.op('ReduceMax', skin_hits, axes=[1, 2, 3], keepdims=0), 0.5)
+    cls = g.op('Where', person, 0.0, 2.0)
     values = [g.op('Reshape', v, np.array([1, 1, 1], np.int64)) for v in (x1, y1, x2, y2, score, cls)]
     row = g.op('Concat', *values, axis=2, out='output0')
     g.save(path, [image_input('images', 640)], [h.make_tensor_value_info(row, T.FLOAT, [1, 1, 6])])
