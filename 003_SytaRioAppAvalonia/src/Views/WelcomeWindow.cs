@@ -19,8 +19,8 @@ public partial class WelcomeWindow : Window
     public WelcomeWindow()
     {
         InitializeComponent();
-        DataContext = this;
         TrialNoticeText = Localizer.TrFormat("Welcome_Body_Trial", TrialDays());
+        DataContext = this;
     }
 
     public string TrialNoticeText { get; }
