@@ -422,7 +422,11 @@ public partial class SettingsWindowViewModel
         }
         catch (Exception ex)
         {
-            AnalysisPackageStatus = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Serilog.Log.Warning(ex, "Failed to install the image-analysis package.");
+            // The failed install's own state change reaches this view model through a dispatcher
+            // post queued before this catch ran; posting the message behind it keeps it on screen.
+            var failure = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Dispatcher.UIThread.Post(() => AnalysisPackageStatus = failure);
         }
         finally
         {
@@ -546,7 +550,11 @@ public partial class SettingsWindowViewModel
         }
         catch (Exception ex)
         {
-            UpscalePackageStatus = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Serilog.Log.Warning(ex, "Failed to install the upscale package.");
+            // The failed install's own state change reaches this view model through a dispatcher
+            // post queued before this catch ran; posting the message behind it keeps it on screen.
+            var failure = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Dispatcher.UIThread.Post(() => UpscalePackageStatus = failure);
         }
         finally
         {
@@ -654,7 +662,11 @@ public partial class SettingsWindowViewModel
         }
         catch (Exception ex)
         {
-            AstroPackageStatus = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Serilog.Log.Warning(ex, "Failed to install the astro package.");
+            // The failed install's own state change reaches this view model through a dispatcher
+            // post queued before this catch ran; posting the message behind it keeps it on screen.
+            var failure = Localizer.TrFormat("SettingsWindowVm_LocalAi_InstallFailedFormat", ex.Message);
+            Dispatcher.UIThread.Post(() => AstroPackageStatus = failure);
         }
         finally
         {

@@ -261,6 +261,7 @@ public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
     private string openRouterTimeoutSeconds = "45";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(OpenRouterMinimumBalanceLabel))]
     private string openRouterMinimumBalance = "0.10";
 
     private AttributionPromptSettings loadedAttributionSettings = new();
@@ -590,14 +591,19 @@ public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
             ? Localizer.Tr("AI_ProviderUsage_OpenAiBalanceUnavailable")
             : string.Empty;
 
+    /// <summary>The label above the minimum-balance box, showing the amount it holds.</summary>
+    public string OpenRouterMinimumBalanceLabel =>
+        Localizer.TrFormat("SettingsWindow_OpenRouter_Paid_MinimumBalance", OpenRouterMinimumBalance);
+
     /// <summary>
-    /// These two properties have no backing field and embed localized text, so only an explicit
+    /// These properties have no backing field and embed localized text, so only an explicit
     /// notification makes bound views pick up the new language.
     /// </summary>
     private void OnUsageLanguageChanged(object? sender, EventArgs e)
     {
         OnPropertyChanged(nameof(ExternalProviderUsageStatus));
         OnPropertyChanged(nameof(OpenAiModelValidationMessage));
+        OnPropertyChanged(nameof(OpenRouterMinimumBalanceLabel));
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                 Tr("MainWindow_UpscaleX4_PackNotInstalled_Message"));
             if (install)
             {
-                await OpenSettingsToAiProviderTabAsync();
+                await OpenSettingsToAiProviderTabAsync(packagesTab: true);
             }
 
             return;

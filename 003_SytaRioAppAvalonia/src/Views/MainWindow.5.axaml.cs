@@ -541,10 +541,10 @@ public partial class MainWindow : Window
 
         var openSettings = await ShowAiSetupRequiredDialogAsync();
         if (openSettings)
-            await OpenSettingsToAiProviderTabAsync();
+            await OpenSettingsToAiProviderTabAsync(packagesTab: true);
 
         // Returns false even when settings were opened, so the user must start the analysis again
-        // after configuring a provider.
+        // after installing the package.
         return false;
     }
 }

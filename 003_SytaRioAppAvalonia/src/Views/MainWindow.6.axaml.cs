@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         return goToSettings;
     }
 
-    private async Task OpenSettingsToAiProviderTabAsync()
+    private async Task OpenSettingsToAiProviderTabAsync(bool packagesTab = false)
     {
         try
         {
@@ -118,8 +118,8 @@ public partial class MainWindow : Window
             if (settings is not null)
             {
                 // The tab is selected before showing the window, so it opens directly on the AI
-                // provider settings.
-                settings.SelectAiProviderTab();
+                // provider settings, or on the packages when a missing package is the reason.
+                if (packagesTab) settings.SelectPackagesTab(); else settings.SelectAiProviderTab();
                 await settings.ShowDialog(this);
             }
         }
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         {
             if (await ShowAiSetupRequiredDialogAsync())
             {
-                await OpenSettingsToAiProviderTabAsync();
+                await OpenSettingsToAiProviderTabAsync(packagesTab: true);
             }
             return;
         }

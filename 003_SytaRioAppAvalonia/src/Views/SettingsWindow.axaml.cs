@@ -35,6 +35,11 @@ public partial class SettingsWindow : Window
     /// </summary>
     public void SelectAiProviderTab() => SettingsTabs.SelectedItem = AiProviderTab;
 
+    /// <summary>
+    /// Opens the window on the packages tab.
+    /// </summary>
+    public void SelectPackagesTab() => SettingsTabs.SelectedItem = PackagesTab;
+
     private static async Task LoadAsync(SettingsWindowViewModel viewModel)
     {
         try
