@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             Title = title,
             Width = 420,
-            Height = 170,
+            SizeToContent = SizeToContent.Height,
             MinWidth = 360,
             MinHeight = 160,
             WindowStartupLocation = WindowStartupLocation.CenterOwner
