@@ -225,7 +225,7 @@ internal sealed class AiJobExecutor(
 
             if (job.Settings.Execution.ModerateBeforeApplying)
             {
-                await store.SetItemStatusAsync(processingItem.ItemId, AttributionItemStatus.ReviewRequired, draft, null, ct).ConfigureAwait(false);
+                await store.SetItemStatusAsync(processingItem.ItemId, AttributionItemStatus.NeedsReview, draft, null, ct).ConfigureAwait(false);
                 return;
             }
 

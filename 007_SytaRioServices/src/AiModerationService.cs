@@ -25,15 +25,15 @@ internal sealed class AiModerationService : IAiModerationService
         var jobs = await _store.GetJobsAsync(ct).ConfigureAwait(false);
         var pendingResults = new List<AiJobResult>();
 
-        // A job is scanned if it has any items needing review, or if it is in Review status with a
+        // A job is scanned if it has any items needing review, or if it is in AwaitingModeration status with a
         // count of zero, so a stale counter cannot hide its items.
-        foreach (var job in jobs.Where(job => job.NeedsReviewItems > 0 || job.Status == AttributionJobStatus.Review))
+        foreach (var job in jobs.Where(job => job.NeedsReviewItems > 0 || job.Status == AttributionJobStatus.AwaitingModeration))
         {
             var items = await _store.GetItemsAsync(job.JobId, ct).ConfigureAwait(false);
-            // Paused items are listed next to ReadyForReview ones. Items with neither an AI result
+            // Paused items are listed next to NeedsReview ones. Items with neither an AI result
             // nor a stored draft map to null and are dropped here.
             pendingResults.AddRange(items
-                .Where(item => item.Status is AttributionItemStatus.ReadyForReview or AttributionItemStatus.Paused)
+                .Where(item => item.Status is AttributionItemStatus.NeedsReview or AttributionItemStatus.PausedDueToBalance)
                 .Select(MapPendingResult)
                 .Where(result => result is not null)
                 .Select(result => result!));
@@ -66,9 +66,9 @@ internal sealed class AiModerationService : IAiModerationService
     public async Task RegenerateAsync(Guid jobId, Guid fileId, CancellationToken ct = default)
     {
         var item = await FindItemAsync(jobId, fileId, ct).ConfigureAwait(false);
-        // Regenerating only puts the item back to Queued. The old draft and result are not cleared
+        // Regenerating only puts the item back to Pending. The old draft and result are not cleared
         // by this call.
-        await _store.SetItemStatusAsync(item.ItemId, AttributionItemStatus.Queued, ct: ct).ConfigureAwait(false);
+        await _store.SetItemStatusAsync(item.ItemId, AttributionItemStatus.Pending, ct: ct).ConfigureAwait(false);
     }
 
     public async Task ApplyAsync(
@@ -85,8 +85,8 @@ internal sealed class AiModerationService : IAiModerationService
         var draft = ResolveDraft(item, editedMetadata);
 
         // A paused item is approved with the draft first, so it goes through the same approval as
-        // ReadyForReview items before being applied.
-        if (item.Status == AttributionItemStatus.Paused)
+        // NeedsReview items before being applied.
+        if (item.Status == AttributionItemStatus.PausedDueToBalance)
         {
             await _store.ApproveItemAsync(item.ItemId, draft, ct).ConfigureAwait(false);
         }
@@ -100,7 +100,7 @@ internal sealed class AiModerationService : IAiModerationService
         {
             outcome = new AttributionApplyOutcome
             {
-                FinalStatus = AttributionItemStatus.Blocked,
+                FinalStatus = AttributionItemStatus.Failed,
                 Message = exception.Message
             };
         }

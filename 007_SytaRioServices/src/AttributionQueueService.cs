@@ -636,7 +636,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
 
                     await _store.SetItemStatusAsync(
                             latestItem.ItemId,
-                            AttributionItemStatus.BalanceError,
+                            AttributionItemStatus.PausedDueToBalance,
                             latestItem.Result,
                             ex.Message,
                             CancellationToken.None)
@@ -657,7 +657,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
                                 ex.Message,
                                 generatedResult: null,
                                 CancellationToken.None,
-                                AttributionItemStatus.BalanceError)
+                                AttributionItemStatus.PausedDueToBalance)
                             .ConfigureAwait(false);
                     }
                     catch (Exception catalogException)
@@ -669,7 +669,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
                 catch (OpenRouterUsageUnavailableException paidUsageException) when (!itemCts.IsCancellationRequested && !ct.IsCancellationRequested)
                 {
                     // Here the catalog gets the error before the item status is written. The item
-                    // ends as Failed rather than BalanceError, and pending items are still paused.
+                    // ends as Failed rather than PausedDueToBalance, and pending items are still paused.
                     var latestItem = await _store.GetItemAsync(claim.Item.ItemId, CancellationToken.None)
                         .ConfigureAwait(false)
                         ?? claim.Item;
@@ -1059,7 +1059,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
         {
             await _store.SetItemStatusAsync(
                     claim.Item.ItemId,
-                    AttributionItemStatus.AwaitingConfirmation,
+                    AttributionItemStatus.NeedsReview,
                     draft,
                     ct: ct)
                 .ConfigureAwait(false);

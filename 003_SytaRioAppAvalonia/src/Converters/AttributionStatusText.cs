@@ -19,7 +19,7 @@ public static class AttributionStatusText
     {
         AttributionItemStatus.Pending => Localizer.Tr("AiAttribution_Status_Pending"),
         AttributionItemStatus.Processing => Localizer.Tr("AiAttribution_Status_Processing"),
-        AttributionItemStatus.AwaitingModeration => Localizer.Tr("AiAttribution_Status_NeedsReview"),
+        AttributionItemStatus.NeedsReview => Localizer.Tr("AiAttribution_Status_NeedsReview"),
         AttributionItemStatus.Approved => Localizer.Tr("AiAttribution_Status_Approved"),
         AttributionItemStatus.Applied => Localizer.Tr("AiAttribution_Status_Applied"),
         AttributionItemStatus.Completed => Localizer.Tr("AiAttribution_Status_Completed"),

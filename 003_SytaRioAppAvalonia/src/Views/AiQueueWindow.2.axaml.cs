@@ -70,7 +70,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
         // resetFailedOnly keeps their successful items untouched.
         var visibleJobIds = GetVisibleJobs()
             .Where(job => job.Record.FailedItems > 0 ||
-                          job.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.Paused)
+                          job.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.PausedDueToBalance)
             .Select(job => job.Record.JobId)
             .Distinct()
             .ToList();
@@ -280,8 +280,8 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
     {
         return SelectedJobFilter switch
         {
-            FilterPending => job.Record.Status is AttributionJobStatus.Pending or AttributionJobStatus.Paused,
-            FilterProcessing => job.Record.Status == AttributionJobStatus.Running,
+            FilterPending => job.Record.Status is AttributionJobStatus.Pending or AttributionJobStatus.PausedDueToBalance,
+            FilterProcessing => job.Record.Status == AttributionJobStatus.Processing,
             FilterAwaitingModeration => job.Record.Status == AttributionJobStatus.AwaitingModeration,
             FilterCompleted => job.Record.Status == AttributionJobStatus.Completed,
             FilterFailed => job.Record.Status == AttributionJobStatus.Failed,

@@ -137,11 +137,11 @@ public sealed class AttributionQueueJobViewModel
     {
         AttributionJobStatus.Pending => "Pending",
         AttributionJobStatus.Processing => "Processing",
-        AttributionJobStatus.AwaitingReview => "Awaiting moderation",
+        AttributionJobStatus.AwaitingModeration => "Awaiting moderation",
         AttributionJobStatus.Completed => Record.AppliedItems == Record.TotalItems && Record.TotalItems > 0 ? "Applied" : "Completed",
         AttributionJobStatus.Failed => "Failed",
         AttributionJobStatus.Cancelled => "Cancelled",
-        AttributionJobStatus.PausedInsufficientCredits => "Paused due to balance",
+        AttributionJobStatus.PausedDueToBalance => "Paused due to balance",
         _ => Record.Status.ToString()
     };
 
@@ -196,9 +196,9 @@ public sealed class AttributionQueueJobViewModel
     /// </summary>
     public string GroupDisplay => Record.Status switch
     {
-        AttributionJobStatus.Pending or AttributionJobStatus.PausedInsufficientCredits => "Pending",
+        AttributionJobStatus.Pending or AttributionJobStatus.PausedDueToBalance => "Pending",
         AttributionJobStatus.Processing => "Processing",
-        AttributionJobStatus.AwaitingReview => "Awaiting Moderation",
+        AttributionJobStatus.AwaitingModeration => "Awaiting Moderation",
         AttributionJobStatus.Failed => "Failed",
         AttributionJobStatus.Cancelled => "Cancelled",
         _ => "Completed"
@@ -206,9 +206,9 @@ public sealed class AttributionQueueJobViewModel
 
     public int GroupSortOrder => Record.Status switch
     {
-        AttributionJobStatus.Pending or AttributionJobStatus.PausedInsufficientCredits => 0,
+        AttributionJobStatus.Pending or AttributionJobStatus.PausedDueToBalance => 0,
         AttributionJobStatus.Processing => 1,
-        AttributionJobStatus.AwaitingReview => 2,
+        AttributionJobStatus.AwaitingModeration => 2,
         AttributionJobStatus.Failed => 3,
         AttributionJobStatus.Completed => 4,
         AttributionJobStatus.Cancelled => 5,
@@ -255,11 +255,11 @@ public sealed class AttributionQueueJobViewModel
     /// </summary>
     public bool CanCancel => Record.Status is AttributionJobStatus.Pending
         or AttributionJobStatus.Processing
-        or AttributionJobStatus.AwaitingReview
-        or AttributionJobStatus.PausedInsufficientCredits;
+        or AttributionJobStatus.AwaitingModeration
+        or AttributionJobStatus.PausedDueToBalance;
 
     /// <summary>
     /// Either pending review items or the job status alone is enough.
     /// </summary>
-    public bool CanOpenModeration => Record.NeedsReviewItems > 0 || Record.Status == AttributionJobStatus.AwaitingReview;
+    public bool CanOpenModeration => Record.NeedsReviewItems > 0 || Record.Status == AttributionJobStatus.AwaitingModeration;
 }

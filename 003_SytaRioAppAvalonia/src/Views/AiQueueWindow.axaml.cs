@@ -282,19 +282,19 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
     /// so only a retryable item can enable retry.
     /// </summary>
     public bool CanRetrySelectedJob => (SelectedItem?.CanRetry ?? false) ||
-        (SelectedJob?.Record.FailedItems > 0 || SelectedJob?.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.Paused);
+        (SelectedJob?.Record.FailedItems > 0 || SelectedJob?.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.PausedDueToBalance);
     public bool SelectedItemHasWeakResult => SelectedItem?.Record.AiResult?.QualityResult?.IsWeakResult == true;
     public bool CanRetryWeakSelectedItem => SelectedItemHasWeakResult && SelectedJob is not null && SelectedItem is not null;
     public bool CanOpenWeakModeration => SelectedItemHasWeakResult && SelectedJob is not null;
     /// <summary>
     /// A null SelectedItem makes the status pattern false.
     /// </summary>
-    public bool CanApplyAnywayWeakSelectedItem => SelectedItemHasWeakResult && SelectedJob is not null && SelectedItem?.Record.Status is AttributionItemStatus.NeedsReview or AttributionItemStatus.RetryableFailure or AttributionItemStatus.Failed;
+    public bool CanApplyAnywayWeakSelectedItem => SelectedItemHasWeakResult && SelectedJob is not null && SelectedItem?.Record.Status is AttributionItemStatus.NeedsReview or AttributionItemStatus.Failed;
     public bool CanRemoveSelectedJob => false;
     public bool CanOpenModeration => SelectedJob?.CanOpenModeration == true;
     public bool CanApplySelectedJob => false;
     public bool CanBulkCancelVisibleJobs => GetVisibleJobs().Any(job => job.CanCancel);
-    public bool CanBulkRetryVisibleJobs => GetVisibleJobs().Any(job => job.Record.FailedItems > 0 || job.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.Paused);
+    public bool CanBulkRetryVisibleJobs => GetVisibleJobs().Any(job => job.Record.FailedItems > 0 || job.Record.Status is AttributionJobStatus.Failed or AttributionJobStatus.PausedDueToBalance);
     public string VisibleJobCountText => $"Showing {GetVisibleJobs().Count} of {Jobs.Count} jobs";
     public string KeyboardHintText => Localizer.Tr("AiQueueWindow_KeyboardHint");
 
@@ -483,7 +483,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
             // add up to less than the total. Example: pending, paused, processing, completed and
             // cancelled jobs give "5 job(s): 2 pending, 1 processing, 0 awaiting moderation, 1
             // completed, 0 failed."
-            var queued = Jobs.Count(job => job.Record.Status is AttributionJobStatus.Pending or AttributionJobStatus.Paused);
+            var queued = Jobs.Count(job => job.Record.Status is AttributionJobStatus.Pending or AttributionJobStatus.PausedDueToBalance);
             var processing = Jobs.Count(job => job.Record.Status == AttributionJobStatus.Processing);
             var needsReview = Jobs.Count(job => job.Record.Status == AttributionJobStatus.AwaitingModeration);
             var completed = Jobs.Count(job => job.Record.Status == AttributionJobStatus.Completed);
@@ -520,7 +520,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
 
         // The first retryable failure is preferred, so Enter retries it straight away. Otherwise
         // the first item is selected, or null for an empty job.
-        SelectedItem = Items.FirstOrDefault(item => item.Record.Status == AttributionItemStatus.RetryableFailure) ??
+        SelectedItem = Items.FirstOrDefault(item => item.Record.Status == AttributionItemStatus.Failed) ??
             Items.FirstOrDefault();
         UpdateSelectedJobSummary();
     }

@@ -30,7 +30,7 @@ public sealed class AttributionQueueItemViewModel
         }
     }
 
-    public bool CanRetry => Record.Status is AttributionItemStatus.Failed or AttributionItemStatus.Cancelled or AttributionItemStatus.InsufficientCredits;
+    public bool CanRetry => Record.Status is AttributionItemStatus.Failed or AttributionItemStatus.Cancelled or AttributionItemStatus.PausedDueToBalance;
 
     public string QualityDisplay
     {
@@ -57,13 +57,13 @@ public sealed class AttributionQueueItemViewModel
             {
                 AttributionItemStatus.Pending => "Pending",
                 AttributionItemStatus.Processing => "Processing",
-                AttributionItemStatus.Analyzed => "Completed",
-                AttributionItemStatus.Saved => "Applied",
+                AttributionItemStatus.Completed => "Completed",
+                AttributionItemStatus.Applied => "Applied",
                 AttributionItemStatus.Failed => "Failed",
                 AttributionItemStatus.NeedsReview => "Awaiting moderation",
                 AttributionItemStatus.Approved => "Approved",
                 AttributionItemStatus.Cancelled => "Cancelled",
-                AttributionItemStatus.InsufficientCredits => "Paused due to balance",
+                AttributionItemStatus.PausedDueToBalance => "Paused due to balance",
                 _ => Record.Status.ToString()
             };
         }

@@ -3,9 +3,9 @@ namespace SytaRio.Core.Models;
 public enum SidecarConflictKind
 {
     CompetingSidecars,
-    CatalogBehindDisk,
     CatalogBehindFile,
     DraftOnChangedFile,
-    UnsavedEditsAwaitCatalog,
-    FileOutdatesCatalog,
+    CatalogBehindDisk = CatalogBehindFile,
+    UnsavedEditsAwaitCatalog = DraftOnChangedFile,
+    FileOutdatesCatalog = CatalogBehindFile,
 }

@@ -3,12 +3,12 @@ namespace SytaRio.Core.Models;
 public enum SidecarResolution
 {
     KeepCurrent,
-    AdoptFromSidecar,
-    KeepCatalog,
     AdoptTheFile,
     AskTheUser,
     KeepTheCatalog,
     ProceedAndReport,
-    Ask,
-    FileWins,
+    AdoptFromSidecar = AdoptTheFile,
+    KeepCatalog = KeepTheCatalog,
+    Ask = AskTheUser,
+    FileWins = AdoptTheFile,
 }

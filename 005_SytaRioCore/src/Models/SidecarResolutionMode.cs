@@ -2,10 +2,10 @@ namespace SytaRio.Core.Models;
 
 public enum SidecarResolutionMode
 {
-    KeepCatalogEdits,
-    AlwaysAdoptFromSidecar,
     PreferSidecar,
     PreferCatalog,
     SuppressPairing,
     Ask,
+    KeepCatalogEdits = PreferCatalog,
+    AlwaysAdoptFromSidecar = PreferSidecar,
 }

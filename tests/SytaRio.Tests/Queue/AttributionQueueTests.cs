@@ -26,6 +26,51 @@ public sealed class AttributionQueueTests
         using var server = new LoopbackServer(_ => (200, JsonSerializer.Serialize(new { choices = new[] { new { message = new { role = "assistant", content } } } })));
         using var temp = new TempFolder();
         await using var services = AttributionQueueHost.Build(temp);
+        var (queue, job, photo) = await StartOnePhotoJobAsync(services, temp, server, moderate: false);
+        var item = await WaitForEndAsync(queue, job.JobId);
+        await queue.StopAsync();
+
+        var request = server.Requests[0];
+        Assert.Equal(("POST", "/v1/chat/completions"), (request.Method, request.Path));
+        using (var body = JsonDocument.Parse(request.Body))
+        {
+            Assert.Equal("vision-model", body.RootElement.GetProperty("model").GetString());
+            var parts = body.RootElement.GetProperty("messages").EnumerateArray().Last().GetProperty("content");
+            Assert.Contains(parts.EnumerateArray(), part => part.TryGetProperty("text", out var text) && text.GetString()!.Length > 0);
+            Assert.Contains(parts.EnumerateArray(), part => part.TryGetProperty("image_url", out var url)
+                && url.GetProperty("url").GetString()!.StartsWith("data:image/jpeg;base64,", StringComparison.Ordinal));
+        }
+
+        Assert.True(item.Status == AttributionItemStatus.Completed, $"{item.Status}: {item.Error}");
+        var written = await services.GetRequiredService<IFileMetadataService>().LoadAsync(photo);
+        string Iptc(string tag) => Assert.Single(written.IptcFields, field => field.TagKey == tag).Value;
+        Assert.Equal("Red boat in a quiet harbour", Iptc("Name"));
+        Assert.StartsWith("A red fishing boat rests on calm water", Iptc("Caption"));
+        Assert.Contains("harbour", Iptc("Keywords").Split(", "));
+        await services.GetRequiredService<ICatalogService>().CloseAsync();
+    }
+
+    [Fact]
+    public async Task A_moderated_item_leaves_its_job_awaiting_moderation()
+    {
+        var content = "{\"title\": \"Red boat\", \"description\": \"A red boat.\", \"keywords\": [\"boat\", \"red\"]}";
+        using var server = new LoopbackServer(_ => (200, JsonSerializer.Serialize(new { choices = new[] { new { message = new { role = "assistant", content } } } })));
+        using var temp = new TempFolder();
+        await using var services = AttributionQueueHost.Build(temp);
+        var (queue, job, _) = await StartOnePhotoJobAsync(services, temp, server, moderate: true);
+        var item = await WaitForEndAsync(queue, job.JobId);
+        await queue.StopAsync();
+
+        Assert.True(item.Status == AttributionItemStatus.NeedsReview, $"{item.Status}: {item.Error}");
+        var rolledUp = Assert.Single(await queue.GetJobsAsync(), record => record.JobId == job.JobId);
+        Assert.Equal((AttributionJobStatus.AwaitingModeration, 1), (rolledUp.Status, rolledUp.NeedsReviewItems));
+        await services.GetRequiredService<ICatalogService>().CloseAsync();
+    }
+
+    /// <summary>One photo in a fresh catalogue, the provider pointed at the server, and a job for it started.</summary>
+    private static async Task<(IAttributionQueueService Queue, AttributionJobRecord Job, string Photo)> StartOnePhotoJobAsync(
+        ServiceProvider services, TempFolder temp, LoopbackServer server, bool moderate)
+    {
         await services.GetRequiredService<ILibraryService>().InitializeAsync();
         await services.GetRequiredService<INavigationStateService>().SaveAiProviderSettingsAsync(new AiProviderSettings
         {
@@ -53,7 +98,7 @@ public sealed class AttributionQueueTests
         queue.Start();
         var job = await queue.EnqueueJobAsync(new AttributionJobRequest
         {
-            Settings = new AttributionJobSettings { Execution = new AttributionExecutionSettings { ModerateBeforeApplying = false, WriteToFile = true } },
+            Settings = new AttributionJobSettings { Execution = new AttributionExecutionSettings { ModerateBeforeApplying = moderate, WriteToFile = true } },
             Items =
             [
                 new AttributionSourceFile
@@ -63,27 +108,7 @@ public sealed class AttributionQueueTests
                 },
             ],
         });
-        var item = await WaitForEndAsync(queue, job.JobId);
-        await queue.StopAsync();
-
-        var request = server.Requests[0];
-        Assert.Equal(("POST", "/v1/chat/completions"), (request.Method, request.Path));
-        using (var body = JsonDocument.Parse(request.Body))
-        {
-            Assert.Equal("vision-model", body.RootElement.GetProperty("model").GetString());
-            var parts = body.RootElement.GetProperty("messages").EnumerateArray().Last().GetProperty("content");
-            Assert.Contains(parts.EnumerateArray(), part => part.TryGetProperty("text", out var text) && text.GetString()!.Length > 0);
-            Assert.Contains(parts.EnumerateArray(), part => part.TryGetProperty("image_url", out var url)
-                && url.GetProperty("url").GetString()!.StartsWith("data:image/jpeg;base64,", StringComparison.Ordinal));
-        }
-
-        Assert.True(item.Status == AttributionItemStatus.Completed, $"{item.Status}: {item.Error}");
-        var written = await services.GetRequiredService<IFileMetadataService>().LoadAsync(photo);
-        string Iptc(string tag) => Assert.Single(written.IptcFields, field => field.TagKey == tag).Value;
-        Assert.Equal("Red boat in a quiet harbour", Iptc("Name"));
-        Assert.StartsWith("A red fishing boat rests on calm water", Iptc("Caption"));
-        Assert.Contains("harbour", Iptc("Keywords").Split(", "));
-        await catalog.CloseAsync();
+        return (queue, job, photo);
     }
 
     private static async Task<AttributionItemRecord> WaitForEndAsync(IAttributionQueueService queue, Guid jobId)
