@@ -97,6 +97,9 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
 
             IReadOnlyList<AstroFrameAnalysis> analyses = await _analyses.GetBySessionAsync(dbFilePath, sessionKey, ct).ConfigureAwait(false);
             IReadOnlyList<AstroRegistration> registrations = await _registrations.GetBySessionAsync(dbFilePath, sessionKey, ct).ConfigureAwait(false);
+            IReadOnlyList<AstroSessionFrame> frames = session is null
+                ? Array.Empty<AstroSessionFrame>()
+                : await _sessions.GetFramesAsync(dbFilePath, session.SessionId, ct).ConfigureAwait(false);
 
             if (analyses.Count == 0 || registrations.Count == 0)
             {
@@ -128,7 +131,7 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
             }
 
             // --- Decide, before reading any pixels -------------------------------------
-            var candidates = Choose(analyses, registrations, referenceAnalysis, options);
+            var candidates = Choose(analyses, registrations, frames, referenceAnalysis, options);
             List<Candidate> chosen = candidates.Where(c => c.Record.Included).ToList();
             if (chosen.Count == 0)
             {
@@ -678,7 +681,8 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
 
     /// <summary>
     /// Decides, once, which frames will be stacked and how heavily: exclusion of
-    /// unregistered, unreviewed, rejected and trailed frames, normalization against the
+    /// unregistered, unreviewed, user-rejected, rejected and trailed frames (a frame the user
+    /// kept is not excluded for its Reject recommendation), normalization against the
     /// reference, and the weight.
     ///
     /// The decisions are taken here so that the number of contributions is known before
@@ -687,10 +691,12 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
     private static List<Candidate> Choose(
         IReadOnlyList<AstroFrameAnalysis> analyses,
         IReadOnlyList<AstroRegistration> registrations,
+        IReadOnlyList<AstroSessionFrame> frames,
         AstroFrameAnalysis referenceAnalysis,
         AstroIntegrationOptions options)
     {
         var byRelativePath = registrations.ToDictionary(r => r.RelativePath, StringComparer.OrdinalIgnoreCase);
+        var inclusionByPath = frames.ToDictionary(f => f.RelativePath, f => f.Inclusion, StringComparer.OrdinalIgnoreCase);
         var result = new List<Candidate>(analyses.Count);
 
         // Frames are ordered by path with ordinal comparison so the order of the contributions,
@@ -698,6 +704,7 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
         foreach (AstroFrameAnalysis analysis in analyses.OrderBy(a => a.RelativePath, StringComparer.Ordinal))
         {
             byRelativePath.TryGetValue(analysis.RelativePath, out AstroRegistration? registration);
+            AstroSessionInclusion inclusion = inclusionByPath.GetValueOrDefault(analysis.RelativePath, AstroSessionInclusion.Automatic);
 
             AstroExclusionReason reason = AstroExclusionReason.None;
             // The checks run in order and only the first reason is recorded. A frame with a failed
@@ -710,7 +717,12 @@ public sealed partial class AstroIntegrationService : IAstroIntegrationService
             {
                 reason = AstroExclusionReason.NeedsReview;
             }
-            else if (options.ExcludeRejectedFrames && analysis.Quality.Recommendation == AstroFrameRecommendation.Reject)
+            else if (inclusion == AstroSessionInclusion.UserReject)
+            {
+                reason = AstroExclusionReason.UserExcluded;
+            }
+            else if (inclusion != AstroSessionInclusion.UserKeep
+                     && options.ExcludeRejectedFrames && analysis.Quality.Recommendation == AstroFrameRecommendation.Reject)
             {
                 reason = AstroExclusionReason.AnalysisRejected;
             }

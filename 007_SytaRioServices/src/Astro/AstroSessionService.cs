@@ -380,7 +380,7 @@ public sealed class AstroSessionService : IAstroSessionService
             FrameType = f.FrameType.Type,
             FrameTypeEvidence = f.FrameType.Evidence,
             FrameTypeMatchedValue = f.FrameType.MatchedValue,
-            Inclusion = AstroSessionInclusion.Included,
+            Inclusion = AstroSessionInclusion.Automatic,
             Observed = f.Observed,
         }).ToList();
 

@@ -29,9 +29,47 @@ public sealed class IntegrationServiceTests : IDisposable
     public async Task A_scanned_analysed_and_registered_session_is_stacked_into_a_fits_file()
     {
         const int width = 192, height = 144;
+        var (stars, service, session, _) = await PrepareSessionAsync(width, height, 4);
+        var record = await service.IntegrateAsync(_folder, session.SessionKey,
+            AstroIntegrationOptions.Default with { StarTightening = 40 });
+
+        Assert.Equal(AstroIntegrationFailure.None, record.Failure);
+        Assert.Equal(4, record.IncludedFrameCount);
+        Assert.Equal((width, height), (record.Width, record.Height));
+        Assert.Contains(record.Outputs, output => output.EndsWith(".tif", StringComparison.Ordinal));
+
+        // The stacked FITS holds the field: the stars of the session are found in it.
+        var fits = Path.Combine(_folder, Assert.Single(record.Outputs, output => output.EndsWith(".fits", StringComparison.Ordinal)));
+        await using var stream = File.OpenRead(fits);
+        var hdu = FitsHeaderReader.Read(stream).PrimaryImage!;
+        var stacked = FitsPixelReader.ReadPlane(stream, hdu);
+        Assert.Equal((width, height), (stacked.Width, stacked.Height));
+        var found = StarDetector.Detect(stacked, BackgroundEstimator.Estimate(stacked), 0f);
+        Assert.InRange(found.Count, stars.Length * 8 / 10, stars.Length + 5);
+    }
+
+    [Fact]
+    public async Task A_frame_the_user_rejected_is_left_out_of_the_stack_and_its_record()
+    {
+        var (_, service, session, sessionService) = await PrepareSessionAsync(192, 144, 5);
+        await sessionService.SetInclusionAsync(_folder, session.SessionId, "light_02.fits", AstroSessionInclusion.UserReject);
+
+        var record = await service.IntegrateAsync(_folder, session.SessionKey,
+            AstroIntegrationOptions.Default with { ExcludeRejectedFrames = true, Formats = AstroOutputFormats.Fits });
+
+        Assert.Equal(AstroIntegrationFailure.None, record.Failure);
+        Assert.Equal(4, record.IncludedFrameCount);
+        var rejected = Assert.Single(record.Frames, frame => !frame.Included);
+        Assert.Equal(("light_02.fits", AstroExclusionReason.UserExcluded), (rejected.RelativePath, rejected.ExclusionReason));
+    }
+
+    /// <summary>Frames of a synthetic field written as FITS, then scanned, analysed and registered.</summary>
+    private async Task<((double X, double Y, double Flux)[] Stars, AstroIntegrationService Service, AstroSessionRecord Session, AstroSessionService Sessions)> PrepareSessionAsync(
+        int width, int height, int frames)
+    {
         var stars = SyntheticSky.Field(40, width, height, seed: 7);
-        (double Dx, double Dy)[] shifts = [(0, 0), (1.5, -1), (-2, 0.5), (2.5, 2)];
-        for (int i = 0; i < shifts.Length; i++)
+        (double Dx, double Dy)[] shifts = [(0, 0), (1.5, -1), (-2, 0.5), (2.5, 2), (-1, -1.5)];
+        for (int i = 0; i < frames; i++)
         {
             var plane = SyntheticSky.Render(width, height, stars, shifts[i].Dx, shifts[i].Dy, noiseSeed: i + 1);
             await using var file = File.Create(Path.Combine(_folder, $"light_{i:00}.fits"));
@@ -46,8 +84,9 @@ public sealed class IntegrationServiceTests : IDisposable
         var sessions = new AstroSessionRepository();
         var analyses = new AstroFrameAnalysisRepository();
         var registrations = new AstroRegistrationRepository();
-        var scan = await new AstroSessionService(reader, sessions, analyses, registrations,
-            NullLogger<AstroSessionService>.Instance).RescanAsync(_folder);
+        var sessionService = new AstroSessionService(reader, sessions, analyses, registrations,
+            NullLogger<AstroSessionService>.Instance);
+        var scan = await sessionService.RescanAsync(_folder);
         var session = Assert.Single(scan.Sessions);
         await new AstroCatalogAnalysisService(
             new AstroFrameAnalysisService(reader, NullLogger<AstroFrameAnalysisService>.Instance),
@@ -57,21 +96,6 @@ public sealed class IntegrationServiceTests : IDisposable
 
         var service = new AstroIntegrationService(reader, sessions, analyses, registrations,
             new AstroIntegrationRepository(), NullLogger<AstroIntegrationService>.Instance);
-        var record = await service.IntegrateAsync(_folder, session.SessionKey,
-            AstroIntegrationOptions.Default with { StarTightening = 40 });
-
-        Assert.Equal(AstroIntegrationFailure.None, record.Failure);
-        Assert.Equal(shifts.Length, record.IncludedFrameCount);
-        Assert.Equal((width, height), (record.Width, record.Height));
-        Assert.Contains(record.Outputs, output => output.EndsWith(".tif", StringComparison.Ordinal));
-
-        // The stacked FITS holds the field: the stars of the session are found in it.
-        var fits = Path.Combine(_folder, Assert.Single(record.Outputs, output => output.EndsWith(".fits", StringComparison.Ordinal)));
-        await using var stream = File.OpenRead(fits);
-        var hdu = FitsHeaderReader.Read(stream).PrimaryImage!;
-        var stacked = FitsPixelReader.ReadPlane(stream, hdu);
-        Assert.Equal((width, height), (stacked.Width, stacked.Height));
-        var found = StarDetector.Detect(stacked, BackgroundEstimator.Estimate(stacked), 0f);
-        Assert.InRange(found.Count, stars.Length * 8 / 10, stars.Length + 5);
+        return (stars, service, session, sessionService);
     }
 }
