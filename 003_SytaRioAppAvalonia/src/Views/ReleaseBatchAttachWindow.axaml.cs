@@ -43,7 +43,6 @@ public partial class ReleaseBatchAttachWindow : Window, INotifyPropertyChanged
         IReadOnlyList<string> filePaths)
     {
         InitializeComponent();
-        DataContext = this;
 
         _library = library;
         _imageRelease = imageRelease;
@@ -55,6 +54,7 @@ public partial class ReleaseBatchAttachWindow : Window, INotifyPropertyChanged
             new() { Code = "batch", DisplayName = "Batch", Description = "Attach as one batch covering the selection." },
             new() { Code = "all", DisplayName = "All (catalog-wide)", Description = "Mark the document as covering all images." },
         };
+        DataContext = this;
         // Picks a default so ScopeDescription has text from the start.
         SelectedScope = Scopes[0];
         SelectionSummary = $"{_filePaths.Count} image(s) selected.";

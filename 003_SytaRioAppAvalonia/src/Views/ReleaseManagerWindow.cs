@@ -79,13 +79,13 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
         ILibraryService? settings = null)
     {
         InitializeComponent();
-        DataContext = this;
         _library = library;
         _import = import;
         _maintenance = maintenance;
         _settings = settings;
         ReleaseKindOptions = Enum.GetValues<ReleaseDocumentKind>();
         DocumentStatusOptions = Enum.GetValues<ReleaseDocumentStatus>();
+        DataContext = this;
         // Starts at the enum's zero value.
         ImportReleaseKind = default;
         InitializeQuickFilters();
