@@ -7,5 +7,5 @@ public enum ArchiveVerificationFindingKind
     PixelsChanged,
     Missing,
     Unreadable,
-    Changed,
+    Changed = ChangedOutsideArchive,
 }

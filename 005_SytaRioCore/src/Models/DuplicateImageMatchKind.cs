@@ -3,7 +3,7 @@ namespace SytaRio.Core.Models;
 public enum DuplicateImageMatchKind
 {
     Exact,
-    ExactCopy,
     SimilarPreview,
     Similar,
+    ExactCopy = Exact,
 }

@@ -4,5 +4,5 @@ public enum DuplicateImageSearchMode
 {
     Exact,
     Similar,
-    Similarity,
+    Similarity = Similar,
 }

@@ -5,7 +5,7 @@ public enum ExternalChangeAcceptanceOutcome
     Accepted,
     Missing,
     Unreadable,
-    FileMissing,
     NoCatalogReference,
     Failed,
+    FileMissing = Missing,
 }

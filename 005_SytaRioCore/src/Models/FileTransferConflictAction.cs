@@ -5,6 +5,6 @@ public enum FileTransferConflictAction
     Skip,
     BatchOverwriteOriginals,
     Cancel,
-    RenameIncoming,
     KeepBothByRenaming,
+    RenameIncoming = KeepBothByRenaming,
 }

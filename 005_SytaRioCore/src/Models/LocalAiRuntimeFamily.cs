@@ -7,5 +7,5 @@ public enum LocalAiRuntimeFamily
     Vulkan,
     Sycl,
     Hip,
-    CpuOnly,
+    CpuOnly = Cpu,
 }

@@ -6,9 +6,9 @@ public enum MetadataBlockRestoreOutcome
     Declined,
     PartiallyRestored,
     VerificationFailed,
-    Unchanged,
-    Superseded,
-    Failure,
     Restored,
-    SomeStanding,
+    Unchanged = AlreadyCurrent,
+    Superseded = Declined,
+    SomeStanding = PartiallyRestored,
+    Failure = VerificationFailed,
 }

@@ -3,5 +3,5 @@ namespace SytaRio.Core.Models;
 public enum OperationOrigin
 {
     User,
-    UserAction,
+    UserAction = User,
 }

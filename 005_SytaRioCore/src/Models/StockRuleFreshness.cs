@@ -2,9 +2,9 @@ namespace SytaRio.Core.Models;
 
 public enum StockRuleFreshness
 {
-    NeverChecked,
     Stale,
     NeverVerified,
     NotAssessable,
     Current,
+    NeverChecked = NeverVerified,
 }

@@ -3,6 +3,6 @@ namespace SytaRio.Core.Models;
 public enum TimelapseQuality
 {
     High,
-    Normal,
     Balanced,
+    Normal = Balanced,
 }

@@ -3,7 +3,7 @@ namespace SytaRio.Core.Models;
 public enum ValidationSeverity
 {
     Information,
-    Info,
     Error,
     Warning,
+    Info = Information,
 }
