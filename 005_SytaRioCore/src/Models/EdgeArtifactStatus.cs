@@ -6,9 +6,9 @@ public enum EdgeArtifactStatus
     NotAnalyzed,
     Unsupported,
     ExceedsLimit,
-    OverLimit,
     Trimmable,
-    NoEvidence,
-    LimitExceeded,
-    TrimRecommended,
+    OverLimit = ExceedsLimit,
+    NoEvidence = None,
+    LimitExceeded = ExceedsLimit,
+    TrimRecommended = Trimmable,
 }

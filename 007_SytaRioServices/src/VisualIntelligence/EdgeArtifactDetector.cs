@@ -61,7 +61,7 @@ public static class EdgeArtifactDetector
         if (width < 4 || height < 4)
             return new EdgeArtifactAnalysis
             {
-                Status = EdgeArtifactStatus.None,
+                Status = EdgeArtifactStatus.NoEvidence,
                 SourceWidth = width,
                 SourceHeight = height,
                 MaxTrimPixelsPerSide = normalizedSettings.MaxTrimPixelsPerSide,
@@ -87,19 +87,19 @@ public static class EdgeArtifactDetector
     {
         // One band over its limit blocks trimming on every side; the bands are still reported.
         var isExceeded = bands.Count > 0 && bands.Any(static band => band.ExceedsLimit);
-        var status = bands.Count == 0 ? EdgeArtifactStatus.None :
-            isExceeded ? EdgeArtifactStatus.OverLimit : EdgeArtifactStatus.Trimmable;
+        var status = bands.Count == 0 ? EdgeArtifactStatus.NoEvidence :
+            isExceeded ? EdgeArtifactStatus.LimitExceeded : EdgeArtifactStatus.TrimRecommended;
 
         // Trim amounts are filled only when every band is within its limit; otherwise all four
         // stay 0.
-        var hasTrimCertainty = status == EdgeArtifactStatus.Trimmable;
+        var hasTrimCertainty = status == EdgeArtifactStatus.TrimRecommended;
         var top = hasTrimCertainty ? Thickness(bands, EdgeArtifactSide.Top) : 0;
         var bottom = hasTrimCertainty ? Thickness(bands, EdgeArtifactSide.Bottom) : 0;
         var left = hasTrimCertainty ? Thickness(bands, EdgeArtifactSide.Left) : 0;
         var right = hasTrimCertainty ? Thickness(bands, EdgeArtifactSide.Right) : 0;
 
         if (hasTrimCertainty && top + bottom + left + right == 0)
-            status = EdgeArtifactStatus.None;
+            status = EdgeArtifactStatus.NoEvidence;
 
         return new EdgeArtifactAnalysis
         {
