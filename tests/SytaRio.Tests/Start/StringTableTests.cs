@@ -54,4 +54,24 @@ public sealed class StringTableTests
         Assert.True(named.Count > 1000, $"only {named.Count} keys found");
         Assert.Empty(missing);
     }
+
+    [Fact]
+    public void The_russian_table_has_every_english_key_with_its_placeholders()
+    {
+        var folder = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "SytaRio.sln")))
+        {
+            folder = Path.GetDirectoryName(folder)!;
+        }
+
+        folder = Path.Combine(folder, "003_SytaRioAppAvalonia", "src", "Localization");
+        static Dictionary<string, string> Placeholders(string path) => XDocument.Load(path).Root!.Elements("data")
+            .ToDictionary(data => data.Attribute("name")!.Value, data => string.Join(" ",
+                Regex.Matches(data.Element("value")!.Value, @"\{\d+(?::[^}]*)?\}").Select(match => match.Value).Order(StringComparer.Ordinal)));
+        var english = Placeholders(Path.Combine(folder, "Strings.en.resx"));
+        var russian = Placeholders(Path.Combine(folder, "Strings.ru.resx"));
+
+        Assert.Empty(english.Keys.Except(russian.Keys));
+        Assert.Empty(english.Where(entry => russian[entry.Key] != entry.Value).Select(entry => entry.Key));
+    }
 }
