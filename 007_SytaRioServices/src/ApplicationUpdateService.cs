@@ -116,7 +116,7 @@ public sealed class ApplicationUpdateService : IApplicationUpdateService, IDispo
         {
             var unconfigured = new ApplicationUpdateCheckResult
             {
-                Status = ApplicationUpdateCheckStatus.Unavailable,
+                Status = ApplicationUpdateCheckStatus.NotConfigured,
                 CurrentVersion = currentVersion,
                 CurrentVersionNumber = currentVersionNumber,
                 CurrentBuildStamp = currentBuildStamp,

@@ -654,7 +654,7 @@ public sealed class FileVersionService : IFileVersionService
 
             // This check comes after the reuse lookup, so a missing payload is only rejected when
             // a new version would actually be written.
-            var requiresExtractedBytes = request.Content == FileVersionContent.MetadataBlock;
+            var requiresExtractedBytes = request.Content == FileVersionContent.MetadataBlocks;
             if (requiresExtractedBytes && request.Payload is null)
             {
                 throw new InvalidOperationException(
@@ -674,7 +674,7 @@ public sealed class FileVersionService : IFileVersionService
             {
                 // Metadata blocks get the ".icmeta" extension so they are never mistaken for a
                 // copy of the file; whole copies keep the source's extension.
-                var blobExtension = request.Content == FileVersionContent.MetadataBlock
+                var blobExtension = request.Content == FileVersionContent.MetadataBlocks
                     ? MetadataBlobExtension
                     : ResolveBlobExtension(request.SourceFilePath);
                 try

@@ -497,7 +497,7 @@ public sealed class OperationGate : IOperationGate
     {
         // During an interrupted undo, an item's status describes undo progress, not the original
         // write, so the forward-write rules below do not apply.
-        if (operationStatus == OperationStatus.UndoInProgress)
+        if (operationStatus == OperationStatus.RollingBack)
         {
             // An undo was interrupted. Items it already put back, or recorded as not
             // restorable, need nothing more; items that never touched the file have nothing to
@@ -717,7 +717,7 @@ public sealed class OperationGate : IOperationGate
         var operation = await store.GetOperationAsync(operationId, ct).ConfigureAwait(false);
         // An earlier undo of this operation was interrupted: every item it may have reached has
         // its catalog rows refreshed, whatever this pass finds.
-        var resumingAnUndo = operation?.Status == OperationStatus.UndoInProgress;
+        var resumingAnUndo = operation?.Status == OperationStatus.RollingBack;
 
         var items = await store.GetItemsAsync(operationId, ct).ConfigureAwait(false);
         var anyFailure = false;
@@ -725,7 +725,7 @@ public sealed class OperationGate : IOperationGate
 
         // The status is set before any file is touched. A crash mid-rollback is then classified as
         // an interrupted undo, and a second RollBackAsync knows it is resuming.
-        await store.MarkOperationStatusAsync(operationId, OperationStatus.UndoInProgress, ct).ConfigureAwait(false);
+        await store.MarkOperationStatusAsync(operationId, OperationStatus.RollingBack, ct).ConfigureAwait(false);
 
         // In plan order, one item at a time.
         foreach (var item in items)
@@ -829,10 +829,10 @@ public sealed class OperationGate : IOperationGate
         // Only now - every copy has been put back - do the catalog rows follow that work.
         await RefreshCatalogRowsAsync(restoredPaths, ct).ConfigureAwait(false);
 
-        // A single item that could not be put back makes the whole operation UndoFailed. The items
+        // A single item that could not be put back makes the whole operation RollbackFailed. The items
         // that were restored stay Reverted.
         await store.MarkOperationStatusAsync(operationId,
-            anyFailure ? OperationStatus.UndoFailed : OperationStatus.Undone, ct).ConfigureAwait(false);
+            anyFailure ? OperationStatus.RollbackFailed : OperationStatus.Undone, ct).ConfigureAwait(false);
         await TryCloseLeaseAsync(operationId).ConfigureAwait(false);
         return await store.GetOperationAsync(operationId, ct).ConfigureAwait(false)
                ?? throw new InvalidOperationException($"Operation '{operationId}' was rolled back but could not be re-read from the journal.");

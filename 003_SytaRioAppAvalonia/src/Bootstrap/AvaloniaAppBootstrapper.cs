@@ -585,9 +585,9 @@ public sealed class AvaloniaAppBootstrapper : IDisposable
             string? storedDebugLoggingValue = LoadBootstrapSetting(settingsDbPath, KeyDebugLoggingEnabled);
             if (bool.TryParse(storedDebugLoggingValue, out bool debugLoggingEnabled))
             {
-                // true maps to Diagnostics and false to Quiet; any other stored value falls
+                // true maps to Debug and false to Quiet; any other stored value falls
                 // through to the default.
-                return debugLoggingEnabled ? AppLoggingVerbosity.Diagnostics : AppLoggingVerbosity.Quiet;
+                return debugLoggingEnabled ? AppLoggingVerbosity.Debug : AppLoggingVerbosity.Quiet;
             }
         }
         catch

@@ -5,6 +5,6 @@ public enum AiMode
     Fast,
     Quality,
     Standard,
-    Balanced,
     ReplaceAllMetadata,
+    Balanced = Standard,
 }

@@ -4,10 +4,10 @@ public enum AttributionJobMode
 {
     PerImage,
     SharedContextBatch,
-    BatchShared,
     Native,
     Resume,
-    Repeat,
     Batch,
     Single,
+    BatchShared = SharedContextBatch,
+    Repeat = Resume,
 }

@@ -6,6 +6,6 @@ public enum AttributionPromptStyle
     Minimal,
     Editorial,
     AdobeStock,
-    Seo,
-    Creative,
+    Seo = Shutterstock,
+    Creative = Editorial,
 }

@@ -8,9 +8,9 @@ public enum CatalogLocalGroupingMode
     Camera,
     Lens,
     Iso,
-    Date,
     CameraModel,
     LensModel,
     YearMonthWithLocation,
-    ISO,
+    Date = DateTaken,
+    ISO = Iso,
 }

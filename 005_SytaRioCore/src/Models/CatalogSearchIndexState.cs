@@ -6,14 +6,14 @@ namespace SytaRio.Core.Models;
 /// </summary>
 public enum CatalogSearchIndexState
 {
-    Missing,
-    NotBuilt,
-    Outdated,
     Stale,
-    StaleRequested,
-    IndexedStale,
     Failed,
-    Dirty,
+    NotBuilt,
     Building,
     Ready,
+    Missing = NotBuilt,
+    Outdated = Stale,
+    StaleRequested = Stale,
+    IndexedStale = Stale,
+    Dirty = NotBuilt,
 }

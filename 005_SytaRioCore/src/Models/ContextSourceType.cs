@@ -2,7 +2,6 @@ namespace SytaRio.Core.Models;
 
 public enum ContextSourceType
 {
-    Geo,
     User,
     Ocr,
     Barcode,
@@ -12,4 +11,5 @@ public enum ContextSourceType
     Exif,
     FileName,
     Folder,
+    Geo = Location,
 }

@@ -4,6 +4,6 @@ public enum DuplicateImageDataSource
 {
     Database,
     FileSystem,
-    Original,
-    Preview,
+    Original = FileSystem,
+    Preview = Database,
 }

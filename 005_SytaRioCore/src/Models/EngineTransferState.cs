@@ -8,8 +8,8 @@ public enum EngineTransferState
     Cancelled,
     Failed,
     Active,
-    Claimed,
-    Pending,
-    Expired,
-    Abandoned,
+    Claimed = WaitingForTarget,
+    Pending = Active,
+    Expired = Unknown,
+    Abandoned = Failed,
 }

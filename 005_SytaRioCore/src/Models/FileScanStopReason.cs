@@ -6,5 +6,5 @@ public enum FileScanStopReason
     NetworkResourceUnavailable,
     StorageUnavailable,
     CatalogLocked,
-    StorageDeviceUnavailable,
+    StorageDeviceUnavailable = StorageUnavailable,
 }

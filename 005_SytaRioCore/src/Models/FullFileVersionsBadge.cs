@@ -5,5 +5,5 @@ public enum FullFileVersionsBadge
     None,
     Explicit,
     Inherited,
-    Detected,
+    Detected = Explicit,
 }

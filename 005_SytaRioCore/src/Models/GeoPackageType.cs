@@ -4,6 +4,6 @@ public enum GeoPackageType
 {
     Lite,
     Extended,
-    GeoFallback,
-    GeoBasic,
+    GeoFallback = Extended,
+    GeoBasic = Lite,
 }

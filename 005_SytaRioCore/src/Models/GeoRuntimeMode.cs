@@ -5,6 +5,6 @@ public enum GeoRuntimeMode
     Lite,
     Extended,
     Unavailable,
-    FullWithFallback,
-    BasicOnly,
+    FullWithFallback = Extended,
+    BasicOnly = Lite,
 }

@@ -4,7 +4,7 @@ public enum OperationItemRecoveryAction
 {
     Resume,
     OfferRollback,
-    NoActionRequired,
-    NeedsPuttingBack,
     NeedsManualReview,
+    NoActionRequired = Resume,
+    NeedsPuttingBack = OfferRollback,
 }

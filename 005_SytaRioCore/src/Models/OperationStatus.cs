@@ -2,8 +2,7 @@ namespace SytaRio.Core.Models;
 
 public enum OperationStatus
 {
-    UndoInProgress,
-    UndoFailed,
+    RollbackFailed,
     Undone,
     Planned,
     Running,

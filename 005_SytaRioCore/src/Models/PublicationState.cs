@@ -3,9 +3,9 @@ namespace SytaRio.Core.Models;
 public enum PublicationState
 {
     Unknown,
-    PublicationRefused,
     Published,
-    RecoveryUnknown,
     NotStarted,
-    Refused,
+    PublicationRefused = NotStarted,
+    RecoveryUnknown = Unknown,
+    Refused = NotStarted,
 }

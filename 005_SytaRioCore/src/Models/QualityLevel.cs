@@ -1,23 +1,27 @@
 namespace SytaRio.Core.Models;
 
+/// <summary>
+/// Ordered from poorest to best: the quality pipeline keeps the lowest of its stage levels, and
+/// issues are read most severe first.
+/// </summary>
 public enum QualityLevel
 {
-    Excellent,
-    High,
-    Medium,
-    Low,
-    VeryLow,
-    VeryGood,
-    Good,
-    Insufficient,
-    Unusable,
-    Moderate,
-    Weak,
     Risky,
-    Strong,
+    Weak,
     Acceptable,
-    Fair,
-    Poor,
-    Warning,
-    Info,
+    Strong,
+    Excellent,
+    VeryLow = Risky,
+    Unusable = Risky,
+    Poor = Risky,
+    Low = Weak,
+    Insufficient = Weak,
+    Fair = Weak,
+    Warning = Weak,
+    Medium = Acceptable,
+    Moderate = Acceptable,
+    Info = Acceptable,
+    High = Strong,
+    Good = Strong,
+    VeryGood = Excellent,
 }

@@ -8,8 +8,8 @@ public enum RemovableMediaKind
     Removable,
     Fixed,
     CustomPath,
-    NetworkDrive,
-    RemovableMassStorage,
-    NetworkShare,
-    FixedInternal,
+    NetworkDrive = Network,
+    RemovableMassStorage = Removable,
+    NetworkShare = Network,
+    FixedInternal = Fixed,
 }

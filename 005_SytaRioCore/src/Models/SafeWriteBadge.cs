@@ -3,8 +3,8 @@ namespace SytaRio.Core.Models;
 public enum SafeWriteBadge
 {
     None,
-    Enabled,
     Inherited,
     Explicit,
-    Protected,
+    Enabled = Explicit,
+    Protected = Explicit,
 }

@@ -8,8 +8,8 @@ public enum StockProviderType
     Getty,
     Shutterstock,
     Storyblocks,
-    GenericCsv,
     Generic,
-    AdobeStock,
-    GettyImages,
+    GenericCsv = Generic,
+    AdobeStock = Adobe,
+    GettyImages = Getty,
 }

@@ -3,6 +3,6 @@ namespace SytaRio.Core.Models;
 public enum WatermarkPhase
 {
     Processing,
-    Stamping,
     Finalizing,
+    Stamping = Processing,
 }
