@@ -319,12 +319,14 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async void ApproveAllButton_Click(object? sender, RoutedEventArgs e)
     {
-        // Only Completed and NeedsRetry items can be approved. Items in other states are left
-        // untouched.
+        // Only Completed, NeedsRetry and review items can be approved. Items in other states are
+        // left untouched.
         List<AttributionItemRecord> itemsToApprove = Items
             .Where(item =>
                 item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry)
+                item.Status == AttributionItemStatus.NeedsRetry ||
+                item.Status == AttributionItemStatus.NeedsReview ||
+                item.Status == AttributionItemStatus.ReviewRequired)
             .ToList();
         // SelectedJob is checked after filtering, and the job ID for every item comes from
         // SelectedJob, not from each item.
@@ -361,7 +363,9 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         List<AttributionItemRecord> itemsToApply = Items
             .Where(item =>
                 item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry)
+                item.Status == AttributionItemStatus.NeedsRetry ||
+                item.Status == AttributionItemStatus.NeedsReview ||
+                item.Status == AttributionItemStatus.ReviewRequired)
             .ToList();
         if (itemsToApply.Count == 0 || SelectedJob is null)
         {
@@ -387,7 +391,9 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         List<AttributionItemRecord> itemsToReject = Items
             .Where(item =>
                 item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry)
+                item.Status == AttributionItemStatus.NeedsRetry ||
+                item.Status == AttributionItemStatus.NeedsReview ||
+                item.Status == AttributionItemStatus.ReviewRequired)
             .ToList();
         if (itemsToReject.Count == 0 || SelectedJob is null)
         {
@@ -630,8 +636,9 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task ApproveSelectedItemAsync()
     {
-        // Only Completed or NeedsRetry items can be moderated. Anything else does nothing.
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry))
+        // Only Completed, NeedsRetry or review items (a moderated job's generated drafts) can be
+        // moderated. Anything else does nothing.
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
         {
             return;
         }
@@ -653,7 +660,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task RejectSelectedItemAsync()
     {
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry))
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
         {
             return;
         }
@@ -683,7 +690,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task ApplySelectedItemAsync()
     {
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry))
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
         {
             return;
         }
