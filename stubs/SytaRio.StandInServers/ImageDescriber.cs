@@ -43,8 +43,9 @@ internal static partial class ImageDescriber
         }
         else
         {
-            title = "Untitled scene";
-            description = "An image that could not be decoded.";
+            // A text-only request (the metadata stage after the facts stage) is answered from its words.
+            title = images.Count == 0 ? "Scene" : "Untitled scene";
+            description = images.Count == 0 ? "A scene described from the request's words." : "An image that could not be decoded.";
         }
         if (promptWords.Count > 0)
         {
