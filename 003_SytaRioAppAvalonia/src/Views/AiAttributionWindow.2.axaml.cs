@@ -169,8 +169,8 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private void UpdateModerationQueueSummary()
     {
-        var pending = Items.Count(item => item.Status == AttributionItemStatus.PendingApply);
-        var applied = Items.Count(item => item.Status == AttributionItemStatus.Applied);
+        var pending = Items.Count(item => item.Status == AttributionItemStatus.NeedsReview);
+        var applied = Items.Count(item => item.Status is AttributionItemStatus.Applied or AttributionItemStatus.Completed);
         // Counts items flagged weak regardless of status, so an item can be counted both here and
         // in pending or applied.
         var weakReview = Items.Count(item => item.AiResult?.QualityResult?.IsWeakResult == true);

@@ -319,14 +319,12 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async void ApproveAllButton_Click(object? sender, RoutedEventArgs e)
     {
-        // Only Completed, NeedsRetry and review items can be approved. Items in other states are
-        // left untouched.
+        // Only review (NeedsReview) and balance-paused items can be approved. Items in other
+        // states are left untouched.
         List<AttributionItemRecord> itemsToApprove = Items
             .Where(item =>
-                item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry ||
                 item.Status == AttributionItemStatus.NeedsReview ||
-                item.Status == AttributionItemStatus.ReviewRequired)
+                item.Status == AttributionItemStatus.PausedDueToBalance)
             .ToList();
         // SelectedJob is checked after filtering, and the job ID for every item comes from
         // SelectedJob, not from each item.
@@ -362,10 +360,8 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         // are not included.
         List<AttributionItemRecord> itemsToApply = Items
             .Where(item =>
-                item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry ||
                 item.Status == AttributionItemStatus.NeedsReview ||
-                item.Status == AttributionItemStatus.ReviewRequired)
+                item.Status == AttributionItemStatus.PausedDueToBalance)
             .ToList();
         if (itemsToApply.Count == 0 || SelectedJob is null)
         {
@@ -390,10 +386,8 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     {
         List<AttributionItemRecord> itemsToReject = Items
             .Where(item =>
-                item.Status == AttributionItemStatus.Completed ||
-                item.Status == AttributionItemStatus.NeedsRetry ||
                 item.Status == AttributionItemStatus.NeedsReview ||
-                item.Status == AttributionItemStatus.ReviewRequired)
+                item.Status == AttributionItemStatus.PausedDueToBalance)
             .ToList();
         if (itemsToReject.Count == 0 || SelectedJob is null)
         {
@@ -636,9 +630,9 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task ApproveSelectedItemAsync()
     {
-        // Only Completed, NeedsRetry or review items (a moderated job's generated drafts) can be
+        // Only review items (a moderated job's generated drafts) or balance-paused items can be
         // moderated. Anything else does nothing.
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.NeedsReview or AttributionItemStatus.PausedDueToBalance))
         {
             return;
         }
@@ -660,7 +654,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task RejectSelectedItemAsync()
     {
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.NeedsReview or AttributionItemStatus.PausedDueToBalance))
         {
             return;
         }
@@ -690,7 +684,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
     private async Task ApplySelectedItemAsync()
     {
-        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.Completed or AttributionItemStatus.NeedsRetry or AttributionItemStatus.NeedsReview or AttributionItemStatus.ReviewRequired))
+        if (SelectedItem is null || SelectedItem.Status is not (AttributionItemStatus.NeedsReview or AttributionItemStatus.PausedDueToBalance))
         {
             return;
         }

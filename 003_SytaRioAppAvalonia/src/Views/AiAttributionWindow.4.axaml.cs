@@ -54,7 +54,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         // Failed, canceled and skipped items are re-queued through the queue service. Every other
         // status is regenerated through the moderation service.
         var isQueueItem = SelectedItem.Status == AttributionItemStatus.Failed ||
-                          SelectedItem.Status == AttributionItemStatus.Canceled ||
+                          SelectedItem.Status == AttributionItemStatus.Cancelled ||
                           SelectedItem.Status == AttributionItemStatus.Skipped;
         if (isQueueItem)
         {

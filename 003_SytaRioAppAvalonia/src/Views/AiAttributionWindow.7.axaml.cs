@@ -37,7 +37,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
         // ToList takes a snapshot, so the loop is not affected by later refreshes of Items.
         var weakItems = Items
-            .Where(item => item.Status == AttributionItemStatus.WaitingForUser)
+            .Where(item => item.Status == AttributionItemStatus.NeedsReview)
             .ToList();
         if (weakItems.Count == 0)
         {

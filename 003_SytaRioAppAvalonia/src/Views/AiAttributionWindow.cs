@@ -107,14 +107,14 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     public bool CanRetrySameModelSelectedItem =>
         SelectedItem is not null
         && !SelectedItemHasWeakResult
-        && SelectedItem.Status is AttributionItemStatus.Failed or AttributionItemStatus.Applied or AttributionItemStatus.Rejected;
+        && SelectedItem.Status is AttributionItemStatus.Failed or AttributionItemStatus.Applied or AttributionItemStatus.Completed;
 
     /// <summary>
     /// Gets a value indicating whether the selected weak review item can be applied after a human opens it.
     /// </summary>
     public bool CanApplyWeakSelectedItem =>
         SelectedItemHasWeakResult
-        && SelectedItem?.Status is AttributionItemStatus.Succeeded or AttributionItemStatus.Preview or AttributionItemStatus.NeedsReview;
+        && SelectedItem?.Status is AttributionItemStatus.NeedsReview;
 
     /// <summary>
     /// Gets a value indicating whether review navigation can move to an earlier visible queue item.
@@ -129,23 +129,23 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Gets a value indicating whether the current job contains reviewable items for bulk approval.
     /// </summary>
-    public bool CanApproveAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.Preview or AttributionItemStatus.NeedsReview);
+    public bool CanApproveAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.NeedsReview);
 
     /// <summary>
     /// Gets a value indicating whether the current job contains reviewable items for bulk rejection.
     /// </summary>
-    public bool CanRejectAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.Preview or AttributionItemStatus.NeedsReview);
+    public bool CanRejectAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.NeedsReview);
 
     /// <summary>
     /// Gets a value indicating whether the current job contains items that can be previewed for file write-back.
     /// </summary>
-    public bool CanApplyAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.Preview or AttributionItemStatus.NeedsReview);
+    public bool CanApplyAllCurrentJob => Items.Any(static item => item.Status is AttributionItemStatus.NeedsReview);
 
     /// <summary>
     /// Gets a value indicating whether the current job has preview results that still need weak-result review.
     /// </summary>
     public bool CanRequeueWeakReviewCurrentJob => SelectedJob is not null
-        && Items.Any(static item => item.Status == AttributionItemStatus.Preview);
+        && Items.Any(static item => item.Status == AttributionItemStatus.NeedsReview);
 
     /// <summary>
     /// Gets a value indicating whether the currently captured selection can clear stored AI results.
@@ -239,7 +239,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
             await RefreshItemsAsync().ConfigureAwait(true);
         }
 
-        SelectedItem = Items.FirstOrDefault(item => item.Status == AttributionItemStatus.Preview)
+        SelectedItem = Items.FirstOrDefault(item => item.Status == AttributionItemStatus.NeedsReview)
             ?? Items.FirstOrDefault();
         Activate();
     }
@@ -522,10 +522,10 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
             Items.Add(item);
         }
 
-        // With no preferred item, the first Preview item is chosen because it is the next one
+        // With no preferred item, the first NeedsReview item is chosen because it is the next one
         // needing review. A preferred item that has left the job falls back to the first item.
         SelectedItem = preferredItemId is null
-            ? Items.FirstOrDefault(item => item.Status == AttributionItemStatus.Preview) ?? Items.FirstOrDefault()
+            ? Items.FirstOrDefault(item => item.Status == AttributionItemStatus.NeedsReview) ?? Items.FirstOrDefault()
             : Items.FirstOrDefault(item => item.ItemId == preferredItemId.Value) ?? Items.FirstOrDefault();
         UpdateModerationQueueSummary();
     }

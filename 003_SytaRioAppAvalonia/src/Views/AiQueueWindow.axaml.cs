@@ -537,7 +537,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
         var record = SelectedJob.Record;
         var failures = record.FailedItems > 0 ? $"{record.FailedItems} failed" : "no failures";
         var moderation = record.NeedsReviewItems > 0 ? $"{record.NeedsReviewItems} awaiting moderation" : "no moderation backlog";
-        var applied = record.AppliedItems > 0 ? $"{record.AppliedItems} applied" : "not applied yet";
+        var applied = record.AppliedItems + record.CompletedItems > 0 ? $"{record.AppliedItems + record.CompletedItems} applied" : "not applied yet";
 
         SelectedJobSummary = $"Job {record.JobId} | {SelectedJob.StatusDisplay}";
         // CreatedAtUtc is shown in local time with the current culture's general "G" format.

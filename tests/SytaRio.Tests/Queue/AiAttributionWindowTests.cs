@@ -16,9 +16,9 @@ using Xunit;
 namespace SytaRio.Tests.Queue;
 
 /// <summary>
-/// A moderated job's two photos (generated through the queue against a loopback provider) are
+/// A moderated job's three photos (generated through the queue against a loopback provider) are
 /// approved and rejected with the AI attribution window's own buttons; the queue store holds the
-/// user's answers.
+/// user's answers, and Approve all takes the item still awaiting moderation, not the one written.
 /// </summary>
 [Collection("Desktop")]
 public sealed class AiAttributionWindowTests
@@ -43,7 +43,7 @@ public sealed class AiAttributionWindowTests
             },
         });
         var photos = Directory.CreateDirectory(temp.Combine("photos")).FullName;
-        foreach (var name in new[] { "a.jpg", "b.jpg" })
+        foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" })
         {
             using var image = new Image<Rgb24>(400, 300, new Rgb24(200, 30, 30));
             image.SaveAsJpeg(Path.Combine(photos, name));
@@ -52,6 +52,7 @@ public sealed class AiAttributionWindowTests
         var catalog = services.GetRequiredService<ICatalogService>();
         var state = await catalog.OpenAsync(photos);
         await catalog.ScanAsync();
+        await services.GetRequiredService<SytaRio.Services.OriginalsChangeNoticeState>().AcknowledgeAsync();
         var queue = services.GetRequiredService<IAttributionQueueService>();
         queue.Start();
         var job = await queue.EnqueueJobAsync(new AttributionJobRequest
@@ -93,7 +94,15 @@ public sealed class AiAttributionWindowTests
 
                 window.SelectedItem = window.Items.Single(item => item.RelativePath == "b.jpg");
                 window.FindControl<Button>("AttributionRejectButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                return (await WaitForAsync(queue, job.JobId, items => items.Single(item => item.RelativePath == "b.jpg").Status == AttributionItemStatus.Failed), (Exception?)null);
+                await WaitForAsync(queue, job.JobId, items => items.Single(item => item.RelativePath == "b.jpg").Status == AttributionItemStatus.Failed);
+
+                // The queue writes the approved photo; Approve all then leaves it written.
+                queue.Start();
+                await WaitForAsync(queue, job.JobId, items => items.Single(item => item.RelativePath == "a.jpg").Status == AttributionItemStatus.Completed);
+                await queue.StopAsync();
+                await window.FocusJobAsync(job.JobId);
+                window.FindControl<Button>("AttributionApproveAllButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                return (await WaitForAsync(queue, job.JobId, items => items.Single(item => item.RelativePath == "c.jpg").Status == AttributionItemStatus.Approved), (Exception?)null);
             }
             catch (Exception ex)
             {
@@ -107,7 +116,8 @@ public sealed class AiAttributionWindowTests
         await catalog.CloseAsync();
 
         Assert.Null(failure);
-        Assert.Equal(AttributionItemStatus.Approved, moderated.Single(item => item.RelativePath == "a.jpg").Status);
+        Assert.Equal(AttributionItemStatus.Completed, moderated.Single(item => item.RelativePath == "a.jpg").Status);
+        Assert.Equal(AttributionItemStatus.Approved, moderated.Single(item => item.RelativePath == "c.jpg").Status);
         Assert.Equal("Rejected by user.", moderated.Single(item => item.RelativePath == "b.jpg").Error);
     }
 
