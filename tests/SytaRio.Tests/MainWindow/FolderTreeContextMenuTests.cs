@@ -31,7 +31,7 @@ public sealed class FolderTreeContextMenuTests : IDisposable
     {
         var selected = new FolderNode { FullPath = Directory.CreateDirectory(Path.Combine(folder, "Pictures")).FullName, Name = "Pictures" };
         var clicked = new FolderNode { FullPath = Directory.CreateDirectory(Path.Combine(folder, "Kids")).FullName, Name = "Kids" };
-        using var session = HeadlessUnitTestSession.StartNew(typeof(DesktopApp));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
 
         var offered = await session.Dispatch(() =>
         {
@@ -67,11 +67,5 @@ public sealed class FolderTreeContextMenuTests : IDisposable
         }, CancellationToken.None);
 
         Assert.Equal("Kids", offered);
-    }
-
-    public sealed class DesktopApp
-    {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<SytaRio.App.Avalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

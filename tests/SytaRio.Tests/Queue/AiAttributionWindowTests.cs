@@ -30,18 +30,7 @@ public sealed class AiAttributionWindowTests
         using var server = new LoopbackServer(_ => (200, JsonSerializer.Serialize(new { choices = new[] { new { message = new { role = "assistant", content } } } })));
         using var temp = new TempFolder();
         await using var services = AttributionQueueHost.Build(temp);
-        await services.GetRequiredService<ILibraryService>().InitializeAsync();
-        await services.GetRequiredService<INavigationStateService>().SaveAiProviderSettingsAsync(new AiProviderSettings
-        {
-            ActiveProviderKind = AiBackendKinds.ExternalEndpoint,
-            ExternalEndpoint = new ExternalEndpointAiSettings
-            {
-                EndpointKind = ExternalAiEndpointKinds.OpenAiCompatible,
-                BaseUrl = server.BaseUrl + "/v1",
-                ManualModelId = "vision-model",
-                TimeoutSeconds = 30,
-            },
-        });
+        await AttributionQueueHost.PointAtAsync(services, server);
         var photos = Directory.CreateDirectory(temp.Combine("photos")).FullName;
         foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" })
         {
@@ -68,7 +57,7 @@ public sealed class AiAttributionWindowTests
         await queue.StopAsync();
         Assert.All(generated, item => Assert.True(item.Result is not null, $"{item.Status}: {item.Error}"));
 
-        using var session = HeadlessUnitTestSession.StartNew(typeof(DesktopApp));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
         // A failure is handed out of the dispatcher rather than thrown through it: a faulted
         // dispatch leaves the headless session unable to stop.
         var (moderated, failure) = await session.Dispatch(async () =>
@@ -132,12 +121,5 @@ public sealed class AiAttributionWindowTests
                 return items;
             await Task.Delay(100);
         }
-    }
-
-    /// <summary>The desktop's own application (its theme and the resources the window names), headless.</summary>
-    public static class DesktopApp
-    {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<SytaRio.App.Avalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

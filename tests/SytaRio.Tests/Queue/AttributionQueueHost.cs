@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using SytaRio.Core.Interfaces;
+using SytaRio.Core.Models;
 using SytaRio.Services.Hosting;
 using SytaRio.Services.Trial;
 using SytaRio.Tests.Data;
@@ -27,6 +28,23 @@ internal static class AttributionQueueHost
             versionOrdinal: 1));
         services.AddSingleton<IClipService, ClipStand>();
         return services.BuildServiceProvider();
+    }
+
+    /// <summary>The library initialised and the AI provider pointed at the loopback server.</summary>
+    public static async Task PointAtAsync(ServiceProvider services, Ai.LoopbackServer server)
+    {
+        await services.GetRequiredService<ILibraryService>().InitializeAsync();
+        await services.GetRequiredService<INavigationStateService>().SaveAiProviderSettingsAsync(new AiProviderSettings
+        {
+            ActiveProviderKind = AiBackendKinds.ExternalEndpoint,
+            ExternalEndpoint = new ExternalEndpointAiSettings
+            {
+                EndpointKind = ExternalAiEndpointKinds.OpenAiCompatible,
+                BaseUrl = server.BaseUrl + "/v1",
+                ManualModelId = "vision-model",
+                TimeoutSeconds = 30,
+            },
+        });
     }
 
     /// <summary>Every text embeds as the image does: each keyword scores the full similarity.</summary>

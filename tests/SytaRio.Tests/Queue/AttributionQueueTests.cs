@@ -71,18 +71,7 @@ public sealed class AttributionQueueTests
     private static async Task<(IAttributionQueueService Queue, AttributionJobRecord Job, string Photo)> StartOnePhotoJobAsync(
         ServiceProvider services, TempFolder temp, LoopbackServer server, bool moderate)
     {
-        await services.GetRequiredService<ILibraryService>().InitializeAsync();
-        await services.GetRequiredService<INavigationStateService>().SaveAiProviderSettingsAsync(new AiProviderSettings
-        {
-            ActiveProviderKind = AiBackendKinds.ExternalEndpoint,
-            ExternalEndpoint = new ExternalEndpointAiSettings
-            {
-                EndpointKind = ExternalAiEndpointKinds.OpenAiCompatible,
-                BaseUrl = server.BaseUrl + "/v1",
-                ManualModelId = "vision-model",
-                TimeoutSeconds = 30,
-            },
-        });
+        await AttributionQueueHost.PointAtAsync(services, server);
         var photos = Directory.CreateDirectory(temp.Combine("photos")).FullName;
         var photo = Path.Combine(photos, "harbour.jpg");
         using (var image = new Image<Rgb24>(800, 600, new Rgb24(200, 30, 30)))

@@ -21,7 +21,7 @@ public sealed class ReleaseManagerWindowTests
     {
         using var temp = new TempFolder();
         await using var services = AttributionQueueHost.Build(temp);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(SettingsWindowTests.HeadlessApp));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
 
         await session.Dispatch(() =>
         {

@@ -19,7 +19,7 @@ public sealed class SettingsWindowTests
     [Fact]
     public async Task The_settings_window_opens_on_the_ai_provider_tab_bound_to_its_view_model()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
 
         await session.Dispatch(() =>
         {
@@ -33,13 +33,5 @@ public sealed class SettingsWindowTests
             Assert.Same(window.FindControl<TabItem>("AiProviderTab"), window.FindControl<TabControl>("SettingsTabs")!.SelectedItem);
             window.Close();
         }, CancellationToken.None);
-    }
-
-    public sealed class HeadlessApp : Application
-    {
-        public override void Initialize() => Styles.Add(new FluentTheme());
-
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }

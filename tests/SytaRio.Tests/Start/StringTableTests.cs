@@ -46,7 +46,7 @@ public sealed class StringTableTests
             }
         }
 
-        using var session = HeadlessUnitTestSession.StartNew(typeof(SettingsWindowTests.HeadlessApp));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
         var missing = await session.Dispatch(
             () => named.Where(key => Localizer.Instance[key] == key).ToList(),
             CancellationToken.None);
