@@ -18,7 +18,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
     /// <summary>
     /// Reads what the file holds now, each store on its own: the IPTC block (null when the file
     /// has none), the EXIF block (null likewise) and the XMP packet, read strictly so that its
-    /// caveats are reported.
+    /// caveats are reported. IPTC dates are handed on formatted, as the comparison reads them.
     /// </summary>
     internal static async Task<MetadataReadback> ReadForVerificationAsync(string filePath, CancellationToken ct)
     {
@@ -29,7 +29,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             ? null
             : IptcDefinitions.ToDictionary(
                 definition => definition.Key,
-                definition => IptcValueOf(definition, identity.Iptc),
+                definition => FormatStoredIptcValue(definition, IptcValueOf(definition, identity.Iptc)),
                 StringComparer.Ordinal);
         var exif = identity.Exif is null
             ? null

@@ -119,8 +119,10 @@ public sealed class FileMetadataServiceTests
         Assert.Equal("these are notes, not a picture", await File.ReadAllTextAsync(path));
     }
 
-    [Fact]
-    public async Task A_keyword_edit_on_two_photos_reads_back_consistent()
+    [Theory]
+    [InlineData("Keywords", "sky, test")]
+    [InlineData("CreatedDateTime", "13.12.2026 21:30:41")] // as the dock's date picker writes it
+    public async Task An_edit_on_two_photos_reads_back_consistent(string tagKey, string value)
     {
         using var folder = new TestFolder();
         string[] paths = [folder.Image("a.jpg", 32, 32), folder.Image("b.jpg", 32, 32)];
@@ -128,7 +130,7 @@ public sealed class FileMetadataServiceTests
         await new FileVersionService().SetVersioningEnabledAsync(folder.Path, false);
         var gate = new OperationGate();
         var service = new FileMetadataService(Stub<IVideoMetadataProbeService>.Create(new()), gate);
-        var updates = new[] { Edit(await service.LoadAsync(paths[0]), "IPTC", "Keywords", "sky, test") };
+        var updates = new[] { Edit(await service.LoadAsync(paths[0]), "IPTC", tagKey, value) };
 
         var scope = await gate.BeginAsync(folder.Path, MetadataOperationPlan.ForFiles(paths, updates, folder.Path));
         using (gate.EnterScope(scope))
@@ -138,7 +140,8 @@ public sealed class FileMetadataServiceTests
         }
         var completed = await scope.CompleteAsync();
 
-        // Typed with a comma, kept as two IPTC keywords and as the typed text in the app's XMP block.
+        // Keywords typed with a comma are kept as two IPTC keywords and as the typed text in the app's
+        // XMP block; a date's IPTC "date|time" read back as a date.
         Assert.Equal(OperationStatus.Completed, completed.Status);
     }
 
