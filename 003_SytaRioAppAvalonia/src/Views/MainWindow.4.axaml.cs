@@ -181,7 +181,8 @@ public partial class MainWindow
         IReadOnlyList<CatalogLocalFilterOptionValue> values)
     {
         // Only the readiness "always" key gets the "always" text, and every other key is shown as
-        // "if found". Keys, counts and other fields are carried over unchanged by the record copy.
+        // not ready for commercial submission. Keys, counts and other fields are carried over
+        // unchanged by the record copy.
         return values.Select(value => value with
         {
             DisplayText = Localizer.Tr(value.Key == CatalogLocalFilterOptions.SubmissionReadinessAlways ? "CatalogFilter_Readiness_Always" : "CatalogFilter_Readiness_IfFound")

@@ -17,7 +17,7 @@ public sealed record CatalogLocalFilterOptionValue
 /// </summary>
 public sealed class CatalogLocalFilterOptions
 {
-    /// <summary>Readiness key of files fit for any (commercial) submission; other keys hold only conditionally.</summary>
+    /// <summary>Readiness key of files fit for any (commercial) submission; other keys (not ready, editorial only) are not ready for commercial submission.</summary>
     public const string SubmissionReadinessAlways = "commercial_ready";
 
     public IReadOnlyList<CatalogLocalFilterOptionValue> FileTypes { get; init; } =
