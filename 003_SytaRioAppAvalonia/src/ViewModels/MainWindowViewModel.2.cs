@@ -147,7 +147,8 @@ public partial class MainWindowViewModel : ViewModelBase
         ILicensingService? licensingService = null,
         IEngineCatalogSession? engineCatalogSession = null,
         IEngineWindowManager? engineWindowManager = null,
-        ArchiveBrowserService? archiveBrowserService = null)
+        ArchiveBrowserService? archiveBrowserService = null,
+        ILibraryService? libraryService = null)
     {
         // The window manager is initialised before the other services are assigned, so it depends
         // only on its own argument.
@@ -182,6 +183,7 @@ public partial class MainWindowViewModel : ViewModelBase
         this.searchQueryParser = searchQueryParser;
         this.searchIndexService = searchIndexService;
         this.idleIndexerService = idleIndexerService;
+        this.libraryService = libraryService;
         this.imageReleaseService = imageReleaseService;
         this.stockLibraryService = stockLibraryService;
         this.removableMediaMonitor = removableMediaMonitor;

@@ -681,6 +681,10 @@ public partial class MainWindowViewModel : ViewModelBase
             // updates back to the UI context.
             int indexed = await Task.Run(() => searchIndexService.RebuildCatalogAsync(
                 catalog.Id, catalog.FolderPath, catalog.DatabasePath)).ConfigureAwait(true);
+            // The catalog's search state is recorded as the rebuild job does, so the search stops
+            // counting this catalog as not indexed.
+            if (libraryService is not null)
+                await libraryService.SetCatalogSearchStateAsync(catalog.Id, CatalogSearchIndexState.Ready, DateTime.UtcNow, 1).ConfigureAwait(true);
             StatusMessage = Localizer.TrFormat("MainWindowVm_Status_IndexRebuiltFormat", indexed);
 
             // Re-run the active query so the grid reflects the freshly rebuilt index.

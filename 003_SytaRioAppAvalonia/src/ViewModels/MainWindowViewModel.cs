@@ -46,6 +46,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private readonly ISearchQueryParser searchQueryParser;
     private readonly ISearchIndexService searchIndexService;
     private readonly IIdleIndexerService idleIndexerService;
+    private readonly ILibraryService? libraryService;
     private readonly IImageReleaseService imageReleaseService;
     private readonly IStockLibraryService stockLibraryService;
     private readonly ITrialService trialService;

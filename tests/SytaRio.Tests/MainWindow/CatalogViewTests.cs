@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.Logging.Abstractions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Metadata.Profiles.Exif;
@@ -11,13 +14,14 @@ using SytaRio.Services;
 using SytaRio.Tests.Data;
 using Xunit;
 using static SytaRio.Tests.Data.CatalogServiceScanTests;
+using MainWindowView = SytaRio.App.Avalonia.Views.MainWindow;
 
 namespace SytaRio.Tests.MainWindow;
 
 /// <summary>
 /// The main window's view model on a catalogued folder: a real CatalogService (scanning photos
-/// whose EXIF names camera and lens) and CatalogLocalFilterService; the other services are
-/// stand-ins.
+/// whose EXIF names camera and lens), CatalogLocalFilterService and search; the other services
+/// are stand-ins.
 /// </summary>
 [Collection("Desktop")]
 public sealed class CatalogViewTests : IDisposable
@@ -69,6 +73,35 @@ public sealed class CatalogViewTests : IDisposable
         Assert.Equal((true, false), (reloaded.HasPossibleOutOfFocusIssue, reloaded.HasPossibleCorrectableCompositionIssue));
     }
 
+    [Fact]
+    public async Task A_search_before_the_index_is_built_warns_in_the_search_bar_until_the_rebuild()
+    {
+        var (viewModel, _) = await OpenAsync(("a.jpg", "Canon EOS R5", "RF 50mm"));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
+
+        var seen = await session.Dispatch(async () =>
+        {
+            var window = new MainWindowView(viewModel);
+            window.Show();
+            async Task<(int, string?)> SearchAsync(Func<Task> start)
+            {
+                await start();
+                for (var wait = 0; wait < 100 && (viewModel.IsSearching || !viewModel.HasSearched); wait++)
+                    await Task.Delay(50);
+                return (viewModel.Images.Count, window.GetVisualDescendants().OfType<TextBlock>()
+                    .SingleOrDefault(t => t.IsEffectivelyVisible && t.Text?.Contains("not fully indexed") == true)?.Text);
+            }
+            viewModel.IsSearchMode = true;
+            var before = await SearchAsync(() => { viewModel.SearchQuery = "camera:canon"; return Task.CompletedTask; });
+            var after = await SearchAsync(viewModel.RebuildCurrentCatalogSearchIndexAsync);
+            window.Close();
+            return (before, after);
+        }, CancellationToken.None);
+
+        Assert.Equal((0, "1 catalog(s) are not fully indexed yet; results may be incomplete."), seen.before);
+        Assert.Equal((1, (string?)null), seen.after);
+    }
+
     private async Task<(MainWindowViewModel ViewModel, CatalogService Catalog)> OpenAsync(params (string Name, string Camera, string Lens)[] photos)
     {
         var folder = Directory.CreateDirectory(temp.Combine("photos")).FullName;
@@ -94,11 +127,11 @@ public sealed class CatalogViewTests : IDisposable
             Stand<IFileMetadataService>.Create(_ => null), Stand<IThumbnailService>.Create(_ => null),
             Stand<IThumbnailLoader>.Create(_ => null), Stand<INavigationStateService>.Create(_ => null),
             Stand<IFolderTreeService>.Create(m => m.Name == nameof(IFolderTreeService.GetChildrenAsync) ? Task.FromResult<IReadOnlyList<FolderNode>>([]) : null), catalog, new CatalogLocalFilterService(),
-            Stand<ISearchService>.Create(_ => null), Stand<ISearchQueryParser>.Create(_ => null),
-            Stand<ISearchIndexService>.Create(_ => null), Stand<IIdleIndexerService>.Create(_ => null),
+            new SearchService(temp.Combine("search.db"), library, NullLogger<SearchService>.Instance), new SearchQueryParser(),
+            new SearchIndexService(temp.Combine("search.db"), NullLogger<SearchIndexService>.Instance), Stand<IIdleIndexerService>.Create(_ => null),
             Stand<IImageReleaseService>.Create(_ => null), Stand<IStockLibraryService>.Create(_ => null),
             Stand<IRemovableMediaMonitor>.Create(_ => null), Stand<IOpenFolderLockService>.Create(_ => null),
-            Stand<SytaRio.Services.Trial.ITrialService>.Create(_ => null), Stand<ITrialFeatureGate>.Create(_ => null));
+            Stand<SytaRio.Services.Trial.ITrialService>.Create(_ => null), Stand<ITrialFeatureGate>.Create(_ => null), libraryService: library);
         await viewModel.LoadFolderAsync(folder);
         return (viewModel, catalog);
     }
