@@ -145,9 +145,9 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         sql.Append(')');
 
         var fileIds = await connection
-            .QueryAsync<Guid>(sql.ToString(), parameters)
+            .QueryAsync<string>(sql.ToString(), parameters)
             .ConfigureAwait(false);
-        return fileIds.ToList();
+        return fileIds.Select(Guid.Parse).ToList();
     }
 
     /// <summary>

@@ -119,6 +119,7 @@ public sealed class FileTransferService : IFileTransferService
                 await lease.AppliedAsync(ct).ConfigureAwait(false);
 
             await FollowRelocationAsync(fullSource, targetPath, ct).ConfigureAwait(false);
+            RescanCurrentCatalog(folder, [targetPath]);
             return new FileRenameResult { RenamedPath = targetPath, SidecarPathsNeedingAttention = needingAttention };
         }
         finally
@@ -615,7 +616,9 @@ public sealed class FileTransferService : IFileTransferService
             ], ct).ConfigureAwait(false);
 
             var current = _catalogService.Current;
+            // A file that stays in its folder keeps its row: the rescan repoints it to the new name.
             if (current?.FolderPath is { } currentFolder
+                && !string.Equals(targetFolder, Path.GetDirectoryName(source), StringComparison.OrdinalIgnoreCase)
                 && string.Equals(Path.GetFullPath(currentFolder), Path.GetDirectoryName(source), StringComparison.OrdinalIgnoreCase))
                 await _catalogService.DeleteFilesByRelativePathsAsync([Path.GetFileName(source)], ct).ConfigureAwait(false);
         }

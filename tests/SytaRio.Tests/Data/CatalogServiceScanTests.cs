@@ -30,7 +30,7 @@ public sealed class CatalogServiceScanTests
         return (catalog, photos);
     }
 
-    private static object? ThumbnailStand(MethodInfo method) => method.Name switch
+    internal static object? ThumbnailStand(MethodInfo method) => method.Name switch
     {
         nameof(IThumbnailService.EnsureThumbnailAsync) => Task.FromResult(new ThumbnailGenerationResult
         {
@@ -42,7 +42,7 @@ public sealed class CatalogServiceScanTests
         _ => null
     };
 
-    private static object? MetadataStand(MethodInfo method) => method.Name switch
+    internal static object? MetadataStand(MethodInfo method) => method.Name switch
     {
         nameof(IFileMetadataService.GetStorageSnapshotAsync) => Task.FromResult(new FileMetadataStorageSnapshot { ExifJson = "[]" }),
         nameof(IFileMetadataService.ComputeStorageHash) => "metadata-hash",
