@@ -29,7 +29,7 @@ public partial class OperationRecoveryWindow
             Dispatcher.UIThread.Post(async () =>
             {
                 if (checkedFolders.Add(folder))
-                    await OfferRecoveryAsync(owner, gate, folder);
+                    await OfferRecoveryAsync(owner, gate, services.GetRequiredService<IFileMetadataService>(), folder);
             });
         };
     }
@@ -45,17 +45,27 @@ public partial class OperationRecoveryWindow
     private static PendingOperationRecovery ToPending(string catalogFolderPath, OperationRecoveryProposal proposal)
     {
         var needsManualReview = proposal.Items.Any(item => item.Action == OperationItemRecoveryAction.NeedsManualReview);
-        // With every item settled only the record is left open: resuming then finalises it.
-        var onlyFinalising = proposal.Items.All(item => item.Action == OperationItemRecoveryAction.NoActionRequired);
+        var settled = proposal.Items.All(item => item.Action == OperationItemRecoveryAction.NoActionRequired);
+        // With every item in a final status only the record is left open: resuming then finalises
+        // it. Items still to write are replayed only when each planned value is whole and the plan
+        // still matches its digest.
+        var toWrite = ItemsToWrite(proposal);
+        var onlyFinalising = settled && toWrite.Count == 0;
+        var canResume = onlyFinalising || settled
+            && toWrite.All(item => MetadataOperationPlan.TryReadPlannedValues(item, out _))
+            && proposal.Operation.PlanSha256 == OperationPlanSeal.ComputeFromJournal(
+                proposal.Operation, proposal.Items.Select(item => item.Item).ToList());
         return new PendingOperationRecovery
         {
             CatalogFolderPath = catalogFolderPath,
             Proposal = proposal,
-            CanResume = onlyFinalising,
+            CanResume = canResume,
             NeedsOnlyFinalising = onlyFinalising,
-            ResumeUnavailableReason = !onlyFinalising && needsManualReview
+            ResumeUnavailableReason = needsManualReview
                 ? RecoveryActionUnavailableReason.ManualReview
-                : RecoveryActionUnavailableReason.None,
+                : settled && !canResume
+                    ? RecoveryActionUnavailableReason.UnsupportedReplay
+                    : RecoveryActionUnavailableReason.None,
             CanRollBack = proposal.Operation.IsUndoable,
             RollBackUnavailableReason = proposal.Operation.IsUndoable
                 ? RecoveryActionUnavailableReason.None
@@ -66,7 +76,42 @@ public partial class OperationRecoveryWindow
         };
     }
 
-    private static async Task OfferRecoveryAsync(Window owner, OperationGate gate, string catalogFolderPath)
+    /// <summary>Items not yet in a final status: the ones a resume still has to write.</summary>
+    private static List<OperationItemRecord> ItemsToWrite(OperationRecoveryProposal proposal)
+        => proposal.Operation.Status == OperationStatus.RollingBack ? [] : proposal.Items.Select(item => item.Item)
+            .Where(item => item.Status is OperationItemStatus.Planned or OperationItemStatus.Applying or OperationItemStatus.Failed)
+            .ToList();
+
+    /// <summary>
+    /// Writes the planned values of the items still to write through the resumed scope, with the
+    /// metadata write the dock's batch uses, then completes the operation.
+    /// </summary>
+    public static async Task<OperationRecord> ResumeAsync(
+        OperationGate gate, IFileMetadataService metadata, PendingOperationRecovery pending, CancellationToken ct = default)
+    {
+        var toWrite = ItemsToWrite(pending.Proposal);
+        var scope = await gate.ResumeAsync(pending.CatalogFolderPath, pending.Operation.OperationId,
+            toWrite.Select(item => item.ItemId).ToList(), ct);
+        using (gate.EnterScope(scope))
+        {
+            foreach (var item in toWrite)
+            {
+                MetadataOperationPlan.TryReadPlannedValues(item, out var values);
+                var sections = item.FieldSection!.Split(", ");
+                var document = await metadata.LoadAsync(item.SourcePath, ct);
+                await metadata.UpdateFieldsAsync(item.SourcePath, values.Select(value => new FileMetadataFieldUpdate
+                {
+                    Field = document.ExifFields.Concat(document.IptcFields)
+                        .First(field => field.TagKey == value.Key && sections.Contains(field.Section)),
+                    NewValue = value.Value,
+                }).ToList(), ct);
+            }
+        }
+
+        return await scope.CompleteAsync(ct);
+    }
+
+    private static async Task OfferRecoveryAsync(Window owner, OperationGate gate, IFileMetadataService metadata, string catalogFolderPath)
     {
         try
         {
@@ -78,8 +123,7 @@ public partial class OperationRecoveryWindow
                 switch (dialog.Choice)
                 {
                     case OperationRecoveryChoice.Resume:
-                        // Nothing is left to write, so the resumed scope only completes the record.
-                        await (await gate.ResumeAsync(catalogFolderPath, operationId, [])).CompleteAsync();
+                        await ResumeAsync(gate, metadata, pending);
                         break;
                     case OperationRecoveryChoice.RollBack:
                         await gate.RollBackAsync(catalogFolderPath, operationId);

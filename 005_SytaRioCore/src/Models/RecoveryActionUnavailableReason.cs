@@ -10,4 +10,5 @@ public enum RecoveryActionUnavailableReason
     ManualReview,
     RestoreUnavailable,
     InterruptedRollBack,
+    UnsupportedReplay,
 }

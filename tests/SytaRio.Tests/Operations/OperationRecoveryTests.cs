@@ -1,8 +1,11 @@
 using System.Text;
 using Microsoft.Data.Sqlite;
 using SytaRio.App.Avalonia.Views;
+using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;
+using SytaRio.Tests.Ai;
+using SytaRio.Tests.Metadata;
 using Xunit;
 
 namespace SytaRio.Tests.Operations;
@@ -67,6 +70,32 @@ public sealed class OperationRecoveryTests : IDisposable
         Assert.Equal(scope.Operation.OperationId, pending.Operation.OperationId);
         Assert.Equal(OperationStatus.Running, pending.Operation.Status);
         Assert.True(pending.NeedsOnlyFinalising && pending.CanResume && pending.CanRollBack);
+    }
+
+    [Fact]
+    public async Task An_interrupted_batch_with_items_still_planned_is_resumed_by_writing_them()
+    {
+        using var folder = new TestFolder();
+        string[] paths = [folder.Image("a.jpg", 32, 32), folder.Image("b.jpg", 32, 32)];
+        await new FileVersionService().SetVersioningEnabledAsync(folder.Path, false);
+        var gate = new OperationGate();
+        var metadata = new FileMetadataService(Stub<IVideoMetadataProbeService>.Create(new()), gate);
+        var headline = (await metadata.LoadAsync(paths[0])).IptcFields.Single(field => field.TagKey == "Headline");
+        FileMetadataFieldUpdate[] updates = [new() { Field = headline, NewValue = "Big headline two" }];
+        var scope = await gate.BeginAsync(folder.Path, MetadataOperationPlan.ForFiles(paths, updates, folder.Path));
+        using (gate.EnterScope(scope))
+            await metadata.UpdateFieldsAsync(paths[0], updates);
+
+        // The process "dies" with b.jpg still Planned; the next start resumes the batch.
+        var restarted = new OperationGate();
+        var pending = Assert.Single(await OperationRecoveryWindow.FindPendingAsync(restarted, folder.Path));
+        Assert.True(pending.CanResume && !pending.NeedsOnlyFinalising);
+        var resumed = await OperationRecoveryWindow.ResumeAsync(restarted,
+            new FileMetadataService(Stub<IVideoMetadataProbeService>.Create(new()), restarted), pending);
+
+        Assert.Equal(OperationStatus.Completed, resumed.Status);
+        Assert.Equal("Big headline two",
+            (await metadata.LoadAsync(paths[1])).IptcFields.Single(field => field.TagKey == "Headline").Value);
     }
 
     private OperationPlan RestorePlan(string photo) => new()
