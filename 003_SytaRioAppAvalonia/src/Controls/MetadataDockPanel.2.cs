@@ -425,6 +425,11 @@ namespace SytaRio.App.Avalonia.Controls
 
         private void MetadataTabControl_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
+            // The SelectionChanged of the lists and pickers inside the tabs bubbles up to here; only
+            // a change of tab counts (a picker set by the Releases tab's own load would reload the
+            // tab without end).
+            if (!ReferenceEquals(e.Source, sender))
+                return;
             var selected = (MetadataTabControl?.SelectedItem as TabItem)?.Tag as string;
             IsMetadataFieldTabSelected = selected is SingleSectionExif or SingleSectionIptc or SingleSectionFile;
             // Tab-driven section loading applies only to a single selection. A multi-selection

@@ -659,7 +659,7 @@ public partial class MainWindow
             return;
         }
 
-        viewModel.SelectImage(image, clearExisting: false);
+        viewModel.SelectImage(image, clearExisting: !image.IsSelected);
         ScrollSelectedImageIntoView();
     }
 
