@@ -29,7 +29,6 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     public ReleaseSubjectLibraryWindow(IReleaseLibraryService library)
     {
         InitializeComponent();
-        DataContext = this;
         _library = library;
         // These values are stored verbatim in the records. The draft defaults, the Sync*Draft
         // fallbacks and the New* handlers repeat "unknown", "confirmed", "private_property" and
@@ -38,6 +37,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
         IdentityStatusOptions = ["confirmed", "probable", "unknown"];
         PropertyKindOptions = ["private_property", "public_property", "trademark", "artwork", "other"];
         ReleaseRequirementOptions = ["required", "not_required", "conditional"];
+        DataContext = this;
         // ReloadAllAsync catches its own exceptions, so nothing escapes this async lambda.
         Opened += async (_, _) => await ReloadAllAsync();
     }
