@@ -1,0 +1,33 @@
+using Microsoft.Extensions.DependencyInjection;
+using SytaRio.Core.Interfaces;
+using SytaRio.Services.Hosting;
+using SytaRio.Tests.Data;
+using Xunit;
+
+namespace SytaRio.Tests.Ai;
+
+/// <summary>
+/// The Managed Local AI page's snapshot, read through the service the settings page calls, as the
+/// desktop joins it (AddSytaRioServices), with the manifest the program ships.
+/// </summary>
+public sealed class ManagedLocalAiSnapshotTests
+{
+    [Fact]
+    public async Task The_snapshot_recommends_the_shipped_pack_for_this_machine()
+    {
+        using var temp = new TempFolder();
+        await using var services = new ServiceCollection()
+            .AddSytaRioServices(temp.Combine("shared"), temp.Combine("user"))
+            .BuildServiceProvider();
+        await services.GetRequiredService<ILibraryService>().InitializeAsync();
+
+        var snapshot = await services.GetRequiredService<ILocalAiManagementService>().GetEnvironmentSnapshotAsync();
+
+        Assert.StartsWith("Detected ", snapshot.HardwareSummary);
+        Assert.Contains(snapshot.RuntimeOptions, option => option.IsRecommended && option.DisplayName.StartsWith("llama.cpp "));
+        var pack = Assert.Single(snapshot.ModelPackOptions, option => option.IsRecommended);
+        Assert.Equal("qwen2.5-vl-3b-q4", snapshot.RecommendedPackId);
+        Assert.Equal(pack.PackId, snapshot.RecommendedPackId);
+        Assert.StartsWith($"Recommended: {pack.DisplayName}. ", snapshot.RecommendationExplanation);
+    }
+}
