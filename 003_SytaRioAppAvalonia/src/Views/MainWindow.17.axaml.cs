@@ -87,7 +87,7 @@ public partial class MainWindow
         // Tag carries the node itself (an empty binding is the DataContext), and the icon and text
         // handlers read it from the sender.
         grid.Bind(Control.TagProperty, new Binding());
-        grid.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+        grid.Bind(ToolTip.TipProperty, new Binding("TreeToolTip"));
         // Handling Direct as well as Bubble lets presses on the grid itself arrive, as well as
         // presses bubbling up from the icon and text.
         grid.AddHandler(InputElement.PointerPressedEvent, FolderNodeText_PointerPressed,
@@ -144,7 +144,7 @@ public partial class MainWindow
             Height = 22,
             Margin = new Thickness(0, 0, 3, 0),
         };
-        expanderHost.Bind(Visual.IsVisibleProperty, new Binding("IsRegularNode"));
+        expanderHost.Bind(Visual.IsVisibleProperty, new Binding("IsOrdinaryNode"));
         row.Children.Add(expanderHost);
 
         var expander = new ToggleButton
@@ -171,8 +171,8 @@ public partial class MainWindow
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-        nameText.Bind(Visual.IsVisibleProperty, new Binding("IsRegularNode"));
-        nameText.BindClass("network-unavailable", new Binding("IsNetworkUnavailable"), null);
+        nameText.Bind(Visual.IsVisibleProperty, new Binding("IsOrdinaryNode"));
+        nameText.BindClass("network-unavailable", new Binding("IsUnavailable"), null);
         row.Children.Add(nameText);
 
         var searchIcon = new PathIcon
@@ -192,7 +192,7 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
         };
         // The label's text comes only from the translation key. The count is a separate block
-        // bound to SearchResultCountText.
+        // bound to SearchResultCount.
         BindTranslated(searchLabel, TextBlock.TextProperty, "MainWindow_Tree_SearchResults", serviceProvider);
         searchLabel.Bind(Visual.IsVisibleProperty, new Binding("IsSearchResults"));
         row.Children.Add(searchLabel);
@@ -202,7 +202,7 @@ public partial class MainWindow
             Margin = new Thickness(6, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        searchCount.Bind(TextBlock.TextProperty, new Binding("SearchResultCountText"));
+        searchCount.Bind(TextBlock.TextProperty, new Binding("SearchResultCount"));
         searchCount.Bind(Visual.IsVisibleProperty, new Binding("IsSearchResults"));
         searchCount.Bind(TextBlock.ForegroundProperty, searchCount.GetResourceObservable("AppSecondaryForegroundBrush"));
         row.Children.Add(searchCount);
@@ -216,9 +216,9 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
             Data = this.FindResource("IconShieldCheckGeometry") as Geometry,
         };
-        safeWritesBadge.Bind(Visual.IsVisibleProperty, new Binding("HasSafeWrites"));
+        safeWritesBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowsSafeWriteBadge"));
         // Opacity is bound separately from visibility, so the badge can be shown dimmed.
-        safeWritesBadge.Bind(Visual.OpacityProperty, new Binding("SafeWritesBadgeOpacity"));
+        safeWritesBadge.Bind(Visual.OpacityProperty, new Binding("SafeWriteBadgeOpacity"));
         BindTranslated(safeWritesBadge, ToolTip.TipProperty, "FolderTree_SafeWritesBadgeTooltip", serviceProvider);
         safeWritesBadge.Bind(ShapePath.FillProperty, safeWritesBadge.GetResourceObservable("AppControlForegroundBrush"));
         row.Children.Add(safeWritesBadge);
@@ -232,7 +232,7 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
             Data = this.FindResource("IconHistoryGeometry") as Geometry,
         };
-        versionsBadge.Bind(Visual.IsVisibleProperty, new Binding("HasFullFileVersions"));
+        versionsBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowsFullFileVersionsBadge"));
         versionsBadge.Bind(Visual.OpacityProperty, new Binding("FullFileVersionsBadgeOpacity"));
         BindTranslated(versionsBadge, ToolTip.TipProperty, "FolderTree_FullFileVersionsBadgeTooltip", serviceProvider);
         versionsBadge.Bind(ShapePath.FillProperty, versionsBadge.GetResourceObservable("AppControlForegroundBrush"));
@@ -257,7 +257,7 @@ public partial class MainWindow
             Background = new ImmutableSolidColorBrush(0x33D64545u),
             IsHitTestVisible = false,
         };
-        invalidDropHighlight.Bind(Visual.IsVisibleProperty, new Binding("IsInvalidDropTarget"));
+        invalidDropHighlight.Bind(Visual.IsVisibleProperty, new Binding("IsDropForbidden"));
         grid.Children.Add(invalidDropHighlight);
 
         return grid;
@@ -270,7 +270,7 @@ public partial class MainWindow
     private static void BindTranslated(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
     {
         var value = new TrExtension(key).ProvideValue(serviceProvider);
-        if (value is BindingBase binding)
+        if (value is IBinding binding)
         {
             target.Bind(property, binding);
         }

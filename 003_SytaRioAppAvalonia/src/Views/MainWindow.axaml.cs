@@ -51,6 +51,7 @@ public partial class MainWindow : Window
         InitializeSearchCompletion();
         BreadcrumbItems.ItemTemplate = new FuncDataTemplate<FolderNode>((_, _) => BuildBreadcrumbItem());
         RecentSearchesList.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildRecentSearchItem());
+        FolderTreeView.ItemTemplate = new FuncTreeDataTemplate<FolderNode>((_, _) => BuildFolderNodeContent(null!), node => node.Children);
         FolderTreeView.AddHandler(TreeViewItem.ExpandedEvent, FolderTreeViewItem_Expanded, RoutingStrategies.Bubble | RoutingStrategies.Direct);
         FolderTreeView.AddHandler(TreeViewItem.CollapsedEvent, FolderTreeViewItem_Collapsed, RoutingStrategies.Bubble | RoutingStrategies.Direct);
         FolderTreeView.AddHandler(PointerPressedEvent, FolderTreeView_PointerPressed, RoutingStrategies.Tunnel, handledEventsToo: false);

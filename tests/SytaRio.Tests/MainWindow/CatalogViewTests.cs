@@ -102,6 +102,31 @@ public sealed class CatalogViewTests : IDisposable
         Assert.Equal((1, (string?)null), seen.after);
     }
 
+    [Fact]
+    public async Task A_search_shows_the_search_results_row_atop_the_folder_tree_with_its_label_and_count()
+    {
+        var (viewModel, _) = await OpenAsync(("a.jpg", "Canon EOS R5", "RF 50mm"), ("b.jpg", "Canon EOS R6", "RF 50mm"), ("c.jpg", "Nikon Z6", "Z 24-70mm"));
+        await viewModel.RebuildCurrentCatalogSearchIndexAsync();
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
+
+        var row = await session.Dispatch(async () =>
+        {
+            var window = new MainWindowView(viewModel);
+            window.Show();
+            viewModel.IsSearchMode = true;
+            viewModel.SearchQuery = "camera:canon";
+            for (var wait = 0; wait < 100 && viewModel.FolderTree.FirstOrDefault()?.IsSearchResults != true; wait++)
+                await Task.Delay(50);
+            await Task.Delay(100);
+            var item = (Control)window.FindControl<TreeView>("FolderTreeView")!.TreeContainerFromItem(viewModel.FolderTree[0])!;
+            var texts = string.Join(" | ", item.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+            window.Close();
+            return texts;
+        }, CancellationToken.None);
+
+        Assert.Equal("Search results | 2", row);
+    }
+
     private async Task<(MainWindowViewModel ViewModel, CatalogService Catalog)> OpenAsync(params (string Name, string Camera, string Lens)[] photos)
     {
         var folder = Directory.CreateDirectory(temp.Combine("photos")).FullName;
