@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         // The markup extension is called with no service provider. It may return a binding that
         // follows language changes or a plain value, and both cases are handled.
         var tip = new TrExtension(key).ProvideValue(null!);
-        if (tip is BindingBase binding)
+        if (tip is IBinding binding)
         {
             target.Bind(ToolTip.TipProperty, binding);
         }
