@@ -620,7 +620,11 @@ public sealed class FileTransferService : IFileTransferService
             if (current?.FolderPath is { } currentFolder
                 && !string.Equals(targetFolder, Path.GetDirectoryName(source), StringComparison.OrdinalIgnoreCase)
                 && string.Equals(Path.GetFullPath(currentFolder), Path.GetDirectoryName(source), StringComparison.OrdinalIgnoreCase))
+            {
+                var ids = await _catalogService.ResolveFileIdsByRelativePathsAsync([Path.GetFileName(source)], ct).ConfigureAwait(false);
                 await _catalogService.DeleteFilesByRelativePathsAsync([Path.GetFileName(source)], ct).ConfigureAwait(false);
+                await _searchIndexService.DeleteFilesAsync(ids.Values.ToList(), ct).ConfigureAwait(false);
+            }
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
