@@ -93,9 +93,11 @@ public partial class MainWindow
         grid.AddHandler(InputElement.PointerPressedEvent, FolderNodeText_PointerPressed,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        var row = new StackPanel
+        // The name fills what the icons and the badges (docked right) leave, so a long name ends in
+        // an ellipsis; a horizontal StackPanel would give it unbounded width.
+        var row = new DockPanel
         {
-            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
         };
         grid.Children.Add(row);
@@ -173,7 +175,6 @@ public partial class MainWindow
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         nameText.Bind(Visual.IsVisibleProperty, new Binding("IsOrdinaryNode"));
         nameText.BindClass("network-unavailable", new Binding("IsUnavailable"), null);
-        row.Children.Add(nameText);
 
         var searchIcon = new PathIcon
         {
@@ -221,7 +222,7 @@ public partial class MainWindow
         safeWritesBadge.Bind(Visual.OpacityProperty, new Binding("SafeWriteBadgeOpacity"));
         BindTranslated(safeWritesBadge, ToolTip.TipProperty, "FolderTree_SafeWritesBadgeTooltip", serviceProvider);
         safeWritesBadge.Bind(ShapePath.FillProperty, safeWritesBadge.GetResourceObservable("AppControlForegroundBrush"));
-        row.Children.Add(safeWritesBadge);
+        DockPanel.SetDock(safeWritesBadge, Dock.Right);
 
         var versionsBadge = new ShapePath
         {
@@ -236,7 +237,10 @@ public partial class MainWindow
         versionsBadge.Bind(Visual.OpacityProperty, new Binding("FullFileVersionsBadgeOpacity"));
         BindTranslated(versionsBadge, ToolTip.TipProperty, "FolderTree_FullFileVersionsBadgeTooltip", serviceProvider);
         versionsBadge.Bind(ShapePath.FillProperty, versionsBadge.GetResourceObservable("AppControlForegroundBrush"));
+        DockPanel.SetDock(versionsBadge, Dock.Right);
         row.Children.Add(versionsBadge);
+        row.Children.Add(safeWritesBadge);
+        row.Children.Add(nameText);
 
         // Both highlights sit over the whole row as later grid children. IsHitTestVisible = false
         // keeps them from taking pointer and drop events away from the row beneath.
