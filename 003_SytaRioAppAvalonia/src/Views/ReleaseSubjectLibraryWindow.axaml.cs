@@ -190,10 +190,11 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
 
     private async Task ReloadGuardiansAsync()
     {
-        // Nulling the selection empties the guardian drafts through SyncGuardianDraft before any
-        // await.
+        // Nulling the selection and SyncGuardianDraft empty the guardian drafts before any await.
+        // The setter syncs only on a change, so the drafts are emptied here when none was selected.
         Guardians.Clear();
         SelectedGuardian = null;
+        SyncGuardianDraft();
         OnPropertyChanged(nameof(HasSelectedPerson));
         // With no person selected, the guardian list stays empty and no service call is made.
         if (SelectedPerson is null) { return; }
