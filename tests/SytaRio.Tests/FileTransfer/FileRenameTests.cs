@@ -11,7 +11,8 @@ namespace SytaRio.Tests.FileTransfer;
 
 /// <summary>
 /// A photo renamed from the program or on disk keeps its catalogue row, and the search finds it
-/// under its new name: a real library, catalogue and search index under a temp folder.
+/// under its new name; a photo moved to another folder leaves the search index at its old place:
+/// a real library, catalogue and search index under a temp folder.
 /// </summary>
 public sealed class FileRenameTests
 {
@@ -63,6 +64,29 @@ public sealed class FileRenameTests
         var search = new SearchService(temp.Combine("search.db"), library, NullLogger<SearchService>.Instance);
         var page = await search.SearchAsync(new SearchQuery { Expression = new SearchExpressionParser().Parse("sunset").Expression });
         Assert.Equal(["sunset.jpg"], page.Items.Select(item => item.Filename));
+        await catalog.CloseAsync();
+    }
+
+    [Fact]
+    public async Task A_moved_photo_no_longer_comes_back_from_a_search_that_found_it_before()
+    {
+        using var temp = new TempFolder();
+        var folder = Directory.CreateDirectory(temp.Combine("photos")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "beach.jpg"), Enumerable.Range(0, 4096).Select(i => (byte)(i * 7)).ToArray());
+        var (catalog, library, index, photos) = await OpenAsync(temp);
+        var target = Directory.CreateDirectory(Path.Combine(photos, "Target")).FullName;
+        await index.RebuildCatalogAsync(Assert.Single(await library.GetCatalogsAsync()).CatalogId, photos, catalog.Current!.DatabasePath!);
+        var search = new SearchService(temp.Combine("search.db"), library, NullLogger<SearchService>.Instance);
+        var query = new SearchQuery { Expression = new SearchExpressionParser().Parse("beach").Expression };
+        Assert.Equal(["beach.jpg"], (await search.SearchAsync(query)).Items.Select(item => item.Filename));
+        var transfer = new FileTransferService(Stand<IThumbnailService>.Create(_ => null), library, catalog, Stand<IFileMetadataService>.Create(_ => null),
+            Stand<IFileTransferConflictResolutionService>.Create(_ => null), Stand<IAttributionQueueService>.Create(_ => null),
+            index, NullLogger<FileTransferService>.Instance);
+
+        await transfer.TransferAsync([Path.Combine(photos, "beach.jpg")], target, move: true);
+
+        Assert.True(File.Exists(Path.Combine(target, "beach.jpg")));
+        Assert.Empty((await search.SearchAsync(query)).Items);
         await catalog.CloseAsync();
     }
 }
