@@ -324,7 +324,8 @@ public static class TransformEstimator
                 Enumerable.Range ( 0, subset.Count ).ToList (),
                 refined.IsValid ? refined : transform ) ;
 
-            // Success needs enough inliers and a small enough residual. The pair count passed is
+            // Success needs enough inliers, a small enough residual and a scale within the allowed
+            // deviation. The pair count passed is
             // what remained at this population, not the original total.
             fits.Add (
                 new TransformFit (
@@ -332,7 +333,8 @@ public static class TransformEstimator
                     inliers.Count,
                     remaining.Count,
                     residual,
-                    inliers.Count >= options.MinimumInliers && residual <= options.MaximumResidualRms,
+                    inliers.Count >= options.MinimumInliers && residual <= options.MaximumResidualRms
+                        && Math.Abs ( ( refined.IsValid ? refined : transform ).Scale - 1.0 ) <= options.MaximumScaleDeviation,
                     string.Empty ) ) ;
 
             // Removes this population so the next search sees only the rest. Indexes shift after
