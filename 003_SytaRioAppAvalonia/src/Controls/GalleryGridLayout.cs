@@ -195,7 +195,7 @@ public sealed class GalleryGridLayout : global::Avalonia.Layout.UniformGridLayou
 
             // After a scroll jump the recommended anchor can be far outside the viewport. Keeping and measuring
             // that one element satisfies ItemsRepeater's contract without storing every item between the two.
-            var anchor = window.Y <= 0 ? context.RecommendedAnchorIndex : -1;
+            var anchor = context.RecommendedAnchorIndex;
             // Dictionary allows Remove during enumeration on .NET Core 3.0 and later, but not Add.
             foreach (var (index, card) in this.cards)
             {
