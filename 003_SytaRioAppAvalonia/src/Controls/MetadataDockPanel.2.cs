@@ -420,7 +420,14 @@ namespace SytaRio.App.Avalonia.Controls
             // The view refreshes before the save finishes, so the list reflects the choice even if
             // persisting it is slow.
             RefreshDisplayItems();
-            await _navigationStateService.SaveMetadataDisplaySettingsAsync(_displaySettings);
+            try
+            {
+                await _navigationStateService.SaveMetadataDisplaySettingsAsync(_displaySettings);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "Failed to save metadata display settings.");
+            }
         }
 
         private void MetadataTabControl_SelectionChanged(object? sender, SelectionChangedEventArgs e)
