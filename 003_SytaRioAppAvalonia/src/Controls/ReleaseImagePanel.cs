@@ -192,7 +192,7 @@ public partial class ReleaseImagePanel : UserControl, INotifyPropertyChanged
                 reason.Message,
                 reason.Hint
             })
-            .OrderByDescending(group => group.Key.Severity == "blocker")
+            .OrderByDescending(group => group.Key.Severity is "blocker" or "error")
             .ThenByDescending(group => group.Key.Severity == "warning")
             .ThenByDescending(group => group.Count())
             .Take(8)
