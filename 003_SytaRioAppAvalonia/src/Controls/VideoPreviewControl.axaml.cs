@@ -58,6 +58,7 @@ public partial class VideoPreviewControl : UserControl, IDisposable
     private Task<VideoSeekMap>? _seekMapTask;
     private VideoSeekMap? _seekMap;
     private CancellationTokenSource? _surfaceClickCts;
+    private bool _suppressNextSurfaceRelease;
 
     // --- Manual video frame rendering ---
     private const uint MaxVideoDimension = 1920;
@@ -378,6 +379,14 @@ public partial class VideoPreviewControl : UserControl, IDisposable
         if (point.Properties.PointerUpdateKind != PointerUpdateKind.LeftButtonReleased)
             return;
 
+        // The release that ends a double click must not schedule a new single-click toggle.
+        if (_suppressNextSurfaceRelease)
+        {
+            _suppressNextSurfaceRelease = false;
+            e.Handled = true;
+            return;
+        }
+
         if (!_isMediaOpened)
             return;
 
@@ -393,6 +402,7 @@ public partial class VideoPreviewControl : UserControl, IDisposable
             if (point.Properties.IsLeftButtonPressed)
             {
                 CancelPendingSurfaceClick();
+                _suppressNextSurfaceRelease = true;
                 SurfaceDoubleClicked?.Invoke(this, EventArgs.Empty);
                 e.Handled = true;
             }
