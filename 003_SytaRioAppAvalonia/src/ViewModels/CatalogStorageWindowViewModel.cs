@@ -50,7 +50,8 @@ public sealed class CatalogStorageWindowViewModel
                   SelectedPreference.Value != SelectedVolume!.Preference);
         MoveCommand = new AsyncRelayCommand(
             MoveAsync,
-            () => SelectedCatalog?.Entry.PendingPlacement is null);
+            () => !IsBusy && SelectedCatalog?.Entry.PendingPlacement is null &&
+                  Destination is not null);
         Localizer.Instance.LanguageChanged += LanguageChanged;
     }
 
