@@ -53,9 +53,9 @@ public partial class MainWindowViewModel
         var oldPath = (e as RenamedEventArgs)?.OldFullPath ?? e.FullPath;
         var changedPathIsArchive = ArchiveMediaReader.IsArchivePath(e.FullPath) ||
                                    ArchiveMediaReader.IsArchivePath(oldPath);
-        // A new or renamed directory, or any archive change, only needs the parent's children
-        // reloaded.
-        if (changedPathIsArchive || Directory.Exists(e.FullPath))
+        // A new directory, or an archive change other than a rename, only needs the parent's
+        // children reloaded; a rename also goes on to check whether browsing must leave the old path.
+        if ((changedPathIsArchive || Directory.Exists(e.FullPath)) && e.ChangeType != WatcherChangeTypes.Renamed)
         {
             ScheduleFolderTreeRefresh(parent);
             return;
@@ -63,6 +63,7 @@ public partial class MainWindowViewModel
 
         if (e.ChangeType is WatcherChangeTypes.Deleted or WatcherChangeTypes.Renamed)
         {
+            ScheduleFolderTreeRefresh(parent);
             // Tree nodes and CurrentFolderPath belong to the UI thread. If the removed folder is
             // the current one or an ancestor of it, browsing moves to the removed node's parent.
             Dispatcher.UIThread.Post(() =>
