@@ -95,11 +95,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            // Requests at least one row because a count of zero would read nothing even when the
-            // catalog still holds files.
+            // Requests one row more than the folder holds, so a catalog that still holds extra
+            // files returns a larger count.
             var storedFiles = await catalogService.GetFilesForGridAsync(
                     0,
-                    Math.Max(imageItems.Count, 1),
+                    imageItems.Count + 1,
                     ct)
                 .ConfigureAwait(false);
             // A differing count alone means files were added or removed.
