@@ -23,11 +23,18 @@ namespace SytaRio.App.Avalonia.ViewModels
 {
     public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
     {
+        // The whole OpenRouter catalog last loaded or fetched, text-only models included, and
+        // when it was fetched; the saved settings keep these as their model cache.
+        private IReadOnlyList<AiModelCatalogEntry> openRouterCachedModels = Array.Empty<AiModelCatalogEntry>();
+        private DateTime? openRouterModelsFetchedAtUtc;
+
         private void InitializeOpenRouterModels(OpenRouterAiSettings settings)
         {
             OpenRouterQuotaStatus = IsOpenRouterSelected ? Localizer.Tr("SettingsWindow_Common_NotTestedYet") : string.Empty;
 
             RebuildOpenRouterModelCollections(settings.CachedModels);
+            // Rebuilding from the cache is no fetch, so the cache keeps its own time.
+            openRouterModelsFetchedAtUtc = settings.ModelsFetchedAtUtc;
             // The key counts as valid only when a cached catalog exists; an empty cache leaves it
             // unverified until a fetch succeeds.
             IsOpenRouterKeyValid = settings.CachedModels.Count > 0;
@@ -64,6 +71,8 @@ namespace SytaRio.App.Avalonia.ViewModels
             // Reuses the source when it is already a list so the two filters below do not
             // enumerate it twice.
             var all = source as IReadOnlyList<AiModelCatalogEntry> ?? source.ToList();
+            openRouterCachedModels = all;
+            openRouterModelsFetchedAtUtc = DateTime.UtcNow;
 
             OpenRouterModels.Clear();
             // The free router entry is always added first, so OpenRouterModels is never empty
@@ -451,12 +460,8 @@ namespace SytaRio.App.Avalonia.ViewModels
                 TimeoutSeconds = ParseIntClamped(OpenRouterTimeoutSeconds, 5, 300, loadedAiSettings.OpenRouter.TimeoutSeconds),
                 MinimumOpenRouterBalance = ParseDecimal(OpenRouterMinimumBalance, loadedAiSettings.OpenRouter.EffectiveMinimumOpenRouterBalance),
                 VisionOnlyModels = loadedAiSettings.OpenRouter.VisionOnlyModels,
-                CachedModels = OpenRouterModels.Count > 0
-                    ? OpenRouterModels.ToList()
-                    : loadedAiSettings.OpenRouter.CachedModels,
-                ModelsFetchedAtUtc = OpenRouterModels.Count > 0
-                    ? DateTime.UtcNow
-                    : loadedAiSettings.OpenRouter.ModelsFetchedAtUtc
+                CachedModels = openRouterCachedModels,
+                ModelsFetchedAtUtc = openRouterModelsFetchedAtUtc
             };
 
             settings.ExternalEndpoint = new ExternalEndpointAiSettings
