@@ -31,7 +31,8 @@ public partial class SettingsWindowViewModel : ViewModelBase, IDisposable
     {
         // The id is copied before invalidating so the stored model survives even when the selected
         // entry is later cleared to null.
-        openAiSelectedModelId = value?.ModelId;
+        if (value is not null)
+            openAiSelectedModelId = value.ModelId;
         InvalidateOpenAiSettings(invalidateCompatibility: false);
     }
 
