@@ -257,29 +257,38 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
 
         var openTimer = Stopwatch.StartNew();
         Log.Information("[AI-OPEN] AiAttributionWindow.Opened started. SelectionItems={SelectionItems}", _selection.Count);
-        // The stages run in order, so prompt settings and hints are in place before the queue
-        // refresh selects items that depend on them.
-        await LoadPromptSettingsAsync().ConfigureAwait(true);
-        Log.Information(
-            "[AI-OPEN] AiAttributionWindow.Loaded stage completed: prompt settings. ElapsedMs={ElapsedMs}",
-            openTimer.Elapsed.TotalMilliseconds);
+        try
+        {
+            // The stages run in order, so prompt settings and hints are in place before the queue
+            // refresh selects items that depend on them.
+            await LoadPromptSettingsAsync().ConfigureAwait(true);
+            Log.Information(
+                "[AI-OPEN] AiAttributionWindow.Loaded stage completed: prompt settings. ElapsedMs={ElapsedMs}",
+                openTimer.Elapsed.TotalMilliseconds);
 
-        await LoadSelectionPromptHintsAsync().ConfigureAwait(true);
-        Log.Information(
-            "[AI-OPEN] AiAttributionWindow.Loaded stage completed: selection prompt hints. ElapsedMs={ElapsedMs}",
-            openTimer.Elapsed.TotalMilliseconds);
+            await LoadSelectionPromptHintsAsync().ConfigureAwait(true);
+            Log.Information(
+                "[AI-OPEN] AiAttributionWindow.Loaded stage completed: selection prompt hints. ElapsedMs={ElapsedMs}",
+                openTimer.Elapsed.TotalMilliseconds);
 
-        await RefreshLocalAiConfigurationAsync().ConfigureAwait(true);
-        Log.Information(
-            "[AI-OPEN] AiAttributionWindow.Loaded stage completed: local AI configuration. ElapsedMs={ElapsedMs}",
-            openTimer.Elapsed.TotalMilliseconds);
+            await RefreshLocalAiConfigurationAsync().ConfigureAwait(true);
+            Log.Information(
+                "[AI-OPEN] AiAttributionWindow.Loaded stage completed: local AI configuration. ElapsedMs={ElapsedMs}",
+                openTimer.Elapsed.TotalMilliseconds);
 
-        await RefreshAllAsync().ConfigureAwait(true);
-        Log.Information(
-            "[AI-OPEN] AiAttributionWindow.Loaded stage completed: queue refresh. ElapsedMs={ElapsedMs}",
-            openTimer.Elapsed.TotalMilliseconds);
+            await RefreshAllAsync().ConfigureAwait(true);
+            Log.Information(
+                "[AI-OPEN] AiAttributionWindow.Loaded stage completed: queue refresh. ElapsedMs={ElapsedMs}",
+                openTimer.Elapsed.TotalMilliseconds);
 
-        await RefreshPlaceResolutionAsync().ConfigureAwait(true);
+            await RefreshPlaceResolutionAsync().ConfigureAwait(true);
+        }
+#pragma warning disable CA1031
+        catch (Exception ex)
+        {
+            Log.Error(ex, "[AI-OPEN] AiAttributionWindow.Opened failed while loading window content.");
+        }
+#pragma warning restore CA1031
 
         openTimer.Stop();
         Log.Information(
