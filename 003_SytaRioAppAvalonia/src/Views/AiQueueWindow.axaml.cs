@@ -32,6 +32,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
     private readonly global::Avalonia.Threading.DispatcherTimer _filterDebounceTimer;
     private readonly global::Avalonia.Collections.DataGridCollectionView _jobsView;
     private bool _isRefreshing;
+    private int _itemsLoadVersion;
     private string _queueStatusText = Localizer.Tr("AiQueueWindowCb_NoRequests");
     private string _selectedJobSummary = "Select a job to inspect its queue state.";
     private string _selectedJobDetails = "Processing, moderation, and error details for the selected job will appear here.";
@@ -503,6 +504,7 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
     {
         // Items is cleared before the await, so the previous job's items never stay visible while
         // the new job loads or after a fetch that throws.
+        var loadVersion = ++_itemsLoadVersion;
         Items.Clear();
 
         if (SelectedJob is null || _queueService is null)
@@ -513,6 +515,11 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
         }
 
         var items = await _queueService.GetItemsAsync(SelectedJob.Record.JobId).ConfigureAwait(true);
+        if (loadVersion != _itemsLoadVersion)
+        {
+            return;
+        }
+
         foreach (var item in items.Select(record => new AttributionQueueItemViewModel(record)))
         {
             Items.Add(item);
