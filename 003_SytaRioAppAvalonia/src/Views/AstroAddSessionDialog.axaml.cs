@@ -38,6 +38,7 @@ public partial class AstroAddSessionDialog : Window, INotifyPropertyChanged
             CultureInfo.CurrentCulture,
             Localization.Localizer.Tr("Astro_AddSession_Target_Format"),
             target.DisplayName);
+        Raise(nameof(TargetHeader));
 
         foreach (var other in others)
         {
@@ -64,6 +65,7 @@ public partial class AstroAddSessionDialog : Window, INotifyPropertyChanged
         // Preselects the first row so Add is ready at once. With no candidates this is null and
         // Add stays disabled.
         Selected = Candidates.FirstOrDefault();
+        Raise(nameof(HasNothingToOffer));
     }
 
     public bool HasNothingToOffer => Candidates.Count == 0;
