@@ -136,7 +136,14 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 
 	private async void IdleIndexerWindow_Opened(object? sender, EventArgs e)
 	{
-		await RefreshAsync();
+		try
+		{
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private void IdleIndexerWindow_Closed(object? sender, EventArgs e)
@@ -224,9 +231,16 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 			return;
 		}
 
-		await _idleIndexerService.SetEnabledAsync(ServiceEnabledCheckBox.IsChecked == true);
+		try
+		{
+			await _idleIndexerService.SetEnabledAsync(ServiceEnabledCheckBox.IsChecked == true);
 
-		await RefreshAsync();
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private async void RefreshButton_Click(object? sender, RoutedEventArgs e)
@@ -236,8 +250,15 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 
 	private async void RunNowButton_Click(object? sender, RoutedEventArgs e)
 	{
-		await _idleIndexerService.RunOnceAsync();
-		await RefreshAsync();
+		try
+		{
+			await _idleIndexerService.RunOnceAsync();
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private async void RebuildAllSearchIndexesCheckBox_Checked(object? sender, RoutedEventArgs e)
@@ -274,8 +295,15 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 		}
 
 		// Inverts the state shown in this row, which comes from the last snapshot.
-		await _idleIndexerService.SetResourceEnabledAsync(resource.FolderPath, !resource.IsEnabled);
-		await RefreshAsync();
+		try
+		{
+			await _idleIndexerService.SetResourceEnabledAsync(resource.FolderPath, !resource.IsEnabled);
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private async void AddExcludedFolderButton_Click(object? sender, RoutedEventArgs e)
