@@ -37,7 +37,7 @@ public partial class MainWindow
 
         StackPanel? textStack = null;
         // The handler only acts on a stack whose Tag is a TreeViewItem, or a TextBlock inside one.
-        // The grid built below is not a StackPanel, so its presses fall through here.
+        // Presses on the grid built below, which carries this handler, are accepted as well.
         if (sender is StackPanel { Tag: TreeViewItem } stack)
         {
             textStack = stack;
@@ -47,7 +47,7 @@ public partial class MainWindow
             textStack = sp;
         }
 
-        if (textStack?.Tag is not TreeViewItem)
+        if (sender is not Grid && textStack?.Tag is not TreeViewItem)
         {
             return;
         }
