@@ -624,7 +624,7 @@ public partial class MainWindow : Window
                     await SytaRio.App.Avalonia.Services.ImmutablePreviewLineage.RemoveCatalogChildrenForStemsAsync(
                         library,
                         folderPath,
-                        result.Removed.Select(file => file.OriginalFullPath).Select(Path.GetDirectoryName));
+                        result.Removed.Select(file => file.OriginalFullPath).Select(Path.GetFileNameWithoutExtension));
                 }
                 catch (Exception lineageEx)
                 {
