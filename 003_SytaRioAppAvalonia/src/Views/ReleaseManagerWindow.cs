@@ -32,6 +32,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
     private readonly ILibraryService? _settings;
     private ReleaseSubjectLibraryWindow? _subjectLibraryWindow;
     private bool _isMaintenanceBusy;
+    private int _subjectLoadVersion;
     /// <summary>
     /// The unfiltered library. Documents holds only the rows that pass the current filter.
     /// </summary>
@@ -401,6 +402,7 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
 
     private async Task ReloadDocumentSubjectsAsync()
     {
+        var version = ++_subjectLoadVersion;
         DocumentPeople.Clear();
         DocumentPropertySubjects.Clear();
         DocumentGroups.Clear();
@@ -416,6 +418,11 @@ public partial class ReleaseManagerWindow : Window, INotifyPropertyChanged
             var propsTask = _library.GetDocumentPropertySubjectsAsync(doc.ReleaseDocumentId);
             var groupsTask = _library.GetDocumentGroupsAsync(doc.ReleaseDocumentId);
             await Task.WhenAll(peopleTask, propsTask, groupsTask);
+            if (version != _subjectLoadVersion)
+            {
+                return;
+            }
+
             foreach (var person in peopleTask.Result)
             {
                 DocumentPeople.Add(person);
