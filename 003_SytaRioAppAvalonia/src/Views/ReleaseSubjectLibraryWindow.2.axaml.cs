@@ -81,10 +81,10 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     {
     }
 
-    public IReadOnlyList<ReleaseGroupRecord> Groups => _groups;
-    public IReadOnlyList<ReleasePersonRecord> People => _people;
-    public IReadOnlyList<GuardianInfoRecord> Guardians => _guardians;
-    public IReadOnlyList<PropertySubjectRecord> Properties => _properties;
+    public IReadOnlyList<ReleaseGroupRecord> Groups => _groups.ToList();
+    public IReadOnlyList<ReleasePersonRecord> People => _people.ToList();
+    public IReadOnlyList<GuardianInfoRecord> Guardians => _guardians.ToList();
+    public IReadOnlyList<PropertySubjectRecord> Properties => _properties.ToList();
     public string[] GroupKinds => ReleaseSubjectInformation.GroupKinds;
     public string[] GuardianKinds => ReleaseSubjectInformation.GuardianKinds;
     public string[] AgeCategories => ReleaseSubjectInformation.AgeCategories;
@@ -323,10 +323,10 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
             : _fixedGroupId is int fixedId
             ? (await _subjectLibraryService.GetGroupsAsync().ConfigureAwait(true)).Where(group => group.Id == fixedId).Take(1).ToList()
             : await _subjectLibraryService.GetGroupsAsync().ConfigureAwait(true);
-        // The list is cleared and refilled in place, so the read-only views exposed to bindings
-        // keep pointing at the same object.
+        // The list is cleared and refilled in place, and bindings are told to read a fresh view.
         _groups.Clear();
         _groups.AddRange(groups);
+        OnPropertyChanged(nameof(Groups));
         // Setting the selection copies the first group's fields into the edit fields, and leaves
         // them as they were when the list is empty.
         SelectedGroup = _groups.FirstOrDefault();
@@ -341,6 +341,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
             : await _subjectLibraryService.GetPeopleAsync().ConfigureAwait(true);
         _people.Clear();
         _people.AddRange(people);
+        OnPropertyChanged(nameof(People));
         // Selecting the first person overwrites the person edit fields, which also updates the
         // guardian display name.
         SelectedPerson = _people.FirstOrDefault();
@@ -355,6 +356,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
             : await _subjectLibraryService.GetGuardiansAsync().ConfigureAwait(true);
         _guardians.Clear();
         _guardians.AddRange(guardians);
+        OnPropertyChanged(nameof(Guardians));
         SelectedGuardian = _guardians.FirstOrDefault();
     }
 
@@ -367,6 +369,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
             : await _subjectLibraryService.GetPropertiesAsync().ConfigureAwait(true);
         _properties.Clear();
         _properties.AddRange(properties);
+        OnPropertyChanged(nameof(Properties));
         SelectedProperty = _properties.FirstOrDefault();
     }
 
