@@ -232,10 +232,17 @@ public partial class StockManagerWindow : Window, INotifyPropertyChanged
         // The name is read before deleting because the reload afterwards replaces the selection.
         var displayName = SelectedStockPlatform.EffectiveDisplayName;
 
-        await _stockLibraryService.DeleteStockPlatformAsync(SelectedStockPlatform.StockPlatformId);
-        await ReloadAsync();
-        StatusText = Localizer.TrFormat("StockManagerWindowCb_DeletedFormat", displayName);
-        RaiseLibraryChanged();
+        try
+        {
+            await _stockLibraryService.DeleteStockPlatformAsync(SelectedStockPlatform.StockPlatformId);
+            await ReloadAsync();
+            StatusText = Localizer.TrFormat("StockManagerWindowCb_DeletedFormat", displayName);
+            RaiseLibraryChanged();
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+        }
     }
 
     private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
