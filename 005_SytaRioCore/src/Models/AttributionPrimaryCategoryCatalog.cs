@@ -144,12 +144,12 @@ public static class AttributionPrimaryCategoryCatalog
             return direct.Code;
         }
 
-        // The first option in list order wins when the input contains a canonical name or a code
-        // anywhere inside it.
+        // The first option in list order wins when the input contains a canonical name anywhere
+        // inside it, or a code as a whole word.
         foreach (var option in CategoryOptions)
         {
             if (canonicalInput.Contains(Canonicalize(option.DisplayName), StringComparison.OrdinalIgnoreCase) ||
-                canonicalInput.Contains(option.Code, StringComparison.OrdinalIgnoreCase))
+                canonicalInput.Split(' ').Contains(option.Code, StringComparer.OrdinalIgnoreCase))
             {
                 return option.Code;
             }
