@@ -86,7 +86,7 @@ public sealed record BatchVerificationReport
                 return VerificationOutcome.Inconsistent;
             }
 
-            return Ran && Unproven.Count == 0
+            return Ran && Unproven.Count == 0 && RequiredChecksNotRun == 0
                 ? VerificationOutcome.Verified
                 : VerificationOutcome.Incomplete;
         }
