@@ -289,10 +289,12 @@ public static class MetadataOperationPlan {
                 ?? string.Join(", ", updates.Select(update => update.Field.Section).Distinct(StringComparer.Ordinal)),
             FieldKey = singleUpdate?.Field.TagKey
                 ?? string.Join(", ", updates.Select(update => update.Field.TagKey)),
-            OldValue = singleUpdate?.Field.Value
-                ?? SerializeFieldValueMap(updates, update => update.Field.Value),
-            NewValue = singleUpdate?.NewValue
-                ?? SerializeFieldValueMap(updates, update => update.NewValue),
+            OldValue = singleUpdate is not null
+                ? singleUpdate.Field.Value
+                : SerializeFieldValueMap(updates, update => update.Field.Value),
+            NewValue = singleUpdate is not null
+                ? singleUpdate.NewValue
+                : SerializeFieldValueMap(updates, update => update.NewValue),
             NewValueSha256 = DigestPlannedValues(updates)
         };
     }
