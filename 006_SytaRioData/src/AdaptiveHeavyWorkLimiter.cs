@@ -14,12 +14,18 @@ public sealed class AdaptiveHeavyWorkLimiter : IDisposable
         // Tickets keep each bucket first-come, first-served: TryAcquire admits only the ticket
         // equal to the bucket's next serving number, so later callers wait behind earlier ones.
         var ticket = ReserveTicket(bucket);
-        while (true) {
-            ct.ThrowIfCancellationRequested();
-            if (TryAcquire(bucket, ticket)) return new Releaser(this, bucket);
-            // Waiters poll rather than being signalled, so a freed slot or a raised target is seen
-            // within about 50 ms.
-            await Task.Delay(50, ct);
+        try {
+            while (true) {
+                ct.ThrowIfCancellationRequested();
+                if (TryAcquire(bucket, ticket)) return new Releaser(this, bucket);
+                // Waiters poll rather than being signalled, so a freed slot or a raised target is seen
+                // within about 50 ms.
+                await Task.Delay(50, ct);
+            }
+        }
+        catch {
+            AbandonTicket(bucket, ticket);
+            throw;
         }
     }
 
@@ -74,6 +80,8 @@ public sealed class AdaptiveHeavyWorkLimiter : IDisposable
     private long _nextIssuedNonRawTicket;
     private long _nextServingRawTicket;
     private long _nextServingNonRawTicket;
+    private readonly HashSet<long> _abandonedRawTickets = new();
+    private readonly HashSet<long> _abandonedNonRawTickets = new();
 
     public AdaptiveHeavyWorkLimiter(
         string folderPath,
@@ -114,10 +122,21 @@ public sealed class AdaptiveHeavyWorkLimiter : IDisposable
         }
     }
 
+    private void AbandonTicket(HeavyWorkBucket bucket, long ticket)
+    {
+        lock (_sync)
+        {
+            if (bucket == HeavyWorkBucket.Raw) _abandonedRawTickets.Add(ticket);
+            else if (bucket == HeavyWorkBucket.NonRaw) _abandonedNonRawTickets.Add(ticket);
+        }
+    }
+
     private bool TryAcquire(HeavyWorkBucket bucket, long ticket)
     {
         lock (_sync)
         {
+            while (_abandonedRawTickets.Remove(_nextServingRawTicket)) _nextServingRawTicket++;
+            while (_abandonedNonRawTickets.Remove(_nextServingNonRawTicket)) _nextServingNonRawTicket++;
             var (rawLimit, nonRawLimit) = GetSlotTargets_NoLock();
             switch (bucket)
             {
