@@ -645,24 +645,25 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         // steps.
         await BackfillCustomRankAsync(_connection, ct).ConfigureAwait(false);
 
-        // Path separators are normalized to forward slashes first, so that a file stored once with
-        // backslashes and once with slashes collapses to one path before duplicates are removed.
+        // Duplicates are grouped by the path with separators normalized to forward slashes, so
+        // that a file stored once with backslashes and once with slashes collapses to one path;
+        // the surviving rows are then normalized.
         // For each relative_path only the row with the highest rowid survives: if "a\b.jpg" and
-        // "a/b.jpg" both exist, after the REPLACE both read "a/b.jpg" and the later-inserted row
+        // "a/b.jpg" both exist, with the REPLACE both read "a/b.jpg" and the later-inserted row
         // is kept. The unique index is created last because creating it while duplicates remain
         // would fail the whole statement.
         using var dedupeCmd = _connection.CreateCommand();
         dedupeCmd.CommandText =
-            "UPDATE files\n" +
-            "SET relative_path = REPLACE(relative_path, '\\\\', '/')\n" +
-            "WHERE relative_path IS NOT NULL;\n\n" +
             "DELETE FROM files\n" +
             "WHERE rowid NOT IN (\n" +
             "    SELECT MAX(rowid)\n" +
             "    FROM files\n" +
             "    WHERE relative_path IS NOT NULL\n" +
-            "    GROUP BY relative_path\n" +
+            "    GROUP BY REPLACE(relative_path, '\\', '/')\n" +
             ");\n" +
+            "UPDATE files\n" +
+            "SET relative_path = REPLACE(relative_path, '\\', '/')\n" +
+            "WHERE relative_path IS NOT NULL;\n\n" +
             "CREATE UNIQUE INDEX IF NOT EXISTS idx_files_relative_path_unique ON files(relative_path);";
         await dedupeCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
 
