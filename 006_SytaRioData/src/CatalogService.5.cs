@@ -31,6 +31,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         "app_metadata_json as AppMetadataJson,\n" +
         "ai_metadata as AiMetadataJson,\n" +
         "metadata_hash as MetadataHash,\n" +
+        "metadata_draft as MetadataDraft,\n" +
         "custom_rank as CustomOrder\n" +
         "FROM files\n" +
         "ORDER BY CASE WHEN custom_rank IS NULL THEN 1 ELSE 0 END, custom_rank, relative_path\n" +
