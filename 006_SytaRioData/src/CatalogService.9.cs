@@ -353,7 +353,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                 // This only fills rows whose custom_rank is NULL and whose custom_order is set. A
                 // neighbour with neither value stays NULL after the re-read and is passed to
                 // FractionalRank as an open bound.
-                await BackfillCustomRankAsync(connection, writeCt);
+                await BackfillCustomRankAsync(connection, transaction, writeCt);
                 previousRank = await ReadRankAsync(connection, transaction, previousFileId);
                 nextRank = await ReadRankAsync(connection, transaction, nextFileId);
             }
@@ -400,6 +400,31 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         }
 
         await transaction.CommitAsync(ct).ConfigureAwait(false);
+    }
+
+    private static async Task BackfillCustomRankAsync(SqliteConnection connection, DbTransaction transaction, CancellationToken ct)
+    {
+        // Same backfill as above, run inside the caller's transaction.
+        var legacyIds = (await connection.QueryAsync<string>(
+            new CommandDefinition(
+                "SELECT file_id FROM files WHERE custom_rank IS NULL AND custom_order IS NOT NULL ORDER BY custom_order",
+                transaction: transaction,
+                cancellationToken: ct)).ConfigureAwait(false)).ToList();
+        if (legacyIds.Count == 0)
+        {
+            return;
+        }
+
+        var ranks = FractionalRank.Between(null, null, legacyIds.Count);
+        for (var index = 0; index < legacyIds.Count; index++)
+        {
+            await connection.ExecuteAsync(
+                new CommandDefinition(
+                    "UPDATE files SET custom_rank = @Rank WHERE file_id = @FileId",
+                    new { Rank = ranks[index], FileId = legacyIds[index] },
+                    transaction,
+                    cancellationToken: ct)).ConfigureAwait(false);
+        }
     }
 
     public Task<FileMetadataDocument> GetFileMetadataAsync(string filePath, CancellationToken ct = default) =>
