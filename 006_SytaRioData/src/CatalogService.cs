@@ -277,21 +277,23 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                 // All catalog writes for one database go through the coordinator, so the scanner
                 // gets its own write connection instead of the shared read connection in
                 // _connection.
-                result = await SqliteWriteCoordinator.RunSerializedAsync<FileScanResult>(Current.DatabasePath, async writeCt =>
+                var scanFolderPath = Current.FolderPath;
+                var scanDatabasePath = Current.DatabasePath;
+                result = await SqliteWriteCoordinator.RunSerializedAsync<FileScanResult>(scanDatabasePath, async writeCt =>
                 {
-                    await using var writeConnection = await SqliteWriteCoordinator.OpenConfiguredConnectionAsync(Current.DatabasePath, writeCt);
+                    await using var writeConnection = await SqliteWriteCoordinator.OpenConfiguredConnectionAsync(scanDatabasePath, writeCt);
                     var scanner = new FileScanner(
                         writeConnection,
                         _thumbnailService,
                         _fileMetadataService,
                         _visualFingerprintService,
                         _loggerFactory.CreateLogger<FileScanner>(),
-                        (phase, processed, total) => OnScanProgress(Current.FolderPath, phase, processed, total),
-                        (file, thumbnailPath, metadataReady) => OnFileIndexed(Current.FolderPath, file, thumbnailPath, metadataReady),
+                        (phase, processed, total) => OnScanProgress(scanFolderPath, phase, processed, total),
+                        (file, thumbnailPath, metadataReady) => OnFileIndexed(scanFolderPath, file, thumbnailPath, metadataReady),
                         IsScanStopRequested,
                         rawMetadataQueue,
                         null);
-                    return await scanner.ScanAndUpsertAsync(Current.FolderPath, writeCt);
+                    return await scanner.ScanAndUpsertAsync(scanFolderPath, writeCt);
                 }, ct);
             }
             catch (OperationCanceledException)
