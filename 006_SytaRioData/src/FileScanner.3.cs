@@ -129,7 +129,7 @@ internal sealed partial class FileScanner
 
             // The key must be produced in the same form as the keys in FilesByRelativePath.
             // Otherwise every file would look new.
-            string relativePath = NormalizeFilePath(physicalPath);
+            string relativePath = NormalizeRelativePath(physicalPath);
 
             // Generated thumbnails inside the library folder are skipped, so they are never
             // catalogued as photos.
