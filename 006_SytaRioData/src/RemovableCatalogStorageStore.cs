@@ -439,6 +439,12 @@ ORDER BY c.retirement_state DESC,v.last_seen_utc
         // folder while it was being checked are still listed; anything unexpected aborts the
         // retirement.
         CacheContents? contents=InspectCache(quarantine,cache,ct);if(contents==null)throw new IOException("The quarantined cache changed.");
+        if(!await IsDisposableDatabaseAsync(contents.DatabasePath,ct).ConfigureAwait(false))
+        {
+          if(!AttributesIfPresent(directory).HasValue)Directory.Move(quarantine,directory);
+          await invalidateProjectionAsync(catalogId,ct).ConfigureAwait(false);
+          return false;
+        }
         ct.ThrowIfCancellationRequested();
         using SqliteTransaction transaction=connection.BeginTransaction();
         // The registry is read again inside the transaction after the move, because a catalog row
@@ -458,9 +464,10 @@ ORDER BY c.retirement_state DESC,v.last_seen_utc
         // (2), which RemoveOwnershipAsync requires before it deletes.
         if(references.Count==1&&!await SetRetirementStateAsync(connection,cache,RegistryRetired,transaction,ct).ConfigureAwait(false))
           throw new IOException("The removable cache reference disappeared during retirement.");
-        // With no registry row the ownership row is deleted, but only while it still carries state
-        // 2 and the same token, so a concurrent re-registration stops the retirement.
-        if(references.Count==0&&!await RemoveOwnershipAsync(connection,cache,ct).ConfigureAwait(false))
+        // With no registry row the ownership row is marked state 2 and deleted, but only while it
+        // still carries the same token, so a concurrent re-registration stops the retirement.
+        if(references.Count==0&&(!await SetRetirementStateAsync(connection,cache,RegistryRetired,transaction,ct).ConfigureAwait(false)
+           ||!await RemoveOwnershipAsync(connection,cache,transaction,ct).ConfigureAwait(false)))
           throw new IOException("The removable cache ownership changed during retirement.");
         // The database change is committed before any file is deleted, so a failed delete leaves a
         // quarantine the registry no longer points at rather than a registry row pointing at
@@ -491,10 +498,10 @@ UPDATE removable_catalog_caches SET retirement_state=@State
 WHERE database_path=@DatabasePath AND owner_token=@OwnerToken
 """,new{State=state,cache.DatabasePath,cache.OwnerToken},transaction,cancellationToken:ct)).ConfigureAwait(false)==1;
   private static async Task<bool> RemoveOwnershipAsync(SqliteConnection connection,OwnedCache cache,
-    CancellationToken ct)
+    SqliteTransaction? transaction,CancellationToken ct)
     =>await Dapper.SqlMapper.ExecuteAsync(connection,new CommandDefinition("""
 DELETE FROM removable_catalog_caches WHERE database_path=@DatabasePath AND owner_token=@OwnerToken AND retirement_state=2
-""",cache,cancellationToken:ct)).ConfigureAwait(false)==1;
+""",cache,transaction,cancellationToken:ct)).ConfigureAwait(false)==1;
   private async Task RestoreMountedCacheAsync(SqliteConnection connection,OwnedCache cache,CancellationToken ct)
   {
     if(!TryGetCacheDirectory(cache.DatabasePath,out string directory)
