@@ -72,6 +72,7 @@ public sealed class AstroSessionRepository
                 var sessionId = storedIdsByKey.TryGetValue(day.SessionKey, out var storedId)
                     ? storedId
                     : day.SessionId.ToString();
+                storedIdsByKey[day.SessionKey] = sessionId;
                 // Upsert on session_key, not session_id. A stored session keeps the id it first
                 // got, so frames and any UI references held by that id stay valid across
                 // regroupings. Only a key seen for the first time takes the incoming
