@@ -3,6 +3,7 @@ using SytaRio.Core.Enums;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using System.Data;
+using System.Globalization;
 
 namespace SytaRio.Data.Repositories;
 
@@ -80,9 +81,9 @@ public sealed class FileRepository : IFileRepository
             }
             else
             {
-                // Without subfolders the path must equal FolderPath exactly.
-                sql += " AND RelativePath = @FolderPath";
-                p.Add("FolderPath", query.FolderPath);
+                // Without subfolders only files directly inside FolderPath match.
+                sql += " AND substr(RelativePath, 1, length(@FolderPath)) = @FolderPath AND instr(substr(RelativePath, length(@FolderPath) + 1), '/') = 0";
+                p.Add("FolderPath", query.FolderPath.EndsWith('/') ? query.FolderPath : query.FolderPath + "/");
             }
         }
 
@@ -206,8 +207,8 @@ WHERE Id = @Id",
         {
             await using var conn = await OpenConnectionAsync(dbPath, writeCt);
             await conn.ExecuteAsync(
-                "DELETE FROM Files WHERE CatalogId = @CatalogId AND RelativePath LIKE @Pattern",
-                new { CatalogId = catalogId.ToString(), Pattern = relativePath + "%" });
+                "DELETE FROM Files WHERE CatalogId = @CatalogId AND substr(RelativePath, 1, length(@Prefix)) = @Prefix COLLATE NOCASE",
+                new { CatalogId = catalogId.ToString(), Prefix = string.IsNullOrEmpty(relativePath) || relativePath.EndsWith('/') ? relativePath ?? "" : relativePath + "/" });
         }, ct);
     }
 
@@ -249,14 +250,14 @@ WHERE Id = @Id",
         RelativePath = dto.RelativePath,
         FullPath = dto.FullPath,
         FileSizeBytes = dto.FileSizeBytes,
-        CreatedAt = DateTime.Parse(dto.CreatedAt),
-        ModifiedAt = DateTime.Parse(dto.ModifiedAt),
+        CreatedAt = DateTime.Parse(dto.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+        ModifiedAt = DateTime.Parse(dto.ModifiedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
         FileType = (ImageFileType)dto.FileType,
         Width = dto.Width,
         Height = dto.Height,
         Crc32 = dto.Crc32,
-        DateTaken = !string.IsNullOrEmpty(dto.DateTaken) ? DateTime.Parse(dto.DateTaken) : null,
-        IndexedAt = DateTime.Parse(dto.IndexedAt),
+        DateTaken = !string.IsNullOrEmpty(dto.DateTaken) ? DateTime.Parse(dto.DateTaken, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) : null,
+        IndexedAt = DateTime.Parse(dto.IndexedAt, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
         ThumbnailPath = dto.ThumbnailPath,
         ParentFolderId = !string.IsNullOrEmpty(dto.ParentFolderId) ? Guid.Parse(dto.ParentFolderId) : null
     };
