@@ -454,17 +454,16 @@ WHERE source_id = @SourceId
 """, new
                     {
                         SourceId = sourceId.ToString(),
-                        SourceAssetKeys = normalizedAssets.Select(asset => asset.SourceAssetKey).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
-                    }, cancellationToken: writeCt))).ToDictionary(row => row.SourceAssetKey, row => row, StringComparer.OrdinalIgnoreCase);
+                        SourceAssetKeys = normalizedAssets.Select(asset => asset.SourceAssetKey).Distinct(StringComparer.Ordinal).ToArray()
+                    }, cancellationToken: writeCt))).ToDictionary(row => row.SourceAssetKey, row => row, StringComparer.Ordinal);
 
                 var rows = new List<PortfolioMirrorAssetWriteRow>(normalizedAssets.Count);
                 foreach (var asset in normalizedAssets)
                 {
-                    // Matching is ordinal and case-insensitive here, but the UNIQUE(source_id,
-                    // source_asset_key) constraint uses SQLite's default binary comparison. A key
-                    // that differs from a stored one only by letter case therefore reuses the
-                    // stored row id and first-seen values, yet the conflict clause does not match
-                    // it.
+                    // Matching is ordinal and case-sensitive here, like the UNIQUE(source_id,
+                    // source_asset_key) constraint, which uses SQLite's default binary comparison.
+                    // A key that differs from a stored one only by letter case is therefore
+                    // written as a new asset with its own row id and first-seen values.
                     if (existingRows.TryGetValue(asset.SourceAssetKey, out var existing))
                     {
                         // For a known key, the stored row id, first-seen run, first-seen time and
@@ -728,7 +727,7 @@ LIMIT @Limit OFFSET @Offset
             // AssumeUniversal treats a value with no offset as UTC, and the final ToUniversalTime
             // makes the returned Kind Utc in every case. An unparsable string throws
             // FormatException.
-            return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.RoundtripKind).ToUniversalTime();
+            return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).ToUniversalTime();
         }
 
         private static DateTime? ParseUtcNullable(string? value)
