@@ -186,6 +186,7 @@ public sealed class ReleaseDocumentRepository
         await SqliteWriteCoordinator.RunSerializedAsync(_databasePath, async writeCt =>
         {
             await using var connection = await SqliteWriteCoordinator.OpenConfiguredConnectionAsync(_databasePath, writeCt);
+            using var transaction = connection.BeginTransaction();
 
             await connection.ExecuteAsync(
                 """
@@ -236,7 +237,7 @@ public sealed class ReleaseDocumentRepository
                     document.UpdatedBy,
                     IsDeleted = document.IsDeleted ? 1 : 0,
                     DeletedUtc = document.DeletedUtc?.ToString("O")
-                });
+                }, transaction);
 
             // When consentMetadata is null, only the document row is written.
             if (consentMetadata is not null)
@@ -273,8 +274,10 @@ public sealed class ReleaseDocumentRepository
                         consentMetadata.Notes,
                         CreatedUtc = consentMetadata.CreatedUtc.ToString("O"),
                         UpdatedUtc = consentMetadata.UpdatedUtc.ToString("O")
-                    });
+                    }, transaction);
             }
+
+            transaction.Commit();
         }, ct);
     }
 
