@@ -84,8 +84,8 @@ public sealed class AiKeywordGenerator : IAiKeywordGenerator
                 bestCandidates = candidates;
             }
 
-            // Retry only while below the target and attempts remain; the last attempt returns its
-            // own list whatever its size.
+            // Retry only while below the target and attempts remain; when the last attempt is still
+            // below the target, the largest list from any attempt is returned.
             var needsRetry = candidates.Count < effectiveTargetCount && attempt < maxAttempts;
             _logger.LogInformation(
                 "AI keyword generation attempt {Attempt}/{MaxAttempts} completed for {ImagePath}. TargetCount={TargetCount} RequestedCandidates={RequestedCandidates} ReturnedCandidates={ReturnedCandidates} NeedsRetry={NeedsRetry}",
@@ -99,7 +99,12 @@ public sealed class AiKeywordGenerator : IAiKeywordGenerator
 
             if (!needsRetry)
             {
-                return candidates;
+                if (candidates.Count >= effectiveTargetCount)
+                {
+                    return candidates;
+                }
+
+                break;
             }
 
             _logger.LogWarning(
