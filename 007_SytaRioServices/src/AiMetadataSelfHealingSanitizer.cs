@@ -236,9 +236,10 @@ internal static class AiMetadataSelfHealingSanitizer
         var currentDescription = PreferField(draft?.Description, labeledFields, "description");
         var currentKeywords = draft?.Keywords?.ToList()
             ?? AttributionMetadataDraft.ParseKeywordText(GetFieldValue(labeledFields, "keywords")).ToList();
-        var currentPrimaryCategory = draft?.PrimaryCategory
-            ?? GetFieldValue(labeledFields, "primarycategorycode")
-            ?? GetFieldValue(labeledFields, "primarycategory");
+        var currentPrimaryCategory = FirstNonEmpty(
+            draft?.PrimaryCategory,
+            GetFieldValue(labeledFields, "primarycategorycode"),
+            GetFieldValue(labeledFields, "primarycategory"));
         var currentCategories = MergeCategories(
             draft?.SupplementalCategories,
             AttributionMetadataDraft.ParseCategoryText(GetFieldValue(labeledFields, "categories")),
