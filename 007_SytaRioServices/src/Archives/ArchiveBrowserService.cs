@@ -117,7 +117,7 @@ public sealed class ArchiveBrowserService(
         // up the same cache key.
         var full = Path.GetFullPath(path);
         var isTar = !full.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
-            && !full.EndsWith(".tar", StringComparison.OrdinalIgnoreCase);
+            || full.EndsWith(".tar", StringComparison.OrdinalIgnoreCase);
         var version = GetVersion(full, archiveLength, modifiedUtcTicks);
         return new ArchiveBrowserSession(
             new(full, archiveLength, modifiedUtcTicks, isTar, entries.ToArray()),
