@@ -148,7 +148,8 @@ public sealed class AstroCatalogAnalysisService : IAstroCatalogAnalysisService
                 .ConfigureAwait(false);
 
             // With nothing newly measured the baseline is still built, but no rows follow from it.
-            var baseline = BuildBaseline(measured.Values.Select(v => v.Metrics).ToList(), stored);
+            var baseline = BuildBaseline(measured.Values.Select(v => v.Metrics).ToList(),
+                stored.Where(a => !measured.ContainsKey(a.RelativePath)).ToList());
 
             var results = new List<AstroFrameAnalysis>(measured.Count);
             foreach (var (path, (metrics, defects)) in measured)
