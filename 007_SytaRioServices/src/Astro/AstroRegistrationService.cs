@@ -226,7 +226,14 @@ public sealed class AstroRegistrationService : IAstroRegistrationService
             // Runs before the upsert so that the rewritten failure reasons of a second-field group
             // are the ones stored. It only sees rows built in this run; earlier failures are not
             // in "done", so they are retried and appear here too.
-            secondField += DescribeSecondField(folder, rows, ct);
+            try
+            {
+                secondField += DescribeSecondField(folder, rows, ct);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                cancelled = true;
+            }
 
             if (rows.Count > 0)
             {
