@@ -15,6 +15,7 @@ public sealed class AstroScratchStore : IDisposable
     private readonly IAstroFileReader _reader;
     private readonly ILogger _logger;
     private readonly string _directory;
+    private readonly bool _ownsDirectory;
     /// <summary>
     /// Keys are matched ignoring case, so two keys differing only in case share one scratch file
     /// and one entry.
@@ -34,7 +35,8 @@ public sealed class AstroScratchStore : IDisposable
         _reader = reader;
         _logger = logger;
         // Without a directory each store gets its own folder named from a fresh GUID, so two
-        // stacks never share scratch files.
+        // stacks never share scratch files. Only a folder the store creates is deleted at dispose.
+        _ownsDirectory = directory is null || !Directory.Exists(directory);
         _directory = directory
             ?? Path.Combine(Path.GetTempPath(), "sytario-astro-stack-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(_directory);
@@ -99,9 +101,9 @@ public sealed class AstroScratchStore : IDisposable
                 return null;
             }
 
-            // SafeName can map two keys to one file name, after which the later frame overwrites
-            // the earlier one.
-            var file = Path.Combine(_directory, SafeName(key) + ".f32");
+            // SafeName can map two keys to one name, so the entry count is appended to keep each
+            // frame's file distinct.
+            var file = Path.Combine(_directory, SafeName(key) + "-" + _frames.Count + ".f32");
             // With three or more channels the primary is channel 1, otherwise channel 0.
             var primary = channels >= 3 ? 1 : 0;
             TrailSurvey trails = null;
@@ -263,7 +265,7 @@ public sealed class AstroScratchStore : IDisposable
 
         try
         {
-            if (Directory.Exists(_directory))
+            if (_ownsDirectory && Directory.Exists(_directory))
             {
                 Directory.Delete(_directory, recursive: true);
             }
