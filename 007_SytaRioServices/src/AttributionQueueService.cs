@@ -126,7 +126,7 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
             }
 
             _workerCts = new CancellationTokenSource();
-            _workerTask = Task.Run(() => WorkerLoopAsync(_workerCts.Token));
+            _workerTask = Task.Run(() => RunWorkerLoopAsync(_workerCts.Token));
             _workerTask.Observe(_logger, "AI attribution queue worker loop");
             _isStarted = true;
         }
@@ -486,6 +486,31 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
         return CancelJobAsync(jobId, ct);
     }
 
+    private async Task RunWorkerLoopAsync(CancellationToken ct)
+    {
+        // An unexpected exception restarts the loop after the usual poll interval; startup
+        // recovery then returns interrupted items to the queue.
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                await WorkerLoopAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                _logger.LogError(ex, "AI attribution queue worker loop failed and will restart.");
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(2), ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+            }
+        }
+    }
+
     private async Task WorkerLoopAsync(CancellationToken ct)
     {
         try
@@ -739,17 +764,24 @@ public sealed class AttributionQueueService : IAttributionQueueService, IAiJobQu
                         .ConfigureAwait(false) ?? claim.Item;
                     _logger.LogWarning(ex, "AI attribution processing failed for {FilePath}", claim.Item.FilePath);
 
-                    await SaveFailureToCatalogAsync(
-                            latestItem,
-                            claim.Job.Settings.Prompt,
-                            ex.Message,
-                            generatedResult: null,
-                            CancellationToken.None)
-                        .ConfigureAwait(false);
+                    try
+                    {
+                        await SaveFailureToCatalogAsync(
+                                latestItem,
+                                claim.Job.Settings.Prompt,
+                                ex.Message,
+                                generatedResult: null,
+                                CancellationToken.None)
+                            .ConfigureAwait(false);
+                    }
+                    catch (Exception catalogException)
+                    {
+                        _logger.LogWarning(catalogException, "Could not store the failure in the catalog for {FilePath}.", latestItem.FilePath);
+                    }
 
                     // With AutoRequeueFailedItems the item moves to the tail of its job instead of
                     // being marked Failed, so the rest of the job runs before it is tried again.
-                    // In both cases the catalog already holds the error from the call above.
+                    // In both cases the catalog holds the error from the call above, unless that write failed.
                     if (claim.Job.Settings.Execution.AutoRequeueFailedItems)
                     {
                         _logger.LogInformation(
