@@ -1074,9 +1074,8 @@ WHERE item_id = @ItemId
                     .ConfigureAwait(false);
 
                 var now = DateTime.UtcNow.ToString("O");
-                // Only open items are cancelled. Completed, Applied, Failed and PausedDueToBalance
-                // items keep their status, so the recompute leaves the job PausedDueToBalance
-                // while any paused item remains.
+                // Only open items, paused ones included, are cancelled. Completed, Applied and
+                // Failed items keep their status.
                 await connection.ExecuteAsync(
                         new CommandDefinition(
                             """
@@ -1086,7 +1085,7 @@ SET status = @CancelledStatus,
     completed_at_utc = @CompletedAtUtc,
     requires_review = 0
 WHERE job_id = @JobId
-  AND status IN ('Pending', 'Approved', 'NeedsReview', 'Processing')
+  AND status IN ('Pending', 'Approved', 'NeedsReview', 'Processing', 'PausedDueToBalance')
 """,
                             new
                             {
@@ -1492,8 +1491,8 @@ WHERE item_id = @ItemId
                              .DistinctBy(item => item.SourceFilePath, StringComparer.OrdinalIgnoreCase))
                 {
                     // The SQL equality on file_path uses SQLite's default case-sensitive
-                    // comparison. Completed, Applied and PausedDueToBalance items keep their old
-                    // paths. One source path can update several items across jobs, and all of them
+                    // comparison. Completed and Applied items keep their old paths. One source
+                    // path can update several items across jobs, and all of them
                     // are counted.
                     affected += await connection.ExecuteAsync(
                             new CommandDefinition(
@@ -1505,7 +1504,7 @@ SET file_path = @TargetFilePath,
     relative_path = @TargetRelativePath,
     updated_at_utc = @UpdatedAtUtc
 WHERE file_path = @SourceFilePath
-  AND status IN (@PendingStatus, @ProcessingStatus, @FailedStatus, @NeedsReviewStatus, @ApprovedStatus, @CancelledStatus)
+  AND status IN (@PendingStatus, @ProcessingStatus, @FailedStatus, @NeedsReviewStatus, @ApprovedStatus, @CancelledStatus, @PausedStatus)
 """,
                                 new
                                 {
@@ -1521,6 +1520,7 @@ WHERE file_path = @SourceFilePath
                                     NeedsReviewStatus = ToStatusValue(AttributionItemStatus.NeedsReview),
                                     ApprovedStatus = ToStatusValue(AttributionItemStatus.Approved),
                                     CancelledStatus = ToStatusValue(AttributionItemStatus.Cancelled),
+                                    PausedStatus = ToStatusValue(AttributionItemStatus.PausedDueToBalance),
                                 },
                                 cancellationToken: writeCt))
                         .ConfigureAwait(false);
