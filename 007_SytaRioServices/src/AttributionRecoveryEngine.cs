@@ -508,7 +508,7 @@ public sealed class AttributionRecoveryEngine
         string trimmed = value.Trim();
         // An odd number of quote or backtick characters suggests a string value cut off mid-quote.
         // For example, 3 double quotes count as truncated.
-        if (trimmed.Count(ch => ch is '"' or '\'' or '`') % 2 != 0)
+        if (trimmed.Count(ch => ch is '"' or '`') % 2 != 0)
         {
             return true;
         }
