@@ -38,7 +38,6 @@ internal sealed class CancellationWorkflowService : ICancellationWorkflowService
             if (_registrations.TryGetValue(operationId, out var existing))
             {
                 replacedRegistration = existing.TokenRegistration;
-                existing.TokenRegistration.Dispose();
             }
 
             _registrations[operationId] = new CancellationRegistration(
