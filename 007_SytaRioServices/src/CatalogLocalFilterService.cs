@@ -229,9 +229,9 @@ public sealed class CatalogLocalFilterService : ICatalogLocalFilterService
     {
         if (!string.IsNullOrWhiteSpace(query.FileType))
         {
-            sql.AppendLine("AND i.file_type = @FileType");
-            // The comparison is exact. After lower-casing, it matches only rows whose stored file
-            // type is lower case.
+            sql.AppendLine("AND i.file_type = @FileType COLLATE NOCASE");
+            // The comparison ignores case, so a lower-cased value still matches stored file types
+            // in any case.
             parameters.Add("FileType", query.FileType.Trim().ToLowerInvariant());
         }
 
@@ -262,7 +262,7 @@ public sealed class CatalogLocalFilterService : ICatalogLocalFilterService
         if (!string.IsNullOrWhiteSpace(query.SubmissionReadiness))
         {
             sql.AppendLine("AND i.submission_readiness = @SubmissionReadiness");
-            // Like file type, readiness is lower-cased before an exact match.
+            // Readiness is lower-cased before an exact match.
             parameters.Add("SubmissionReadiness", query.SubmissionReadiness.Trim().ToLowerInvariant());
         }
 
