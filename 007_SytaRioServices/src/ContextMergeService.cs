@@ -129,8 +129,11 @@ public sealed class ContextMergeService : IContextMergeService
         if (fullText.Length <= phrase.Length)
             return false;
 
-        // This is plain substring matching, so "art" also matches inside "party".
-        return fullText.Contains(phrase, StringComparison.OrdinalIgnoreCase);
+        // The phrase must sit on word boundaries, so "art" does not match inside "party".
+        return Regex.IsMatch(
+            fullText,
+            $@"(?<!\w){Regex.Escape(phrase)}(?!\w)",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     private static bool ContainsWholeToken(string fullText, string token)
