@@ -89,7 +89,9 @@ internal static class ExclusivePublication
         {
             File.Move(sourcePath, targetPath);
         }
-        catch (IOException ex) when (OperatingSystem.IsWindows() && IsNameAlreadyTaken(ex))
+        catch (IOException ex) when (OperatingSystem.IsWindows()
+                                         ? IsNameAlreadyTaken(ex)
+                                         : ex is not FileNotFoundException && File.Exists(targetPath))
         {
             throw new NameAlreadyTakenException(targetPath, ex);
         }
