@@ -19,11 +19,11 @@ public sealed class ExifContextService : IExifContextService
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// Matches a whole "num/den" such as "1/250"; a sign or trailing text makes it fail and the
-    /// caller falls back to the first number.
+    /// Matches a whole "num/den" such as "1/250", optionally followed by a unit word such as "sec";
+    /// a sign or other trailing text makes it fail and the caller falls back to the first number.
     /// </summary>
     private static readonly Regex FractionRegex =
-        new(@"^(?<num>\d+(?:[\.,]\d+)?)\s*/\s*(?<den>\d+(?:[\.,]\d+)?)$",
+        new(@"^(?<num>\d+(?:[\.,]\d+)?)\s*/\s*(?<den>\d+(?:[\.,]\d+)?)(?:\s*\p{L}+\.?)?$",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
