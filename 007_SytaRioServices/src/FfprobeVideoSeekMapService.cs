@@ -52,12 +52,12 @@ public sealed class FfprobeVideoSeekMapService : IVideoSeekMapService
         var cacheKey = $"{fullPath}|{fileInfo.Length}|{fileInfo.LastWriteTimeUtc.Ticks}";
         var lazySeekMap = _cache.GetOrAdd(cacheKey, _ =>
             new Lazy<Task<VideoSeekMap?>>(
-                () => LoadSeekMapAsync(fullPath, ct),
+                () => LoadSeekMapAsync(fullPath, CancellationToken.None),
                 LazyThreadSafetyMode.ExecutionAndPublication));
 
         try
         {
-            return await lazySeekMap.Value.ConfigureAwait(false);
+            return await lazySeekMap.Value.WaitAsync(ct).ConfigureAwait(false);
         }
         catch
         {
