@@ -550,14 +550,17 @@ public sealed partial class FileMetadataService : IFileMetadataService
             return;
         }
 
-        // Keywords use their own splitter. Other fields split on ';', trim each entry, drop empty
-        // ones and remove exact duplicates, so "a; a;b" becomes "a" and "b".
+        // Keywords use their own splitter. Other list fields split on ';', trim each entry, drop
+        // empty ones and remove exact duplicates, so "a; a;b" becomes "a" and "b". Single-value
+        // fields keep the trimmed text as one entry.
         var values = definition.Key == "Keywords"
             ? SplitKeywordText(newValue).ToList()
-            : newValue
-                .Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
-                .Distinct(StringComparer.Ordinal)
-                .ToList();
+            : definition.Key is "SubjectReference" or "SupplementalCategories"
+                ? newValue
+                    .Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                    .Distinct(StringComparer.Ordinal)
+                    .ToList()
+                : new List<string> { newValue.Trim() };
 
         // Every tag of the definition is cleared before writing, so the new values replace the old
         // ones instead of adding to them.
