@@ -121,6 +121,9 @@ public sealed class FileNameContextService : IFileNameContextService
         if (CameraSequenceRegex.IsMatch(value))
             return false;
 
+        if (IgnoredTokens.Contains(value.Trim()))
+            return false;
+
         // The digit test is already implied by the letter test, so any letter makes the phrase
         // pass.
         return value.Any(char.IsLetter) && value.Any(c => !char.IsDigit(c));
