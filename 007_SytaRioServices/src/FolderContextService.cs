@@ -115,8 +115,8 @@ public sealed class FolderContextService : IFolderContextService
         var currentDirectory = new DirectoryInfo(directory);
 
         // The walk covers at most four levels, starting at the file's own folder. It stops early
-        // at a root, whose Name may be empty.
-        for (var depth = 0; depth < 4 && currentDirectory is not null && !string.IsNullOrWhiteSpace(currentDirectory.Name); depth++, currentDirectory = currentDirectory.Parent)
+        // at a root, which has no parent and whose Name is a drive or share rather than a folder.
+        for (var depth = 0; depth < 4 && currentDirectory is not null && currentDirectory.Parent is not null && !string.IsNullOrWhiteSpace(currentDirectory.Name); depth++, currentDirectory = currentDirectory.Parent)
         {
             foreach (var candidate in ExtractSegmentCandidates(currentDirectory.Name))
             {
