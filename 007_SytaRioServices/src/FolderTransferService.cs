@@ -419,9 +419,9 @@ public sealed class FolderTransferService : IFolderTransferService
         // once.
         for (var attempt = 0; attempt < DirectoryOperationMaxAttempts; attempt++)
         {
-            // A cancellation seen before an attempt returns without running it and without
-            // throwing. One seen during the delay throws from Task.Delay.
-            if (ct.IsCancellationRequested) return;
+            // A cancellation seen before an attempt throws without running it. One seen during
+            // the delay throws from Task.Delay.
+            ct.ThrowIfCancellationRequested();
 
             try
             {
