@@ -143,10 +143,10 @@ public sealed partial class IdleIndexerService : IIdleIndexerService, IDisposabl
         var done = catalog.IdleIndexerLastResult == "Completed"
             && catalog.IdleIndexerLastSuccessUtc.HasValue;
 
-        // Either signal alone is enough to count as incomplete, so an old LastIncompleteUtc keeps
-        // a later "Completed" result from reaching the rebuild below.
+        // An "Incomplete" result counts as incomplete. A recorded LastIncompleteUtc counts only when
+        // the scan is not completed, so a later "Completed" result still reaches the rebuild below.
         var incomplete = catalog.IdleIndexerLastResult == "Incomplete"
-            || catalog.IdleIndexerLastIncompleteUtc.HasValue;
+            || (catalog.IdleIndexerLastIncompleteUtc.HasValue && !done);
 
         if (incomplete)
         {
