@@ -134,7 +134,7 @@ public sealed class ImageStockService : IImageStockService
             }
             else
             {
-                results[path] = new ImageStockPanelState
+                results[normalizedFullPath] = new ImageStockPanelState
                 {
                     FilePath = path,
                     HasIndexedCatalogEntry = false,
@@ -147,7 +147,7 @@ public sealed class ImageStockService : IImageStockService
         // With nothing inside the catalog, the file, platform and state lookups are skipped
         // entirely.
         if (validPaths.Count == 0)
-            return filePaths.Select(p => results[p]).ToList();
+            return filePaths.Select(p => GetBatchResult(results, p)).ToList();
 
         var relativePaths = validPaths.Select(p => p.RelativePath).ToList();
         
@@ -220,8 +220,19 @@ public sealed class ImageStockService : IImageStockService
             }
         }
 
-        return filePaths.Select(p => results[p]).ToList();
+        return filePaths.Select(p => GetBatchResult(results, p)).ToList();
     }
+
+    private ImageStockPanelState GetBatchResult(Dictionary<string, ImageStockPanelState> results, string path) =>
+        string.IsNullOrWhiteSpace(path)
+            ? new ImageStockPanelState
+            {
+                FilePath = path,
+                HasIndexedCatalogEntry = false,
+                StatusText = L("ImageStockService_Status_NoImageSelected"),
+                SummaryText = L("ImageStockService_Summary_SelectSingleImage")
+            }
+            : results[Path.GetFullPath(path)];
 
     public async Task SetStockStatusAsync(string filePath, Guid stockPlatformId, string statusCode, CancellationToken ct = default)
     {
