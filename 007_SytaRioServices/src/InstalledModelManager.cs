@@ -119,8 +119,13 @@ internal sealed class InstalledModelManager
     private async Task SaveStateAsync(StateDocument state, CancellationToken ct)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_stateFilePath)!);
-        // File.Create truncates, so the stored state is exactly the document passed in.
-        await using var stream = File.Create(_stateFilePath);
-        await JsonSerializer.SerializeAsync(stream, state, cancellationToken: ct).ConfigureAwait(false);
+        // The document is written to a temporary file that then replaces the state file, so the
+        // stored state is exactly the document passed in.
+        var tempPath = _stateFilePath + ".tmp";
+        await using (var stream = File.Create(tempPath))
+        {
+            await JsonSerializer.SerializeAsync(stream, state, cancellationToken: ct).ConfigureAwait(false);
+        }
+        File.Move(tempPath, _stateFilePath, true);
     }
 }
