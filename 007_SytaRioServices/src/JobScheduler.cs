@@ -170,17 +170,18 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
             }
 
             SemaphoreSlim? semaphore = GetSemaphoreForPriority(job.Priority);
+            var acquired = false;
 
             try
             {
                 if (semaphore is not null)
                 {
-                    var acquired = false;
                     try
                     {
-                        // If the kind's slots stay full for 5 seconds the job is dropped, not
-                        // requeued; the finally then releases a slot that was never taken.
-                        acquired = await semaphore.WaitAsync(5000).ConfigureAwait(false);
+                        // The job waits for a free slot of its kind until the scheduler is
+                        // cancelled; the finally releases only a slot that was taken.
+                        await semaphore.WaitAsync(_cts.Token).ConfigureAwait(false);
+                        acquired = true;
                     }
                     catch (OperationCanceledException)
                     {
@@ -221,7 +222,7 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
                     Interlocked.Decrement(ref _executingJobs);
                 }
 
-                if (semaphore is not null)
+                if (semaphore is not null && acquired)
                 {
                     try { semaphore.Release(); } catch { }
                 }
