@@ -526,7 +526,7 @@ public sealed class KeywordFallbackExpansionService : IKeywordFallbackExpansionS
             return token[..^3] + "f";
         }
 
-        if ((token.EndsWith("ses", StringComparison.OrdinalIgnoreCase) ||
+        if ((token.EndsWith("sses", StringComparison.OrdinalIgnoreCase) ||
              token.EndsWith("xes", StringComparison.OrdinalIgnoreCase) ||
              token.EndsWith("zes", StringComparison.OrdinalIgnoreCase) ||
              token.EndsWith("ches", StringComparison.OrdinalIgnoreCase) ||
