@@ -256,21 +256,18 @@ public sealed class KeywordSanitizer
             }
 
             var normalized = NormalizeDisplayKeyword(source);
-            if (string.IsNullOrWhiteSpace(normalized))
-            {
-                continue;
-            }
 
-            // In phrase mode the whole title or headline is offered first, then its words of at
-            // least three letters that are not stop words.
-            if (!singleWordOnly)
+            // In phrase mode the whole title or headline is offered first when it passes as a
+            // keyword, then its words of at least three letters that are not stop words.
+            if (!singleWordOnly && !string.IsNullOrWhiteSpace(normalized))
             {
                 yield return normalized;
             }
 
-            var words = normalized.Split(' ', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-            foreach (var word in words)
+            var words = source.Split((char[]?)null, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            foreach (var rawWord in words)
             {
+                var word = rawWord.Trim(TrimChars);
                 if (word.Length < 3 || StopWords.Contains(word))
                 {
                     continue;
