@@ -30,7 +30,7 @@ public sealed class LocalAiPlatformSupport : ILocalAiPlatformSupport
 
         // Other architectures keep their lowercased enum name, for example "x86", so the reason
         // message can show it.
-        Architecture = RuntimeInformation.OSArchitecture switch
+        Architecture = RuntimeInformation.ProcessArchitecture switch
         {
             System.Runtime.InteropServices.Architecture.X64 => "x64",
             System.Runtime.InteropServices.Architecture.Arm64 => "arm64",
