@@ -27,7 +27,8 @@ internal static class LocalAiRuntimeFamilyHelper
 
         // Any identifier containing "hip" anywhere, not only as a separate word, maps to Hip.
         if (normalized.Contains("hip", StringComparison.Ordinal) ||
-            normalized.Contains("radeon", StringComparison.Ordinal))
+            normalized.Contains("radeon", StringComparison.Ordinal) ||
+            normalized.Contains("rocm", StringComparison.Ordinal))
         {
             return LocalAiRuntimeFamily.Hip;
         }
