@@ -76,16 +76,26 @@ public sealed class LongOperationService : ILongOperationService
 
         // Progress<T> posts callbacks to the synchronization context captured here, so reports are
         // handled on the caller's context rather than the worker's.
+        var finishGate = new object();
+        var finished = false;
         var progress = new Progress<OperationProgressInfo>(info =>
         {
-            var normalized = NormalizeProgressInfo(operationId, request, title, info);
-            _progressReportingService.Report(normalized);
-            _workflowStateService.SetState(new WorkflowStateInfo
+            lock (finishGate)
             {
-                ScopeId = scopeId,
-                IsBusy = true,
-                BusyReason = string.IsNullOrWhiteSpace(normalized.CurrentStep) ? title : normalized.CurrentStep
-            });
+                if (finished)
+                {
+                    return;
+                }
+
+                var normalized = NormalizeProgressInfo(operationId, request, title, info);
+                _progressReportingService.Report(normalized);
+                _workflowStateService.SetState(new WorkflowStateInfo
+                {
+                    ScopeId = scopeId,
+                    IsBusy = true,
+                    BusyReason = string.IsNullOrWhiteSpace(normalized.CurrentStep) ? title : normalized.CurrentStep
+                });
+            }
         });
 
         try
@@ -96,8 +106,12 @@ public sealed class LongOperationService : ILongOperationService
         {
             // Runs on success, exception and cancellation alike, so progress and the busy state
             // never outlive the job.
-            _progressReportingService.Complete(operationId);
-            _workflowStateService.ClearState(scopeId);
+            lock (finishGate)
+            {
+                finished = true;
+                _progressReportingService.Complete(operationId);
+                _workflowStateService.ClearState(scopeId);
+            }
         }
     }
 
