@@ -64,8 +64,8 @@ public static class TiffMetadataPatcher
         // This plan holds IFD0's own sets and removes, and it also gathers the rewritten pointer
         // tags for the sub-directories.
         var exifPlan = new DirectoryPlan(
-            plan.Sets.GetValueOrDefault(Ifd0) ?? [],
-            plan.Removes.GetValueOrDefault(Ifd0) ?? []);
+            new List<TiffTagWrite>(plan.Sets.GetValueOrDefault(Ifd0) ?? []),
+            new HashSet<ushort>(plan.Removes.GetValueOrDefault(Ifd0) ?? []));
         // Sub-directories are laid out before IFD0 because IFD0's pointer entries need their new
         // offsets.
         foreach (var (directoryName, pointerTag) in PointerTags)
