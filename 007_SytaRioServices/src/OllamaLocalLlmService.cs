@@ -32,7 +32,7 @@ public sealed class OllamaLocalLlmService : ILocalLlmService
     {
         _navigationStateService = navigationStateService;
         _logger = logger;
-        _httpClient = new HttpClient();
+        _httpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
     }
 
     public async Task<string> GenerateAsync(string prompt, CancellationToken ct)
