@@ -196,7 +196,12 @@ internal static class OnnxCudaDependencyProbe
          return Directory.EnumerateDirectories(
             root,
             "*",
-            recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+            new EnumerationOptions
+            {
+               RecurseSubdirectories = recursive,
+               IgnoreInaccessible = true,
+               AttributesToSkip = 0
+            });
       }
       catch
       {
