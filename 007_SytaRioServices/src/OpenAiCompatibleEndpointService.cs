@@ -13,7 +13,7 @@ public sealed class OpenAiCompatibleEndpointService
     private readonly HttpClient _httpClient;
 
     public OpenAiCompatibleEndpointService(ILogger<OpenAiCompatibleEndpointService> logger)
-        : this(logger, new HttpClient())
+        : this(logger, new HttpClient { Timeout = Timeout.InfiniteTimeSpan })
     {
     }
 
