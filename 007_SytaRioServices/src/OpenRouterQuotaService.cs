@@ -59,8 +59,11 @@ public sealed class OpenRouterQuotaService : IOpenRouterQuotaService
         // Load persisted counts before resetting or pruning, otherwise a stale in-memory day would
         // be reset and then overwritten by the stored one.
         await EnsureUsageLoadedAsync(cacheKey, state, ct).ConfigureAwait(false);
-        ResetDailyUsageIfNeeded(state);
-        PruneMinuteWindow(state);
+        lock (state.Sync)
+        {
+            ResetDailyUsageIfNeeded(state);
+            PruneMinuteWindow(state);
+        }
 
         // The server snapshot is reused for 30 seconds, so bursts of UI refreshes hit the key
         // endpoint at most twice a minute.
