@@ -202,7 +202,6 @@ internal sealed class OperationJournalStore
                                            );
                                            CREATE INDEX IF NOT EXISTS idx_operation_file_snapshots_operation_id ON operation_file_snapshots(operation_id);
                                            CREATE INDEX IF NOT EXISTS idx_operation_file_snapshots_source_path ON operation_file_snapshots(source_path);
-                                           CREATE INDEX IF NOT EXISTS idx_operation_file_snapshots_item_id ON operation_file_snapshots(item_id);
                                            CREATE TABLE IF NOT EXISTS operation_item_relations (
                                                item_id TEXT NOT NULL,
                                                table_name TEXT NOT NULL,
@@ -1716,7 +1715,7 @@ internal sealed class OperationJournalStore
                 // backs is worse than a copy that nothing claims (REDDIT-6.6.1).
                 const string updateOperationsSql = "UPDATE operations SET is_undoable = 0";
                 await connection.ExecuteAsync(
-                    new CommandDefinition(updateOperationsSql, transaction, cancellationToken: writeCt))
+                    new CommandDefinition(updateOperationsSql, transaction: transaction, cancellationToken: writeCt))
                     .ConfigureAwait(false);
                 await transaction.CommitAsync(writeCt).ConfigureAwait(false);
             },
