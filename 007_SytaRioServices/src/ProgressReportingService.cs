@@ -23,6 +23,8 @@ internal sealed class ProgressReportingService : IProgressReportingService, IDis
     private readonly object _gate = new();
     private readonly Dictionary<Guid, OperationProgressInfo> _activeOperations = new();
     private readonly ConcurrentDictionary<Guid, OperationProgressInfo> _pendingNotifications = new();
+    private readonly HashSet<Guid> _completedOperations = new();
+    private int _flushArmed;
     private bool _disposed;
 
     private static readonly TimeSpan UpdateThrottle = TimeSpan.FromMilliseconds(120);
@@ -51,6 +53,7 @@ internal sealed class ProgressReportingService : IProgressReportingService, IDis
 
         lock (_gate)
         {
+            _completedOperations.Remove(operationId);
             _activeOperations[operationId] = normalized;
         }
 
@@ -69,10 +72,11 @@ internal sealed class ProgressReportingService : IProgressReportingService, IDis
 
         lock (_gate)
         {
+            if (_completedOperations.Contains(progressInfo.OperationId))
+                return;
             _activeOperations[progressInfo.OperationId] = normalized;
+            QueueNotification(normalized, immediate: false);
         }
-
-        QueueNotification(normalized, immediate: false);
     }
 
     public void Complete(Guid operationId)
@@ -85,11 +89,13 @@ internal sealed class ProgressReportingService : IProgressReportingService, IDis
         lock (_gate)
         {
             _activeOperations.Remove(operationId);
+            _completedOperations.Add(operationId);
+
+            // The pending update is dropped before completion is raised, so a queued ProgressChanged
+            // does not follow ProgressCompleted unless a flush already took it.
+            _pendingNotifications.TryRemove(operationId, out _);
         }
 
-        // The pending update is dropped before completion is raised, so a queued ProgressChanged
-        // does not follow ProgressCompleted unless a flush already took it.
-        _pendingNotifications.TryRemove(operationId, out _);
         RaiseProgressCompleted(operationId);
     }
 
@@ -140,14 +146,17 @@ internal sealed class ProgressReportingService : IProgressReportingService, IDis
             return;
         }
 
-        // Each deferred report restarts the one-shot timer, so reports arriving less than 120 ms
-        // apart push the flush back. If Dispose wins the race, the pending update is dropped.
+        // The first deferred report arms the one-shot timer; later reports merge into that flush
+        // until it runs. If Dispose wins the race, the pending update is dropped.
+        if (Interlocked.Exchange(ref _flushArmed, 1) != 0)
+            return;
         try { _flushTimer.Change(UpdateThrottle, Timeout.InfiniteTimeSpan); }
         catch (ObjectDisposedException) { /* shutdown race */ }
     }
 
     private void FlushPendingNotifications()
     {
+        Interlocked.Exchange(ref _flushArmed, 0);
         if (_disposed || _pendingNotifications.IsEmpty)
             return;
 
