@@ -265,6 +265,7 @@ public sealed class PromptBuilderService : IPromptBuilderService
 
         return source
             .Where(pair => !string.IsNullOrWhiteSpace(pair.Key) && !string.IsNullOrWhiteSpace(pair.Value))
+            .DistinctBy(pair => pair.Key.Trim(), StringComparer.OrdinalIgnoreCase)
             .OrderBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
             .Take(Math.Max(1, resolution.MaxMetadataItemsPerBucket))
             .ToDictionary(
