@@ -82,8 +82,26 @@ namespace SytaRio.Services
 
             // Prefer embedded thumbnails for speed. Cameras often store a small (160x120) thumb,
             // which should fall back to full-frame decode+resize.
-            return DecodeInternal(filePath, useEmbeddedThumbnail: true, maxLongSide, quality)
-                ?? DecodeInternal(filePath, useEmbeddedThumbnail: false, maxLongSide, quality);
+            byte[]? embedded = DecodeInternal(filePath, useEmbeddedThumbnail: true, maxLongSide, quality);
+            if (embedded != null && !IsSmallerThan(embedded, maxLongSide))
+            {
+                return embedded;
+            }
+
+            return DecodeInternal(filePath, useEmbeddedThumbnail: false, maxLongSide, quality) ?? embedded;
+        }
+
+        private static bool IsSmallerThan(byte[] jpegBytes, int maxLongSide)
+        {
+            try
+            {
+                using RasterImage image = RasterImage.Load(jpegBytes);
+                return Math.Max(image.Width, image.Height) < maxLongSide;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         /// <summary>Embedded JPEG thumbnail only (no RAW demosaic). Returns null if absent.</summary>
@@ -108,9 +126,14 @@ namespace SytaRio.Services
             }
 
             // Same order as the file variant: embedded thumbnail first, full decode only if that
-            // yields null.
-            return DecodeInternal(fileBytes, useEmbeddedThumbnail: true, maxLongSide, quality)
-                ?? DecodeInternal(fileBytes, useEmbeddedThumbnail: false, maxLongSide, quality);
+            // yields null or is smaller than requested.
+            byte[]? embedded = DecodeInternal(fileBytes, useEmbeddedThumbnail: true, maxLongSide, quality);
+            if (embedded != null && !IsSmallerThan(embedded, maxLongSide))
+            {
+                return embedded;
+            }
+
+            return DecodeInternal(fileBytes, useEmbeddedThumbnail: false, maxLongSide, quality) ?? embedded;
         }
 
         /// <summary>Buffer variant of <see cref="DecodeEmbeddedThumbnailJpeg(string,int,int)"/>; no full demosaic.</summary>
