@@ -77,8 +77,20 @@ public sealed class ReleaseStorageService : IReleaseStorageService
             await using var sourceStream = File.Open(normalizedSourcePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             // CreateNew makes the copy fail rather than overwrite if another import creates the
             // same object between the existence check and this open.
-            await using var targetStream = File.Open(managedFullPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            await sourceStream.CopyToAsync(targetStream, ct);
+            var targetStream = File.Open(managedFullPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            try
+            {
+                await using (targetStream)
+                {
+                    await sourceStream.CopyToAsync(targetStream, ct);
+                }
+            }
+            catch
+            {
+                // An interrupted copy must not remain under the hash name.
+                File.Delete(managedFullPath);
+                throw;
+            }
         }
 
         var isImage = IsPreviewableImageExtension(extension);
