@@ -148,10 +148,10 @@ internal static class ReplacedRevisionCapture
     {
         try
         {
-            // FileShare.None keeps other writers out while the bytes are hashed, so the hash
-            // describes one stable revision.
+            // FileShare.Delete keeps other writers out while the bytes are hashed and the file is
+            // removed, so the hash describes the revision that is deleted.
             await using var exclusive = new FileStream(
-                capture.TargetPath, FileMode.Open, FileAccess.Read, FileShare.None,
+                capture.TargetPath, FileMode.Open, FileAccess.Read, FileShare.Delete,
                 bufferSize: 64 * 1024, useAsync: true);
             var hash = await SHA256.HashDataAsync(exclusive, ct).ConfigureAwait(false);
             // The comparison ignores case, so capture.Sha256 may be stored in either case.
@@ -159,6 +159,19 @@ internal static class ReplacedRevisionCapture
             {
                 // Someone else's file now; leave it.
                 return RemovalOutcome.NotThatRevision;
+            }
+
+            try
+            {
+                File.Delete(capture.TargetPath);
+                return RemovalOutcome.Removed;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                logger?.LogWarning(ex,
+                    "Removing '{Path}' failed, and whether it is still there is not known.",
+                    capture.TargetPath);
+                return RemovalOutcome.Unknown;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -170,19 +183,6 @@ internal static class ReplacedRevisionCapture
             // CouldNotCheck means no removal was attempted, and the file is untouched. Unknown
             // means the delete itself failed.
             return RemovalOutcome.CouldNotCheck;
-        }
-
-        try
-        {
-            File.Delete(capture.TargetPath);
-            return RemovalOutcome.Removed;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            logger?.LogWarning(ex,
-                "Removing '{Path}' failed, and whether it is still there is not known.",
-                capture.TargetPath);
-            return RemovalOutcome.Unknown;
         }
     }
 
