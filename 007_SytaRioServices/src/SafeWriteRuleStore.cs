@@ -46,6 +46,16 @@ internal sealed class SafeWriteRuleStore(string userSettingsDatabasePath)
     {
         await RunAsync(async (connection, writeCt) =>
         {
+            // Stored paths may differ from this one only in casing, which the
+            // binary primary key would not treat as a conflict.
+            int updated = await connection.ExecuteAsync(new CommandDefinition(
+                "UPDATE safe_write_rules SET enabled = @Enabled, volume_stable_id = @VolumeStableId\n" +
+                "WHERE path = @Path COLLATE NOCASE",
+                new { Path = path, Enabled = enabled ? 1 : 0, VolumeStableId = volumeStableId },
+                cancellationToken: writeCt)).ConfigureAwait(false);
+            if (updated > 0)
+                return;
+
             await connection.ExecuteAsync(new CommandDefinition(
                 "INSERT INTO safe_write_rules (path, enabled, volume_stable_id, created_utc)\n" +
                 "VALUES (@Path, @Enabled, @VolumeStableId, @CreatedAtUtc)\n" +
