@@ -150,11 +150,19 @@ public sealed class SearchExpressionParser
                     return left;
             }
 
+            var before = state.Peek();
             var right = ParseUnary(state);
 
             if (right is null)
             {
-                return left;
+                // A term that was consumed but yielded nothing, such as an unknown field, is
+                // skipped so the rest of the chain still parses.
+                if (ReferenceEquals(before, state.Peek()))
+                {
+                    return left;
+                }
+
+                continue;
             }
 
             left = left is null ? right : new SearchExpression.And(left, right);
