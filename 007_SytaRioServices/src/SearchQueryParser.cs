@@ -310,9 +310,9 @@ public sealed partial class SearchQueryParser : ISearchQueryParser
     {
         if (string.IsNullOrWhiteSpace(token.Key))
         {
-            // The phrase is wrapped in double quotes so it stays together as one match term, with
-            // any embedded quote doubled.
-            return token.IsQuoted
+            // The phrase, or a bare word containing a quote, is wrapped in double quotes so it
+            // stays together as one match term, with any embedded quote doubled.
+            return token.IsQuoted || token.Value.Contains('"')
                 ? $"\"{token.Value.Replace("\"", "\"\"", StringComparison.Ordinal)}\""
                 : token.Value;
         }
