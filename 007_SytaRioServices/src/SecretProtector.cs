@@ -38,12 +38,12 @@ internal static class SecretProtector
 
         if (OperatingSystem.IsWindows())
         {
-            // If encryption throws, the value is stored under the plain tag instead. Unprotect
-            // still reads it back, so callers always get a storable string.
-            return ProtectDpapi(plaintext, context) ?? (PlainPrefix + plaintext);
+            // If encryption fails, a CryptographicException is thrown. Unprotect still reads
+            // values already stored under the plain tag.
+            return ProtectDpapi(plaintext, context) ?? throw new CryptographicException("The secret could not be encrypted.");
         }
 
-        return ProtectAes(plaintext, context) ?? (PlainPrefix + plaintext);
+        return ProtectAes(plaintext, context) ?? throw new CryptographicException("The secret could not be encrypted.");
     }
 
     /// <summary>Decrypts a prefixed ciphertext string. Values without a known prefix are returned unchanged.</summary>
