@@ -135,7 +135,7 @@ internal static class ShellFileOperations
         var op = new SHFILEOPSTRUCT
         {
             wFunc = FO_DELETE,
-            pFrom = path + '\0' + '\0',
+            pFrom = Path.GetFullPath(path) + '\0' + '\0',
             fFlags = FOF_SILENT | FOF_NOCONFIRMATION | FOF_ALLOWUNDO | FOF_NOERRORUI,
         };
 
