@@ -69,11 +69,14 @@ internal sealed class StockRuleCatalog : IStockRuleCatalog
         // last to finish stores its copy, and both copies come from the same files.
         var parsed = await LoadAsync(ct).ConfigureAwait(false);
         var catalogue = ApplyOverrides(parsed);
-        lock (_sync)
+        if (parsed.Loaded || lastWriteUtc == DateTime.MinValue)
         {
-            _cached = catalogue;
-            _lastWriteUtc = lastWriteUtc;
-            _overridesLastWriteUtc = overridesLastWriteUtc;
+            lock (_sync)
+            {
+                _cached = catalogue;
+                _lastWriteUtc = lastWriteUtc;
+                _overridesLastWriteUtc = overridesLastWriteUtc;
+            }
         }
 
         return catalogue;
