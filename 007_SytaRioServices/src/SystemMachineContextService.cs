@@ -73,7 +73,7 @@ public sealed class SystemMachineContextService : ISystemMachineContextService
             {
                 hardwareProfile = await _hardwareCollector.CollectAsync(ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogError(ex, "Hardware profile collection failed during startup.");
                 hardwareProfile = new HardwareProfile
@@ -87,7 +87,7 @@ public sealed class SystemMachineContextService : ISystemMachineContextService
             {
                 runtime = await _runtimeDetector.DetectAsync(ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _logger.LogError(ex, "System runtime detection failed during startup.");
                 // The fallback is based on OS architecture alone. Arm64 gives "windows-arm64-cpu"
