@@ -135,9 +135,12 @@ public sealed class ThumbnailLoader : IThumbnailLoader, IDisposable, IMemoryDiag
                 // The latest request wins even for a path already pending or running. A worker
                 // reads this mapping, and FinishRunningPath requeues a running path whose mapping
                 // changed.
+                var hadPrevious = _requestedSessions.TryGetValue(filePath, out var previousSession);
                 _requestedSessions[filePath] = sessionId;
                 if (_pendingPaths.Contains(filePath) || _runningPaths.Contains(filePath))
                 {
+                    if (!hadPrevious || previousSession != sessionId)
+                        Interlocked.Increment(ref _sessionTotal);
                     continue;
                 }
 
@@ -146,8 +149,8 @@ public sealed class ThumbnailLoader : IThumbnailLoader, IDisposable, IMemoryDiag
                 shouldSignal = true;
             }
 
-            // Paths already pending or running add nothing to the total and release no signal, so
-            // each queued path is counted once.
+            // Paths already pending or running release no signal. They add to the total only when
+            // their request moved to this session, so each path is counted once per session.
             if (!shouldSignal)
                 continue;
 
