@@ -186,7 +186,7 @@ public sealed class VisualFingerprintService : IVisualFingerprintService
         return new ImageDecodeOptions
         {
             RasterConfiguration = RasterConfiguration.Default,
-            DecodeSize = new Size(Math.Max(1, options.MaxLongSide), Math.Max(1, options.MaxLongSide)),
+            DecodeSize = options.MaxLongSide > 0 ? new Size(options.MaxLongSide, options.MaxLongSide) : null,
             Sampler = KnownResamplers.Triangle,
             SkipMetadata = false,
             FrameLimit = 1
