@@ -72,9 +72,9 @@ internal static class ArtifactGuard
             // the neural result adds where the source has little to support it counts as risk.
             float busy  = Clamp01(MathF.Max(maps.DefocusBlur[mi], MathF.Max(maps.FlatRegion[mi], 0.7f * maps.MotionBlur[mi])));
             float lumaDiff = MathF.Abs(nl[mi] - cl[mi]);
-            // Chroma is measured on the neural sample alone, not as a difference from the
-            // classical one, so a saturated but faithful colour also scores.
-            float chromaDiff = ChromaMagnitude(nr[mi], ng[mi], nb[mi], nl[mi]);
+            // Chroma is measured as the difference between the neural and classical chroma
+            // offsets, so a saturated colour both candidates agree on does not score.
+            float chromaDiff = ChromaMagnitude(nr[mi] - cr[mi], ng[mi] - cg[mi], nb[mi] - cb[mi], nl[mi] - cl[mi]);
             diffMap[mi] = Clamp01(DiffScale * (0.75f * lumaDiff + 0.25f * chromaDiff));
 
             // Only excess neural variance over classical counts; with VarScale 500, a variance gap
