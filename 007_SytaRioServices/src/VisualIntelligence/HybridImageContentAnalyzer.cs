@@ -224,7 +224,7 @@ public sealed class HybridImageContentAnalyzer : IImageContentAnalyzer
 
         // --- Generated-image heuristic (explicitly a heuristic, not detection) ---
         double megapixels = (double)meta.Width * meta.Height / 1_000_000d;
-        bool looksGenerated = !meta.HasCameraExif && isPhoto
+        bool looksGenerated = !meta.HasCameraExif && s.UniqueColorRatio > 0.2 && !isScreenshot && !isLineArt
             && s.NoiseEstimate < 0.03 && megapixels < 6; // Unusually clean surfaces for a photo.
         if (looksGenerated) { warnings.Add("Generated-image detection is heuristic."); reasons.Add("No camera EXIF and unusually clean surfaces for a photo — weak generated-image hypothesis."); }
 
