@@ -32,7 +32,7 @@ public sealed class LocalImageMapAnalyzer : ILocalImageMapAnalyzer
         using var work = source.Clone(x =>
         {
             // Orientation is applied before resizing, so the long-side limit acts on the displayed
-            // shape. srcW/srcH are read before this and describe the unrotated source.
+            // shape. srcW/srcH are read before this and are swapped below if the shape turned.
             x.AutoOrient();
             // Max mode fits the image inside a TargetLongSide square while keeping the aspect
             // ratio.
@@ -43,6 +43,7 @@ public sealed class LocalImageMapAnalyzer : ILocalImageMapAnalyzer
             });
         });
         int w = work.Width, h = work.Height, n = w * h;
+        if (w != h && (w > h) != (srcW > srcH)) (srcW, srcH) = (srcH, srcW);
 
         float[] luma = ExtractLuma(work);
         using var smallBlur = work.Clone(x => x.GaussianBlur(1.2f));
