@@ -245,7 +245,14 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 
 	private async void RefreshButton_Click(object? sender, RoutedEventArgs e)
 	{
-		await RefreshAsync();
+		try
+		{
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private async void RunNowButton_Click(object? sender, RoutedEventArgs e)
@@ -270,8 +277,15 @@ public partial class IdleIndexerWindow : Window, INotifyPropertyChanged
 			return;
 		}
 
-		await _idleIndexerService.StartRebuildAllSearchIndexesAsync();
-		await RefreshAsync();
+		try
+		{
+			await _idleIndexerService.StartRebuildAllSearchIndexesAsync();
+			await RefreshAsync();
+		}
+		catch (Exception ex)
+		{
+			await ShowInfoAsync(ex.Message);
+		}
 	}
 
 	private void TitleBar_PointerPressed(object? sender, PointerPressedEventArgs e)
