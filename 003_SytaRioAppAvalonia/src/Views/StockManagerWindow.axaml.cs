@@ -95,7 +95,14 @@ public partial class StockManagerWindow : Window, INotifyPropertyChanged
 
     private async void StockManagerWindow_Opened(object? sender, EventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+        }
     }
 
     private async Task ReloadAsync(Guid? selectId = null)
