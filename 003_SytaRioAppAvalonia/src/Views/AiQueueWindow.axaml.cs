@@ -328,7 +328,14 @@ public partial class AiQueueWindow : Window, INotifyPropertyChanged
     {
         if (_queueService is not null)
         {
-            await RefreshAsync().ConfigureAwait(true);
+            try
+            {
+                await RefreshAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                QueueStatusText = ex.Message;
+            }
         }
     }
 
