@@ -60,16 +60,16 @@ public sealed class FfprobeVideoMetadataProbeService : IVideoMetadataProbeServic
         // Stale entries for older versions are never evicted.
         var cacheKey = $"{fullPath}|{fileInfo.Length}|{fileInfo.LastWriteTimeUtc.Ticks}";
         // ExecutionAndPublication with GetOrAdd ensures only one ffprobe run per key even when
-        // several callers race. The cancellation token of the first caller is captured and governs
-        // the shared load.
+        // several callers race. The shared load runs uncancelled; each caller stops waiting on
+        // its own token.
         var lazySnapshot = _cache.GetOrAdd(cacheKey, _ =>
             new Lazy<Task<VideoMetadataSnapshot?>>(
-                () => LoadSnapshotAsync(fullPath, ct),
+                () => LoadSnapshotAsync(fullPath, CancellationToken.None),
                 LazyThreadSafetyMode.ExecutionAndPublication));
 
         try
         {
-            return await lazySnapshot.Value.ConfigureAwait(false);
+            return await lazySnapshot.Value.WaitAsync(ct).ConfigureAwait(false);
         }
         catch
         {
