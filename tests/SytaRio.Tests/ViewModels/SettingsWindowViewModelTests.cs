@@ -39,11 +39,38 @@ public sealed class SettingsWindowViewModelTests
         Assert.Equal(("http://192.168.1.20:8080/v1", "llava:13b"), (second.ExternalBaseUrl, second.ExternalModelId));
     }
 
-    private static async Task<SettingsWindowViewModel> OpenAsync(TempFolder temp)
+    [Fact]
+    public async Task Saving_keeps_the_cached_openrouter_text_only_models_and_their_fetch_time()
+    {
+        using var temp = new TempFolder();
+        var fetchedAt = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        var textOnly = new AiModelCatalogEntry { ModelId = "vendor/text-model", InputModalities = ["text"], OutputModalities = ["text"], SupportedParameters = ["structured_outputs"] };
+        await new NavigationStateService(await OpenLibraryAsync(temp)).SaveAiProviderSettingsAsync(new AiProviderSettings
+        {
+            OpenRouter = new OpenRouterAiSettings { CachedModels = [textOnly], ModelsFetchedAtUtc = fetchedAt }
+        });
+
+        using (var first = await OpenAsync(temp))
+        {
+            Assert.True(await first.SaveAsync());
+        }
+
+        var stored = (await new NavigationStateService(await OpenLibraryAsync(temp)).GetAiProviderSettingsAsync()).OpenRouter;
+        Assert.Equal(["vendor/text-model"], stored.CachedModels.Select(model => model.ModelId));
+        Assert.Equal(fetchedAt, stored.ModelsFetchedAtUtc);
+    }
+
+    private static async Task<LibraryService> OpenLibraryAsync(TempFolder temp)
     {
         var library = new LibraryService(temp.Combine("catalog_registry.db"), temp.Combine("config.db"), temp.Combine("user", "config.db"), temp.Combine("search.db"));
         Directory.CreateDirectory(temp.Combine("user"));
         await library.InitializeAsync();
+        return library;
+    }
+
+    private static async Task<SettingsWindowViewModel> OpenAsync(TempFolder temp)
+    {
+        var library = await OpenLibraryAsync(temp);
         var viewModel = new SettingsWindowViewModel(
             new NavigationStateService(library),
             new ApplicationStoragePaths(temp.Path, temp.Combine("user")),
