@@ -9,7 +9,7 @@ namespace SytaRio.Services;
 /// </summary>
 internal sealed class BenchmarkEngine
 {
-    private readonly HttpClient _httpClient = new HttpClient();
+    private readonly HttpClient _httpClient = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
     public async Task<LocalAiPackBenchmarkResult> BenchmarkAsync(string baseUrl, string modelName, int timeoutSeconds, CancellationToken ct)
     {
