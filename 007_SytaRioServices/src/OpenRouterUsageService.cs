@@ -55,7 +55,7 @@ public sealed class OpenRouterUsageService : IOpenRouterUsageService
 
     private readonly IOpenRouterQuotaService _quotaService;
     private readonly ILogger<OpenRouterUsageService> _logger;
-    private readonly HttpClient _httpClient = new();
+    private readonly HttpClient _httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
     private readonly Dictionary<string, UsageState> _states = new(StringComparer.Ordinal);
     private readonly object _statesLock = new();
 
