@@ -18,7 +18,7 @@ public sealed class OpenRouterQuotaService : IOpenRouterQuotaService
 
     private readonly ILibraryService _libraryService;
     private readonly ILogger<OpenRouterQuotaService> _logger;
-    private readonly HttpClient _httpClient = new();
+    private readonly HttpClient _httpClient = new() { Timeout = Timeout.InfiniteTimeSpan };
     /// <summary>
     /// One state per base URL plus API key hash, shared across calls and never removed; entries
     /// live for the service's lifetime.
