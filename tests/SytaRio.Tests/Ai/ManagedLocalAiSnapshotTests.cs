@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using SytaRio.Core.Interfaces;
+using SytaRio.Core.Models;
+using SytaRio.Services;
 using SytaRio.Services.Hosting;
 using SytaRio.Tests.Data;
 using Xunit;
@@ -29,5 +31,20 @@ public sealed class ManagedLocalAiSnapshotTests
         Assert.Equal("qwen2.5-vl-3b-q4", snapshot.RecommendedPackId);
         Assert.Equal(pack.PackId, snapshot.RecommendedPackId);
         Assert.StartsWith($"Recommended: {pack.DisplayName}. ", snapshot.RecommendationExplanation);
+    }
+
+    [Fact]
+    public void A_radeon_gpu_with_the_linux_rocm_runtime_is_rated_as_hip_not_cpu()
+    {
+        var runtime = new SystemRuntimeInfo
+        {
+            Memory = new MemoryRuntimeInfo { TotalRamGb = 32 },
+            Gpus = [new GpuRuntimeInfo { Vendor = "AMD", Name = "Radeon RX 7800 XT", VramGb = 16 }]
+        };
+
+        var evaluation = new HardwareTierEvaluator().Evaluate(runtime, "linux-x64-rocm");
+
+        Assert.Equal(LocalAiRuntimeFamily.Hip, evaluation.RuntimeFamily);
+        Assert.Equal(LocalAiModelPackTier.Pro, evaluation.RecommendedTier);
     }
 }
