@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services;
@@ -46,5 +47,30 @@ public sealed class ManagedLocalAiSnapshotTests
 
         Assert.Equal(LocalAiRuntimeFamily.Hip, evaluation.RuntimeFamily);
         Assert.Equal(LocalAiModelPackTier.Pro, evaluation.RecommendedTier);
+    }
+
+    [Fact]
+    public async Task A_cancelled_machine_detection_is_detected_again_on_the_next_call()
+    {
+        using var cts = new CancellationTokenSource();
+        var machine = new SystemMachineContextService(
+            new CancelsAfterCollecting(cts),
+            new FingerprintBuilder(),
+            new CrossPlatformSystemRuntimeDetector(),
+            NullLogger<SystemMachineContextService>.Instance);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => machine.EnsureInitializedAsync(cts.Token));
+
+        var context = await machine.EnsureInitializedAsync();
+        Assert.StartsWith("linux-", context.Runtime.RecommendedRuntime);
+    }
+
+    private sealed class CancelsAfterCollecting(CancellationTokenSource cts) : IHardwareCollector
+    {
+        public Task<HardwareProfile> CollectAsync(CancellationToken ct = default)
+        {
+            cts.Cancel();
+            return new NullHardwareCollector().CollectAsync(ct);
+        }
     }
 }
