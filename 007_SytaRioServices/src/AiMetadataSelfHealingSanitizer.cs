@@ -1358,8 +1358,8 @@ internal static class AiMetadataSelfHealingSanitizer
             normalized = normalized[1..].TrimStart();
         }
 
-        // With an odd number of quote characters, all of them are removed, apostrophes included.
-        // So "child's toy" becomes "childs toy".
+        // With an odd number of double quotes and backticks, all quote characters are removed,
+        // apostrophes included. An apostrophe alone, as in "child's toy", is kept.
         if (HasDanglingQuotes(normalized))
         {
             normalized = QuoteCharRegex.Replace(normalized, string.Empty);
@@ -1574,9 +1574,9 @@ internal static class AiMetadataSelfHealingSanitizer
             return false;
         }
 
-        // Double quotes, apostrophes and backticks are counted together. Any odd total counts as
-        // dangling.
-        var count = value.Count(ch => ch is '"' or '\'' or '`');
+        // Double quotes and backticks are counted together; apostrophes are left out, since a
+        // possessive or contraction has just one. Any odd total counts as dangling.
+        var count = value.Count(ch => ch is '"' or '`');
         return count % 2 != 0;
     }
 
