@@ -67,6 +67,31 @@ public sealed class AttributionQueueTests
         await services.GetRequiredService<ICatalogService>().CloseAsync();
     }
 
+    [Fact]
+    public async Task Cancelling_a_job_cancels_its_items_paused_for_balance()
+    {
+        using var temp = new TempFolder();
+        await using var services = AttributionQueueHost.Build(temp);
+        var queue = services.GetRequiredService<IAttributionQueueService>();
+        var job = await queue.EnqueueJobAsync(new AttributionJobRequest
+        {
+            Items =
+            [
+                new AttributionSourceFile
+                {
+                    FileId = Guid.NewGuid(), CatalogId = Guid.NewGuid(), CatalogFolderPath = temp.Path,
+                    CatalogDatabasePath = temp.Combine("catalog.db"), FilePath = temp.Combine("harbour.jpg"), RelativePath = "harbour.jpg",
+                },
+            ],
+        });
+        // What the worker does after a provider's billing error.
+        await services.GetRequiredService<AttributionQueueStore>().PausePendingItemsDueToBalanceAsync("Insufficient balance.");
+
+        await queue.CancelJobAsync(job.JobId);
+
+        Assert.Equal(AttributionItemStatus.Cancelled, Assert.Single(await queue.GetItemsAsync(job.JobId)).Status);
+    }
+
     /// <summary>One photo in a fresh catalogue, the provider pointed at the server, and a job for it started.</summary>
     private static async Task<(IAttributionQueueService Queue, AttributionJobRecord Job, string Photo)> StartOnePhotoJobAsync(
         ServiceProvider services, TempFolder temp, LoopbackServer server, bool moderate)
