@@ -58,6 +58,18 @@ public sealed class AttributionResponseSanitizerTests
         Assert.DoesNotContain("title", result.Draft.Keywords, StringComparer.OrdinalIgnoreCase);
     }
 
+    [Fact]
+    public void A_title_with_an_apostrophe_is_kept_through_normalising_and_recovery()
+    {
+        var reply = "{\"title\": \"The fisherman's red boat at dawn\", \"description\": \"" + Description +
+                    "\", \"keywords\": [\"boat\", \"harbour\", \"sunrise\", \"fishing\", \"water\"]}";
+
+        var normalized = _normalizer.NormalizeMetadataResponse(reply, Settings);
+        var recovered = new AttributionRecoveryEngine(new KeywordSanitizer()).Recover(normalized.Draft, Settings);
+
+        Assert.Equal("The fisherman's red boat at dawn", recovered.Draft.Title);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("   \n  ")]
