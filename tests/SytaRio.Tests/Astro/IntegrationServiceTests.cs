@@ -63,6 +63,21 @@ public sealed class IntegrationServiceTests : IDisposable
         Assert.Equal(("light_02.fits", AstroExclusionReason.UserExcluded), (rejected.RelativePath, rejected.ExclusionReason));
     }
 
+    [Fact]
+    public async Task A_scratch_folder_the_user_chose_keeps_its_own_files_after_a_stack()
+    {
+        var (_, service, session, _) = await PrepareSessionAsync(192, 144, 4);
+        var scratch = Path.Combine(_folder, "scratch");
+        Directory.CreateDirectory(scratch);
+        File.WriteAllText(Path.Combine(scratch, "notes.txt"), "keep");
+
+        var record = await service.IntegrateAsync(_folder, session.SessionKey,
+            AstroIntegrationOptions.Default with { ScratchDirectory = scratch, Formats = AstroOutputFormats.Fits });
+
+        Assert.Equal(AstroIntegrationFailure.None, record.Failure);
+        Assert.True(File.Exists(Path.Combine(scratch, "notes.txt")));
+    }
+
     /// <summary>Frames of a synthetic field written as FITS, then scanned, analysed and registered.</summary>
     private async Task<((double X, double Y, double Flux)[] Stars, AstroIntegrationService Service, AstroSessionRecord Session, AstroSessionService Sessions)> PrepareSessionAsync(
         int width, int height, int frames)

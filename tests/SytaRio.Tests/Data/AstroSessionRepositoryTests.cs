@@ -54,4 +54,18 @@ public sealed class AstroSessionRepositoryTests
         Assert.Equal(choice, Assert.Single(frames, f => f.RelativePath == "b.fits").Inclusion);
         Assert.Equal(AstroSessionInclusion.Automatic, Assert.Single(frames, f => f.RelativePath == "a.fits").Inclusion);
     }
+
+    [Fact]
+    public async Task Two_entries_with_one_key_are_stored_as_one_session_with_the_later_frames()
+    {
+        using var temp = new TempFolder();
+        var database = temp.Combine("catalog.db");
+        var repository = new AstroSessionRepository();
+
+        await repository.ReplaceSessionsAsync(database, [Session("m31-ha", "a.fits"), Session("m31-ha", "b.fits")]);
+
+        var session = Assert.Single(await repository.GetSessionsAsync(database));
+        var frame = Assert.Single(await repository.GetFramesAsync(database, session.SessionId));
+        Assert.Equal("b.fits", frame.RelativePath);
+    }
 }
