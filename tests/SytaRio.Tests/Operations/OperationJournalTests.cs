@@ -48,6 +48,30 @@ public sealed class OperationJournalTests : IDisposable
             items.OrderBy(item => item.SourcePath, StringComparer.Ordinal).Select(item => item.Status));
     }
 
+    [Fact]
+    public async Task A_journal_whose_snapshot_table_predates_item_id_still_opens()
+    {
+        var journal = Path.Combine(_root, "operations.db");
+        await using (var connection = new SqliteConnection($"Data Source={journal}"))
+        {
+            await connection.OpenAsync();
+            await using var command = connection.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE operation_file_snapshots (
+                    snapshot_id TEXT PRIMARY KEY, operation_id TEXT NOT NULL, source_path TEXT NOT NULL,
+                    version_kind TEXT NOT NULL, custody_path TEXT, original_size INTEGER,
+                    original_modified_at_utc TEXT, content_sha256 TEXT, pixel_sha256 TEXT,
+                    is_retained INTEGER NOT NULL DEFAULT 1, release_reason TEXT, created_at_utc TEXT NOT NULL)
+                """;
+            await command.ExecuteNonQueryAsync();
+        }
+
+        var store = new OperationJournalStore(journal);
+        var operation = await store.BeginOperationAsync(MovePlan("a.jpg"));
+
+        Assert.Single(await store.GetItemsAsync(operation.OperationId));
+    }
+
     private OperationPlan MovePlan(params string[] names) => new()
     {
         Kind = FileTransferOperationPlan.MoveKind,
