@@ -43,7 +43,7 @@ public sealed class FileRepository : IFileRepository
             @"SELECT * FROM Files 
               WHERE CatalogId = @CatalogId AND RelativePath LIKE @Pattern
               ORDER BY FileName",
-            new { CatalogId = catalogId.ToString(), Pattern = relativePath + "%" });
+            new { CatalogId = catalogId.ToString(), Pattern = string.IsNullOrEmpty(relativePath) || relativePath.EndsWith('/') ? relativePath + "%" : relativePath + "/%" });
         return dtos.Select(MapToFile).ToList();
     }
 
@@ -75,9 +75,9 @@ public sealed class FileRepository : IFileRepository
             if (query.IncludeSubfolders)
             {
                 sql += " AND RelativePath LIKE @Pattern";
-                // This is a prefix match. A FolderPath of "x/" becomes "x/%", which matches every
-                // path under it at any depth.
-                p.Add("Pattern", query.FolderPath + "%");
+                // This is a prefix match. A FolderPath of "x" or "x/" becomes "x/%", which matches
+                // every path under it at any depth.
+                p.Add("Pattern", query.FolderPath.EndsWith('/') ? query.FolderPath + "%" : query.FolderPath + "/%");
             }
             else
             {
