@@ -215,6 +215,22 @@ public sealed class CatalogServiceScanTests
         await catalog.CloseAsync();
     }
 
+    [Fact]
+    public async Task A_saved_metadata_draft_shows_on_the_file_row()
+    {
+        using var temp = new TempFolder();
+        var (catalog, photos) = await OpenAsync(temp);
+        Write(photos, "a.jpg", 100, DateTime.UtcNow);
+        var state = await catalog.OpenAsync(photos);
+        await catalog.ScanAsync();
+
+        await catalog.SaveMetadataEditDraftAsync(state.DatabasePath!, "a.jpg",
+            new StoredMetadataEditDraft { Fields = [new StoredMetadataEditField { TagKey = "Title", Value = "Boat" }] });
+
+        Assert.True(Assert.Single(await catalog.GetFilesAsync()).MetadataDraft);
+        await catalog.CloseAsync();
+    }
+
     /// <summary>An interface stand-in: each call asks the handler, which answers null for "nothing".</summary>
     public class Stand<T> : DispatchProxy where T : class
     {
