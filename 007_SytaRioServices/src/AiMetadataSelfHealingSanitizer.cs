@@ -236,9 +236,10 @@ internal static class AiMetadataSelfHealingSanitizer
         var currentDescription = PreferField(draft?.Description, labeledFields, "description");
         var currentKeywords = draft?.Keywords?.ToList()
             ?? AttributionMetadataDraft.ParseKeywordText(GetFieldValue(labeledFields, "keywords")).ToList();
-        var currentPrimaryCategory = draft?.PrimaryCategory
-            ?? GetFieldValue(labeledFields, "primarycategorycode")
-            ?? GetFieldValue(labeledFields, "primarycategory");
+        var currentPrimaryCategory = FirstNonEmpty(
+            draft?.PrimaryCategory,
+            GetFieldValue(labeledFields, "primarycategorycode"),
+            GetFieldValue(labeledFields, "primarycategory"));
         var currentCategories = MergeCategories(
             draft?.SupplementalCategories,
             AttributionMetadataDraft.ParseCategoryText(GetFieldValue(labeledFields, "categories")),
@@ -1357,8 +1358,8 @@ internal static class AiMetadataSelfHealingSanitizer
             normalized = normalized[1..].TrimStart();
         }
 
-        // With an odd number of quote characters, all of them are removed, apostrophes included.
-        // So "child's toy" becomes "childs toy".
+        // With an odd number of double quotes and backticks, all quote characters are removed,
+        // apostrophes included. An apostrophe alone, as in "child's toy", is kept.
         if (HasDanglingQuotes(normalized))
         {
             normalized = QuoteCharRegex.Replace(normalized, string.Empty);
@@ -1573,9 +1574,9 @@ internal static class AiMetadataSelfHealingSanitizer
             return false;
         }
 
-        // Double quotes, apostrophes and backticks are counted together. Any odd total counts as
-        // dangling.
-        var count = value.Count(ch => ch is '"' or '\'' or '`');
+        // Double quotes and backticks are counted together; apostrophes are left out, since a
+        // possessive or contraction has just one. Any odd total counts as dangling.
+        var count = value.Count(ch => ch is '"' or '`');
         return count % 2 != 0;
     }
 

@@ -95,7 +95,14 @@ public partial class StockManagerWindow : Window, INotifyPropertyChanged
 
     private async void StockManagerWindow_Opened(object? sender, EventArgs e)
     {
-        await ReloadAsync();
+        try
+        {
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+        }
     }
 
     private async Task ReloadAsync(Guid? selectId = null)
@@ -232,10 +239,17 @@ public partial class StockManagerWindow : Window, INotifyPropertyChanged
         // The name is read before deleting because the reload afterwards replaces the selection.
         var displayName = SelectedStockPlatform.EffectiveDisplayName;
 
-        await _stockLibraryService.DeleteStockPlatformAsync(SelectedStockPlatform.StockPlatformId);
-        await ReloadAsync();
-        StatusText = Localizer.TrFormat("StockManagerWindowCb_DeletedFormat", displayName);
-        RaiseLibraryChanged();
+        try
+        {
+            await _stockLibraryService.DeleteStockPlatformAsync(SelectedStockPlatform.StockPlatformId);
+            await ReloadAsync();
+            StatusText = Localizer.TrFormat("StockManagerWindowCb_DeletedFormat", displayName);
+            RaiseLibraryChanged();
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+        }
     }
 
     private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
