@@ -4,7 +4,7 @@ its downloads, so image analysis, upscale and the CLIP keyword step run without 
 
     /usr/bin/python3 stubs/model-pack/make_pack.py PROGRAM_FOLDER [--data USER_DATA_FOLDER]
 
-PROGRAM_FOLDER is the folder of SytaRio.Avalonia.dll (e.g. 003_SytaRioAppAvalonia/bin/Debug/net10.0);
+PROGRAM_FOLDER is the folder of SytaRio.Avalonia.dll (e.g. SytaRio.Avalonia/bin/Debug/net10.0);
 USER_DATA_FOLDER is the program's user data folder (--profile DIR, else ~/.local/share/SytaRio).
 Every model is a tiny ONNX graph with the inputs and outputs its reader expects, computing from its input;
 none is trained. Needs Debian's python3-onnx and numpy.
@@ -15,7 +15,7 @@ import onnx
 from onnx import TensorProto as T, helper as h, numpy_helper as nh
 
 STAND_IN = 'SytaRio stand-in model (stubs/model-pack/make_pack.py), not the real one'
-HOST = 'https://models.example/f/'  # the file ids of AiAssetCatalog (007_SytaRioServices/src/AIModelService.cs)
+HOST = 'https://models.example/f/'  # the file ids of AiAssetCatalog (SytaRio.Services/src/AIModelService.cs)
 ASSETS = {
     'yolov10n.onnx': 'fd3aff29-7a73-4e91-8f67-265973e6c6cf',
     'u2netp.onnx': 'f47b1804-8c7f-4771-b3fb-588a7d03f14c',
@@ -278,7 +278,7 @@ def models_root(program):
     """AiContentDirectory.Resolve("AiModels"): the first AiModels folder up from the program, else beside it."""
     here = os.path.abspath(program)
     for _ in range(6):
-        for sub in ('AiModels', 'SytaRio.Services/AiModels', '007_SytaRioServices/AiModels'):
+        for sub in ('AiModels', 'SytaRio.Services/AiModels'):
             if os.path.isdir(os.path.join(here, sub)):
                 return os.path.join(here, sub)
         here = os.path.dirname(here)

@@ -26,10 +26,10 @@ public sealed class StringTableTests
 
         // Code names a key as a string literal with one of the table's prefixes (not a prefix that
         // is concatenated on); markup names it through the Tr extension.
-        var prefixes = XDocument.Load(Path.Combine(root, "003_SytaRioAppAvalonia", "src", "Localization", "Strings.en.resx"))
+        var prefixes = XDocument.Load(Path.Combine(root, "SytaRio.Avalonia", "src", "Localization", "Strings.en.resx"))
             .Root!.Elements("data").Select(data => data.Attribute("name")!.Value.Split('_')[0]).ToHashSet();
         var named = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var folder in new[] { "003_SytaRioAppAvalonia", "007_SytaRioServices" })
+        foreach (var folder in new[] { "SytaRio.Avalonia", "SytaRio.Services" })
         {
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, folder, "src"), "*.*", SearchOption.AllDirectories))
             {
@@ -64,7 +64,7 @@ public sealed class StringTableTests
             folder = Path.GetDirectoryName(folder)!;
         }
 
-        folder = Path.Combine(folder, "003_SytaRioAppAvalonia", "src", "Localization");
+        folder = Path.Combine(folder, "SytaRio.Avalonia", "src", "Localization");
         static Dictionary<string, string> Placeholders(string path) => XDocument.Load(path).Root!.Elements("data")
             .ToDictionary(data => data.Attribute("name")!.Value, data => string.Join(" ",
                 Regex.Matches(data.Element("value")!.Value, @"\{\d+(?::[^}]*)?\}").Select(match => match.Value).Order(StringComparer.Ordinal)));

@@ -8,7 +8,7 @@ namespace SytaRio.Services;
 /// </summary>
 public static class AiContentDirectory
 {
-    private const string ServicesProjectFolderName = "007_SytaRioServices";
+    private const string ServicesProjectFolderName = "SytaRio.Services";
     private const int MaxAncestorDepth = 6;
 
     public static string Resolve(string directoryName)
@@ -22,7 +22,6 @@ public static class AiContentDirectory
             foreach (var candidate in new[]
                      {
                          Path.Combine(current.FullName, directoryName),
-                         Path.Combine(current.FullName, "SytaRio.Services", directoryName),
                          Path.Combine(current.FullName, ServicesProjectFolderName, directoryName)
                      })
             {
