@@ -11,9 +11,9 @@ namespace SytaRio.App.Avalonia.Views;
 
 public partial class DuplicateImagesWindow : Window
 {
-    private partial class XamlClosure_13
+    private partial class ItemBuilders
     {
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildIssueItem(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock
             {

@@ -211,15 +211,15 @@ public partial class DuplicateImagesWindow : Window
     private Control CreateMemberItem()
     {
         var context = new MemberCardContext(this, new NameScope());
-        var card = (Control)XamlClosure_13.Build_8(context);
+        var card = (Control)ItemBuilders.BuildMemberCard(context);
         NameScope.SetNameScope(card, context.AvaloniaNameScope);
         context.AvaloniaNameScope.Complete();
         return card;
     }
 
-    private Control CreateIssueItem() => (Control)XamlClosure_13.Build_9(new MemberCardContext(this, new NameScope()));
+    private Control CreateIssueItem() => (Control)ItemBuilders.BuildIssueItem(new MemberCardContext(this, new NameScope()));
 
-    private partial class XamlClosure_13
+    private partial class ItemBuilders
     {
         private static MemberCardContext CreateContext(IServiceProvider serviceProvider) => (MemberCardContext)serviceProvider;
     }

@@ -13,9 +13,9 @@ namespace SytaRio.App.Avalonia.Views;
 
 public partial class DuplicateImagesWindow : Window
 {
-	private partial class XamlClosure_13
+	private partial class ItemBuilders
 	{
-		public static object Build_8(IServiceProvider serviceProvider)
+		public static object BuildMemberCard(IServiceProvider serviceProvider)
 		{
 			var context = CreateContext(serviceProvider);
 			DuplicateImagesWindow window = context.RootObject;
