@@ -445,7 +445,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         return normalizedFilePath.StartsWith(normalizedFolderPath, StringComparison.OrdinalIgnoreCase);
     }
 
-    private void IsBusy(bool value)
+    private void SetBusy(bool value)
     {
         _isBusy = value;
         RaiseStateProperties();

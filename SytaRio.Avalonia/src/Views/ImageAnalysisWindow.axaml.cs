@@ -490,7 +490,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
     {
         try
         {
-            IsBusy(true);
+            SetBusy(true);
 
             // The Progress instance is created here on the UI thread, so its callbacks run there
             // and can set bound properties directly.
@@ -530,7 +530,7 @@ public partial class ImageAnalysisWindow : Window, INotifyPropertyChanged
         }
         finally
         {
-            IsBusy(false);
+            SetBusy(false);
         }
     }
 
