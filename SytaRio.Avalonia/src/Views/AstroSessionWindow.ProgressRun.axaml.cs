@@ -80,9 +80,9 @@ public partial class AstroSessionWindow : global::Avalonia.Controls.Window, Syst
         {
             // A total of zero or less shows an indeterminate bar at 0. Overcounts such as 120/100
             // are clamped to 1.
-            double prog = total > 0 ? Math.Clamp((double)done / total, 0, 1) : 0d;
+            double fraction = total > 0 ? Math.Clamp((double)done / total, 0, 1) : 0d;
             this.run.owner.IsIndeterminate = total <= 0;
-            this.run.owner.Progress = prog;
+            this.run.owner.Progress = fraction;
             // A new total or a count that goes backwards starts a new phase, so the stopwatch
             // restarts and the time estimate covers only this phase. For example, 40/100 followed
             // by 0/50 restarts it.
@@ -92,13 +92,13 @@ public partial class AstroSessionWindow : global::Avalonia.Controls.Window, Syst
                 this.run.phaseTotal = total;
             }
             this.run.phaseDone = done;
-            string txt = total > 0
+            string text = total > 0
                 ? string.Format(CultureInfo.CurrentCulture, Localizer.Tr("Astro_Progress_CountFormat"),
                     this.run.title, done, total,
-                    remaining is { } left ? AstroSessionWindow.RemainingText(left) : AstroSessionWindow.RemainingText(this.run.phaseStarted.Elapsed, prog))
+                    remaining is { } left ? AstroSessionWindow.RemainingText(left) : AstroSessionWindow.RemainingText(this.run.phaseStarted.Elapsed, fraction))
                 : this.run.title;
-            this.run.owner.StatusText = txt;
-            this.run.dialog.UpdateProgress(txt, done, total);
+            this.run.owner.StatusText = text;
+            this.run.dialog.UpdateProgress(text, done, total);
             // A blank detail keeps the previous hint.
             if (!string.IsNullOrWhiteSpace(detail))
             {
