@@ -57,7 +57,7 @@ public partial class AstroIntegrationDialog : Window, INotifyPropertyChanged
             // Syncing stays set, so the slider handler skips Sync and the typed text is not
             // rewritten mid-edit. Typing 500 with a maximum of 100 leaves "500" shown until focus
             // leaves.
-            slider.Value = Math.Clamp((double)value, slider.Minimum, slider.Maximum);
+            slider.Value = Math.Clamp(value, slider.Minimum, slider.Maximum);
             syncing = false;
         }
 
