@@ -499,8 +499,8 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         if (catalogue is null)
         {
             lines.AddRange(result.Issues
-                .Take(8)
-                .Select(issue => $"{"•"} [{issue.Severity}] {issue.Message}"));
+                .Take(ListedIssueLimit)
+                .Select(issue => $"{Bullet} [{issue.Severity}] {issue.Message}"));
             AppendRemainder(lines, result.Issues.Count);
             return lines.Count == 0
                 ? L("AiAttributionWindow_Validation_NoIssues")
@@ -510,7 +510,7 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
         // Today's local date is passed so the report can judge which rules apply on that date.
         var report = ValidationReporting.Describe(result, catalogue, DateOnly.FromDateTime(DateTime.Now));
         lines.AddRange(report.Issues
-            .Take(8)
+            .Take(ListedIssueLimit)
             .Select(DescribeIssue));
         AppendRemainder(lines, report.Issues.Count);
 
@@ -532,12 +532,12 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Matches the Take(8) used by callers: with 11 issues, 8 lines are shown and this adds a line
-    /// for the remaining 3.
+    /// Matches the Take(ListedIssueLimit) used by callers: with 11 issues, 8 lines are shown and this
+    /// adds a line for the remaining 3.
     /// </summary>
     private static void AppendRemainder(List<string> lines, int total)
     {
-        var remainder = total - 8;
+        var remainder = total - ListedIssueLimit;
         if (remainder > 0)
         {
             lines.Add(LF("AiAttributionWindow_Validation_MoreIssues_Format", remainder));
@@ -553,6 +553,6 @@ public partial class AiAttributionWindow : Window, INotifyPropertyChanged
                 ? $"{report.Issue.Severity}, {L("AiAttributionWindow_Validation_BlockingWaived")}"
                 : report.Issue.Severity.ToString();
 
-        return $"{"•"} [{strictness}] {report.Issue.Message}  ({report.Issue.RuleId} · {DescribeProvenance(report)})";
+        return $"{Bullet} [{strictness}] {report.Issue.Message}  ({report.Issue.RuleId} · {DescribeProvenance(report)})";
     }
 }
