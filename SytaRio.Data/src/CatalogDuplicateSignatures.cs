@@ -143,7 +143,7 @@ internal static class CatalogDuplicateSignatures
         var previousSignatures = files.Where(file => file.PreviousSignatures is not null)
             .DistinctBy(file => file.FileId)
             .ToDictionary(file => file.FileId, file => file.PreviousSignatures!);
-        var impossible = new HashSet<Guid>();
+        var staleIds = new HashSet<Guid>();
         var previous = new HashSet<Guid>();
         var revisions = new Dictionary<Guid, string>();
         if (hasCache)
@@ -178,7 +178,7 @@ internal static class CatalogDuplicateSignatures
                     || Integer(reader, 14) != 0
                     || !string.Equals(Text(reader, 1), revisions[id], StringComparison.Ordinal))
                 {
-                    impossible.Add(id);
+                    staleIds.Add(id);
                     cached.Remove(id);
                     continue;
                 }
@@ -256,7 +256,7 @@ internal static class CatalogDuplicateSignatures
                 // Fingerprints fill the current cache only for files with no cache row at all, and
                 // only if computed at or after the indexed modified time. A row that exists but is
                 // stale blocks reuse until a save replaces it.
-                if (impossible.Contains(id) || previous.Contains(id)
+                if (staleIds.Contains(id) || previous.Contains(id)
                     || computedAt < file.IndexedModifiedUtc)
                     continue;
                 cached.TryGetValue(id, out var current);

@@ -113,7 +113,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         // GetDirectoryName can return null or empty for a bare file name. In that case no folder
         // is created and the database is opened relative to the working directory.
         var dbFolder = Path.GetDirectoryName(lib.DbPath);
-        var cs = lib.DbPath;
+        var dbPath = lib.DbPath;
 
         if (!string.IsNullOrEmpty(dbFolder))
         {
@@ -133,7 +133,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         // The path is inserted into the connection string without quoting. The connection is
         // assigned before the open attempt, so a failed open still leaves this field pointing at
         // the unopened connection.
-        _connection = new SqliteConnection($"Data Source={cs}");
+        _connection = new SqliteConnection($"Data Source={dbPath}");
 
         try
         {
@@ -146,12 +146,12 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         catch (Exception ex)
         {
             throw new InvalidOperationException(
-                $"Cannot open database at {cs}: {ex.Message}",
+                $"Cannot open database at {dbPath}: {ex.Message}",
                 ex);
         }
 
         // The database path is recorded only after the connection opened and was configured.
-        _currentDatabasePath = cs;
+        _currentDatabasePath = dbPath;
         LogOpenStep("open-database");
 
         using var cmd = _connection.CreateCommand();

@@ -239,24 +239,24 @@ LIMIT 1";
         var orphansBySize = new Dictionary<long, List<StoredFile>>();
         var orphansByFingerprint = new Dictionary<(long Size, string Fingerprint), List<StoredFile>>();
         var fingerprintSizes = new HashSet<long>();
-        foreach (var stored_file in stored.Values)
+        foreach (var storedFile in stored.Values)
         {
             // A stored row whose path still exists on disk is not an orphan.
-            if (diskRelativePaths.ContainsKey(stored_file.RelativePath))
+            if (diskRelativePaths.ContainsKey(storedFile.RelativePath))
                 continue;
-            if (MediaFileSupport.IsVideoPath(stored_file.RelativePath))
+            if (MediaFileSupport.IsVideoPath(storedFile.RelativePath))
             {
-                if (!orphansBySize.TryGetValue(stored_file.Size, out var list))
-                    orphansBySize[stored_file.Size] = list = new List<StoredFile>();
-                list.Add(stored_file);
+                if (!orphansBySize.TryGetValue(storedFile.Size, out var list))
+                    orphansBySize[storedFile.Size] = list = new List<StoredFile>();
+                list.Add(storedFile);
             }
-            else if (!string.IsNullOrWhiteSpace(stored_file.SourceFingerprint))
+            else if (!string.IsNullOrWhiteSpace(storedFile.SourceFingerprint))
             {
-                var key = (stored_file.Size, stored_file.SourceFingerprint);
+                var key = (storedFile.Size, storedFile.SourceFingerprint);
                 if (!orphansByFingerprint.TryGetValue(key, out var list))
                     orphansByFingerprint[key] = list = new List<StoredFile>();
-                list.Add(stored_file);
-                fingerprintSizes.Add(stored_file.Size);
+                list.Add(storedFile);
+                fingerprintSizes.Add(storedFile.Size);
             }
         }
 
@@ -266,31 +266,31 @@ LIMIT 1";
 
         var videoCandidatesBySize = new Dictionary<long, List<RenameCandidate>>();
         var candidatesByFingerprint = new Dictionary<(long Size, string Fingerprint), List<RenameCandidate>>();
-        foreach (var disk_file in filesToProcess)
+        foreach (var diskFile in filesToProcess)
         {
             // Cancellation stops collecting candidates but still applies renames found so far.
             if (ct.IsCancellationRequested)
                 break;
 
-            if (disk_file.Existing != null)
+            if (diskFile.Existing != null)
                 continue;
 
-            var candidate = new RenameCandidate(disk_file.FilePath, disk_file.RelativePath, disk_file.Size, disk_file.ModifiedUtc);
-            if (MediaFileSupport.IsVideoPath(disk_file.FilePath))
+            var candidate = new RenameCandidate(diskFile.FilePath, diskFile.RelativePath, diskFile.Size, diskFile.ModifiedUtc);
+            if (MediaFileSupport.IsVideoPath(diskFile.FilePath))
             {
-                if (orphansBySize.ContainsKey(disk_file.Size))
+                if (orphansBySize.ContainsKey(diskFile.Size))
                 {
-                    if (!videoCandidatesBySize.TryGetValue(disk_file.Size, out var list))
-                        videoCandidatesBySize[disk_file.Size] = list = new List<RenameCandidate>();
+                    if (!videoCandidatesBySize.TryGetValue(diskFile.Size, out var list))
+                        videoCandidatesBySize[diskFile.Size] = list = new List<RenameCandidate>();
                     list.Add(candidate);
                 }
             }
-            else if (fingerprintSizes.Contains(disk_file.Size))
+            else if (fingerprintSizes.Contains(diskFile.Size))
             {
-                var fingerprint = ContentFingerprint.TryCompute(disk_file.FilePath, disk_file.Size);
+                var fingerprint = ContentFingerprint.TryCompute(diskFile.FilePath, diskFile.Size);
                 if (fingerprint != null)
                 {
-                    var key = (disk_file.Size, fingerprint!);
+                    var key = (diskFile.Size, fingerprint!);
                     if (orphansByFingerprint.ContainsKey(key))
                     {
                         if (!candidatesByFingerprint.TryGetValue(key, out var list))

@@ -65,11 +65,11 @@ public sealed partial class LibraryService : ILibraryService
                     ".db",
                     StringComparison.OrdinalIgnoreCase))
             {
-                using var source_database =
+                using var sourceDatabase =
                     OpenMoveDatabase(file, SqliteOpenMode.ReadOnly);
-                using var target_database =
+                using var targetDatabase =
                     OpenMoveDatabase(target, SqliteOpenMode.ReadWriteCreate);
-                source_database.BackupDatabase(target_database);
+                sourceDatabase.BackupDatabase(targetDatabase);
             }
             else
             {

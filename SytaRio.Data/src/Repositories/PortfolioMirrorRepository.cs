@@ -698,9 +698,9 @@ LIMIT @Limit OFFSET @Offset
         /// </summary>
         private static string? NormalizeOrientation(string? orientationCode, int? width, int? height)
         {
-            var explicit_ = NormalizeOptional(orientationCode);
-            if (!string.IsNullOrWhiteSpace(explicit_))
-                return explicit_;
+            var explicitCode = NormalizeOptional(orientationCode);
+            if (!string.IsNullOrWhiteSpace(explicitCode))
+                return explicitCode;
             if (width == null || height == null || width <= 0 || height <= 0)
                 return null;
             if (width == height)
