@@ -41,8 +41,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
             ai_metadata as AiMetadataJson,
             metadata_hash as MetadataHash,
             -- Was missing, so every CatalogFile from this projection reported "no unsaved edits"
-            -- whatever the row actually said. Found by REDDIT-3 stage 3.4, which is the first thing
-            -- to ask this projection the question.
+            -- whatever the row actually said.
             metadata_draft as MetadataDraft,
             custom_rank as CustomOrder
             FROM files
