@@ -647,7 +647,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The window reports back through DuplicateWindowCallbacks (MainWindow.13), which needs the
+        // The window reports back through DuplicateWindowCallbacks (MainWindow.Helpers), which needs the
         // window itself, so the open and reveal callbacks read it once it exists.
         DuplicateWindowCallbacks? callbacks = null;
         var resourceSelection = await LoadDuplicateResourceExclusionsAsync(library);

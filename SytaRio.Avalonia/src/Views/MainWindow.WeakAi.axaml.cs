@@ -216,7 +216,7 @@ public partial class MainWindow : Window
         foreach (var (path, isWeakAi, isWeakNima) in updated)
             vm.UpdateAiDraftStateByPath(path, isWeakAi, isWeakNima);
 #else
-        // The pass itself is RemoveWeakAiRun (MainWindow.13): stored AI drafts are re-analysed and
+        // The pass itself is RemoveWeakAiRun (MainWindow.Helpers): stored AI drafts are re-analysed and
         // weak results cleared; the counts feed the summary below.
         var run = new RemoveWeakAiRun(selectedPaths, catalogService, qualityPipeline, autoContextService);
         var progressCompleted = await RunWithProgressWindowAsync(

@@ -23,7 +23,7 @@ namespace SytaRio.App.Avalonia.Views;
 
 public partial class MainWindow
 {
-#if MAINWINDOW17_FOLDER_NODE_PRESS // repeats MainWindow.2's handler, which is the one built (DUPLICATES.md)
+#if MAINWINDOW_REPEAT_FOLDER_NODE_PRESS // repeats MainWindow.WindowEvents's handler, which is the one built
     private void FolderNodeText_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         var point = e.GetCurrentPoint(this);
