@@ -121,9 +121,9 @@ public partial class MainWindow
     internal Control BuildCard(MainWindowCardKind kind)
         => kind == MainWindowCardKind.Image ? BuildImageCard() : CreateSubfolderCard();
 
-    private sealed partial class oc
+    private sealed partial class WatermarkRunState
     {
-        public MainWindow dhb = null!;
+        public MainWindow window = null!;
         public IWatermarkService service = null!;
         public IReadOnlyList<string> sources = [];
         public WatermarkDialogResult choice = null!;

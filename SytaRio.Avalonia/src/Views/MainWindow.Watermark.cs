@@ -26,7 +26,7 @@ public partial class MainWindow
             return;
         }
 
-        var state = new oc { dhb = this, service = service };
+        var state = new WatermarkRunState { window = this, service = service };
         var selected = viewModel.GetSelectedImages()
             .Select(image => image.FilePath)
             .Where(path => !string.IsNullOrWhiteSpace(path))

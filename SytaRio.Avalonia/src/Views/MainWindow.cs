@@ -18,20 +18,20 @@ namespace SytaRio.App.Avalonia.Views
 {
 public partial class MainWindow : Window
 {
-    private sealed partial class oc
+    private sealed partial class WatermarkRunState
     {
         internal bool TryMarkInFlight(string path)
         {
             // Returns false when the path is already in the set, so the same file is never
             // watermarked twice at once.
-            return dhb._watermarkInFlight.Add(path);
+            return window._watermarkInFlight.Add(path);
         }
     }
 
     private sealed class WatermarkApplyRun
     {
         public WatermarkBatchResult? result;
-        public MainWindow.oc state = null!;
+        public MainWindow.WatermarkRunState state = null!;
 
         internal async Task RunAsync(IProgress<OperationProgressUpdate> progress, CancellationToken ct)
         {
