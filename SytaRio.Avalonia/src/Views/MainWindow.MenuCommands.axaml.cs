@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         var goToSettings = false;
         Window? dialog = null;
 
-        var dialog_1 = new Window
+        dialog = new Window
         {
             Title = Localization.Localizer.Tr("MainWindowCb_AiSetup_Title"),
             Width = 520,
@@ -99,8 +99,7 @@ public partial class MainWindow : Window
             }
         });
 
-        dialog_1.Content = panel;
-        dialog = dialog_1;
+        dialog.Content = panel;
 
         // ShowDialog completes only after the window closes, so goToSettings already holds the
         // button's choice here.
@@ -256,11 +255,11 @@ public partial class MainWindow : Window
         // its title bar counts the same as Cancel.
         var result = -1;
         // The dialog is declared before the button callbacks capture it, so the buttons can close
-        // the window built after them. It is assigned before ShowDialog, so it is never null when
+        // the window. It is assigned before ShowDialog, so it is never null when
         // a button is pressed.
         Window? dialog = null;
 
-        var dialog_1 = new Window
+        dialog = new Window
         {
             Title = title,
             Width = 480,
@@ -313,8 +312,7 @@ public partial class MainWindow : Window
             }
         });
 
-        dialog_1.Content = panel;
-        dialog = dialog_1;
+        dialog.Content = panel;
 
         await dialog.ShowDialog(this);
         return result;

@@ -37,13 +37,12 @@ public partial class MainWindow : Window
         {
             // Maps each watermark progress report to the general progress type the caller shows.
             Progress<WatermarkProgress> detailProgress = new Progress<WatermarkProgress>(p => progress.Report(MainWindow.MapWatermarkProgress(p)));
-            WatermarkBatchResult batchResult = await this.state.service.ApplyAsync(
+            this.result = await this.state.service.ApplyAsync(
                 this.state.sources,
                 this.state.choice.Settings,
                 this.state.choice.Output,
                 detailProgress,
                 ct).ConfigureAwait(true);
-            this.result = batchResult;
         }
     }
 
