@@ -142,7 +142,7 @@ public partial class MainWindow
         // so names at the same depth stay aligned.
         var expanderHost = new Border
         {
-            Width = DragGhostOffsetY,
+            Width = 12,
             Height = 22,
             Margin = new Thickness(0, 0, 3, 0),
         };
@@ -151,7 +151,7 @@ public partial class MainWindow
 
         var expander = new ToggleButton
         {
-            Width = DragGhostOffsetY,
+            Width = 12,
             Height = 22,
             MinWidth = 0,
             MinHeight = 0,
@@ -178,8 +178,8 @@ public partial class MainWindow
 
         var searchIcon = new PathIcon
         {
-            Width = DragGhostOffsetY,
-            Height = DragGhostOffsetY,
+            Width = 12,
+            Height = 12,
             Margin = new Thickness(0, 0, 5, 0),
             VerticalAlignment = VerticalAlignment.Center,
             Data = this.FindResource("IconSearchGeometry") as Geometry,

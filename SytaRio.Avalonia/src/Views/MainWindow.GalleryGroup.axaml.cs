@@ -20,7 +20,7 @@ public partial class MainWindow
     {
         var panel = new StackPanel
         {
-            Margin = new Thickness(DragGhostOffsetY, DragGhostOffsetY, DragGhostOffsetY, DragGhostOffsetY)
+            Margin = new Thickness(12, 12, 12, 12)
         };
 
         var header = new DockPanel

@@ -468,7 +468,7 @@ public partial class MainWindow
             BorderBrush = selection,
             BorderThickness = new Thickness(1.5),
             CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(DragGhostOffsetY, 10, DragGhostOffsetY, 10),
+            Padding = new Thickness(12, 10, 12, 10),
             Child = content,
             BoxShadow = new BoxShadows(new BoxShadow
             {
