@@ -18,32 +18,31 @@ namespace SytaRio.App.Avalonia.Views
 {
 public partial class MainWindow : Window
 {
-    private sealed partial class oc
+    private sealed partial class WatermarkRunState
     {
         internal bool TryMarkInFlight(string path)
         {
             // Returns false when the path is already in the set, so the same file is never
             // watermarked twice at once.
-            return dhb._watermarkInFlight.Add(path);
+            return window._watermarkInFlight.Add(path);
         }
     }
 
     private sealed class WatermarkApplyRun
     {
         public WatermarkBatchResult? result;
-        public MainWindow.oc state = null!;
+        public MainWindow.WatermarkRunState state = null!;
 
         internal async Task RunAsync(IProgress<OperationProgressUpdate> progress, CancellationToken ct)
         {
             // Maps each watermark progress report to the general progress type the caller shows.
             Progress<WatermarkProgress> detailProgress = new Progress<WatermarkProgress>(p => progress.Report(MainWindow.MapWatermarkProgress(p)));
-            WatermarkBatchResult batchResult = await this.state.service.ApplyAsync(
+            this.result = await this.state.service.ApplyAsync(
                 this.state.sources,
                 this.state.choice.Settings,
                 this.state.choice.Output,
                 detailProgress,
                 ct).ConfigureAwait(true);
-            this.result = batchResult;
         }
     }
 
