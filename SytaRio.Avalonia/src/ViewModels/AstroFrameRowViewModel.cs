@@ -6,9 +6,9 @@ using System.Globalization;
 namespace SytaRio.App.Avalonia.ViewModels;
 
 // Ligne de l'examen d'une poursuite : une image source, ses mesures, statut.
-// Les valeurs sont présentées, jamais remplacées par un verdict
-//(ADR 076). Le choix de l'utilisateur devient un état de la session
-// à sa confirmation (ADR 081) ; d'ici là il se défait.
+// Les valeurs sont présentées, jamais remplacées par un verdict.
+// Le choix de l'utilisateur devient un état de la session
+// à sa confirmation ; d'ici là il se défait.
 public partial class AstroFrameRowViewModel : ObservableObject
 {
     private readonly AstroFrameAnalysis _analysis;
