@@ -210,7 +210,7 @@ public partial class MainWindowViewModel
         // step.
         thumbnailRequestTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
-            Interval = TimeSpan.FromMilliseconds(130),
+            Interval = TimeSpan.FromMilliseconds(ThumbnailRequestDebounceMs),
         };
         thumbnailRequestTimer.Tick += (_, _) => FlushThumbnailRequests();
     }

@@ -228,7 +228,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Caps the coalescing delay at 600 ms since the first pending request; past that the batch
         // is flushed at once instead of restarting the timer again.
-        if (Environment.TickCount64 - thumbnailPendingSinceTick >= 600)
+        if (Environment.TickCount64 - thumbnailPendingSinceTick >= ThumbnailRequestMaxWaitMs)
         {
             FlushThumbnailRequests();
             return;

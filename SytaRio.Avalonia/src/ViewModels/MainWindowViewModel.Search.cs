@@ -270,7 +270,7 @@ public partial class MainWindowViewModel
         }
 
         RecentSearches.Insert(0, trimmedQuery);
-        while (RecentSearches.Count > 8)
+        while (RecentSearches.Count > MaxRecentSearches)
         {
             RecentSearches.RemoveAt(RecentSearches.Count - 1);
         }
