@@ -1,6 +1,6 @@
 namespace SytaRio.Core.Enums;
 
-/// <summary>The classes of document a release package carries (DEV §17.1).</summary>
+/// <summary>The classes of document a release package carries.</summary>
 public enum ReleaseDocumentKind
 {
     /// <summary>An individual model release.</summary>
@@ -16,7 +16,7 @@ public enum ReleaseDocumentKind
     GenericConsent,
 }
 
-/// <summary>The lifecycle of a document revision (DEV §17.3: revocation never rewrites a package).</summary>
+/// <summary>The lifecycle of a document revision (revocation never rewrites a package).</summary>
 public enum ReleaseDocumentStatus
 {
     /// <summary>Being worked on, not yet a real revision.</summary>
@@ -28,7 +28,7 @@ public enum ReleaseDocumentStatus
     /// <summary>Replaced by a newer revision, which remains where a sync has already recorded it.</summary>
     Superseded,
 
-    /// <summary>Revoked - disclosed to agencies rather than erased (Rule 11, DEV §17.3).</summary>
+    /// <summary>Revoked - disclosed to agencies rather than erased.</summary>
     Revoked,
 
     /// <summary>Retained for evidence but removed from day-to-day selection.</summary>
@@ -42,7 +42,7 @@ public enum ReleaseSourceState
     Available,
 
     /// <summary>The link exists but the file is no longer where the catalog says it is. A successful
-    /// move is <b>repaired</b> to <see cref="Available"/>, never surfaced as missing (DEV §17.3).</summary>
+    /// move is <b>repaired</b> to <see cref="Available"/>, never surfaced as missing.</summary>
     Missing,
 
     /// <summary>The location is on a drive that is not connected; nothing has been judged yet.</summary>
@@ -53,7 +53,7 @@ public enum ReleaseSourceState
     ImportedOnly,
 }
 
-/// <summary>State of a derived document preview (DEV §17.2).</summary>
+/// <summary>State of a derived document preview.</summary>
 public enum ReleasePreviewState
 {
     /// <summary>Nothing requested for this generation yet.</summary>

@@ -9,10 +9,10 @@ namespace SytaRio.Core.Interfaces;
 public enum CustodyVerdict
 {
     /// <summary>The replaced content is published at the target AND the preserved copy carries the
-    /// original bytes to disk - the custody outcome the DEV §10.5 law is kept for.</summary>
+    /// original bytes to disk - the custody outcome the keep-the-original law is kept for.</summary>
     TheCopyIsKept,
 
-    /// <summary>The replaced content is published but NO copy was held - the §10.5 law was waived
+    /// <summary>The replaced content is published but NO copy was held - the keep-the-original law was waived
     /// under the serialised PUBLISHING EXCEPTION (the waiver header on <see cref="IAtomicFilePublisher"/>).
     /// Reported plainly; nothing improvises a fallback over it.</summary>
     PublishedWithoutTheCopy,

@@ -5,7 +5,7 @@ namespace SytaRio.Core.Interfaces;
 /// <summary>
 /// Derives environmental-context fragments from a file's location and size
 /// metadata alone — never by opening, reading, or analyzing the file's
-/// contents — for the adulteration screen described in §5.4.7.3.
+/// contents — for the adulteration screen.
 /// </summary>
 public interface IFolderContextService
 {

@@ -3,8 +3,8 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Resolves exact coordinates to a named place for the optional adulteration screen
-/// described in §5.4.7.6. Coordinates never leave the device from this service — the
+/// Resolves exact coordinates to a named place for the optional adulteration screen.
+/// Coordinates never leave the device from this service — the
 /// free-text geocoder is called only with a search string the user explicitly
 /// supplied, never with coordinates.
 /// </summary>

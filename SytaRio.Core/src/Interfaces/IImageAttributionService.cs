@@ -13,7 +13,7 @@ namespace SytaRio.Core.Interfaces;
 /// a signal, so every contextual signal still PROVIDED (global context, folder
 /// context, a supplied or reverse-geocoded location, a non-default writing
 /// context/creative intent) is GUARANTEED to reach the prompt, independently
-/// toggled (see §5.4.7). Image-only callers use the controller-curated image
+/// toggled. Image-only callers use the controller-curated image
 /// overloads; media callers use the explicit media-file overloads. None
 /// writes to the file on disk — implementations return a result for the shell's
 /// existing preview / metadata editor to display, never commit. Triggered

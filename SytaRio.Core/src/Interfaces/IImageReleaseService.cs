@@ -6,7 +6,7 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Implements Module J image-release truth: panel state, submission summary,
+/// Implements image-release truth: panel state, submission summary,
 /// validation vector, typed release bindings, and explicit per-field overrides.
 /// Never deletes libraries or mutates original media; cleanup-safe override
 /// bytes live under the app-owned version-store tree the same way application

@@ -4,10 +4,10 @@ namespace SytaRio.Core.Interfaces;
 
 /// <summary>
 /// Exposes the per-photo stock-submission ledger to the host, backing the
-/// stock column of the sidecar (§5.4.7.5 — ingested from the installed
+/// stock column of the sidecar (ingested from the installed
 /// Stock Panel extension module). Strictly local — browser open is
 /// user-initiated only, the agency portal is never contacted by the host,
-/// and campaign tooling (§5.4.7.9.9) was removed from the concept.
+/// and campaign tooling was removed from the concept.
 /// </summary>
 public interface IImageStockService
 {

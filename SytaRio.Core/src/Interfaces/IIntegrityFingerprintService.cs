@@ -3,7 +3,7 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Computes the device integrity fingerprint (§A11, §9.1) at the startup decision seam.
+/// Computes the device integrity fingerprint at the startup decision seam.
 /// Hardware identifiers are hashed into a single SHA-256 digest that never leaves the
 /// device in raw form.
 /// </summary>

@@ -3,7 +3,7 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// S02 deduplication stage (§6.3.3 D4–D5): partitions normalized candidates
+/// Keyword deduplication stage: partitions normalized candidates
 /// into unique keywords and deterministically-merged duplicates, by any
 /// normalized-form match or CLIP-cosine similarity (or both), opposite-
 /// meaning pairs always forced distinct. Pure in-memory analysis — never

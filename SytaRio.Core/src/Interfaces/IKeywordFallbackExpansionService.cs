@@ -5,7 +5,7 @@ namespace SytaRio.Core.Interfaces;
 /// <summary>
 /// Local expansion used only when normal models and CLIP yield too few
 /// composite winners. Creates stable image-independent words from anchor
-/// glosses plus short morphological variants, scores them by Module H, and lets
+/// glosses plus short morphological variants, scores them with the scoring math, and lets
 /// the existing quality/legal gates decide acceptance. It never invents a color
 /// name without either trusted ViT evidence or a legal photographic gloss.
 /// </summary>

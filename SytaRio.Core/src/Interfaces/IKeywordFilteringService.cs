@@ -3,14 +3,14 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// S07 candidate filtering stage (§6.3.4 F1–F5): three-pass coherence-based
+/// Candidate filtering stage: three-pass coherence-based
 /// noise rejection, approximation-budget early termination, min_keywords
 /// safety net, and a low-coherence warning. Honours, and does not duplicate,
 /// the deduplication stage's opposite-meaning guarantee (the merged survivor
 /// always outlives the minority keyword) or its nonzero-<c>COMPOSITE-QUALITY</c>
-/// merge preference (S13 owns final merged scoring's correction of a merge
+/// merge preference (the final merged-scoring stage owns the correction of a merge
 /// union); filtering also never consumes or unions CLIP <c>logit_scale</c>
-/// without the Module P prerequisite (§6.7.10).
+/// without its prerequisite being met.
 /// </summary>
 public interface IKeywordFilteringService
 {

@@ -3,17 +3,17 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// S01 normalization stage (§6.2.4 N1–N8): canonicalizes a noisy batch of
+/// Keyword normalization stage: canonicalizes a noisy batch of
 /// candidate keywords into deduplicated, stoplist-filtered work items for
 /// the scoring pipeline. Pure transformation — no model calls, no I/O; the
-/// caller supplies the already-reconciled stoplist (S00's bundled asset
+/// caller supplies the already-reconciled stoplist (the bundled stoplist asset
 /// minus per-installation suppressions plus user additions).
 /// </summary>
 public interface IKeywordNormalizationService
 {
     /// <summary>
     /// Lowercases, strips accents, reduces to singular form, filters stoplist
-    /// matches, and merges duplicates — producing up to N7's keep_limit
+    /// matches, and merges duplicates — producing up to keep_limit
     /// (2 × target_count) survivors, recorded in
     /// <see cref="KeywordCandidate"/>'s hierarchy/composition/merged-source
     /// tracking fields. Output order: eligible normalized words come first;

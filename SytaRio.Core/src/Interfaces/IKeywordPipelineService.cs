@@ -3,8 +3,8 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Orchestrates the full per-image keyword pipeline (§6.3, S01–S09): loads
-/// the image preserving the S03 handoff between ImageProcessingPipeline and linked embedding lookup,
+/// Orchestrates the full per-image keyword pipeline: loads
+/// the image preserving the scoring-stage handoff between ImageProcessingPipeline and linked embedding lookup,
 /// normalizes candidates, scores them in parallel
 /// against ViT/CLIP, merges/filters/selects maximum-diversity winners, and —
 /// when composite-gated survivors fall short of the target — runs the bounded

@@ -3,11 +3,11 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// S03 keyword scoring stage (§6.3.5 C1): reads one normalized, deduplicated
-/// candidate batch (the shared CLIP prompt embeddings with their Module G
+/// Keyword scoring stage: reads one normalized, deduplicated
+/// candidate batch (the shared CLIP prompt embeddings with their
 /// anchor centroids, per-candidate signals, physical image controls under the
-/// v10 Safe Mode depth switch, and the §6.3.6 quality bonus) and produces
-/// one immutable score per kept candidate via the Module H
+/// v10 Safe Mode depth switch, and the quality bonus) and produces
+/// one immutable score per kept candidate via the scoring
 /// math. Pure in-memory computation — embedding calls happen exactly once,
 /// upstream, in Conduit; nothing here writes, persists, or renders.
 /// </summary>

@@ -9,13 +9,12 @@ namespace SytaRio.Core.Interfaces;
 /// Calls an out-of-process, configurable <i>local</i> LLM server (Ollama- and/or
 /// OpenAI-API-compatible — e.g. LM Studio or llama.cpp's server — reachable at
 /// <c>http://localhost:{port}</c>) over its native HTTP API, for image/context
-/// descriptions (§5.4.7). Deliberately named <c>LocalLlmService</c>, not
+/// descriptions. Deliberately named <c>LocalLlmService</c>, not
 /// <c>AiAdapterService</c>, so the hosted-API <c>AiAdapterService</c> remains an
-/// independent, separately-brief feature rather than being folded into this one
-/// (§5.4.7's own goal statement).
+/// independent, separately-brief feature rather than being folded into this one.
 ///
 /// For an optional inspection workflow only — never the required tagging
-/// pipeline itself (§5.4.7.1).
+/// pipeline itself.
 /// </summary>
 public interface ILocalLlmService
 {
@@ -39,7 +38,7 @@ public interface ILocalLlmService
 
     /// <summary>
     /// Verifies the configured endpoint responds AND supports a real chat
-    /// generation, distinguished (a) and (b) the way §5.4.7.11.3 requires.
+    /// generation, distinguished (a) and (b).
     /// </summary>
     Task<LlmTestResult> TestConnectionAsync(CancellationToken ct);
 }

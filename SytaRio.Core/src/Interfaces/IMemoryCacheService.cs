@@ -2,7 +2,7 @@ namespace SytaRio.Core.Interfaces;
 
 /// <summary>
 /// In-memory cache for rendered thumbnail bytes, backed by a durable
-/// persistent cache in Infrastructure (§5.4.1.3, §5.3 step 18).
+/// persistent cache in Infrastructure.
 /// <c>MemoryBytes</c> counts owned bytes enterable after a non-null lookup; gates
 /// never touch descriptor-backed protected views. A stable descriptor's first
 /// successful entry can overwrite same-origin bytes in place. Stable and restart

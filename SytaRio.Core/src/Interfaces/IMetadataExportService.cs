@@ -4,10 +4,10 @@ namespace SytaRio.Core.Interfaces;
 
 /// <summary>
 /// Builds a per-photo delivery package — the cleaned file(s) plus their
-/// metadata document — and writes it as a zip to a user-chosen location
-/// (§9.8.1.3 T-EXP, §A5). Only attributions that <see cref="IMetadataValidationService"/>
+/// metadata document — and writes it as a zip to a user-chosen location.
+/// Only attributions that <see cref="IMetadataValidationService"/>
 /// passes are exported; failures are skipped entirely, with a count
-/// returned, rather than shipped or silently repaired (§A5).
+/// returned, rather than shipped or silently repaired.
 /// </summary>
 public interface IMetadataExportService
 {

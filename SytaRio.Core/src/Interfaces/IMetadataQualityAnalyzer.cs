@@ -3,10 +3,10 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Thin inference analyzer for free-text D10 fields (S12, §6.6.3) — returns a
+/// Thin inference analyzer for free-text fields — returns a
 /// RAW per-candidate/per-component breakdown only. Never authors
 /// <see cref="CommercialKeywordScores"/>' owner-only fields; never decides,
-/// persists, or renders anything itself — the caller (S13) owns that.
+/// persists, or renders anything itself — the caller owns that.
 /// </summary>
 public interface IMetadataQualityAnalyzer
 {

@@ -3,10 +3,9 @@ using SytaRio.Core.Models;
 namespace SytaRio.Core.Interfaces;
 
 /// <summary>
-/// Pure-function validator for an in-memory attribution (§9.8.1.2 T-VAL).
+/// Pure-function validator for an in-memory attribution.
 /// Validation is a read operation: nothing is written to disk, and the
-/// editor's own Save button still gates persistence (§5.5,
-/// Q90).
+/// editor's own Save button still gates persistence.
 /// </summary>
 public interface IMetadataValidationService
 {

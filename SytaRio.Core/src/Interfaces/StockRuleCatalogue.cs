@@ -5,10 +5,10 @@ namespace SytaRio.Core.Interfaces;
 
 /// <summary>
 /// The generation's validation rule catalogue - what an image must carry to clear each agency's prescribed
-/// bar, that bar's provenance (F-8: every attribute cites its source), how closely that provenance has been
-/// re-checked (Group H: the currency ladder the admin review board reads) and what a photographer has chosen
+/// bar, that bar's provenance (every attribute cites its source), how closely that provenance has been
+/// re-checked (the currency ladder the admin review board reads) and what a photographer has chosen
 /// to waive. Presented by <see cref="IStockPublishService.GetStockRulesAsync" />; the several kinds diverge
-/// (DEV §10) and every descriptor carries its own <c>Kind</c>. A regenerated catalogue does NOT silently
+/// and every descriptor carries its own <c>Kind</c>. A regenerated catalogue does NOT silently
 /// replace a waiver or the review stamped against its predecessor: the waiver and the review record each
 /// carry the body <c>(RuleId, SourceVersion)</c> they were made against, so a body whose provenance changed
 /// is deliberately and VISIBLY back in need of attention (both <see cref="StockRuleDescriptor.BlockingWaivedByUser" /> and
@@ -25,7 +25,7 @@ namespace SytaRio.Core.Interfaces;
 /// </remarks>
 public sealed record StockRuleCatalogue
 {
-    /// <summary>The engine's format epoch for this body (DEV §20 schema-evolution discipline).</summary>
+    /// <summary>The engine's format epoch for this body (schema-evolution discipline).</summary>
     public required int Version { get; init; }
 
     /// <summary>
@@ -51,9 +51,9 @@ public sealed record StockRuleCatalogue
 
     /// <summary>
     /// Every body that has not cleared its own <see cref="StockRuleDescriptor.IsSourced" /> bar - the
-    /// transcription/verification hand-off Group H surfaces in the admin review board. An
+    /// transcription/verification hand-off the admin review board surfaces. An
     /// <see cref="StockRuleDescriptor.ImportantNote" /> is separately recommended-only and explicitly exempt
-    /// (DEV F-8); this list is the complement of that exemption, not an overlapping notion.
+    /// from citing a source; this list is the complement of that exemption, not an overlapping notion.
     /// </summary>
     public IReadOnlyList<StockRuleDescriptor> Unsourced => [.. Rules.Where(rule => !rule.IsSourced)];
 
@@ -66,10 +66,10 @@ public sealed record StockRuleCatalogue
 
     /// <summary>
     /// How closely <paramref name="rule" />'s provenance has been re-checked as of <paramref name="today" />
-    /// (Group H's review machinery; DEV §20). The interval is the rule's own
+    /// (the admin review board's machinery). The interval is the rule's own
     /// <see cref="StockRuleDescriptor.ReviewIntervalDays" />, falling back to this body's own
     /// <see cref="ReviewIntervalDays" />, then to <see cref="StockRuleFreshness.NotAssessable" /> where
-    /// neither declares one. The calendar day is passed in rather than read here (Rule 2).
+    /// neither declares one. The calendar day is passed in rather than read here.
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="rule" /> is <c>null</c>.</exception>
     public StockRuleFreshness FreshnessOf(StockRuleDescriptor rule, DateOnly today)
