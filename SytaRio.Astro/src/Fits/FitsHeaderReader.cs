@@ -258,10 +258,10 @@ public static class FitsHeaderReader
             };
         }
 
-        SplitValueAndComment(raw[(KeywordFieldLength + 1)..], out var value2, out var comment2);
+        SplitValueAndComment(raw[(KeywordFieldLength + 1)..], out var cardValue, out var cardComment);
         return new FitsCard
         {
-            Raw = raw, Keyword = keyword, RawValue = value2, Comment = comment2,
+            Raw = raw, Keyword = keyword, RawValue = cardValue, Comment = cardComment,
             Kind = FitsCardKind.Value, Index = index
         };
     }
@@ -589,8 +589,8 @@ public static class FitsPixelReader
         // stored rows 85..89 are read, and stored row 89 becomes destination row 0, the caller's
         // row 10.
         var absoluteStart = hdu.DataOffset
-                          + (long)plane * planeBytes
-                          + (long)comp * rowBytes;
+                          + plane * planeBytes
+                          + comp * rowBytes;
 
         // A non-seekable stream passes Inspect without its end-of-file check and is refused here,
         // before any sample is read.

@@ -85,8 +85,8 @@ public static class Debayer
             // sourceX is always even, and sourceY is the absolute mosaic row, so each quad is
             // looked up in the pattern at its true phase.
             var sourceX = x * 2;
-            var red2 = 0.0f;
-            var blue2 = 0.0f;
+            var redSample = 0.0f;
+            var blueSample = 0.0f;
             var greenSum = 0.0f;
             var greens = 0;
             for (var dy = 0; dy < 2; dy++)
@@ -100,10 +100,10 @@ public static class Debayer
                     switch (pattern.ColorAt(sourceX + dx, sourceY + dy))
                     {
                         case CfaColor.Red:
-                            red2 = value;
+                            redSample = value;
                             break;
                         case CfaColor.Blue:
-                            blue2 = value;
+                            blueSample = value;
                             break;
                         default:
                             greenSum += value;
@@ -115,7 +115,7 @@ public static class Debayer
 
             if (!red.IsEmpty)
             {
-                red[x] = red2;
+                red[x] = redSample;
             }
 
             if (!green.IsEmpty)
@@ -126,7 +126,7 @@ public static class Debayer
 
             if (!blue.IsEmpty)
             {
-                blue[x] = blue2;
+                blue[x] = blueSample;
             }
         }
     }
