@@ -33,7 +33,7 @@ namespace SytaRio.Astro.Integrate {
             var output = FloatPlane.Allocate(width, height);
             // Computed as long so an oversized output becomes zero instead of wrapping; 50000 x
             // 50000 exceeds int.MaxValue. Zero is rejected below.
-            int count = (int)((long)width * height <= int.MaxValue ? width * height : 0);
+            int count = (long)width * height <= int.MaxValue ? width * height : 0;
             var contributing = new ushort[count];
             var rejected = new ushort[count];
             if (count == 0) throw new ArgumentException("The output is too large to index.", nameof(width));

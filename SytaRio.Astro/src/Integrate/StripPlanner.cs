@@ -29,8 +29,8 @@ public static class StripPlanner
         int stripRows = (int)Math.Clamp(fit, 1, height);
         int stripCount = (height + stripRows - 1) / stripRows;
 
-        long bandBytes = (long)(stripRows + BandMarginRows) * rowBytes;
-        long readPerPass = ((long)height + ((long)stripCount * BandMarginRows)) * rowBytes;
+        long bandBytes = (stripRows + BandMarginRows) * rowBytes;
+        long readPerPass = (height + ((long)stripCount * BandMarginRows)) * rowBytes;
         return new StripPlan(StackMode.FullStack, stripRows, stripCount, Passes: 1, bandBytes, AccumulatorBytes: 0, readPerPass);
     }
 }
