@@ -53,7 +53,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
     internal const int CanonVersion = 1;
 
 #if SYTARIO_SUPERSEDED_DEFINITION_TABLES
-    // An older version of the four definition tables; FileMetadataService.16.cs holds the current ones.
+    // An older version of the four definition tables; FileMetadataService.Tables.cs holds the current ones.
     /// <summary>
     /// The order here is the order of IPTC fields in documents and snapshots. Every entry is
     /// created with the editable flag set.

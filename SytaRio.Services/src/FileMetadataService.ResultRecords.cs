@@ -17,7 +17,7 @@ namespace SytaRio.Services;
 public sealed partial class FileMetadataService : IFileMetadataService
 {
 #if SYTARIO_SUPERSEDED_DEFINITION_TABLES
-    // An older copy of EmbeddedXmpState; FileMetadataService.17.cs holds the current one.
+    // An older copy of EmbeddedXmpState; FileMetadataService.Records.cs holds the current one.
     private sealed partial record EmbeddedXmpState(
         IReadOnlyDictionary<string, string> ExifValues,
         IReadOnlyDictionary<string, string> IptcValues,
