@@ -78,7 +78,7 @@ public sealed class MetadataBaselineService(
     ArgumentOutOfRangeException.ThrowIfNegativeOrZero(batchSize);
 
     var catalogRoot = CatalogStoragePathResolver.ResolveCatalogRootForPath(catalogFolderPath);
-    // Rule 2: with versioning off there is no baseline store to fill.
+    // With versioning off there is no baseline store to fill.
     if (!await versionService.IsVersioningEnabledAsync(catalogRoot, ct).ConfigureAwait(false))
     {
       return Empty;
@@ -282,7 +282,7 @@ public sealed class MetadataBaselineService(
   /// </summary>
   private async Task ForgetTheStoredHashesAsync(string filePath, CancellationToken ct)
   {
-    // Degrading rather than inventing one (rule 16): the file is still
+    // Degrading rather than inventing one: the file is still
     // restored; only the orientation reference is held back.
     if (catalogService is null)
     {
@@ -402,7 +402,7 @@ public sealed class MetadataBaselineService(
     if (fileHashService is null)
     {
       // Without a way to compute the hash the catalogue wants there is nothing
-      // to move (rule 16); the change is still accepted.
+      // to move; the change is still accepted.
       return true;
     }
 

@@ -3,7 +3,7 @@ using SytaRio.Core.Interfaces;
 namespace SytaRio.Services.Astro;
 
 /// <summary>
-/// Sub-specification part 13: analysis settings are persisted in the existing key/value
+/// Analysis settings are persisted in the existing key/value
 /// <c>app_settings</c> table under one key, as a single versioned JSON document, so adding or
 /// removing a setting later does not require a schema change.
 /// </summary>

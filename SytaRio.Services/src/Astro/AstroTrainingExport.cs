@@ -10,7 +10,7 @@ public sealed record AstroTrainingExportOptions
     public bool WritePlanes { get; init; } = true;
 
     /// <summary>
-    /// When true (the spec's own "second export" exits 0 without touching any existing file), a
+    /// When true (a second export exits 0 without touching any existing file), a
     /// re-export with no new labels is a no-op: nothing is encoded, and the store's dataset
     /// version - and therefore any downstream training artifact tied to it - is left unchanged.
     /// </summary>

@@ -1,10 +1,10 @@
 namespace SytaRio.Services.VisualIntelligence;
 
 /// <summary>
-/// Stage 1 <see cref="IUpscaleStrategySelector"/>: maps classification + restoration signals to a
+/// <see cref="IUpscaleStrategySelector"/> that maps classification + restoration signals to a
 /// <see cref="UpscaleStrategyDecision"/> using a readable, logged rule table.
 ///
-/// <para>Rules (stage 1):</para>
+/// <para>Rules:</para>
 /// <list type="bullet">
 ///   <item><description>Primary kind per mapping table below</description></item>
 ///   <item><description>Confidence &lt; 0.4 → ConservativeFallback profile (unknown content)</description></item>

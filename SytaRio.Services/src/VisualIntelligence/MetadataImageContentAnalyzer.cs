@@ -4,11 +4,11 @@ using SytaRio.Services.Imaging;
 namespace SytaRio.Services.VisualIntelligence;
 
 /// <summary>
-/// Stage 1 <see cref="IImageContentAnalyzer"/>: reads the raster header (dimensions only) and
+/// <see cref="IImageContentAnalyzer"/> that reads the raster header (dimensions only) and
 /// returns an <see cref="ImageContentAnalysisResult"/> with geometry populated and
 /// content-based fields left at their "Unknown / not yet measured" defaults.
 ///
-/// <para>Content classification is not implemented yet; this stage only reads the header.
+/// <para>Content classification is not implemented yet; this analyzer only reads the header.
 /// If the header cannot be read, the result carries a warning instead of an error.</para>
 /// </summary>
 public sealed class MetadataImageContentAnalyzer : IImageContentAnalyzer
