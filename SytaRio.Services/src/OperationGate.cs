@@ -1486,14 +1486,14 @@ public sealed class OperationGate : IOperationGate
             {
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The receipt names a different file than custody was taken of.", ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, (string?)null);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, null);
             }
 
             if (!File.Exists(grant.CustodyPath))
             {
                 await RecordPublishedWithoutCustodyAsync(grant, receipt,
                     "The custody copy was reserved but never written.", ct).ConfigureAwait(false);
-                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, (string?)null);
+                return new CustodyOutcome(CustodyVerdict.PublishedWithoutTheCopy, null);
             }
 
             // A publication that created the file replaced nothing. Any custody copy taken

@@ -19,7 +19,7 @@ public sealed class RasterMemoryDiagnosticsSource : IMemoryDiagnosticsSource
                 "raster.native",
                 MemoryMeasurementKind.NativeAllocated,
                 UnmanagedMemoryHandle.TotalOutstandingBytes,
-                (long)UnmanagedMemoryHandle.TotalOutstandingHandles,
+                UnmanagedMemoryHandle.TotalOutstandingHandles,
                 new Dictionary<string, long>
                 {
                     ["retainedPoolBytes"] = UniformUnmanagedMemoryPool.TotalRetainedBytes,

@@ -261,7 +261,7 @@ public static class TiffMetadataReader
             }
             // The budget is charged before the read and before conversion, so an entry that then
             // fails to convert still uses up its share.
-            budget.Take((ulong)entry.ByteLength);
+            budget.Take(entry.ByteLength);
             byte[] raw = tiff.ReadValueBytes(entry, MaxExifValueBytes);
             byte[]? converted = ConvertValue(entry.Tag, entry.Type, raw, tiff.ByteOrder, out var writeType);
             if (converted is null)

@@ -526,7 +526,7 @@ public sealed class TiffStructure
 				}
 
 				// Bounds the offsets array the next loop materialises.
-				if(entry.Count > (ulong)MaxDirectories)
+				if(entry.Count > MaxDirectories)
 				{
 					throw new InvalidDataException($"TIFF: pointer tag {entry.Tag} claims {entry.Count} directories.");
 				}
