@@ -25,7 +25,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
 		foreach (var entry in directory.Entries)
 		{
 			var tag = entry.Tag;
-			var nestedProfileDirectory = tag is 0x8769 or 0x8825;
+			var nestedProfileDirectory = tag is TiffTag.ExifIfd or TiffTag.GpsIfd;
 			// The first occurrence of a tag only enters the seen set; every later occurrence of it
 			// is passed to repeated.
 			if (!nestedProfileDirectory && !summary.tags.Add(entry.Tag))

@@ -640,7 +640,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
     {
         // A stream is accepted only if it starts with the SOI marker and has room for at least one
         // more marker.
-        if (jpegBytes.Length < 4 || jpegBytes[0] != 0xFF || jpegBytes[1] != 0xD8)
+        if (jpegBytes.Length < 4 || jpegBytes[0] != JpegMarkerPrefix || jpegBytes[1] != JpegMarkerSoi)
         {
             throw new InvalidOperationException("The file is not a valid JPEG stream.");
         }
@@ -658,7 +658,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         // for byte.
         foreach (var segment in segments)
         {
-            if (segment.Marker == 0xE1 && IsXmpApp1Segment(segment.Payload))
+            if (segment.Marker == JpegMarkerApp1 && IsXmpApp1Segment(segment.Payload))
             {
                 // The first XMP APP1 segment marks the position every XMP segment goes out from.
                 if (xmpIndex < 0)
@@ -669,7 +669,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                 continue;
             }
 
-            if (segment.Marker == 0xE1 && IsExifApp1Segment(segment.Payload))
+            if (segment.Marker == JpegMarkerApp1 && IsExifApp1Segment(segment.Payload))
             {
                 // The first APP1 EXIF segment marks the position every EXIF segment goes out from, so the block is never pushed further back.
                 if (exifIndex < 0)
@@ -680,7 +680,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
                 continue;
             }
 
-            if (rewriteIptc && segment.Marker == 0xED && JpegWrittenSegments.TryParseResources(segment.Payload, out var resources))
+            if (rewriteIptc && segment.Marker == JpegMarkerApp13 && JpegWrittenSegments.TryParseResources(segment.Payload, out var resources))
             {
                 if (photoshopIndex < 0)
                 {
@@ -720,8 +720,8 @@ public sealed partial class FileMetadataService : IFileMetadataService
         var exifSegments = BuildExifApp1Segments(exifProfile);
 
         using var rewrittenJpeg = new MemoryStream(jpegBytes.Length + 4096);
-        rewrittenJpeg.WriteByte(0xFF);
-        rewrittenJpeg.WriteByte(0xD8);
+        rewrittenJpeg.WriteByte(JpegMarkerPrefix);
+        rewrittenJpeg.WriteByte(JpegMarkerSoi);
 
         // An insertion index names the kept segment the new block goes in front of. When several
         // indices meet at one segment, the order is EXIF, then XMP, then APP13. For example, with
@@ -770,7 +770,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
 
     private static void WriteJpegSegment(Stream output, JpegSegment segment)
     {
-        Span<byte> head = [0xFF, segment.Marker, 0, 0];
+        Span<byte> head = [JpegMarkerPrefix, segment.Marker, 0, 0];
         BinaryPrimitives.WriteUInt16BigEndian(head[2..], (ushort)(segment.Payload.Length + 2));
         output.Write(head);
         output.Write(segment.Payload);
@@ -784,13 +784,13 @@ public sealed partial class FileMetadataService : IFileMetadataService
         while (index < jpegBytes.Length)
         {
             var markerStart = index;
-            if (jpegBytes[index] != 0xFF)
+            if (jpegBytes[index] != JpegMarkerPrefix)
             {
                 throw new InvalidOperationException("Invalid JPEG marker layout.");
             }
 
             // Repeated 0xFF bytes are fill before a marker and are skipped.
-            while (index < jpegBytes.Length && jpegBytes[index] == 0xFF)
+            while (index < jpegBytes.Length && jpegBytes[index] == JpegMarkerPrefix)
             {
                 index++;
             }
@@ -801,7 +801,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
             }
 
             var marker = jpegBytes[index++];
-            if (marker == 0xDA || marker == 0xD9)
+            if (marker == JpegMarkerSos || marker == JpegMarkerEoi)
             {
                 // SOS or EOI ends header parsing. Everything from that marker on, including
                 // entropy data and any trailing bytes, is returned so it can be copied verbatim.
@@ -868,7 +868,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
 
         foreach (var resource in resources)
         {
-            if (resource.ResourceId != 1028)
+            if (resource.ResourceId != PhotoshopIptcResourceId)
             {
                 rewritten.Add(resource);
                 continue;
@@ -890,7 +890,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         {
             rewritten.Insert(
                 iptcIndex < 0 ? rewritten.Count : iptcIndex,
-                new PhotoshopResourceBlock(1028, iptcNameBytes, iptcData, HasDataPadding: (iptcData.Length & 1) != 0));
+                new PhotoshopResourceBlock(PhotoshopIptcResourceId, iptcNameBytes, iptcData, HasDataPadding: (iptcData.Length & 1) != 0));
         }
 
         return rewritten;

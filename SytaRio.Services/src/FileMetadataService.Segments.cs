@@ -105,7 +105,7 @@ public sealed partial class FileMetadataService
         {
             var count = Math.Min(chunk, data.Length - offset);
             var segment = new byte[4 + header.Length + count];
-            segment[0] = 0xFF;
+            segment[0] = JpegMarkerPrefix;
             segment[1] = marker;
             BinaryPrimitives.WriteUInt16BigEndian(segment.AsSpan(2, 2), (ushort)(2 + header.Length + count));
             header.CopyTo(segment, 4);

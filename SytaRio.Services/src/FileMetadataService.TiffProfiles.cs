@@ -92,7 +92,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         byte[] irb = embedded.PhotoshopIrb;
         // The Photoshop block is only rebuilt when it carries an IPTC resource (1028); otherwise
         // it stays untouched.
-        if (irb != null && irb.Length > 0 && PhotoshopResourceBlock.Parse(irb).Any(resource => resource.Id == 1028))
+        if (irb != null && irb.Length > 0 && PhotoshopResourceBlock.Parse(irb).Any(resource => resource.Id == PhotoshopIptcResourceId))
         {
             List<MetadataBlocks.PhotoshopResourceBlock> resources = ParseIrbForRewrite(embedded.PhotoshopIrb)
                 ?? throw new InvalidDataException("TIFF: the Photoshop resource block holds a copy of the IPTC this writer cannot rewrite, so the edit was not made rather than leaving that copy behind.");
@@ -214,7 +214,7 @@ public sealed partial class FileMetadataService : IFileMetadataService
         if (embedded.PhotoshopIrb != null)
         {
             return PhotoshopResourceBlock.Parse(embedded.PhotoshopIrb)
-                .Where(resource => resource.Id == 1028)
+                .Where(resource => resource.Id == PhotoshopIptcResourceId)
                 .Select(resource => resource.Data);
         }
 

@@ -59,7 +59,7 @@ public static class TiffIfdWriter
         // callers give entry values in.
         block[0] = (byte)'I';
         block[1] = (byte)'I';
-        BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(2, 2), (ushort)42);
+        BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(2, 2), TiffStructure.ClassicVersion);
         // IFD0 goes at offset 8, directly after the header, because the layout begins there.
         BinaryPrimitives.WriteUInt32LittleEndian(block.AsSpan(4, 4), HeaderLength);
         layout.CopyTo(block.AsSpan(HeaderLength));
