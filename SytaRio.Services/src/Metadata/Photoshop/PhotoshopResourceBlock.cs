@@ -52,13 +52,13 @@ public static class PhotoshopResourceBlock
             // The name's length byte and its characters, padded to an even count.
             var nameSize = 1 + nameLength + ((1 + nameLength) & 1);
             // Points at the data length: the signature and id take six bytes before the name.
-            var count = offset + 6 + nameSize;
-            if (count + 4 > block.Length)
+            var lengthOffset = offset + 6 + nameSize;
+            if (lengthOffset + 4 > block.Length)
             {
                 break;
             }
-            var dataLength = BinaryPrimitives.ReadUInt32BigEndian(block.Slice(count, 4));
-            var dataStart = count + 4;
+            var dataLength = BinaryPrimitives.ReadUInt32BigEndian(block.Slice(lengthOffset, 4));
+            var dataStart = lengthOffset + 4;
             // A length that runs past the block's end, or that does not fit an int, ends the walk.
             if (dataLength > int.MaxValue || dataStart + (long)dataLength > block.Length)
             {
