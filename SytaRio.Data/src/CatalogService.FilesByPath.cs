@@ -40,8 +40,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
             app_metadata_json as AppMetadataJson,
             ai_metadata as AiMetadataJson,
             metadata_hash as MetadataHash,
-            -- Was missing, so every CatalogFile from this projection reported "no unsaved edits"
-            -- whatever the row actually said.
+            -- Read so that a CatalogFile from this projection reports the row's unsaved edits.
             metadata_draft as MetadataDraft,
             custom_rank as CustomOrder
             FROM files

@@ -123,19 +123,19 @@ internal sealed class OperationJournalStore
                                                machine_name TEXT,
                                                process_id INTEGER,
                                                is_undoable INTEGER NOT NULL DEFAULT 1 CHECK (is_undoable IN (0, 1)),
-                                               -- REDDIT-6.2: hash every file before writing it and check the hash at completion. Off by
+                                               -- Hash every file before writing it and check the hash at completion. Off by
                                                -- default because it reads every target in full; the acceptance drill turns it on.
                                                verify_hashes INTEGER NOT NULL DEFAULT 0 CHECK (verify_hashes IN (0, 1)),
                                                undo_of_operation_id TEXT,
                                                error_message TEXT,
-                                               -- One line about what checking the finished batch found (REDDIT-6.1). Separate from
+                                               -- One line about what checking the finished batch found. Separate from
                                                -- error_message because an operation can both fail and fail to verify.
                                                verification_note TEXT,
-                                               -- REDDIT-6.5.2: the field canon this operation was planned under. Verification compares
+                                               -- The field canon this operation was planned under. Verification compares
                                                -- fields only when it matches the canon the running build carries; a plan made under an
                                                -- older one is reported as unjudged rather than judged by rules it never saw.
                                                canon_version INTEGER,
-                                               -- REDDIT-6.5.3: one digest over what this operation was asked to do, written once here and
+                                               -- One digest over what this operation was asked to do, written once here and
                                                -- never updated. Recomputed from the rows before completion judges them and before a
                                                -- resume replays them: a mismatch says the manifest changed since it was recorded.
                                                plan_sha256 TEXT,
@@ -156,7 +156,7 @@ internal sealed class OperationJournalStore
                                                source_path TEXT,
                                                -- Where the file ended up: execution updates this, which is why it cannot be sealed.
                                                target_path TEXT,
-                                               -- REDDIT-6.5.3: where the item was ASKED to put the file, written once and never updated.
+                                               -- Where the item was ASKED to put the file, written once and never updated.
                                                -- Sealed, and at completion an applied item with one must be there and match.
                                                planned_target_path TEXT,
                                                change_kind TEXT NOT NULL,
@@ -166,7 +166,7 @@ internal sealed class OperationJournalStore
                                                new_value TEXT,
                                                old_value_truncated INTEGER NOT NULL DEFAULT 0 CHECK (old_value_truncated IN (0, 1)),
                                                new_value_truncated INTEGER NOT NULL DEFAULT 0 CHECK (new_value_truncated IN (0, 1)),
-                                               -- REDDIT-6.5.3: digests of the WHOLE values, taken before truncation. The seal covers
+                                               -- Digests of the WHOLE values, taken before truncation. The seal covers
                                                -- these rather than the stored text, so that changing the length values are kept at does
                                                -- not invalidate every seal written before the change.
                                                old_value_sha256 TEXT,
@@ -844,8 +844,8 @@ internal sealed class OperationJournalStore
                         : OperationStatus.Failed;
 
                 // Verification never fails the work - the files are already changed - but a batch
-                // that cannot be confirmed is not "complete" either (REDDIT-6.1). Required checks
-                // that did not run count against it as well (REDDIT-6.5.4).
+                // that cannot be confirmed is not "complete" either. Required checks
+                // that did not run count against it as well.
                 var nextStatus = verification is not null
                                  && terminalStatus != OperationStatus.Failed
                                  && (!verification.IsConsistent
@@ -1012,8 +1012,8 @@ internal sealed class OperationJournalStore
     }
 
     /// <summary>
-    /// Records relation observations in the SAME transaction as the stamp that publishes them
-    /// (REDDIT-6.5.5): a journal that says it was observed but holds no rows is the failure
+    /// Records relation observations in the SAME transaction as the stamp that publishes them:
+    /// a journal that says it was observed but holds no rows is the failure
     /// the stamp exists to rule out, and the alternative is rows that exist with no stamp,
     /// which reads as a crash.
     /// </summary>
@@ -1056,7 +1056,7 @@ internal sealed class OperationJournalStore
                 // The observation stamp, recorded in the same transaction as the
                 // observation itself - so a crash leaves the operation distinguishable:
                 // rows present with no stamp was interrupted, stamp present with zero
-                // rows is a genuine empty observation (REDDIT-6.5.5).
+                // rows is a genuine empty observation.
                 await connection.ExecuteAsync(
                     "UPDATE operations SET relations_observed_at_utc = @ObservedAtUtc WHERE operation_id = @OperationId",
                     new
@@ -1712,7 +1712,7 @@ internal sealed class OperationJournalStore
                     new CommandDefinition(sql, new { Reason = reason }, transaction, cancellationToken: writeCt))
                     .ConfigureAwait(false);
                 // Release the rows first, THEN delete: a row claiming custody that nothing
-                // backs is worse than a copy that nothing claims (REDDIT-6.6.1).
+                // backs is worse than a copy that nothing claims.
                 const string updateOperationsSql = "UPDATE operations SET is_undoable = 0";
                 await connection.ExecuteAsync(
                     new CommandDefinition(updateOperationsSql, transaction: transaction, cancellationToken: writeCt))
