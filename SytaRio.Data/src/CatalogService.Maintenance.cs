@@ -353,7 +353,7 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                 // This only fills rows whose custom_rank is NULL and whose custom_order is set. A
                 // neighbour with neither value stays NULL after the re-read and is passed to
                 // FractionalRank as an open bound.
-                await BackfillCustomRankAsync(connection, transaction, writeCt);
+                await BackfillCustomRankAsync(connection, writeCt, transaction);
                 previousRank = await ReadRankAsync(connection, transaction, previousFileId);
                 nextRank = await ReadRankAsync(connection, transaction, nextFileId);
             }
@@ -373,13 +373,15 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         }, ct);
     }
 
-    private static async Task BackfillCustomRankAsync(SqliteConnection connection, CancellationToken ct)
+    private static async Task BackfillCustomRankAsync(SqliteConnection connection, CancellationToken ct, DbTransaction? callerTransaction = null)
     {
         // Legacy rows are read in custom_order order, so the ranks they receive keep that same
-        // relative order.
+        // relative order. Inside a caller's transaction the backfill runs in it; otherwise it
+        // opens and commits its own.
         var legacyIds = (await connection.QueryAsync<string>(
             new CommandDefinition(
                 "SELECT file_id FROM files WHERE custom_rank IS NULL AND custom_order IS NOT NULL ORDER BY custom_order",
+                transaction: callerTransaction,
                 cancellationToken: ct)).ConfigureAwait(false)).ToList();
         if (legacyIds.Count == 0)
         {
@@ -387,7 +389,8 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
         }
 
         var ranks = FractionalRank.Between(null, null, legacyIds.Count);
-        await using var transaction = await connection.BeginTransactionAsync(ct).ConfigureAwait(false);
+        await using var ownTransaction = callerTransaction is null ? await connection.BeginTransactionAsync(ct).ConfigureAwait(false) : null;
+        var transaction = callerTransaction ?? ownTransaction;
 
         for (var index = 0; index < legacyIds.Count; index++)
         {
@@ -399,31 +402,9 @@ public sealed partial class CatalogService : ICatalogService, IStoredHashInvalid
                     cancellationToken: ct)).ConfigureAwait(false);
         }
 
-        await transaction.CommitAsync(ct).ConfigureAwait(false);
-    }
-
-    private static async Task BackfillCustomRankAsync(SqliteConnection connection, DbTransaction transaction, CancellationToken ct)
-    {
-        // Same backfill as above, run inside the caller's transaction.
-        var legacyIds = (await connection.QueryAsync<string>(
-            new CommandDefinition(
-                "SELECT file_id FROM files WHERE custom_rank IS NULL AND custom_order IS NOT NULL ORDER BY custom_order",
-                transaction: transaction,
-                cancellationToken: ct)).ConfigureAwait(false)).ToList();
-        if (legacyIds.Count == 0)
+        if (ownTransaction is not null)
         {
-            return;
-        }
-
-        var ranks = FractionalRank.Between(null, null, legacyIds.Count);
-        for (var index = 0; index < legacyIds.Count; index++)
-        {
-            await connection.ExecuteAsync(
-                new CommandDefinition(
-                    "UPDATE files SET custom_rank = @Rank WHERE file_id = @FileId",
-                    new { Rank = ranks[index], FileId = legacyIds[index] },
-                    transaction,
-                    cancellationToken: ct)).ConfigureAwait(false);
+            await ownTransaction.CommitAsync(ct).ConfigureAwait(false);
         }
     }
 
