@@ -25,6 +25,11 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     /// the drafts. SyncGuardianDraft does not check it.
     /// </summary>
     private bool _suppressDraftSync;
+    /// <summary>
+    /// Counted up by each guardian or member reload, so a fetch that finishes after a later reload has
+    /// begun adds nothing to the list that reload now fills.
+    /// </summary>
+    private int _guardianReloadGeneration, _memberReloadGeneration;
 
     public ReleaseSubjectLibraryWindow(IReleaseLibraryService library)
     {
@@ -192,6 +197,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     {
         // Nulling the selection and SyncGuardianDraft empty the guardian drafts before any await.
         // The setter syncs only on a change, so the drafts are emptied here when none was selected.
+        var generation = ++_guardianReloadGeneration;
         Guardians.Clear();
         SelectedGuardian = null;
         SyncGuardianDraft();
@@ -200,8 +206,9 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
         if (SelectedPerson is null) { return; }
         try
         {
-            foreach (var record in await _library.GetGuardiansAsync(SelectedPerson.PersonId).ConfigureAwait(true))
-                Guardians.Add(record);
+            var records = await _library.GetGuardiansAsync(SelectedPerson.PersonId).ConfigureAwait(true);
+            if (generation != _guardianReloadGeneration) { return; }
+            foreach (var record in records) Guardians.Add(record);
         }
         catch (Exception ex)
         {
@@ -230,6 +237,7 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
     {
         // Nulling SelectedGroupMember keeps the remove button from acting on a member of the
         // previous group.
+        var generation = ++_memberReloadGeneration;
         GroupMembers.Clear();
         SelectedGroupMember = null;
         OnPropertyChanged(nameof(HasSelectedGroup));
@@ -237,8 +245,9 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
         if (SelectedGroup is null) { return; }
         try
         {
-            foreach (var record in await _library.GetGroupMembersAsync(SelectedGroup.GroupId).ConfigureAwait(true))
-                GroupMembers.Add(record);
+            var records = await _library.GetGroupMembersAsync(SelectedGroup.GroupId).ConfigureAwait(true);
+            if (generation != _memberReloadGeneration) { return; }
+            foreach (var record in records) GroupMembers.Add(record);
         }
         catch (Exception ex)
         {

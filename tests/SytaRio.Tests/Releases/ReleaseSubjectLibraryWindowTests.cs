@@ -8,6 +8,7 @@ using SytaRio.App.Avalonia.Views;
 using SytaRio.Core.Interfaces;
 using SytaRio.Core.Models;
 using SytaRio.Services.Hosting;
+using SytaRio.Tests.Ai;
 using SytaRio.Tests.Data;
 using Xunit;
 
@@ -69,5 +70,40 @@ public sealed class ReleaseSubjectLibraryWindowTests
         }, CancellationToken.None);
 
         Assert.Equal(("|||", "|||"), seen);
+    }
+
+    [Fact]
+    public async Task Guardians_that_arrive_after_the_person_changed_are_not_listed_under_the_next_person()
+    {
+        var mia = new ReleasePersonRecord { PersonId = Guid.NewGuid(), CanonicalName = "Mia" };
+        var jonas = new ReleasePersonRecord { PersonId = Guid.NewGuid(), CanonicalName = "Jonas" };
+        var miasGuardians = new TaskCompletionSource<IReadOnlyList<GuardianInfoRecord>>();
+        IReadOnlyList<GuardianInfoRecord> none = [];
+        var library = Stub<IReleaseLibraryService>.Create(new()
+        {
+            ["GetPeopleAsync"] = _ => Task.FromResult<IReadOnlyList<ReleasePersonRecord>>([mia, jonas]),
+            ["GetPropertySubjectsAsync"] = _ => Task.FromResult<IReadOnlyList<PropertySubjectRecord>>([]),
+            ["GetReleaseGroupsAsync"] = _ => Task.FromResult<IReadOnlyList<ReleaseGroupRecord>>([]),
+            // Mia's guardians come only when the test lets them; Jonas has none.
+            ["GetGuardiansAsync"] = args => (Guid)args![0]! == mia.PersonId ? miasGuardians.Task : Task.FromResult(none),
+        });
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopApp).Assembly);
+
+        var listed = await session.Dispatch(async () =>
+        {
+            var window = new ReleaseSubjectLibraryWindow(library);
+            window.Show();
+            for (var wait = 0; wait < 100 && window.SelectedPerson != mia; wait++) await Task.Delay(50);
+            window.SelectedPerson = jonas;
+            await Task.Delay(50);
+            miasGuardians.SetResult([new GuardianInfoRecord { GuardianId = Guid.NewGuid(), PersonId = mia.PersonId, GuardianName = "Anna Weber" }]);
+            await Task.Delay(200);
+            var names = window.Guardians.Select(guardian => guardian.GuardianName).ToList();
+            window.Close();
+            return (window.SelectedPerson?.CanonicalName, names);
+        }, CancellationToken.None);
+
+        Assert.Equal("Jonas", listed.CanonicalName);
+        Assert.Empty(listed.names);
     }
 }
