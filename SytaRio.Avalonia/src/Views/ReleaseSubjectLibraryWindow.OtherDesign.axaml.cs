@@ -387,6 +387,8 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
                 // and the refresh react to it.
                 if (value is not null)
                 {
+                    NewGroupName = value.DisplayName;
+                    NewGroupNotes = value.Notes;
                     SelectedGroupKind = value.GroupKind;
                     SelectedGroupOwnerCanonicalName = value.OwnerCanonicalName;
                     SelectedGroupDefaultReleaseRequirement = value.DefaultReleaseRequirement;
@@ -511,8 +513,8 @@ public partial class ReleaseSubjectLibraryWindow : Window, INotifyPropertyChange
             _groups[index] = updatedGroup;
         }
 
-        // Selecting the new instance reloads the kind, owner and requirement fields from what the
-        // service returned.
+        // Selecting the new instance reloads the name, notes, kind, owner and requirement fields
+        // from what the service returned.
         SelectedGroup = updatedGroup;
     }
 
