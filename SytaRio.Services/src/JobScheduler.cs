@@ -308,8 +308,9 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // The wrapper catches every exception from work, so failures reach the caller through tcs
-        // and never reach the worker.
-        await EnqueueAsync(async cts =>
+        // and never reach the worker. A job cancelled or dropped before its wrapper sets a result
+        // reaches the caller as cancelled through its own source.
+        await EnqueueCoreAsync(async cts =>
         {
             try
             {
@@ -320,7 +321,7 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
             {
                 tcs.TrySetException(ex);
             }
-        }, name, priority, group, ct);
+        }, name, priority, group, ct, () => tcs.TrySetCanceled());
 
         // Cancelling ct stops only the wait; the job may still run to completion.
         return await tcs.Task.WaitAsync(ct);
@@ -351,6 +352,11 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
     public void CancelAll()
     {
         _cts.Cancel();
+        // Workers stop reading, so jobs still queued are cancelled through their own sources.
+        foreach (var kvp in _activeJobs)
+        {
+            try { kvp.Value.Cts.Cancel(); } catch { }
+        }
     }
 
     public void Dispose()
@@ -373,6 +379,7 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
 
         foreach (var kvp in _activeJobs)
         {
+            try { kvp.Value.Cts.Cancel(); } catch { }
             kvp.Value.Cts.Dispose();
         }
 
@@ -391,10 +398,13 @@ public sealed class JobScheduler : IJobScheduler, IDisposable, IMemoryDiagnostic
         string name,
         JobPriority priority,
         string? group,
-        CancellationToken ct)
+        CancellationToken ct,
+        Action? cancelled = null)
     {
         // Linked to the caller's token, so cancelling ct also cancels the job once it runs.
         var jobCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        if (cancelled is not null)
+            jobCts.Token.Register(cancelled);
 
         var job = new Job
         {
