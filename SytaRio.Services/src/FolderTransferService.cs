@@ -191,16 +191,40 @@ public sealed class FolderTransferService : IFolderTransferService
                     sourceFolder, destinationFolder, ct);
                 try
                 {
+                    var acrossVolumes = false;
                     await ExecuteDirectoryOperationWithRetryAsync(() =>
                     {
-                        // Move the whole folder as one directory operation.
-                        Directory.Move(sourceFolder, destinationFolder);
+                        // Move the whole folder as one directory operation. A directory move
+                        // cannot cross volumes: a different root, EXDEV (18) on Unix or
+                        // ERROR_NOT_SAME_DEVICE (0x80070011) on Windows sends the tree to the
+                        // copy below instead of being retried.
+                        try { Directory.Move(sourceFolder, destinationFolder); }
+                        catch (IOException ex) when (ex.HResult is 18 or unchecked((int)0x80070011)
+                            || !string.Equals(Path.GetPathRoot(sourceFolder), Path.GetPathRoot(destinationFolder), StringComparison.OrdinalIgnoreCase))
+                        {
+                            acrossVolumes = true;
+                            return Task.CompletedTask;
+                        }
                         // This runs inside the retried operation and after Directory.Move, so a
                         // tree is published only once it has actually moved; a failed attempt
                         // publishes nothing.
                         published?.Invoke(sourceFolder, destinationFolder);
                         return Task.CompletedTask;
                     }, ct);
+                    if (acrossVolumes)
+                    {
+                        // The delete plan is taken before the copy, so only entries that existed
+                        // before copying are deleted, and only once the whole tree has copied; a
+                        // cancelled copy leaves the source whole.
+                        await Task.Run(async () =>
+                        {
+                            var plan = BuildDeletePlan(sourceFolder, ct);
+                            CopyDirectory(sourceFolder, destinationFolder, ct);
+                            ct.ThrowIfCancellationRequested();
+                            await DeleteDirectoryTreeAsync(plan, 0, 0, null, ct);
+                        }, ct).ConfigureAwait(false);
+                        published?.Invoke(sourceFolder, destinationFolder);
+                    }
                 }
                 catch (Exception ex)
                 {
