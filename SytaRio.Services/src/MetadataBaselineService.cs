@@ -362,6 +362,7 @@ public sealed class MetadataBaselineService(
     var accepted = 0;
     var retaken = 0;
     var failed = 0;
+    var results = new List<ExternalChangeAcceptance>(filePaths.Count);
     for (var index = 0; index < filePaths.Count; index++)
     {
       ct.ThrowIfCancellationRequested();
@@ -370,6 +371,7 @@ public sealed class MetadataBaselineService(
       // One file's failure comes back as an outcome, not an exception, so the batch keeps going;
       // only cancellation stops it.
       var outcome = await AcceptExternalChangeAsync(filePath, ct).ConfigureAwait(false);
+      results.Add(outcome);
       if (outcome.Outcome == ExternalChangeAcceptanceOutcome.Accepted)
       {
         accepted++;
@@ -390,7 +392,7 @@ public sealed class MetadataBaselineService(
     // yields only this report.
     progress?.Report(new ExternalChangeAcceptanceProgress(filePaths.Count, filePaths.Count, null));
     return new ExternalChangeAcceptanceSummary
-      { Accepted = accepted, BaselinesRetaken = retaken, Failed = failed };
+      { Accepted = accepted, BaselinesRetaken = retaken, Failed = failed, Results = results };
   }
 
   /// <summary>

@@ -210,10 +210,10 @@ public partial class ArchiveVerificationWindow : Window
                 () => _baselineService.AcceptExternalChangesAsync(paths, progress, token),
                 token).ConfigureAwait(true);
 
-            foreach (var row in pending)
+            // The summary holds one result per path in the order given, which is the order of pending.
+            for (var index = 0; index < pending.Count; index++)
             {
-                row.MarkAccepted(summary.BaselinesRetaken > 0);
-                row.IsIdle = true;
+                ApplyAcceptance(pending[index], summary.Results[index]);
             }
 
             Finish(Localizer.Instance.Format("ArchiveVerify_AcceptSummaryFormat", summary.Accepted, summary.BaselinesRetaken, summary.Failed));

@@ -27,6 +27,9 @@ public sealed record ExternalChangeAcceptanceSummary
 
     /// <summary>จำนวนรูปที่ fail</summary>
     public required int Failed { get; init; }
+
+    /// <summary>ผลของแต่ละรูป เรียงตามลำดับ path ที่ส่งเข้ามา</summary>
+    public IReadOnlyList<ExternalChangeAcceptance> Results { get; init; } = [];
 }
 
 /// <summary>ความคืบหน้าการ bulk accept</summary>
