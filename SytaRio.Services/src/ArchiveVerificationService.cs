@@ -107,7 +107,7 @@ public sealed class ArchiveVerificationService : IArchiveVerificationService
 
             // Only a real content mismatch reaches here. The newly observed content hash is
             // attached so the finding shows what is on disk now.
-            findings.Add(Finding(row, await ClassifyDivergenceAsync(databasePath, row, filePath, ct).ConfigureAwait(false), currentHash));
+            findings.Add(Finding(row, await ClassifyDivergenceAsync(row, filePath, ct).ConfigureAwait(false), currentHash));
         }
 
         return new ArchiveVerificationReport
@@ -123,11 +123,10 @@ public sealed class ArchiveVerificationService : IArchiveVerificationService
     /// <summary>
     /// Separates a rewrite of the pixels from a change the file format never carried.
     /// Only decodable formats carry a pixel identity, so a conclusion is drawn only between
-    /// values computed the same way, and the value computed here is stored so that the next
-    /// confirmation draws one from two SytaRio read for certain rather than a guess.
+    /// values computed the same way. The value computed here is not stored: it is of the
+    /// changed file, so as a reference it would pass the change off as the normal state.
     /// </summary>
     private async Task<ArchiveVerificationFindingKind> ClassifyDivergenceAsync(
-        string databasePath,
         FileRow row,
         string filePath,
         CancellationToken ct)
@@ -151,38 +150,16 @@ public sealed class ArchiveVerificationService : IArchiveVerificationService
         }
 
         // With no stored pixel hash, or one produced a different way, no pixel verdict can be
-        // drawn. The fresh value is stored so the next run can compare like with like, and this
-        // run still says Changed.
+        // drawn, and this run says Changed.
         if (string.IsNullOrWhiteSpace(row.PixelSha256) ||
             !FileHashService.ArePixelHashesComparable(row.PixelSha256, currentPixelHash))
         {
-            // This write happens during a read-only check, but it touches only the catalogue's
-            // pixel hash and never the file. A null contentSha256 is passed so the stored content
-            // reference is kept.
-            await TryRecordPixelHashAsync(databasePath, row.RelativePath, currentPixelHash, ct).ConfigureAwait(false);
             return ArchiveVerificationFindingKind.Changed;
         }
 
         return string.Equals(currentPixelHash, row.PixelSha256, StringComparison.OrdinalIgnoreCase)
             ? ArchiveVerificationFindingKind.MetadataOnly
             : ArchiveVerificationFindingKind.PixelsChanged;
-    }
-
-    private async Task TryRecordPixelHashAsync(
-        string databasePath,
-        string relativePath,
-        string pixelHash,
-        CancellationToken ct)
-    {
-        try
-        {
-            await CatalogFileRowWriter.WriteHashesAsync(
-                databasePath, relativePath, contentSha256: null, pixelSha256: pixelHash, ct).ConfigureAwait(false);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            _logger.LogDebug(exception, "Could not store the pixel hash for '{RelativePath}'.", relativePath);
-        }
     }
 
     private static ArchiveVerificationFinding Finding(
