@@ -74,6 +74,32 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
             return Skipped(catalogRoot, "the catalog folder could not be read");
         }
 
+        // Interrupted promotions are settled before any version is released or stray judged.
+        // Otherwise an original still parked in custody could look unreferenced and be removed. A
+        // failure here skips the release and the stray step alike.
+        if (_operationGate is not null)
+        {
+            try
+            {
+                var settled = await _operationGate.FinishInterruptedPromotionsAsync(catalogRoot, ct).ConfigureAwait(false);
+                if (settled > 0)
+                {
+                    _logger?.LogInformation(
+                        "[VERSIONS] Settled {Finished} interrupted promotion(s) under {CatalogRoot} before sweeping",
+                        settled,
+                        catalogRoot);
+                }
+            }
+            catch (Exception exception)
+            {
+                _logger?.LogWarning(
+                    exception,
+                    "Could not settle interrupted promotions under {CatalogRoot}; stray blobs are left alone this time",
+                    catalogRoot);
+                return Skipped(catalogRoot, "interrupted promotions could not be settled first");
+            }
+        }
+
         // The catalogue's verdict is one storage answer per file, so every file that asks about the same directory asks
         // it once. An answer given before the directory was emptied says 'missing', and releasing on it would cost a
         // versioned file its own restore point - so the directory is asked again, and a directory that cannot be asked
@@ -121,32 +147,6 @@ public sealed class ArchiveVersionCleanupService : IArchiveVersionCleanupService
                 .ConfigureAwait(false);
             released += outcome.Released;
             reclaimed += outcome.BytesReclaimed;
-        }
-
-        // Interrupted promotions are settled before strays are judged. Otherwise an original still
-        // parked in custody could look unreferenced and be removed. A failure here skips the stray
-        // step, but releases already made above still stand.
-        if (_operationGate is not null)
-        {
-            try
-            {
-                var settled = await _operationGate.FinishInterruptedPromotionsAsync(catalogRoot, ct).ConfigureAwait(false);
-                if (settled > 0)
-                {
-                    _logger?.LogInformation(
-                        "[VERSIONS] Settled {Finished} interrupted promotion(s) under {CatalogRoot} before sweeping",
-                        settled,
-                        catalogRoot);
-                }
-            }
-            catch (Exception exception)
-            {
-                _logger?.LogWarning(
-                    exception,
-                    "Could not settle interrupted promotions under {CatalogRoot}; stray blobs are left alone this time",
-                    catalogRoot);
-                return Skipped(catalogRoot, "interrupted promotions could not be settled first");
-            }
         }
 
         IReadOnlySet<string>? referencedHashes = null;
