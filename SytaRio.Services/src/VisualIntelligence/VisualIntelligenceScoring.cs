@@ -30,7 +30,8 @@ public sealed record ScoringPolicy(
         ImageContentKind.LineArt or
         ImageContentKind.Screenshot or
         ImageContentKind.Logo or
-        ImageContentKind.Icon => new ScoringPolicy(
+        ImageContentKind.Icon or
+        ImageContentKind.Pixel => new ScoringPolicy(
             NaturalnessWeight: 0.15,
             DetailWeight: 0.25,
             ConsistencyWeight: 0.20,
@@ -42,7 +43,6 @@ public sealed record ScoringPolicy(
             RuntimePenalty: 0.05,
             HallucinationTendencyPenalty: 0.20
         ),
-        ImageContentKind.Pixel or
         ImageContentKind.Photo or
         ImageContentKind.Portrait or
         ImageContentKind.Noisy => new ScoringPolicy(
