@@ -638,7 +638,6 @@ internal static class AiMetadataSelfHealingSanitizer
             return "EVN";
         }
 
-        // "art" is a substring test, so it also matches words such as "start" or "party".
         if (ContainsAny(haystack, "music", "art", "festival", "cinema", "concert"))
         {
             return "ACE";
@@ -1475,9 +1474,13 @@ internal static class AiMetadataSelfHealingSanitizer
         }
     }
 
+    /// <summary>
+    /// Signals are matched as whole words, a plural "s" or "es" allowed, so "law" does not fire on
+    /// "lawn" nor "fire" on "fireplace".
+    /// </summary>
     private static bool ContainsAny(string haystack, params string[] values)
     {
-        return values.Any(value => haystack.Contains(value, StringComparison.OrdinalIgnoreCase));
+        return values.Any(value => Regex.IsMatch(haystack, $@"\b{Regex.Escape(value)}(?:e?s)?\b", RegexOptions.IgnoreCase));
     }
 
     /// <summary>

@@ -70,6 +70,18 @@ public sealed class AttributionResponseSanitizerTests
         Assert.Equal("The fisherman's red boat at dawn", recovered.Draft.Title);
     }
 
+    [Fact]
+    public void Children_on_a_lawn_are_human_interest_not_law()
+    {
+        var reply = "{\"title\": \"Two children playing on a green lawn\", \"description\": " +
+                    "\"Two children play barefoot on a green lawn behind the house in warm afternoon sun.\", " +
+                    "\"keywords\": [\"children\", \"lawn\", \"summer\", \"grass\", \"play\"]}";
+
+        var result = _normalizer.NormalizeMetadataResponse(reply, Settings);
+
+        Assert.Equal("HUM", result.Draft.PrimaryCategory);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("   \n  ")]
