@@ -1,14 +1,16 @@
 using System.Text;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Webp;
+using SixLabors.ImageSharp.Metadata.Profiles.Xmp;
 using SixLabors.ImageSharp.PixelFormats;
 using SytaRio.Services.Metadata.Png;
+using SytaRio.Services.Metadata.Tiff;
 using SytaRio.Services.Metadata.Webp;
 using Xunit;
 
 namespace SytaRio.Tests.Metadata;
 
-/// <summary>XMP written into a PNG or WebP container by the metadata writers, read back by their readers.</summary>
+/// <summary>XMP written into a PNG or WebP container by the metadata writers, read back by their readers; a TIFF's XMP read by its reader.</summary>
 public sealed class ContainerXmpTests
 {
     private const string Packet =
@@ -59,6 +61,22 @@ public sealed class ContainerXmpTests
 
         Assert.Contains("Harbour at dusk", Encoding.UTF8.GetString(xmp!));
         Assert.Equal(pixelsBefore, Pixels(path));
+    }
+
+    [Fact]
+    public void The_xmp_of_a_classic_tiff_reads_back()
+    {
+        using var folder = new TestFolder();
+        var path = folder.File("image.tif");
+        using (var image = new Image<Rgb24>(8, 8))
+        {
+            image.Frames.RootFrame.Metadata.XmpProfile = new XmpProfile(Encoding.UTF8.GetBytes(Packet));
+            image.Save(path);
+        }
+
+        var xmp = TiffMetadataReader.Read(path).Xmp;
+
+        Assert.Contains("Harbour at dusk", Encoding.UTF8.GetString(xmp!));
     }
 
     [Fact]

@@ -8,7 +8,8 @@ namespace SytaRio.Services.Metadata.Tiff;
 
 /// <summary>
 /// Gets XMP, IPTC-NAA and the Photoshop resource block out of a TIFF file and keeps them
-/// exactly as the file stores them, so JPEG's metadata code — the reader and the writer
+/// exactly as the file stores them (only the XMP packet is handed on normalized, as the other
+/// containers' readers do), so JPEG's metadata code — the reader and the writer
 /// alike — works on blocks of the same kind, whatever the source. Nothing here parses a
 /// block's content: what can be understood is understood there, and every byte that can
 /// not is kept.

@@ -119,7 +119,7 @@ public sealed class TiffStructure
 	public int OffsetSize => IsBigTiff ? sizeof(ulong) : sizeof(uint);
 
 	/// <summary>The size of one directory entry at this file's offset width: 12 in classic TIFF, 20 in BigTIFF.</summary>
-	public int EntrySize => IsBigTiff ? 12 + sizeof(ulong) : 12 + sizeof(uint);
+	public int EntrySize => IsBigTiff ? 4 + 2 * sizeof(ulong) : 4 + 2 * sizeof(uint);
 
 	/// <summary>The size in bytes of one element of <paramref name="type"/>, or zero for a type this reader does not know.</summary>
 	public static int TypeSize(TiffDataType type)
